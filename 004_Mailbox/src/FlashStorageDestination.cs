@@ -1,0 +1,6 @@
+namespace Mailbox
+{
+    class FlashStorageDestination : IStorageDestination
+    {
+    }
+}

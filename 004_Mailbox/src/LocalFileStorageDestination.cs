@@ -1,0 +1,7 @@
+namespace Mailbox
+{
+    class LocalFileStorageDestination : IStorageDestination
+    {
+        public string FullFilePath { get; set; }
+    }
+}
