@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+
+namespace TorritixExcaliburShare
+{
+    /// <summary>
+    /// Paths and names of the product in the main OS.
+    /// </summary>
+    public static class MainOSContents
+    {
+        public static readonly string ExcaliburDataFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SARemediation");
+
+        /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
+        public const string CmgShieldServiceName = "CmgShieldSvc";
+    }
+
+    /// <summary>
+    /// Registry keys and values the product reads.
+    /// </summary>
+    public static class RegistryContents
+    {
+        // Current encryption client: its enabled flag.
+        public const string DDPENewRegkey = @"SOFTWARE\Torritix\DataProtection\Encryption";
+        public const string DDPENewRegValueName = "Enabled";
+
+        // Older encryption client (Windows version): the decrypt policy value and its expected length.
+        public const string DDPEPreWinKey = @"SYSTEM\CurrentControlSet\Services\CmgShield\Parameters";
+        public const string DDPEWinValueName = "CmgDecryptPolicy";
+        public const int DDPEWinValueLen = 32;
+
+        // Older encryption client: its shield state.
+        public const string CmgPreShieldRegKey = @"SYSTEM\CurrentControlSet\Services\CmgShield\Parameters";
+        public const string CmgPreShieldRegKeyValueName = "CmgState";
+    }
+}
