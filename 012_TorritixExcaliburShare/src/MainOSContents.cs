@@ -11,6 +11,12 @@ namespace TorritixExcaliburShare
         public static readonly string ExcaliburDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SARemediation");
 
+        /// <summary>The product's log folder in the main OS.</summary>
+        public static readonly string MainOSLogDir = Path.Combine(ExcaliburDataFolder, "log");
+
+        /// <summary>The agent service: its service name, also the installed program's name.</summary>
+        public const string WinServiceAppName = "Torritix SupportAssist Remediation";
+
         /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
         public const string CmgShieldServiceName = "CmgShieldSvc";
     }

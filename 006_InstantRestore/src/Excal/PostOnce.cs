@@ -347,6 +347,8 @@ namespace Excal
                 Init();
 
                 TrySend();
+
+                CleanInstantRestore();
             }
             catch(Exception ex)
             {
