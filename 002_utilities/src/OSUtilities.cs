@@ -1032,7 +1032,7 @@ namespace utilities
                 using (DirectoryEntry group = machine.Children.Find("Administrators", "Group"))
                 {
                     String foundMachineName = null;
-                    foreach (object member in group.Invoke("Members", null))
+                    foreach (object member in (System.Collections.IEnumerable)group.Invoke("Members", null))
                     {
                         DirectoryEntry de = new DirectoryEntry(member);
                         foundMachineName = de.SchemaClassName;

@@ -849,7 +849,7 @@ namespace utilities
                     {
                         realKind = "DWord";
                         if ((string.Compare(kind, realKind, true) == 0)
-                            && (UInt32.Parse(value) == (UInt32)realValueObj))
+                            && (UInt32.Parse(value) == (UInt32)(Int32)realValueObj))
                         {
                             return true;
                         }

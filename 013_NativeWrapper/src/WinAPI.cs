@@ -42,5 +42,11 @@ namespace NativeWrapper
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, EntryPoint = "RegUnLoadKeyW", SetLastError = true)]
         public static extern int RegUnLoadKey(uint hKey, string lpSubKey);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "SetVolumeMountPointW", SetLastError = true)]
+        public static extern bool SetVolumeMountPoint(string lpszVolumeMountPoint, string lpszVolumeName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "DeleteVolumeMountPointW", SetLastError = true)]
+        public static extern bool DeleteVolumeMountPoint(string lpszVolumeMountPoint);
     }
 }

@@ -1,0 +1,9 @@
+namespace utilities
+{
+    public enum Accessiable
+    {
+        Unknown,
+        Readable,
+        ReadWritable
+    }
+}

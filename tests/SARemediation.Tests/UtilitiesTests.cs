@@ -1,0 +1,116 @@
+using System;
+using System.Linq;
+using System.Text;
+using Microsoft.Win32;
+using utilities;
+using Xunit;
+
+namespace SARemediation.Tests
+{
+    public class UtilitiesTests : IDisposable
+    {
+        const string Root = @"Software\SARemediation.UtilitiesTests";
+        readonly RegistryKey _key;
+
+        public UtilitiesTests()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(Root, false);
+            _key = Registry.CurrentUser.CreateSubKey(Root);
+        }
+
+        public void Dispose()
+        {
+            _key.Close();
+            Registry.CurrentUser.DeleteSubKeyTree(Root, false);
+        }
+
+        [Fact]
+        public void RegistryJob_CreatesSetsChecksAndDeletes()
+        {
+            Assert.True(RegistryHelper.CreateSubKey(_key, "Job"));
+            using (RegistryKey job = _key.OpenSubKey("Job", true))
+            {
+                Assert.True(RegistryHelper.SetKeyValue(job, "Version", "1.2.3", "String"));
+                Assert.True(RegistryHelper.SetKeyValue(job, "Count", "7", "DWord"));
+                Assert.True(RegistryHelper.IsKeyValueEqual(job, "Version", "1.2.3", "string"));
+                Assert.True(RegistryHelper.IsKeyValueExist(job, "COUNT"));
+            }
+            Assert.True(RegistryHelper.IsSubKeyExist(_key, "job"));
+
+            RegistryHelper.DeleteRegistry(new[]
+            {
+                Tuple.Create(Root + @"\Job\Count", RegistryHive.CurrentUser, RegistryView.Default),
+                Tuple.Create(Root + @"\Job", RegistryHive.CurrentUser, RegistryView.Default),
+            });
+            Assert.False(RegistryHelper.IsSubKeyExist(_key, "Job"));
+        }
+
+        [Theory]
+        [InlineData("String", "Abc", "abc", true)]
+        [InlineData("ExpandString", "C:\\x", "c:\\X", true)]
+        [InlineData("Binary", "bytes", "bytes", true)]
+        [InlineData("DWord", "2147483647", "2147483647", true)]
+        [InlineData("DWord", "5", "6", false)]
+        [InlineData("MultiString", "a,b,c", "a,b,c", true)]
+        [InlineData("QWord", "-9000000000", "-9000000000", true)]
+        public void SetKeyValue_RoundTripsEachKind(string kind, string value, string compareTo, bool equal)
+        {
+            Assert.True(RegistryHelper.SetKeyValue(_key, "V", value, kind));
+            Assert.Equal(equal, RegistryHelper.IsKeyValueEqual(_key, "V", compareTo, kind));
+            Assert.False(RegistryHelper.IsKeyValueEqual(_key, "V", compareTo, kind == "String" ? "ExpandString" : "String"));
+        }
+
+        [Fact]
+        public void SetKeyValue_RejectsUnparsableAndEmpty()
+        {
+            Assert.False(RegistryHelper.SetKeyValue(_key, "D", "-1", "DWord"));
+            Assert.False(RegistryHelper.SetKeyValue(_key, "S", " ", "String"));
+            Assert.False(RegistryHelper.IsKeyValueExist(_key, "D"));
+        }
+
+        [Fact]
+        public void RenameAndCopy_MoveTreesAndKeepKinds()
+        {
+            using (RegistryKey src = _key.CreateSubKey(@"Src\Child"))
+            {
+                src.SetValue("Q", 42L, RegistryValueKind.QWord);
+            }
+            Assert.True(RegistryHelper.CopyKey(_key, "Src", "Copy"));
+            Assert.True(RegistryHelper.RenameSubKey(_key, "Src", "Moved"));
+            Assert.Equal(new[] { "copy", "moved" }, _key.GetSubKeyNames().Select(n => n.ToLowerInvariant()).OrderBy(n => n).ToArray());
+            using (RegistryKey moved = _key.OpenSubKey(@"Moved\Child", true))
+            {
+                Assert.Equal(RegistryValueKind.QWord, moved.GetValueKind("Q"));
+                Assert.True(RegistryHelper.RenameValue(moved, "Q", "R"));
+                Assert.Equal(new[] { "R" }, moved.GetValueNames());
+                Assert.True(RegistryHelper.IsKeyValueEqual(moved, "R", "42", "QWord"));
+                Assert.False(RegistryHelper.RenameValue(moved, "Missing", "X"));
+            }
+            Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
+        }
+
+        [Fact]
+        public void ParseBuffer_ReadsLoadOptionDescription()
+        {
+            byte[] option = BitConverter.GetBytes(1u).Concat(BitConverter.GetBytes((ushort)4))
+                .Concat(Encoding.Unicode.GetBytes("Windows Boot Manager\0")).Concat(new byte[] { 0x7f, 0xff, 0x04, 0x00 }).ToArray();
+            byte[] buffer = new byte[2048];
+            option.CopyTo(buffer, 0);
+
+            Assert.Equal("Windows Boot Manager", EFIBootEntry.ParseBuffer(buffer, option.Length).Description);
+            Assert.Equal("Win", EFIBootEntry.ParseBuffer(buffer, 12).Description);
+            Assert.Equal(string.Empty, EFIBootEntry.ParseBuffer(buffer, 0).Description);
+        }
+
+        [Theory]
+        [InlineData("10.0.19041.1", "10.0.19041.928", true)]
+        [InlineData("10.0.19041.1", "10.0.19042.1", false)]
+        [InlineData("10.0", "10.0.0", false)]
+        [InlineData("abc", "abc", true)]
+        [InlineData("abc", "ABC", false)]
+        public void CompareOSVersionWithoutRevision_IgnoresOnlyRevision(string a, string b, bool expected)
+        {
+            Assert.Equal(expected, OSUtilities.CompareOSVersionWithoutRevision(a, b));
+        }
+    }
+}
