@@ -14,7 +14,6 @@ namespace SystemHelper
     /// </summary>
     public sealed class SystemHelperFactory
     {
-        // Declared before _inst: the singletons log while the type initializes.
         private static readonly StringBuilder logMsg = new StringBuilder();
 
         private static readonly SystemHelperFactory _inst = new SystemHelperFactory();
