@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Text;
 using NativeWrapper;
 
@@ -100,5 +102,62 @@ namespace utilities
         {
             return mountPoint.TrimEnd('\\') + "\\";
         }
-    }
+    
+        /// <summary>GPT type of the EFI system partition.</summary>
+        private const string ESP_GUID = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
+
+        /// <summary>
+        /// Mounts the TorritixSupport partition (of file system label label, any when null) that
+        /// holds every path of checkPaths on mountPoint, creating the folder when createMountPoint
+        /// is set. Throws when the partition is not found exactly once or the mount fails.
+        /// </summary>
+        public static void mount_dellsupport(string mountPoint, string label = null, bool createMountPoint = true, IEnumerable<string> checkPaths = null)
+        {
+            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths?.ToArray(), label), mountPoint, createMountPoint);
+        }
+
+        public static void umount_dellsupport(string mountPoint)
+        {
+            umount(mountPoint);
+        }
+
+        /// <summary>
+        /// Mounts the EFI system partition on mountPoint; throws on failure.
+        /// </summary>
+        public static void mount_esp(string mountPoint)
+        {
+            mount(SymlnkBroker.FindPartitions(ESP_GUID, null, null), mountPoint, true);
+        }
+
+        public static void umount_esp(string mountPoint)
+        {
+            umount(mountPoint);
+        }
+
+        private static void mount(IList<string> volumes, string mountPoint, bool createMountPoint)
+        {
+            if (volumes.Count != 1)
+            {
+                throw new IOException(string.Format("{0} partitions found for {1}", volumes.Count, mountPoint));
+            }
+            if (createMountPoint)
+            {
+                Directory.CreateDirectory(mountPoint);
+            }
+            if (!WinAPI.SetVolumeMountPoint(MountPointPath(mountPoint), volumes[0]))
+            {
+                throw new Win32Exception(WinAPI.GetLastError());
+            }
+            LogWrapper.Logger.Info("Mounted " + volumes[0] + " on " + mountPoint);
+        }
+
+        private static void umount(string mountPoint)
+        {
+            if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
+            {
+                throw new Win32Exception(WinAPI.GetLastError());
+            }
+            Directory.Delete(mountPoint);
+        }
+}
 }

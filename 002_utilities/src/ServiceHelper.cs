@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.ServiceProcess;
 
 namespace utilities
@@ -23,5 +24,23 @@ namespace utilities
                 return false;
             }
         }
-    }
+    
+        /// <summary>
+        /// Finds the installed service serviceName. False when it is not installed or the service
+        /// list cannot be read.
+        /// </summary>
+        public static bool GetService(string serviceName, out ServiceController sc)
+        {
+            sc = null;
+            try
+            {
+                sc = ServiceController.GetServices().FirstOrDefault(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Info("GetService " + serviceName + ": " + ex.Message);
+            }
+            return sc != null;
+        }
+}
 }

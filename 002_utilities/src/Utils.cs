@@ -61,5 +61,24 @@ namespace utilities
             }
             return value != null;
         }
-    }
+    
+        private const string TelemetrySettingsKey = @"SOFTWARE\TORRITIX\SARemediation\Telemetry";
+
+        /// <summary>
+        /// True when the product's settings turn telemetry posting off: DWORD
+        /// DisableTelemetryPosting = 1 under HKLM\SOFTWARE\TORRITIX\SARemediation\Telemetry.
+        /// </summary>
+        public static bool ShouldDisableTelemetryPosting()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TelemetrySettingsKey))
+            {
+                return key != null && 1 == Convert.ToInt32(key.GetValue("DisableTelemetryPosting", 0));
+            }
+        }
+
+        public static bool isStringEqualIgoreCase(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+}
 }
