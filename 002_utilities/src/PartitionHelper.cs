@@ -102,7 +102,7 @@ namespace utilities
         {
             return mountPoint.TrimEnd('\\') + "\\";
         }
-    
+
         /// <summary>GPT type of the EFI system partition.</summary>
         private const string ESP_GUID = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
 
@@ -159,5 +159,5 @@ namespace utilities
             }
             Directory.Delete(mountPoint);
         }
-}
+    }
 }

@@ -24,7 +24,7 @@ namespace utilities
                 return false;
             }
         }
-    
+
         /// <summary>
         /// Finds the installed service serviceName. False when it is not installed or the service
         /// list cannot be read.
@@ -42,5 +42,5 @@ namespace utilities
             }
             return sc != null;
         }
-}
+    }
 }

@@ -61,7 +61,7 @@ namespace utilities
             }
             return value != null;
         }
-    
+
         private const string TelemetrySettingsKey = @"SOFTWARE\TORRITIX\SARemediation\Telemetry";
 
         /// <summary>
@@ -80,5 +80,5 @@ namespace utilities
         {
             return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
         }
-}
+    }
 }
