@@ -1,0 +1,99 @@
+using System;
+using LogWrapper;
+using Microsoft.Dism;
+
+namespace utilities
+{
+    /// <summary>
+    /// One DISM session for the process: mounts and unmounts WIM images; Cleanup ends the session.
+    /// </summary>
+    public class DismUtils
+    {
+        private static readonly DismUtils instance = new DismUtils();
+        private readonly object sessionLock = new object();
+        private bool initialized = false;
+
+        public static DismUtils Instance
+        {
+            get { return instance; }
+        }
+
+        private DismUtils()
+        {
+        }
+
+        private void EnsureInitialized()
+        {
+            if (!initialized)
+            {
+                DismApi.Initialize(DismLogLevel.LogErrors);
+                initialized = true;
+            }
+        }
+
+        /// <summary>
+        /// Mounts image 1 of the WIM read-write into an empty folder.
+        /// </summary>
+        public bool MountImage(string wimFile, string mountDir)
+        {
+            lock (sessionLock)
+            {
+                try
+                {
+                    EnsureInitialized();
+                    DismApi.MountImage(wimFile, mountDir, 1, false, null);
+                    Logger.Info("Mounted " + wimFile + " at " + mountDir);
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Failed to mount " + wimFile + " at " + mountDir, ex);
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Unmounts the image mounted at the folder, committing or discarding its changes.
+        /// </summary>
+        public bool UnmountImage(string mountDir, bool commit)
+        {
+            lock (sessionLock)
+            {
+                try
+                {
+                    EnsureInitialized();
+                    DismApi.UnmountImage(mountDir, commit, null);
+                    Logger.Info("Unmounted " + mountDir + (commit ? " (committed)" : " (discarded)"));
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("Failed to unmount " + mountDir, ex);
+                    return false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cleans up stale mount points and ends the DISM session.
+        /// </summary>
+        public void Cleanup()
+        {
+            lock (sessionLock)
+            {
+                try
+                {
+                    EnsureInitialized();
+                    DismApi.CleanupMountpoints();
+                    DismApi.Shutdown();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("DISM cleanup failed", ex);
+                }
+                initialized = false;
+            }
+        }
+    }
+}
