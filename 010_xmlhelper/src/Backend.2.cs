@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Text;
 using LogWrapper;
 using utilities;
-using Common;
+using static xmlhelper.Common;
 
 
 namespace xmlhelper {

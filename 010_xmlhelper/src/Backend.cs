@@ -74,8 +74,8 @@ namespace xmlhelper
                 string sourceNodeName;
                 foreach (SOSCopyItem item in copies)
                 {
-                    // A directory is written as "source_directory", but Parse reads only
-                    // "source_file", so a directory entry makes that copy node fail to parse.
+                    // A directory is written as "source_directory"; Parse reads either tag and
+                    // marks the copy a file or a directory by it.
                     if (item.IsFile)
                         sourceNodeName = NodeTag_copy_source_file;
                     else
@@ -305,10 +305,9 @@ namespace xmlhelper
                             {
                                 try
                                 {
-                                    // Only "source_file" is read; a copy node written with
-                                    // "source_directory" throws here and the whole copy list is
-                                    // dropped.
-                                    string source = node.Element(NodeTag_copy_source_file).Value;
+                                    // "source_file" or "source_directory", as Build wrote it.
+                                    bool isFile = node.Element(NodeTag_copy_source_file) != null;
+                                    string source = node.Element(isFile ? NodeTag_copy_source_file : NodeTag_copy_source_directory).Value;
                                     var elementTarget = node.Element(NodeTag_copy_target_path);
                                     string container = node.Element(NodeTag_copy_container).Value;
                                     bool isDriver = false;
@@ -330,7 +329,7 @@ namespace xmlhelper
                                     string target = elementTarget.Value;
                                     string partition = elementTarget.Attribute(NodeTag_target_path_attribute_partition).Value;
 
-                                    SOSCopyItem item = new SOSCopyItem(source, partition, target, container, isDriver, true);
+                                    SOSCopyItem item = new SOSCopyItem(source, partition, target, container, isDriver, isFile);
                                     isDriver = false;
                                     copies.Add(item);
                                 }
@@ -354,9 +353,8 @@ namespace xmlhelper
                 if (null != elementDeletes)
                 {
                     var deleteNodes = elementDeletes.Elements(NodeTag_delete_node);
-                    // This overwrites any failure from the copy section, so a broken copy list
-                    // followed by a valid delete section still returns true.
-                    isSuccessful = true; // 无要删除的，也认为成功
+                    // Counts as success unless the copy section failed.
+                    isSuccessful |= null == elementCopies; // 无要删除的，也认为成功
 
                     if (null != deleteNodes)
                     {
@@ -387,10 +385,8 @@ namespace xmlhelper
                                 }
                                 catch (Exception e)
                                 {
-                                    // On a bad delete node this clears copies rather than
-                                    // delNodes, so the delete entries parsed before the failure
-                                    // stay in delNodes.
-                                    copies = null;
+                                    // One bad delete node drops the whole delete list.
+                                    delNodes = null;
                                     isSuccessful = false;
                                     LogWrapper.Logger.Fatal("Parse CopyItem Exception:" + e);
                                     break;
@@ -405,9 +401,8 @@ namespace xmlhelper
                 if (null != elementRegistryChanges)
                 {
                     var nodes_registryChanges = elementRegistryChanges.Elements(NodeTag_registry_change_node);
-                    // Like the delete section, this resets isSuccessful to true and hides an
-                    // earlier failure.
-                    isSuccessful = true; // 无要改变的，也认为成功
+                    // Like the delete section, counts as success unless an earlier section failed.
+                    isSuccessful |= null == elementCopies && null == elementDeletes; // 无要改变的，也认为成功
 
                     if (null != nodes_registryChanges)
                     {

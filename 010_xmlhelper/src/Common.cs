@@ -1,6 +1,3 @@
-using CryptoUtils;
-using Torritix;
-using Torritix.CommandUpdate;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Xml;
 using System.Collections.Generic;
 using LogWrapper;
 using utilities;
-using Common;
+using static xmlhelper.Common;
 
 
 namespace xmlhelper {

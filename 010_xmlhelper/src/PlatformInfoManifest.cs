@@ -3,7 +3,7 @@ using LogWrapper;
 
 using utilities;
 
-using Common;
+using static xmlhelper.Common;
 
 namespace xmlhelper
 {

@@ -243,16 +243,10 @@ namespace xmlhelper
          }
 
          
-         // These locals are declared outside the loop and never reset per platform. A platform
-         // lacking pluginsupport or osrisupport therefore receives the flags, wave lists and
-         // layout left by the previous platform with an id.
+         // The flags, wave lists and layout are declared per platform, so a platform lacking
+         // pluginsupport or osrisupport gets false/null for them.
          string      strPlatformId     = null;
-         bool        bPluginLaunchable = false;
-         List<int> pluginWaveList = null;
-         List<int> osriWaveList = null;
-         bool        bOsriLaunchable = false;
          XmlAttribute xmlAttribute = null;
-         string strPartitionLayout = null;
          XmlNode pluginSupportNode;
          XmlNode osriSupportNode;
          platformList = new List<PlatformInfo>();
@@ -262,6 +256,11 @@ namespace xmlhelper
             strPlatformId = platformNode.Attributes[AttrPlatformIdName]?.Value?.Trim();
             if (false == string.IsNullOrEmpty(strPlatformId))
             {
+               bool        bPluginLaunchable = false;
+               List<int> pluginWaveList = null;
+               List<int> osriWaveList = null;
+               bool        bOsriLaunchable = false;
+               string strPartitionLayout = null;
                pluginSupportNode = Utils.SelectSingleNode(platformNode, NodePluginSupportName);
                if (null != pluginSupportNode)
                {

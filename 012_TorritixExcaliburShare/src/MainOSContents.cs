@@ -13,6 +13,13 @@ namespace TorritixExcaliburShare
 
         /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
         public const string CmgShieldServiceName = "CmgShieldSvc";
+
+        /// <summary>The local manifest of a partition ("DELLSUPPORT", "ESP", "SOSWIM", "WREWIM", "sos_drivers"):
+        /// the files found there at the last scan.</summary>
+        public static string GetPartLocalManPath(string label)
+        {
+            return Path.Combine(ExcaliburDataFolder, "LocalManifests", "manifest_" + label + "_local.xml");
+        }
     }
 
     /// <summary>
