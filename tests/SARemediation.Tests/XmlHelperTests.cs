@@ -185,6 +185,10 @@ namespace SARemediation.Tests
             Assert.Equal(new[] { 64, 64 }, hashes.Select(h => h.Length));
             Assert.Equal(hashes[0], CryptoUtilities.CryptoUtils.GenSHA256HashStringFromFile(P("ManifestCopy", "manifest_windows_backend.xml")));
             Assert.Equal(hashes[0], BackendManifestsCopy.GenCombinedFilesHash(P("ManifestCopy", "manifest_windows_backend.xml"), P("none.xml")));
+            foreach (var type in new[] { Backend.ManifestType.SOS, Backend.ManifestType.Windows })
+            {
+                File.Delete(Backend.ManifestConfig.GetLocalManifestName(type, _dir)); // outside _dir without MONO_IOMAP
+            }
         }
 
         [Fact]
