@@ -1,11 +1,12 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Net;
 
 namespace CryptoUtilities
 {
     /// <summary>
-    /// Hashing and transport-security helpers of the product.
+    /// Cryptographic helpers shared by the product's programs.
     /// </summary>
     public static class CryptoUtils
     {
@@ -30,6 +31,15 @@ namespace CryptoUtilities
             {
                 return string.Empty;
             }
+        }
+
+        /// <summary>
+        /// Lets this process's HTTPS connections use TLS 1.2 (and 1.1) besides what the framework
+        /// enables by default.
+        /// </summary>
+        public static void SetupDefaultTLSConfiguration()
+        {
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
         }
     }
 }
