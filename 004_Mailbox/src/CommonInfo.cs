@@ -27,7 +27,7 @@ namespace Mailbox
         {
             UserName = (userName == null)? null: userName.Trim();
             Password = password;
-            CredHashCode = null;
+            CredHashCode = generateSOSCredential(credHashCode, UserName, password);
             IsValid();
         }
         #endregion//constructor

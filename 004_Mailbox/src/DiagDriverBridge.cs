@@ -685,7 +685,7 @@ namespace Mailbox
 
                 LogWrapper.Logger.Debug(isEnabled ? "SetBiosConnectedEnabled success" : "SetBiosConnectedEnabled failure");
 
-                isEnabled = factory?.BiosInterop?.IsSosEnabled() ?? false;
+                isEnabled = factory?.BiosInterop?.IsBiosConnectedEnabled() ?? false;
 
                 LogWrapper.Logger.Info("BiosConnected status is set to:" + enabled.ToString());
 

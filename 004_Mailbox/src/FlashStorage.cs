@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 
-using Unified.AMA0105.FaultEvent;
 using utilities;
 
 namespace Mailbox

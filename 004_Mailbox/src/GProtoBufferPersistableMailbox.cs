@@ -163,6 +163,15 @@ namespace Mailbox
                 mailboxData.SetWifiNetworks(wifiNetworkList);
             }
 
+            var winUsers = new List<WindowsUserSettings>();
+            foreach (var userPB in protoMailbox.UsersList)
+            {
+                var userWin = getWinUser(userPB);
+                if (userWin != null)
+                    winUsers.Add(userWin);
+            }
+            mailboxData.SetWindowsUsers(winUsers);
+
             var protoSosRepairSessionInfo = protoMailbox.SosRepairSessionInfo;
             mailboxData.SetSOSRepairSessionID(protoSosRepairSessionInfo.Repairsessionid);
             mailboxData.SetSOSRepairStatus(CovertRepairStatusProto2Win(protoSosRepairSessionInfo.Repairstatus));
@@ -364,6 +373,7 @@ namespace Mailbox
             {
                 foreach (WindowsUserSettings winOSUser in winOSUsers)
                 {
+                    var protoOSUser = winOSUser;
                     //build user info in DEM mode
                     if (ShouldExcludePrivateFieldsFromSave && winOSUser.AccountInfo.GetAcctType() == AccountType.Local)
                     {
@@ -374,10 +384,13 @@ namespace Mailbox
                         if (localAccount != null)
                         {
                             WinAcctLocal acctLocal = new WinAcctLocal(localAccount.UserName, "", "");
-                            var protoOSUser = new WindowsUserSettings(winOSUser.SID, winOSUser.DisplayName, winOSUser.LocalUserName, winOSUser.SOSRole,
+                            protoOSUser = new WindowsUserSettings(winOSUser.SID, winOSUser.DisplayName, winOSUser.LocalUserName, winOSUser.SOSRole,
                                 winOSUser.KeyBoard, winOSUser.Language, acctLocal);
                         }
                     }
+                    var userPB = getPBUser(protoOSUser);
+                    if (userPB != null)
+                        mailboxBld.AddUsers(userPB);
                 }
             }
 

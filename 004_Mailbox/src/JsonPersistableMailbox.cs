@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using utilities;
-using log;
 
 namespace Mailbox
 {

@@ -1,7 +1,6 @@
 namespace Mailbox {
     using utilities;
     using pb = global::Google.ProtocolBuffers;
-    using domain;
 
     using System;
     using System.IO;

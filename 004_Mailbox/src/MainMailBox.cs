@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
-using BclToFcl;
 using utilities;
 using NativeWrapper;
 
@@ -44,7 +43,7 @@ namespace Mailbox
         /// The file is placed under the root of the drive that holds the system directory.
         /// </summary>
         public static readonly string Local_Flush_Mailbox_File_FullPath =
-            System.IO.Path.Combine(System.IO.Path.GetPathRoot(System.Environment.SystemDirectory), @"temp\Torritix\SARemediation\mailbox\" + Local_Flush_Mailbox_FileName);
+            System.IO.Path.Combine(System.IO.Path.GetPathRoot(System.Environment.SystemDirectory + "/"), @"temp\Torritix\SARemediation\mailbox\" + Local_Flush_Mailbox_FileName);
 
         private const int wait_thread_timeout_ms = 1000;
 
@@ -680,7 +679,7 @@ namespace Mailbox
                 if (user.GetAcctType() == AccountType.Local)
                 {
                     WinAcctLocal local = user.AccountInfo as WinAcctLocal;
-                    if (Singleton<Authentication.AuthManager>.Instance.CheckUserCredential(local?.UserName, local?.Password, "_TBAL_{68EDDCF5-0AEB-4C28-A770-AF5302ECA3C9}"))
+                    if (Singleton<Authentication.AuthManager>.Instance.CheckUserCredential(local?.UserName, local?.CredHashCode, "_TBAL_{68EDDCF5-0AEB-4C28-A770-AF5302ECA3C9}"))
                     {
                         string username = Utils.ObfuscateMsg.ObfuscateUsername(local?.UserName);
                         LogWrapper.Logger.Warn(string.Format("User with RS3 pwd {0} is removed from mailbox.", username));

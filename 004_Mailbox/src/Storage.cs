@@ -4,8 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using utilities;
-using Authentication.Identity;
-using log;
 
 namespace Mailbox
 {

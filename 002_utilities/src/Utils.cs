@@ -1,0 +1,183 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Win32;
+
+namespace utilities
+{
+    public static class Utils
+    {
+        public static object AsJSONObject(byte[] bytes, Type type)
+        {
+            using (MemoryStream ms = new MemoryStream(bytes))
+            {
+                return new DataContractJsonSerializer(type).ReadObject(ms);
+            }
+        }
+
+        public static byte[] AsJSONBytes(object obj)
+        {
+            using (MemoryStream ms = new MemoryStream())
+            {
+                new DataContractJsonSerializer(obj.GetType()).WriteObject(ms, obj);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Lower-case hex MD5 of the bytes.
+        /// </summary>
+        public static string GetMD5(byte[] bytes)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                return string.Concat(md5.ComputeHash(bytes).Select(b => b.ToString("x2")));
+            }
+        }
+
+        public static bool IsByteArrayEqual(byte[] a, byte[] b)
+        {
+            if (a == null || b == null)
+            {
+                return a == b;
+            }
+            return a.SequenceEqual(b);
+        }
+
+        /// <summary>
+        /// The pages (numbered from 0, pageSize bytes each) of newData that differ from oldData, each
+        /// padded to a full page with pad. A missing old page counts as changed.
+        /// </summary>
+        public static SortedDictionary<int, List<byte>> GetModifiedBytePages(byte[] newData, byte[] oldData, int pageSize, byte pad)
+        {
+            SortedDictionary<int, List<byte>> pages = new SortedDictionary<int, List<byte>>();
+            for (int index = 0; index * pageSize < newData.Length; index++)
+            {
+                List<byte> page = newData.Skip(index * pageSize).Take(pageSize).ToList();
+                page.AddRange(Enumerable.Repeat(pad, pageSize - page.Count));
+                bool isOldPageFull = oldData != null && oldData.Length >= (index + 1) * pageSize;
+                if (!isOldPageFull || !page.SequenceEqual(oldData.Skip(index * pageSize).Take(pageSize)))
+                {
+                    pages.Add(index, page);
+                }
+            }
+            return pages;
+        }
+
+        public static bool isStringEqualIgoreCase(string a, string b)
+        {
+            return string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Neither 0.0.0.0 nor 255.255.255.255.
+        /// </summary>
+        public static bool IsValidIPv4AddressUInt32(UInt32 address)
+        {
+            return address != 0 && address != UInt32.MaxValue;
+        }
+
+        /// <summary>
+        /// A 48-bit address that is neither all zeros nor broadcast.
+        /// </summary>
+        public static bool IsValidMacAddressUInt64(UInt64 mac)
+        {
+            return mac != 0 && mac < 0xFFFFFFFFFFFFUL;
+        }
+
+        /// <summary>
+        /// 0x0A000002 gives "10.0.0.2".
+        /// </summary>
+        public static string ConvertUInt32ToIPv4String(UInt32 address)
+        {
+            return string.Join(".", new[] { 24, 16, 8, 0 }.Select(shift => ((address >> shift) & 0xFF).ToString()));
+        }
+
+        /// <summary>
+        /// "10.0.0.2" gives 0x0A000002; text that isn't a dotted IPv4 address gives 0.
+        /// </summary>
+        public static UInt32 ConvertIPv4StringToUInt32(string address)
+        {
+            string[] parts = (address ?? string.Empty).Trim().Split('.');
+            UInt32 result = 0;
+            byte part;
+            if (parts.Length != 4 || parts.Any(p => !byte.TryParse(p, out part)))
+            {
+                return 0;
+            }
+            foreach (string p in parts)
+            {
+                result = (result << 8) | byte.Parse(p);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// 0x001A2B3C4D5E gives "00:1A:2B:3C:4D:5E".
+        /// </summary>
+        public static string ConvertUInt64ToMacString(UInt64 mac)
+        {
+            return string.Join(":", new[] { 40, 32, 24, 16, 8, 0 }.Select(shift => ((mac >> shift) & 0xFF).ToString("X2")));
+        }
+
+        /// <summary>
+        /// Reads six hex bytes separated by ':' or '-' (or none); anything else gives 0.
+        /// </summary>
+        public static UInt64 ConvertMacStringToUInt64(string mac)
+        {
+            string hex = (mac ?? string.Empty).Trim().Replace(":", "").Replace("-", "");
+            UInt64 result;
+            if (hex.Length != 12 || !UInt64.TryParse(hex, System.Globalization.NumberStyles.AllowHexSpecifier, null, out result))
+            {
+                return 0;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// True once Windows setup and OOBE have finished (HKLM\SYSTEM\Setup).
+        /// </summary>
+        public static bool IsInUserMode()
+        {
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(@"SYSTEM\Setup"))
+            {
+                return Convert.ToInt32(key?.GetValue("SystemSetupInProgress") ?? 0) == 0
+                    && Convert.ToInt32(key?.GetValue("OOBEInProgress") ?? 0) == 0;
+            }
+        }
+
+        /// <summary>
+        /// Masks user and access-point names for logs.
+        /// </summary>
+        public static class ObfuscateMsg
+        {
+            public static string ObfuscateUsername(string userName)
+            {
+                return Obfuscate(userName);
+            }
+
+            public static string ObfuscateAPname(string apName)
+            {
+                return Obfuscate(apName);
+            }
+
+            // Keeps the first and last character: "MyHomeWifi" gives "M********i".
+            private static string Obfuscate(string text)
+            {
+                if (string.IsNullOrEmpty(text))
+                {
+                    return string.Empty;
+                }
+                if (text.Length <= 2)
+                {
+                    return new string('*', text.Length);
+                }
+                return text[0] + new string('*', text.Length - 2) + text[text.Length - 1];
+            }
+        }
+    }
+}
