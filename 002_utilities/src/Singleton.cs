@@ -1,15 +1,17 @@
+using System;
+
 namespace utilities
 {
     /// <summary>
-    /// One shared instance of T per process.
+    /// One lazily created, thread-safe instance of T per process.
     /// </summary>
-    public static class Singleton<T> where T : new()
+    public static class Singleton<T> where T : class, new()
     {
-        private static readonly T _instance = new T();
+        private static readonly Lazy<T> instance = new Lazy<T>(() => new T());
 
         public static T Instance
         {
-            get { return _instance; }
+            get { return instance.Value; }
         }
     }
 }

@@ -11,8 +11,21 @@ namespace TorritixExcaliburShare
         public static readonly string ExcaliburDataFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SARemediation");
 
+        /// <summary>The product's log folder in the main OS.</summary>
+        public static readonly string MainOSLogDir = Path.Combine(ExcaliburDataFolder, "log");
+
+        /// <summary>The agent service: its service name, also the installed program's name.</summary>
+        public const string WinServiceAppName = "Torritix SupportAssist Remediation";
+
         /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
         public const string CmgShieldServiceName = "CmgShieldSvc";
+
+        /// <summary>The local manifest of a partition ("DELLSUPPORT", "ESP", "SOSWIM", "WREWIM", "sos_drivers"):
+        /// the files found there at the last scan.</summary>
+        public static string GetPartLocalManPath(string label)
+        {
+            return Path.Combine(ExcaliburDataFolder, "LocalManifests", "manifest_" + label + "_local.xml");
+        }
     }
 
     /// <summary>
