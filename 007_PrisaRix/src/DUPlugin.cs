@@ -24,8 +24,8 @@ using Microsoft.Win32;
 using utilities;
 
 using xmlhelper;
-using xmlhelper.Backend;
-using xmlhelper.Common;
+using static xmlhelper.Backend;
+using static xmlhelper.Common;
 using xmlhelper.Result;
 
 namespace PrisaRix
@@ -297,7 +297,7 @@ namespace PrisaRix
 
                 {
                     ResourceInfo resInfo = new ResourceInfo();
-                    ManifestType manifestType = ManifestType.CustomDownloadsManifest;
+                    ManifestType manifestType = ManifestType.CustomAction;
                     resInfo.resourceLocation = ManifestConfig.GetBackendManifestName(manifestType);
                     resInfo.absolutePath = ManifestConfig.GetLocalManifestName(manifestType, _downloadFilesBaseDir);
                     resourceInfos.Add(resInfo);
@@ -344,7 +344,7 @@ namespace PrisaRix
 
                 /// 当前 manifest
                 {
-                    ManifestType manifestType = ManifestType.SnapshotManifest;
+                    ManifestType manifestType = ManifestType.SOS;
 
                     ResourceInfo resInfo = new ResourceInfo();
                     resInfo.resourceLocation = ManifestConfig.GetBackendManifestName(manifestType);
@@ -352,7 +352,7 @@ namespace PrisaRix
                     resourceInfos.Add(resInfo);
                 }
                 {
-                    ManifestType manifestType = ManifestType.AdminMenuManifest;
+                    ManifestType manifestType = ManifestType.Windows;
 
                     ResourceInfo resInfo = new ResourceInfo();
                     resInfo.resourceLocation = ManifestConfig.GetBackendManifestName(manifestType);
@@ -369,7 +369,7 @@ namespace PrisaRix
                     resourceInfos.Add(resInfo);
                 }
                 {
-                    ManifestType manifestType = ManifestType.SnapshotManifest;
+                    ManifestType manifestType = ManifestType.SOS;
 
                     ResourceInfo resInfo = new ResourceInfo();
                     resInfo.resourceLocation = ManifestConfig.GetBackendManifestName(manifestType, true);
@@ -377,7 +377,7 @@ namespace PrisaRix
                     resourceInfos.Add(resInfo);
                 }
                 {
-                    ManifestType manifestType = ManifestType.AdminMenuManifest;
+                    ManifestType manifestType = ManifestType.Windows;
 
                     ResourceInfo resInfo = new ResourceInfo();
                     resInfo.resourceLocation = ManifestConfig.GetBackendManifestName(manifestType, true);
@@ -436,12 +436,12 @@ namespace PrisaRix
 
             bool containFailed = false;
             String detailInfo = string.Empty;
-            // Only failures of the snapshot or admin menu manifests count. Other failed resources
+            // Only failures of the SOS or Windows manifests count. Other failed resources
             // leave containFailed false, and that resets the counter below.
             if (manifestsFailed?.listResources != null && manifestsFailed?.listResources.Count > 0)
             {
-                String menifestName = ManifestConfig.GetBackendManifestName(ManifestType.SnapshotManifest);
-                String winName = ManifestConfig.GetBackendManifestName(ManifestType.AdminMenuManifest);
+                String menifestName = ManifestConfig.GetBackendManifestName(ManifestType.SOS);
+                String winName = ManifestConfig.GetBackendManifestName(ManifestType.Windows);
                 foreach(ResourceInfo info in manifestsFailed.listResources)
                 {
                     if(String.Compare(info.resourceLocation, menifestName, true) == 0 ||
@@ -639,14 +639,14 @@ namespace PrisaRix
                             {
                                 if (isSOS)
                                 {
-                                    if (partMng.Type != PartitionType.SysDisk)
+                                    if (partMng.Type != PartitionType.Windows)
                                     {
                                         partMng.FullBackendFiles.Clear();
                                     }
                                 }
                                 else
                                 {
-                                    if (partMng.Type == PartitionType.SysDisk)
+                                    if (partMng.Type == PartitionType.Windows)
                                     {
                                         partMng.FullBackendFiles.Clear();
                                     }
@@ -798,7 +798,7 @@ namespace PrisaRix
                 if (OverrideFileCheck.Passed == overrideResult)
                 {
                     isExcludeBySOS = false;
-                    ResourceInfo res = GetManifestResource(manifestsSuccessful, ManifestType.SnapshotManifest, tryPrevious);
+                    ResourceInfo res = GetManifestResource(manifestsSuccessful, ManifestType.SOS, tryPrevious);
                     if (res != null)
                     {
                         isEnabledBySOS = true;
@@ -934,7 +934,7 @@ namespace PrisaRix
                 // Either way no files are queued in this round.
                 if (!isBlackListed)
                 {
-                    String sosManifest = ManifestConfig.GetLocalManifestName(ManifestType.SnapshotManifest, _downloadFilesBaseDir);
+                    String sosManifest = ManifestConfig.GetLocalManifestName(ManifestType.SOS, _downloadFilesBaseDir);
                     isPassed = CheckBackendExptionInfo(sosManifest);
                     if (!isPassed)
                     {
@@ -947,7 +947,7 @@ namespace PrisaRix
             {
                 // The Windows manifest is taken from the same folder, current or previous, that
                 // passed the SOS check. A missing Windows manifest is not an error.
-                ResourceInfo res = GetManifestResource(manifestsSuccessful, ManifestType.AdminMenuManifest, tryPrevious);
+                ResourceInfo res = GetManifestResource(manifestsSuccessful, ManifestType.Windows, tryPrevious);
                 if (res != null)
                 {
                     isExcludeBySOS = false;
@@ -1014,13 +1014,13 @@ namespace PrisaRix
                         bool isValidPartWinRE = WimScanner.IsValidPartition(WimScanner.CompID.WinRe);
                         Logger.Info("DoUpdateCheck isValidPartSOS:" + isValidPartSOS + ", isValidWinRE:" + isValidPartWinRE);
                         // Files for partitions that are not present are dropped so the deployer is
-                        // never asked to write to them. MainOS, ESP and MAINOS2 depend on the SOS
-                        // partition, WinRE on its own.
+                        // never asked to write to them. TorritixSupport, ESP and SOSWIM depend on the SOS
+                        // partition, WINREWIM on its own.
                         foreach (var mng in partMngLst)
                         {
                             // 删掉不可用部分的数据
-                            if ((!isValidPartSOS && (mng.Type == PartitionType.MainOS || mng.Type == PartitionType.ESP || mng.Type == PartitionType.MAINOS2))
-                                || (!isValidPartWinRE && mng.Type == PartitionType.WinRE))
+                            if ((!isValidPartSOS && (mng.Type == PartitionType.TorritixSupport || mng.Type == PartitionType.ESP || mng.Type == PartitionType.SOSWIM))
+                                || (!isValidPartWinRE && mng.Type == PartitionType.WINREWIM))
                             {
                                 mng.Reset();
                                 Logger.Info("DoUpdateCheck cleared invlid partition files. Type: " + mng.Type);
@@ -1062,7 +1062,7 @@ namespace PrisaRix
                 {
                     try
                     {
-                        ResourceInfo manifestResource = GetManifestResource(manifestList, ManifestType.SnapshotManifest, isPrevious);
+                        ResourceInfo manifestResource = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
                         if(manifestResource != null)
                         {
                             Version sosVersion = ManifestConfig.GetBackendSOSVersion(manifestResource.absolutePath);
@@ -1088,7 +1088,7 @@ namespace PrisaRix
         private ResourceInfo GetPostInstallToolInfo(DownloadInfo manifestList)
         {
             ResourceInfo result = null;
-            ResourceInfo resInfo = GetManifestResource(manifestList, ManifestType.CustomDownloadsManifest);
+            ResourceInfo resInfo = GetManifestResource(manifestList, ManifestType.CustomAction);
             if (resInfo != null)
             {
                  _postInstallConfig = PostInstallConfig.InitFrom(resInfo.absolutePath);
@@ -1096,7 +1096,7 @@ namespace PrisaRix
                 {
                     if(_postInstallConfig.isValid())
                     {
-                        ManifestConfig manifestConfig = ManifestConfig.GetManifestConfig(ManifestType.CustomDownloadsManifest);
+                        ManifestConfig manifestConfig = ManifestConfig.GetManifestConfig(ManifestType.CustomAction);
                         result = new ResourceInfo();
                         // The local path mirrors the backend folder layout under the download base
                         // directory.
@@ -1177,8 +1177,8 @@ namespace PrisaRix
             bool sameAsLast = false;
             string value = null;
 
-            ResourceInfo resInfo = GetManifestResource(manifestList, ManifestType.AdminMenuManifest, isPrevious);
-            ResourceInfo sosResInfo = GetManifestResource(manifestList, ManifestType.SnapshotManifest, isPrevious);
+            ResourceInfo resInfo = GetManifestResource(manifestList, ManifestType.Windows, isPrevious);
+            ResourceInfo sosResInfo = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
 
             // The hash covers both manifests. Both entries must exist here, because a null entry
             // would throw on absolutePath.
@@ -1237,9 +1237,9 @@ namespace PrisaRix
                         resources.Add(resource);
                     }
                 }
-                // WinRE delete nodes never count. Once a deletion is found, later partitions are
+                // WINREWIM delete nodes never count. Once a deletion is found, later partitions are
                 // not looked at.
-                if (PartitionType.WinRE != partMng.Type)
+                if (PartitionType.WINREWIM != partMng.Type)
                 {
                     if (isDeleted != true)
                     {
@@ -1266,7 +1266,7 @@ namespace PrisaRix
                 // 加入清单资源
                 String np = null;
                 resource = new ResourceInfo();
-                ManifestType manifestType = ManifestType.AdminMenuManifest;
+                ManifestType manifestType = ManifestType.Windows;
                 np = ManifestConfig.GetLocalManifestName(manifestType, topPath);
                 if (File.Exists(np))
                 {
@@ -1277,8 +1277,8 @@ namespace PrisaRix
                 }
                 else
                 {
-                    manifestType = ManifestType.SnapshotManifest;
-                    np = ManifestConfig.GetLocalManifestName(ManifestType.SnapshotManifest, topPath);
+                    manifestType = ManifestType.SOS;
+                    np = ManifestConfig.GetLocalManifestName(ManifestType.SOS, topPath);
                     if (File.Exists(np))
                     {
                         resource.absolutePath = np;
@@ -1437,12 +1437,12 @@ namespace PrisaRix
                 Logger.Error("Aborting the update as all the files needed for this update are not downloaded!");
                 updateResult.installResults = new List<InstallResult>()
                     {
-                        new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.DOWNLOAD_ERROR.ToString(), version = String.IsNullOrEmpty(_downloadedVersion)? MeaninglessString: _downloadedVersion, logPath = MeaninglessString}
+                        new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.FAIL_LACK_FILE.ToString(), version = String.IsNullOrEmpty(_downloadedVersion)? MeaninglessString: _downloadedVersion, logPath = MeaninglessString}
                     };
                 UpdaterUtils.SetSourceToReadOnly(true);
                 // The error is recorded against the manifest hash, so repeated failures on one
                 // manifest can be counted.
-                SaveErrorInfo(_invokedFilesBaseDir, InstallResultCode.DOWNLOAD_ERROR.ToString());
+                SaveErrorInfo(_invokedFilesBaseDir, InstallResultCode.FAIL_LACK_FILE.ToString());
                 return updateResult;
             }
             string deployProgFullPath = Utils.GetInstallPath();
@@ -1475,7 +1475,7 @@ namespace PrisaRix
                 Logger.Info("InitiateUpdate(), check deploy file list error! ");
                 updateResult.installResults = new List<InstallResult>()
                     {
-                        new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.WRONG_PARAM_PARSE.ToString(), version = MeaninglessString, logPath = MeaninglessString}
+                        new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.FAIL_WRONG_PARAMETER.ToString(), version = MeaninglessString, logPath = MeaninglessString}
                     };
                 UpdaterUtils.SetSourceToReadOnly(true);
                 return updateResult;
@@ -1585,7 +1585,7 @@ namespace PrisaRix
                                 appVer = null;
                             }
                             // 只要有一个没成功，就是不成功。
-                            isSuccessful &= info.ResultCode == InstallResultCode.OK;
+                            isSuccessful &= info.ResultCode == InstallResultCode.SUCCESS;
                             infos.Add(new InstallResult()
                             {
                                 appName = appName,
@@ -1632,7 +1632,7 @@ namespace PrisaRix
                     NotifyDeployerStatus(null);
                     infos = new List<InstallResult>
                     {
-                        new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.DOWNLOAD_ERROR.ToString(), version = MeaninglessString, logPath = MeaninglessString}
+                        new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.FAIL_LACK_FILE.ToString(), version = MeaninglessString, logPath = MeaninglessString}
                     };
                 }
             }
@@ -1641,7 +1641,7 @@ namespace PrisaRix
                 NotifyDeployerStatus(null);
                 infos = new List<InstallResult>
                 {
-                    new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.CREATEPROCESS_ERROR.ToString(), version = MeaninglessString, logPath = MeaninglessString}
+                    new InstallResult(){appName = SOS_Installer_DisplayName, status= InstallResultCode.FAIL_CREATE_PROCESS.ToString(), version = MeaninglessString, logPath = MeaninglessString}
                 };
             }
             updateResult.installResults = infos;
@@ -1704,13 +1704,13 @@ namespace PrisaRix
             }
             else
             {
-                // Results are matched by display name against the partition type name. The WinRE,
-                // MainOS and SysDisk entries give the WinRE, SOS and Windows app status.
-                result = deployResult?.Find(e => PartitionType.WinRE.ToString().Equals(e.ProgInfo.DisplayName));
+                // Results are matched by display name against the partition type name. The WINREWIM,
+                // TorritixSupport and Windows entries give the WinRE, SOS and Windows app status.
+                result = deployResult?.Find(e => PartitionType.WINREWIM.ToString().Equals(e.ProgInfo.DisplayName));
                 status.WinreStatus = result != null ? result.ResultCode.ToString() : "None";
-                result = deployResult?.Find(e => PartitionType.MainOS.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.TorritixSupport.ToString().Equals(e.ProgInfo.DisplayName));
                 status.SosStatus = result != null ? result.ResultCode.ToString() : "None";
-                result = deployResult?.Find(e => PartitionType.SysDisk.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.Windows.ToString().Equals(e.ProgInfo.DisplayName));
                 status.WinAppStatus = result != null ? result.ResultCode.ToString() : "None";
                 status.TargetVersion = this._downloadedVersion;
 
@@ -2086,7 +2086,7 @@ namespace PrisaRix
                 return sosVersion;
             }
 
-            if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.DELLSUPPORT, SosMP))
+            if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.SOS, SosMP))
             {
                 FileInfo fInfo = null;
                 string MainUIPath = Path.Combine(SosMP, "apps\\bin", "MainUI.exe");
@@ -2148,14 +2148,14 @@ namespace PrisaRix
 
                 // Unmounted only when the mount succeeded, so a failed mount leaves nothing to
                 // undo.
-                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.DELLSUPPORT, SosMP);
+                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.SOS, SosMP);
             }
             return sosVersion;
         }
 
         /// <summary>
-        /// Keeps only delete nodes that still apply. MainOS and ESP nodes must exist on the mounted
-        /// partition. SysDisk nodes must be registry values under the agent or plugin keys. Returns
+        /// Keeps only delete nodes that still apply. TorritixSupport and ESP nodes must exist on the mounted
+        /// partition. Windows nodes must be registry values under the agent or plugin keys. Returns
         /// false only when the SOS partition cannot be mounted, leaving later partitions
         /// unfiltered.
         /// </summary>
@@ -2171,11 +2171,11 @@ namespace PrisaRix
                 }
                 else
                 {
-                    if (partMng.Type == PartitionType.MainOS)
+                    if (partMng.Type == PartitionType.TorritixSupport)
                     {
                         if (isMounted == false)
                         {
-                            if (false == PartitionHelper.TryMountPartition(PartitionHelper.CompID.DELLSUPPORT, SosMP))
+                            if (false == PartitionHelper.TryMountPartition(PartitionHelper.CompID.SOS, SosMP))
                             {
                                 return false;
                             }
@@ -2215,11 +2215,11 @@ namespace PrisaRix
                         partMng.DelNodesList = delLst;
                         if (isMounted)
                         {
-                            PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.DELLSUPPORT, SosMP);
+                            PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.SOS, SosMP);
                             isMounted = false;
                         }
                     }
-                    if (partMng.Type == PartitionType.SysDisk)
+                    if (partMng.Type == PartitionType.Windows)
                     {
                         List<DeleteNodeInfo> delLst = new List<DeleteNodeInfo>();
                         foreach (DeleteNodeInfo node in partMng.DelNodesList)
@@ -2407,8 +2407,8 @@ namespace PrisaRix
         private bool IsExistKeyFile(DownloadInfo manifestsSuccessful, bool isPrevious)
         {
             bool res = false;
-            ResourceInfo sosResource = GetManifestResource(manifestsSuccessful, ManifestType.SnapshotManifest, isPrevious);
-            ResourceInfo winResource = GetManifestResource(manifestsSuccessful, ManifestType.AdminMenuManifest, isPrevious);
+            ResourceInfo sosResource = GetManifestResource(manifestsSuccessful, ManifestType.SOS, isPrevious);
+            ResourceInfo winResource = GetManifestResource(manifestsSuccessful, ManifestType.Windows, isPrevious);
             // Either manifest on its own is enough to continue.
             if (sosResource != null || winResource != null)
             {

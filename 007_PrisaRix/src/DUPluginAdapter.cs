@@ -11,6 +11,7 @@ using System.IO;
 using System.Diagnostics;
 using TorritixExcaliburShare;
 using System.Text;
+using System.Security.Cryptography;
 
 namespace PrisaRix
 {
@@ -250,13 +251,13 @@ namespace PrisaRix
                 // whole request.
                 var uri = new Uri(info.resourceLocation);
                 hashAlgo = null;
-                // The signature is read as a hex SHA-1 digest. If it is empty or cannot be
+                // The signature is read as a hex MD5 digest. If it is empty or cannot be
                 // converted, the item is requested without a hash check.
                 if (!string.IsNullOrEmpty(info.signature))
                 {
                     var byteSha1 = utilities.Utils.HexStrToByte(info.signature);
                     if (byteSha1 != null)
-                        hashAlgo = new Hash(HashAlgorithmName.SHA1, byteSha1);
+                        hashAlgo = new Hash(HashAlgorithmName.MD5, byteSha1);
                 }
                 RequestItemInfo requestItem = new RequestItemInfo(uri, info.absolutePath, defaultCredential, hashAlgo, requestMetadata);
                 requestItems.Add(requestItem);
@@ -371,7 +372,7 @@ namespace PrisaRix
                     {
                         try
                         {
-                            var upResult = _plugin.InitiateUpdate(filesSuccessful);
+                            var upResult = _plugin.InitiateUpdate(filesSuccessful, null);
                             updateInfo = ExtractUpdateInfo(upResult);
                         }
                         catch (Exception ex)

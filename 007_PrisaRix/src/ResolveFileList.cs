@@ -18,11 +18,11 @@ namespace PrisaRix
         private const string m_bootfile = "\\EFI\\Torritix\\SOS\\bootx64.efi";
         /// <summary>
         /// Local manifests above these byte sizes are treated as corrupt and deleted, for example
-        /// 500000 for SYS and ESP and 10000000 for OSP. A type missing from this table makes
+        /// 500000 for TorritixSupport and ESP and 10000000 for SOSWIM. A type missing from this table makes
         /// LoadLocalManifestFile throw.
         /// </summary>
         private static readonly Dictionary<PartitionType, long> _localMFSizeLimits =
-            new Dictionary<PartitionType, long>() { { PartitionType.SYS, 500000 }, { PartitionType.ESP, 500000 }, { PartitionType.OSP, 10000000 }, { PartitionType.HOMEP, 10000000 } };
+            new Dictionary<PartitionType, long>() { { PartitionType.TorritixSupport, 500000 }, { PartitionType.ESP, 500000 }, { PartitionType.SOSWIM, 10000000 }, { PartitionType.WINREWIM, 10000000 } };
 
         /// <summary>
         /// Returns false on an empty path, a missing file, a content node that fails to load, or
@@ -155,11 +155,11 @@ namespace PrisaRix
                                 {
                                     foreach (BackendFileInfo bfi in aBackendFileInfoArray)
                                     {
-                                        // For MAINOS, files rejected by IsVaildMainOSFile are
+                                        // For MainOS, files rejected by IsVaildMainOSFile are
                                         // marked unsupported here and removed later by the public
                                         // overload. The path is tested without its leading
                                         // separator.
-                                        if (PartitionType.MAINOS == pflm.Type)
+                                        if (PartitionType.MainOS == pflm.Type)
                                         {
                                             string targetPath = bfi.FileInfo.TargetPath;
                                             if (targetPath.StartsWith(Path.DirectorySeparatorChar.ToString()))
@@ -316,7 +316,7 @@ namespace PrisaRix
                     rootNode = xmlNodeList[0];
                     // Both branches break, so only the first root node found exactly once is
                     // checked, and its result is returned.
-                    isSuccessful = Backend.SOSVerConfig.Parse(rootNode, ref version);
+                    isSuccessful = Backend.SOSVerConfig.Parse(rootNode, out version);
                     if (isSuccessful)
                     {
                         break; // foreach
@@ -357,7 +357,7 @@ namespace PrisaRix
                             // aLocalFileInfoArray is passed by ref across iterations, so a
                             // partition whose parse adds nothing could see the previous array. The
                             // null and count checks guard only against empty results.
-                            if (mc.Type == pflm.Type && mc.ParseAllSubFiles(xmlNodeList[0], ref aLocalFileInfoArray))
+                            if (mc.Type == pflm.Type && mc.ParseAllSubFiles(xmlNodeList[0], out aLocalFileInfoArray))
                             {
                                 if (aLocalFileInfoArray != null && 0 < aLocalFileInfoArray.Count)
                                 {
@@ -418,7 +418,7 @@ namespace PrisaRix
                     bool findLocal = false;
                     foreach (var info in localeList)
                     {
-                        if (xmlhelper.PartitionType.OSP == tmpDi.Partition)
+                        if (xmlhelper.PartitionType.SOSWIM == tmpDi.Partition)
                         {
                             Logger.Debug("localemanidest target: " + info.TargetPath);
                         }
@@ -468,17 +468,17 @@ namespace PrisaRix
                 if (backendList != null && 0 < backendList.Count)
                 {
                     Local.ManifestConfig mc = Local.ManifestConfig.GetManifestConfig(pflm.Type);
-                    // A partition with no local manifest, other than MAINOS, downloads every
+                    // A partition with no local manifest, other than MainOS, downloads every
                     // backend file.
-                    if (mc == null && pflm.Type != PartitionType.MAINOS)
+                    if (mc == null && pflm.Type != PartitionType.MainOS)
                     {
                         pflm.SetUpdatedFiles(backendList, isPrevious);
                         pflm.ObsoleteLocalFiles = null;
                         continue;
                     }
 
-                    // HOMEP never deletes files.
-                    if (pflm.Type == PartitionType.HOMEP)
+                    // WINREWIM never deletes files.
+                    if (pflm.Type == PartitionType.WINREWIM)
                     {
 
                         if (pflm.DelNodesList != null)
@@ -502,9 +502,9 @@ namespace PrisaRix
                     {
                         BackendFileInfo backendfileInfo = backendList[i];
                         LocalFileInfo localfileInfo = localList.Find(o => o.hasSameFileName(backendfileInfo));
-                        // A MAINOS file whose on-disk MD5 already matches, or that is not a valid
-                        // MAINOS file, is not downloaded.
-                        if (pflm.Type == PartitionType.MAINOS && hasSameMainOSLocalFile(backendfileInfo))
+                        // A MainOS file whose on-disk MD5 already matches, or that is not a valid
+                        // MainOS file, is not downloaded.
+                        if (pflm.Type == PartitionType.MainOS && hasSameMainOSLocalFile(backendfileInfo))
                         {
                             backendList.Remove(backendfileInfo);
                             find = true;
@@ -523,12 +523,12 @@ namespace PrisaRix
                             localList.Remove(localfileInfo);
                         }
 
-                        if (PartitionType.OSP == pflm.Type && backendfileInfo.FileInfo.DriverInject)
+                        if (PartitionType.SOSWIM == pflm.Type && backendfileInfo.FileInfo.DriverInject)
                         {
                             if (null == driverInfo)
                             {
                                 // The driver list is loaded lazily, at most once per partition,
-                                // and only when an OSP file needs driver injection.
+                                // and only when an SOSWIM file needs driver injection.
                                 SOSDrvManifest.GetDrvInfoList(out driverInfo);
                             }
 
@@ -565,7 +565,7 @@ namespace PrisaRix
         }
 
         /// <summary>
-        /// Returns true, meaning no download is needed, both for invalid MAINOS paths and for files
+        /// Returns true, meaning no download is needed, both for invalid MainOS paths and for files
         /// whose MD5 matches, compared without regard to case. A missing local file returns false.
         /// </summary>
         private static bool hasSameMainOSLocalFile(BackendFileInfo backendFile)
@@ -594,7 +594,7 @@ namespace PrisaRix
         {
             bool isSuccessful;
 
-            List<Win.InstallerInfo> firmwareList = new List<Win.InstallerInfo>();
+            List<xmlhelper.Win.InstallerInfo> firmwareList = new List<xmlhelper.Win.InstallerInfo>();
             List<SOSCopyItem> backendList = new List<SOSCopyItem>();
             List<DeleteNodeInfo> delNodes = new List<DeleteNodeInfo>();
             List<RegistryChangeInfo> regChangeNodes = new List<RegistryChangeInfo>();
@@ -606,9 +606,9 @@ namespace PrisaRix
                 if (listMng.UpdatedFiles != null)
                 {
                     Local.LocalFolderConfig localFolderConfig = Local.LocalFolderConfig.FindLocalFolderConfig(listMng.Type);
-                    // BIN files become firmware installers, each with the local folder added as
+                    // Windows files become firmware installers, each with the local folder added as
                     // its previous path, and they never enter the copy, delete or registry lists.
-                    if (listMng.Type == PartitionType.BIN)
+                    if (listMng.Type == PartitionType.Windows)
                     {
                         string previousPath = localFolderConfig.GetFullPath();
                         foreach (xmlhelper.BackendFileInfo bi in listMng.UpdatedFiles)
@@ -644,7 +644,7 @@ namespace PrisaRix
                 }
 
                 //files need to be deleted
-                if (listMng.Type == PartitionType.SYS || listMng.Type == PartitionType.OSP || listMng.Type == PartitionType.ESP)
+                if (listMng.Type == PartitionType.TorritixSupport || listMng.Type == PartitionType.SOSWIM || listMng.Type == PartitionType.ESP)
                 {
                     if (listMng.DelNodesList != null && listMng.DelNodesList.Count() > 0)
                     {
@@ -654,7 +654,7 @@ namespace PrisaRix
                 }
 
                 //registry changes
-                if (listMng.Type == PartitionType.SYS || listMng.Type == PartitionType.OSP || listMng.Type == PartitionType.HOMEP)
+                if (listMng.Type == PartitionType.TorritixSupport || listMng.Type == PartitionType.SOSWIM || listMng.Type == PartitionType.WINREWIM)
                 {
                     if (listMng.RegChangesList != null && listMng.RegChangesList.Count() > 0)
                     {
@@ -676,9 +676,9 @@ namespace PrisaRix
                 backendList,
                 delNodes,
                 regChangeNodes,
-                xmlhelper.Local.BootpeConfig.Type,
-                xmlhelper.Local.BootSosWimConfig.Type,
-                xmlhelper.Local.BootpewConfig.Type,
+                Backend.DEFAULT_SOS_Copy_EstimatedSeconds,
+                Backend.DEFAULT_SOSWIM_Copy_EstimatedSeconds,
+                Backend.DEFAULT_WINREWIM_Copy_EstimatedSeconds,
                 isPrevious);
 
             Logger.Info("BuildManifestForDeployer isSuccessful:" + isSuccessful);

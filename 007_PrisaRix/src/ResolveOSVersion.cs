@@ -63,7 +63,7 @@ namespace PrisaRix
 
                             SystemBuildInfo buildInfo = SystemBuildInfo.GetInstace();
                             Version buildVer;
-                            if ((maxValueToApply != null) && !string.Equals(maxValueToApply,"any"))
+                            if ((maxValueToApply != null) && !string.Equals(maxValueToApply,"any", StringComparison.OrdinalIgnoreCase))
                             {                            
                                 Logger.Debug("maxValue " + maxValueToApply);
                                 SystemBuildInfo.GetInstace();
@@ -77,7 +77,7 @@ namespace PrisaRix
                                     hasMatch = false;
                                 }
                             }
-                            if ( hasMatch && (minValueToApply != null) && !string.Equals(minValueToApply,"any") )
+                            if ( hasMatch && (minValueToApply != null) && !string.Equals(minValueToApply,"any", StringComparison.OrdinalIgnoreCase) )
                             {
                                 Logger.Debug("minValue " + minValueToApply);
                                 buildVer = buildInfo.GetBuildVersion(minValueToApply);

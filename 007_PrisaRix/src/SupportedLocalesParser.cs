@@ -2,7 +2,7 @@ using System;
 using utilities;
 using System.Xml;
 using xmlhelper;
-using xmlhelper.Common;
+using static xmlhelper.Common;
 using System.IO;
 using LogWrapper;
 

@@ -104,7 +104,7 @@ namespace PrisaRix
         private void WimHealthCheck()
         {
             if (checkSos)
-                Check(WimScanner.SosWimReadyFullPath, PartitionHelper.CompID.TORRITIX_SUPPORT);
+                Check(WimScanner.SosWimReadyFullPath, PartitionHelper.CompID.SOS);
             if (checkWre)
                 Check(WimScanner.WreWimReadyFullPath, PartitionHelper.CompID.WINRE);
         }
@@ -121,7 +121,7 @@ namespace PrisaRix
 
                 switch (partitionID)
                 {
-                    case PartitionHelper.CompID.TORRITIX_SUPPORT:
+                    case PartitionHelper.CompID.SOS:
                         PartitionHelper.mount_dellsupport(wimRecoveryMP, null, true, SOSProfile.dsp_wim_check_paths);
                         currentWimPath = Path.Combine(wimRecoveryMP, WimScanner.SosWimRelPath);
                         break;
