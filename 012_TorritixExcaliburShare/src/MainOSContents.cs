@@ -13,6 +13,17 @@ namespace TorritixExcaliburShare
 
         /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
         public const string CmgShieldServiceName = "CmgShieldSvc";
+
+        /// <summary>The publisher name of the product's Windows programs.</summary>
+        public const string Publisher = "Torritix Inc.";
+
+        /// <summary>The backend's override file (platform exclusion, version bounds), signed.</summary>
+        public const string PropertyOverrides = "property_overrides.xml";
+
+        // Reports the plug-in leaves for the agent service to post.
+        public static readonly string LocalMultiUpdateTxt = Path.Combine(ExcaliburDataFolder, @"plugin\multi_update.txt");
+        public static readonly string LocalUpdateFailedTxt = Path.Combine(ExcaliburDataFolder, @"plugin\update_failed.txt");
+        public static readonly string LocalDeployerStatusXml = Path.Combine(ExcaliburDataFolder, @"plugin\deployer_status.xml");
     }
 
     /// <summary>
@@ -32,5 +43,9 @@ namespace TorritixExcaliburShare
         // Older encryption client: its shield state.
         public const string CmgPreShieldRegKey = @"SYSTEM\CurrentControlSet\Services\CmgShield\Parameters";
         public const string CmgPreShieldRegKeyValueName = "CmgState";
+
+        // The installed SOS version, in the 32-bit registry view.
+        public const string SOS_HKLM_Regsitry_Entry = @"SOFTWARE\Torritix\SARemediation\SOS";
+        public const string SOSVersion = "Version";
     }
 }

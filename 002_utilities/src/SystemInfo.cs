@@ -1,0 +1,59 @@
+using System;
+using System.Management;
+using Microsoft.Win32;
+using LogWrapper;
+
+namespace utilities
+{
+    public class SystemInfo
+    {
+        private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+
+        /// <summary>
+        /// The running Windows version "major.minor.build.UBR" from the registry (e.g.
+        /// "10.0.19045.3693"), or null when it cannot be read.
+        /// </summary>
+        public static string GetOsVer()
+        {
+            try
+            {
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey key = baseKey.OpenSubKey(CurrentVersionKey))
+                {
+                    if (key != null && key.GetValue("CurrentMajorVersionNumber") != null && key.GetValue("CurrentBuildNumber") != null)
+                    {
+                        return string.Format("{0}.{1}.{2}.{3}", key.GetValue("CurrentMajorVersionNumber"), key.GetValue("CurrentMinorVersionNumber", 0),
+                            key.GetValue("CurrentBuildNumber"), key.GetValue("UBR", 0));
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("SystemInfo.GetOsVer failed: " + e.Message);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The version Windows Installer records for the product (WMI Win32_Product), or null.
+        /// </summary>
+        public static string GetAppVersion(string appName)
+        {
+            try
+            {
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Version FROM Win32_Product WHERE Name = '" + appName.Replace("'", "\\'") + "'"))
+                {
+                    foreach (ManagementBaseObject product in searcher.Get())
+                    {
+                        return product["Version"] as string;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("SystemInfo.GetAppVersion failed: " + e.Message);
+            }
+            return null;
+        }
+    }
+}
