@@ -11,8 +11,15 @@ namespace utilities
         public enum CompID
         {
             /// <summary>The TorritixSupport partition: the SOS apps and sources\sos.wim.</summary>
-            SOS
+            SOS,
+            /// <summary>The EFI system partition.</summary>
+            ESP,
+            /// <summary>The WinRE tools partition: Recovery\WindowsRE\winre.wim.</summary>
+            WINRE
         }
+
+        private const string ESP_GUID = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
+        private const string WINRE_LABEL = "WINRETOOLS";
 
         /// <summary>
         /// Mounts the partition of id on the folder mountPoint (created if absent). False when the
@@ -27,6 +34,12 @@ namespace utilities
                 {
                     case CompID.SOS:
                         volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "DELLSUPPORT");
+                        break;
+                    case CompID.ESP:
+                        volumes = SymlnkBroker.FindPartitions(ESP_GUID, null, null);
+                        break;
+                    case CompID.WINRE:
+                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, WINRE_LABEL);
                         break;
                 }
                 if (volumes == null || volumes.Count != 1)
@@ -93,6 +106,53 @@ namespace utilities
             {
                 LogWrapper.Logger.Error("GetSymbolicLinkTarget " + volumeName + " failed: " + ex.Message);
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// True when exactly one TorritixSupport partition holds every path of checkPaths.
+        /// </summary>
+        public static bool IsTorritixSupportPartitionExist(string[] checkPaths)
+        {
+            return IsPartitionExist(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, "DELLSUPPORT");
+        }
+
+        /// <summary>
+        /// True when exactly one WinRE tools partition holds every path of checkPaths.
+        /// </summary>
+        public static bool IsWinREPartitionExist(string[] checkPaths)
+        {
+            return IsPartitionExist(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL);
+        }
+
+        /// <summary>
+        /// Mounts the WinRE tools partition on mountPoint; throws when it cannot be mounted or
+        /// lacks one of checkPaths (then it is unmounted again).
+        /// </summary>
+        public static void mount_wre(string mountPoint, string[] checkPaths = null)
+        {
+            if (!TryMountPartition(CompID.WINRE, mountPoint))
+            {
+                throw new IOException("Failed to mount the WinRE partition on " + mountPoint);
+            }
+            if (checkPaths != null && !Array.TrueForAll(checkPaths,
+                p => File.Exists(Path.Combine(mountPoint, p)) || Directory.Exists(Path.Combine(mountPoint, p))))
+            {
+                TryUnmountPartition(CompID.WINRE, mountPoint);
+                throw new IOException("The WinRE partition lacks the checked paths");
+            }
+        }
+
+        private static bool IsPartitionExist(string partitionTypeGuid, string[] checkPaths, string label)
+        {
+            try
+            {
+                return SymlnkBroker.FindPartitions(partitionTypeGuid, checkPaths, label).Count == 1;
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("Partition " + label + " lookup failed: " + ex.Message);
+                return false;
             }
         }
 

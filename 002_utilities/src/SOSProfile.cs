@@ -17,5 +17,9 @@ namespace utilities
         {
             { SOSBASE.WINPE, new[] { @"sources\boot.sdi", @"sources\sos.wim" } }
         };
+
+        /// <summary>The folders that hold the SOS image and the WinRE image on their partitions.</summary>
+        public static readonly string[] dsp_wim_check_paths = { @"sources" };
+        public static readonly string[] wre_wim_check_paths = { @"Recovery\WindowsRE" };
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.ServiceProcess;
+using Microsoft.Win32;
+using TorritixExcaliburShare;
 
 namespace utilities
 {
@@ -22,6 +25,100 @@ namespace utilities
                 LogWrapper.Logger.Info("IsServiceRunning " + serviceName + ": " + ex.Message);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Stops the service and waits up to 30 seconds. True when it is stopped (or was already).
+        /// </summary>
+        public static bool StopServcie(string serviceName)
+        {
+            try
+            {
+                using (ServiceController sc = new ServiceController(serviceName))
+                {
+                    if (sc.Status != ServiceControllerStatus.Stopped && sc.Status != ServiceControllerStatus.StopPending)
+                    {
+                        sc.Stop();
+                    }
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("StopServcie " + serviceName + " failed: " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Sets the start type ("Disabled", "Manual" or "Automatic") with sc.exe. True when sc.exe
+        /// succeeds.
+        /// </summary>
+        public static bool ChangeStartType(string serviceName, string startType)
+        {
+            string start = string.Equals(startType, "Disabled", StringComparison.OrdinalIgnoreCase) ? "disabled"
+                : string.Equals(startType, "Manual", StringComparison.OrdinalIgnoreCase) ? "demand" : "auto";
+            try
+            {
+                ProcessStartInfo psi = new ProcessStartInfo("sc.exe", "config \"" + serviceName + "\" start= " + start)
+                {
+                    CreateNoWindow = true,
+                    UseShellExecute = false
+                };
+                using (Process p = Process.Start(psi))
+                {
+                    p.WaitForExit();
+                    LogWrapper.Logger.Info("ChangeStartType " + serviceName + " to " + start + ", exit code " + p.ExitCode);
+                    return p.ExitCode == 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("ChangeStartType " + serviceName + " failed: " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Starts the silent uninstall (msiexec /x) of the agent, the installed program named like
+        /// the agent service from the product's publisher. Returns the uninstall process, or null
+        /// when the agent is not installed or the uninstall cannot start.
+        /// </summary>
+        public static Process UninstallAgentFunc()
+        {
+            try
+            {
+                foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+                {
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                    using (RegistryKey uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    {
+                        foreach (string productCode in uninstall?.GetSubKeyNames() ?? new string[0])
+                        {
+                            using (RegistryKey app = uninstall.OpenSubKey(productCode))
+                            {
+                                if (string.Equals(app?.GetValue("DisplayName") as string, MainOSContents.WinServiceAppName, StringComparison.OrdinalIgnoreCase)
+                                    && string.Equals(app.GetValue("Publisher") as string, MainOSContents.Publisher, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    LogWrapper.Logger.Info("UninstallAgentFunc: uninstalling " + productCode);
+                                    return Process.Start(new ProcessStartInfo("msiexec.exe", "/x " + productCode + " /qn /norestart")
+                                    {
+                                        CreateNoWindow = true,
+                                        UseShellExecute = false
+                                    });
+                                }
+                            }
+                        }
+                    }
+                }
+                LogWrapper.Logger.Info("UninstallAgentFunc: the agent is not installed");
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("UninstallAgentFunc failed: " + ex.Message);
+            }
+            return null;
         }
     }
 }
