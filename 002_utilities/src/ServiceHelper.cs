@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.ServiceProcess;
 using Microsoft.Win32;
 using TorritixExcaliburShare;
@@ -119,6 +120,24 @@ namespace utilities
                 LogWrapper.Logger.Error("UninstallAgentFunc failed: " + ex.Message);
             }
             return null;
+        }
+
+        /// <summary>
+        /// Finds the installed service serviceName. False when it is not installed or the service
+        /// list cannot be read.
+        /// </summary>
+        public static bool GetService(string serviceName, out ServiceController sc)
+        {
+            sc = null;
+            try
+            {
+                sc = ServiceController.GetServices().FirstOrDefault(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Info("GetService " + serviceName + ": " + ex.Message);
+            }
+            return sc != null;
         }
     }
 }
