@@ -20,7 +20,6 @@ namespace utilities
             WINRE
         }
 
-        private const string ESP_GUID = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
         private const string WINRE_LABEL = "WINRETOOLS";
 
         /// <summary>
@@ -128,21 +127,12 @@ namespace utilities
         }
 
         /// <summary>
-        /// Mounts the WinRE tools partition on mountPoint; throws when it cannot be mounted or
-        /// lacks one of checkPaths (then it is unmounted again).
+        /// Mounts the WinRE tools partition that holds every path of checkPaths on mountPoint;
+        /// throws when it is not found exactly once or the mount fails.
         /// </summary>
         public static void mount_wre(string mountPoint, string[] checkPaths = null)
         {
-            if (!TryMountPartition(CompID.WINRE, mountPoint))
-            {
-                throw new IOException("Failed to mount the WinRE partition on " + mountPoint);
-            }
-            if (checkPaths != null && !Array.TrueForAll(checkPaths,
-                p => File.Exists(Path.Combine(mountPoint, p)) || Directory.Exists(Path.Combine(mountPoint, p))))
-            {
-                TryUnmountPartition(CompID.WINRE, mountPoint);
-                throw new IOException("The WinRE partition lacks the checked paths");
-            }
+            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL), mountPoint, true);
         }
 
         private static bool IsPartitionExist(string partitionTypeGuid, string[] checkPaths, string label)
