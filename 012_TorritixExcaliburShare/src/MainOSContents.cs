@@ -30,6 +30,13 @@ namespace TorritixExcaliburShare
         public static readonly string LocalMultiUpdateTxt = Path.Combine(ExcaliburDataFolder, @"plugin\multi_update.txt");
         public static readonly string LocalUpdateFailedTxt = Path.Combine(ExcaliburDataFolder, @"plugin\update_failed.txt");
         public static readonly string LocalDeployerStatusXml = Path.Combine(ExcaliburDataFolder, @"plugin\deployer_status.xml");
+
+        /// <summary>The local manifest of a partition ("DELLSUPPORT", "ESP", "SOSWIM", "WREWIM", "sos_drivers"):
+        /// the files found there at the last scan.</summary>
+        public static string GetPartLocalManPath(string label)
+        {
+            return Path.Combine(ExcaliburDataFolder, "LocalManifests", "manifest_" + label + "_local.xml");
+        }
     }
 
     /// <summary>
