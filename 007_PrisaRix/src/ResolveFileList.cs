@@ -613,7 +613,7 @@ namespace PrisaRix
                         string previousPath = localFolderConfig.GetFullPath();
                         foreach (xmlhelper.BackendFileInfo bi in listMng.UpdatedFiles)
                         {
-                            xmlhelper.Win.InstallerInfo fi = new xmlhelper.Win.InstallerInfo(bi.FileInfo as xmlhelper.Win.InstallerInfo);
+                            xmlhelper.Win.InstallerInfo fi = bi.FileInfo is xmlhelper.Win.InstallerInfo ? new xmlhelper.Win.InstallerInfo(bi.FileInfo as xmlhelper.Win.InstallerInfo) : null;
                             if (null != fi)
                             {
                                 fi.AddPrevPath(previousPath);
