@@ -204,7 +204,7 @@ namespace SARemediation.Tests
             };
             UpdateInfo update = (UpdateInfo)Call(adapter, "ExtractUpdateInfo", deployed);
             Assert.True(update.RestartRequired);
-            Assert.Equal(new[] { UpdateState.UpdateSuccessful, UpdateState.UpdateCanceled, UpdateState.Failed }, update.Items.Select(i => i.State));
+            Assert.Equal(new[] { "UpdateSuccessful", "UpdateCanceled", "Failed" }, update.Items.Select(i => i.State.ToString()));
             Assert.Equal(new[] { "2.0", "1.2.3.4", "1.2.3.4" }, update.Items.Select(i => i.Version.ToString()));
             Assert.Null(Call(adapter, "ExtractUpdateInfo", new UpdateResult { installResults = new List<InstallResult>() }));
         }
