@@ -13,8 +13,14 @@ namespace utilities
         public enum CompID
         {
             /// <summary>The TorritixSupport partition: the SOS apps and sources\sos.wim.</summary>
-            SOS
+            SOS,
+            /// <summary>The EFI system partition.</summary>
+            ESP,
+            /// <summary>The WinRE tools partition: Recovery\WindowsRE\winre.wim.</summary>
+            WINRE
         }
+
+        private const string WINRE_LABEL = "WINRETOOLS";
 
         /// <summary>
         /// Mounts the partition of id on the folder mountPoint (created if absent). False when the
@@ -29,6 +35,12 @@ namespace utilities
                 {
                     case CompID.SOS:
                         volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "DELLSUPPORT");
+                        break;
+                    case CompID.ESP:
+                        volumes = SymlnkBroker.FindPartitions(ESP_GUID, null, null);
+                        break;
+                    case CompID.WINRE:
+                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, WINRE_LABEL);
                         break;
                 }
                 if (volumes == null || volumes.Count != 1)
@@ -95,6 +107,44 @@ namespace utilities
             {
                 LogWrapper.Logger.Error("GetSymbolicLinkTarget " + volumeName + " failed: " + ex.Message);
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// True when exactly one TorritixSupport partition holds every path of checkPaths.
+        /// </summary>
+        public static bool IsTorritixSupportPartitionExist(string[] checkPaths)
+        {
+            return IsPartitionExist(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, "DELLSUPPORT");
+        }
+
+        /// <summary>
+        /// True when exactly one WinRE tools partition holds every path of checkPaths.
+        /// </summary>
+        public static bool IsWinREPartitionExist(string[] checkPaths)
+        {
+            return IsPartitionExist(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL);
+        }
+
+        /// <summary>
+        /// Mounts the WinRE tools partition that holds every path of checkPaths on mountPoint;
+        /// throws when it is not found exactly once or the mount fails.
+        /// </summary>
+        public static void mount_wre(string mountPoint, string[] checkPaths = null)
+        {
+            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL), mountPoint, true);
+        }
+
+        private static bool IsPartitionExist(string partitionTypeGuid, string[] checkPaths, string label)
+        {
+            try
+            {
+                return SymlnkBroker.FindPartitions(partitionTypeGuid, checkPaths, label).Count == 1;
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("Partition " + label + " lookup failed: " + ex.Message);
+                return false;
             }
         }
 

@@ -72,5 +72,36 @@ namespace utilities
         {
             return "DisplayName:" + DisplayName + ", DisplayVersion:" + DisplayVersion + ", Publisher:" + Publisher;
         }
+        /// <summary>
+        /// True when a program with this DisplayName is installed (Uninstall entries of view);
+        /// version is its DisplayVersion.
+        /// </summary>
+        public static bool IsAppInstalled(string displayName, out string version, RegistryView view)
+        {
+            version = null;
+            try
+            {
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKey))
+                {
+                    foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
+                    {
+                        using (RegistryKey program = uninstall.OpenSubKey(name))
+                        {
+                            if (program != null && string.Equals(program.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase))
+                            {
+                                version = program.GetValue("DisplayVersion") as string;
+                                return true;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("ProgramInfo.IsAppInstalled registry read failed: " + e.Message);
+            }
+            return false;
+        }
     }
 }

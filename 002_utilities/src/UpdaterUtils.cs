@@ -142,5 +142,191 @@ namespace utilities
                 LogWrapper.Logger.Error("SetPostInstallerRunCount failed: " + e.Message);
             }
         }
+        // The plug-in's own settings and records (same key); debug switches under its Debug subkey.
+        private const string DebugRegKey = UpdaterRegKey + @"\Debug";
+        private const string ValPlatformID = "PlatformID";
+        private const string ValAllowDowngradeSOS = "AllowDowngradeSOS";
+        private const string ValAllowUnlimitedUpdates = "AllowUnlimitedUpdates";
+        private const string ValInstallSilently = "InstallSilently";
+        private const string ValRunDeployerInUIMode = "RunDeployerInUIMode";
+        private const string ValPreserveDownloadFolder = "PreserveDownloadFolder";
+        private const string ValSourceReadOnly = "SourceReadOnly";
+        private const string ValBackendUser = "BackendUser";
+        private const string ValBackendPassword = "BackendPassword";
+        private const string ValUpdateAttempts = "UpdateAttempts";
+        private const string ValLastUpdateSignature = "LastUpdateSignature";
+        private const string ValLastUpdateVersion = "LastUpdateVersion";
+        private const string ValLastUpdateResult = "LastUpdateResult";
+
+        private static bool ReadSwitch(string key, string name, bool defaultValue)
+        {
+            try
+            {
+                object value = ReadValue(key, name);
+                return (value is int) ? (int)value != 0 : defaultValue;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("UpdaterUtils read " + name + " failed: " + e.Message);
+                return defaultValue;
+            }
+        }
+
+        /// <summary>
+        /// Debug switch: the plug-in asks for a debugger when it starts.
+        /// </summary>
+        public static bool ShouldPluginAttachToDebugger()
+        {
+            return ReadSwitch(DebugRegKey, "PluginAttachToDebugger", false);
+        }
+
+        /// <summary>
+        /// The platform ID the backend manifests are matched with: the configured PlatformID when
+        /// set, else the machine's (model).
+        /// </summary>
+        public static string getPlatformID(string model)
+        {
+            string configured = null;
+            try
+            {
+                configured = ReadValue(UpdaterRegKey, ValPlatformID) as string;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("getPlatformID failed: " + e.Message);
+            }
+            return string.IsNullOrWhiteSpace(configured) ? model : configured.Trim();
+        }
+
+        public static bool AllowDowngradeSOS()
+        {
+            return ReadSwitch(UpdaterRegKey, ValAllowDowngradeSOS, false);
+        }
+
+        public static bool ShouldAllowUnlimitedUpdates()
+        {
+            return ReadSwitch(UpdaterRegKey, ValAllowUnlimitedUpdates, false);
+        }
+
+        /// <summary>
+        /// Set by the host agent when updates must run without UI.
+        /// </summary>
+        public static bool ShouldInstallSilently()
+        {
+            return ReadSwitch(UpdaterRegKey, ValInstallSilently, false);
+        }
+
+        public static bool DoRunDeployerInUIMode(bool defaultValue)
+        {
+            return ReadSwitch(UpdaterRegKey, ValRunDeployerInUIMode, defaultValue);
+        }
+
+        public static bool ShouldPreserveDownloadFolder(bool defaultValue)
+        {
+            return ReadSwitch(UpdaterRegKey, ValPreserveDownloadFolder, defaultValue);
+        }
+
+        /// <summary>
+        /// Records whether the download source is read-only (not while an update installs from it).
+        /// </summary>
+        public static void SetSourceToReadOnly(bool readOnly)
+        {
+            try
+            {
+                WriteValue(UpdaterRegKey, ValSourceReadOnly, readOnly ? 1 : 0, RegistryValueKind.DWord);
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("SetSourceToReadOnly failed: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// The backend's user name and stored (encrypted, Base64) password. False when either is
+        /// missing.
+        /// </summary>
+        public static bool getBackendCredentials(out string username, out string encryptedPassword)
+        {
+            username = null;
+            encryptedPassword = null;
+            try
+            {
+                username = ReadValue(UpdaterRegKey, ValBackendUser) as string;
+                encryptedPassword = ReadValue(UpdaterRegKey, ValBackendPassword) as string;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("getBackendCredentials failed: " + e.Message);
+            }
+            return !string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(encryptedPassword);
+        }
+
+        /// <summary>
+        /// How many updates were attempted with the last manifest signature.
+        /// </summary>
+        public static int GetCountOfUpdateAttempts()
+        {
+            try
+            {
+                object value = ReadValue(UpdaterRegKey, ValUpdateAttempts);
+                return (value is int) ? (int)value : 0;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("GetCountOfUpdateAttempts failed: " + e.Message);
+                return 0;
+            }
+        }
+
+        public static string GetLastUpdateSignature()
+        {
+            try
+            {
+                return ReadValue(UpdaterRegKey, ValLastUpdateSignature) as string;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("GetLastUpdateSignature failed: " + e.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Records an update attempt: its result, the manifests' signature and build name. The
+        /// attempt count goes up when the same manifests were tried before (isRetry), else it
+        /// starts again at 1.
+        /// </summary>
+        public static void SaveUpdateInfo(string resultCode, bool isRetry, string signature, string versionBuildName)
+        {
+            try
+            {
+                WriteValue(UpdaterRegKey, ValUpdateAttempts, isRetry ? GetCountOfUpdateAttempts() + 1 : 1, RegistryValueKind.DWord);
+                WriteValue(UpdaterRegKey, ValLastUpdateResult, resultCode ?? string.Empty, RegistryValueKind.String);
+                WriteValue(UpdaterRegKey, ValLastUpdateSignature, signature ?? string.Empty, RegistryValueKind.String);
+                WriteValue(UpdaterRegKey, ValLastUpdateVersion, versionBuildName ?? string.Empty, RegistryValueKind.String);
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("SaveUpdateInfo failed: " + e.Message);
+            }
+        }
+
+        /// <summary>
+        /// The build name and manifest signature of the updates attempted again and again.
+        /// </summary>
+        public static void GetManyUpdateInfo(out string version, out string digest)
+        {
+            version = null;
+            digest = null;
+            try
+            {
+                version = ReadValue(UpdaterRegKey, ValLastUpdateVersion) as string;
+                digest = ReadValue(UpdaterRegKey, ValLastUpdateSignature) as string;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("GetManyUpdateInfo failed: " + e.Message);
+            }
+        }
     }
 }

@@ -1,7 +1,7 @@
+using System.Net;
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Net;
 
 namespace CryptoUtilities
 {
@@ -10,6 +10,15 @@ namespace CryptoUtilities
     /// </summary>
     public static class CryptoUtils
     {
+        /// <summary>
+        /// Lets this process's HTTPS connections use TLS 1.2 (and 1.1) besides what the framework
+        /// enables by default.
+        /// </summary>
+        public static void SetupDefaultTLSConfiguration()
+        {
+            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
+        }
+
         /// <summary>
         /// The file's SHA-256 as upper-case hex; empty when the file is missing or unreadable.
         /// </summary>
@@ -31,15 +40,6 @@ namespace CryptoUtilities
             {
                 return string.Empty;
             }
-        }
-
-        /// <summary>
-        /// Lets this process's HTTPS connections use TLS 1.2 (and 1.1) besides what the framework
-        /// enables by default.
-        /// </summary>
-        public static void SetupDefaultTLSConfiguration()
-        {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls11;
         }
     }
 }
