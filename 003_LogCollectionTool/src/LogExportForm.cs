@@ -66,7 +66,7 @@ namespace LogCollectionTool
         private readonly string image_mnt_base;
         private readonly string dest_raw_mailbox_path;
 
-        private readonly static string SystemDirectory = Path.GetPathRoot(Environment.SystemDirectory);
+        private readonly static string SystemDirectory = Path.GetPathRoot(Environment.SystemDirectory + "\\");
         private readonly static string winre_mount = Path.Combine(SystemDirectory, "tmp");
         /// <summary>
         /// Computed once per process, so every instance and every run in that process shares one
@@ -75,7 +75,7 @@ namespace LogCollectionTool
         /// </summary>
         private readonly static string dir_timestamp = DateTime.Now.ToString("yyyyMMddHHmmss.ffff");
 
-        private readonly static string src_srv_path = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "torritix.sdr");
+        private readonly static string src_srv_path = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + "\\"), "torritix.sdr");
         private readonly static string oem_version = "Versions.ini";
         private readonly static string oem_log_dir = "Recovery\\OEM\\Logs";
         private readonly static string manifest_dir = "ProgramData\\Torritix\\SARemediation\\plugin\\manifests";
