@@ -13,6 +13,13 @@ namespace TorritixExcaliburShare
 
         /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
         public const string CmgShieldServiceName = "CmgShieldSvc";
+
+        /// <summary>The update tool's log folder (below CommonApplicationData), its log files, and
+        /// the folders of the log collection that receive them and the cloud OS-recovery log.</summary>
+        public static readonly string dcu_log_dir = Path.Combine("Torritix", "CommandUpdate", "Log");
+        public static readonly string[] dcu_log_filenames = { "Service.log", "Activity.log" };
+        public const string dcu_destination_dir = "DCULog";
+        public const string CloudOSRI_destination_dir = "CloudOSRILog";
     }
 
     /// <summary>

@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+namespace utilities
+{
+    public static class Utils
+    {
+        /// <summary>
+        /// True on Cyberel-branded platforms (the platform name carries the brand). False when the
+        /// platform name cannot be read.
+        /// </summary>
+        public static bool IsCyberel()
+        {
+            try
+            {
+                string platformName = SystemInfo.GetPlatformName();
+                return platformName != null && platformName.IndexOf("Cyberel", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("IsCyberel failed to read the platform name: " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Deletes a directory whose files may be read-only. A missing directory is left as it is;
+        /// any other failure throws.
+        /// </summary>
+        public static void DeleteReadOnlyDirectory(string path, bool recursive)
+        {
+            if (!Directory.Exists(path))
+            {
+                return;
+            }
+            DirectoryInfo dir = new DirectoryInfo(path);
+            foreach (FileInfo file in dir.GetFiles("*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+            {
+                file.Attributes = FileAttributes.Normal;
+            }
+            dir.Delete(recursive);
+        }
+
+        /// <summary>
+        /// Copies the boot configuration stores (BCD, BCD.LOG*) of the mounted ESP into destDir\BCD
+        /// and returns the number of files copied.
+        /// </summary>
+        public static int ExportBCDFiles(string espMountPoint, string destDir)
+        {
+            string bootDir = Path.Combine(espMountPoint, @"EFI\Microsoft\Boot");
+            string bcdDestDir = Path.Combine(destDir, "BCD");
+            int count = 0;
+            Directory.CreateDirectory(bcdDestDir);
+            foreach (string file in Directory.GetFiles(bootDir, "BCD*"))
+            {
+                File.Copy(file, Path.Combine(bcdDestDir, Path.GetFileName(file)), true);
+                count++;
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// Writes the output of "reagentc /info" to outFile. Failures are logged; no file is then
+        /// written.
+        /// </summary>
+        public static void ExportReagentcInfoOutput(string outFile)
+        {
+            try
+            {
+                File.WriteAllText(outFile, RunSystemTool("reagentc.exe", "/info"), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("ExportReagentcInfoOutput failed: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Runs a tool from the system directory and returns its exit code and standard output.
+        /// </summary>
+        private static string RunSystemTool(string toolName, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, toolName), arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.CreateNoWindow = true;
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return toolName + " " + arguments + "\r\nExitCode:" + p.ExitCode + "\r\n" + output;
+            }
+        }
+    }
+}

@@ -1,0 +1,99 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using LogCollectionTool;
+using Xunit;
+
+namespace SARemediation.Tests
+{
+    public class LogCollectionTests
+    {
+        // Where the product writes its main-OS logs (ProgramData; /usr/share under Mono).
+        private static readonly string ProductLogDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SARemediation", "log");
+
+        [Fact]
+        public void CollectLogs_CopiesProductLogsIntoWorkFolder_SkipsSecAndClearsOldRun()
+        {
+            string tempDir = Path.Combine(Path.GetTempPath(), "lct_" + Guid.NewGuid().ToString("N"));
+            string secDir = Path.Combine(ProductLogDir, "sec");
+            string subDir = Path.Combine(ProductLogDir, "lct_sub");
+            Directory.CreateDirectory(secDir);
+            Directory.CreateDirectory(subDir);
+            File.WriteAllText(Path.Combine(ProductLogDir, "lct_agent.log"), "agent line");
+            File.WriteAllText(Path.Combine(subDir, "lct_nested.log"), "nested line");
+            File.WriteAllText(Path.Combine(secDir, "lct_secret.log"), "secret");
+            // A read-only leftover of an earlier run must be cleared first.
+            Directory.CreateDirectory(tempDir);
+            string stale = Path.Combine(tempDir, "stale.txt");
+            File.WriteAllText(stale, "old");
+            File.SetAttributes(stale, FileAttributes.ReadOnly);
+            try
+            {
+                LogExportForm form = new LogExportForm(tempDir);
+                form.CollectLogs();
+
+                Assert.Equal(tempDir, form.GetLogCollectionDirectory());
+                Assert.False(File.Exists(stale));
+                string[] files = Directory.GetFiles(tempDir, "*", SearchOption.AllDirectories);
+                string agent = files.Single(f => f.EndsWith("lct_agent.log"));
+                Assert.Contains("MainosLog", agent);
+                Assert.Equal("agent line", File.ReadAllText(agent));
+                Assert.Equal("nested line", File.ReadAllText(files.Single(f => f.EndsWith("lct_nested.log"))));
+                Assert.DoesNotContain(files, f => f.EndsWith("lct_secret.log"));
+            }
+            finally
+            {
+                File.Delete(Path.Combine(ProductLogDir, "lct_agent.log"));
+                Directory.Delete(subDir, true);
+                Directory.Delete(secDir, true);
+                if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
+            }
+        }
+
+        [Fact]
+        public void Form_LoadsLocalizedTexts_AndCaptureButtonIsShown()
+        {
+            // What Program.Main does before the form loads.
+            typeof(LogExportForm).Assembly.GetType("LogCollectionTool.Resx.Resource")
+                .GetProperty("Culture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, CultureInfo.GetCultureInfo("en-US"));
+            using (LogExportForm form = new LogExportForm())
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.Equal("Capture", form.Controls["CaptureBtn"].Text);
+                Assert.Equal("Log Collection", form.Controls["CollectionName"].Text);
+                Assert.Equal("SupportAssist", form.Controls["CollectTitle"].Text);
+                Assert.False(form.RightToLeftLayout);
+                Assert.False(form.Controls["logProgressBar"].Visible);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void ExportBCDFiles_CopiesBcdStoresOfEsp_AndCountsThem()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "lct_bcd_" + Guid.NewGuid().ToString("N"));
+            string boot = Path.Combine(root, "esp", "EFI", "Microsoft", "Boot");
+            Directory.CreateDirectory(boot);
+            File.WriteAllText(Path.Combine(boot, "BCD"), "store");
+            File.WriteAllText(Path.Combine(boot, "BCD.LOG"), "log");
+            File.WriteAllText(Path.Combine(boot, "bootmgfw.efi"), "loader");
+            try
+            {
+                int count = utilities.Utils.ExportBCDFiles(Path.Combine(root, "esp"), Path.Combine(root, "out"));
+                Assert.Equal(2, count);
+                Assert.Equal("store", File.ReadAllText(Path.Combine(root, "out", "BCD", "BCD")));
+                Assert.False(File.Exists(Path.Combine(root, "out", "BCD", "bootmgfw.efi")));
+                Assert.Throws<DirectoryNotFoundException>(() => utilities.Utils.ExportBCDFiles(Path.Combine(root, "none"), Path.Combine(root, "out")));
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
+        }
+    }
+}
