@@ -11,7 +11,9 @@ namespace utilities
         public enum CompID
         {
             /// <summary>The TorritixSupport partition: the SOS apps and sources\sos.wim.</summary>
-            SOS
+            SOS,
+            /// <summary>The factory image partition (label "Image"): the OS image WIMs.</summary>
+            Image
         }
 
         /// <summary>
@@ -27,6 +29,9 @@ namespace utilities
                 {
                     case CompID.SOS:
                         volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "DELLSUPPORT");
+                        break;
+                    case CompID.Image:
+                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "Image");
                         break;
                 }
                 if (volumes == null || volumes.Count != 1)

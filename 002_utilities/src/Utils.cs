@@ -1,6 +1,7 @@
 using System;
 using System.Security.Principal;
 using Microsoft.Win32;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -132,6 +133,36 @@ namespace utilities
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("ExportReagentcInfoOutput failed: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Mounts the image partition on mountPoint and writes the WIM files it holds (path, size,
+        /// time) to outFile, then unmounts it. Throws when the partition cannot be mounted.
+        /// </summary>
+        public static void ExportWimsInImagePartition(string outFile, string mountPoint)
+        {
+            if (!PartitionHelper.TryMountPartition(PartitionHelper.CompID.Image, mountPoint))
+            {
+                throw new IOException("Failed to mount the image partition on " + mountPoint);
+            }
+            try
+            {
+                List<string> lines = new List<string>();
+                foreach (string file in Directory.GetFiles(mountPoint, "*", SearchOption.AllDirectories))
+                {
+                    string extension = Path.GetExtension(file).ToLowerInvariant();
+                    if (extension == ".wim" || extension == ".swm" || extension == ".esd")
+                    {
+                        FileInfo info = new FileInfo(file);
+                        lines.Add(file.Substring(mountPoint.Length).TrimStart('\\', '/') + "\t" + info.Length + "\t" + info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                    }
+                }
+                File.WriteAllLines(outFile, lines, Encoding.UTF8);
+            }
+            finally
+            {
+                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.Image, mountPoint);
             }
         }
 
