@@ -26,6 +26,13 @@ namespace TorritixExcaliburShare
         public static readonly string[] dcu_log_filenames = { "Service.log", "Activity.log" };
         public const string dcu_destination_dir = "DCULog";
         public const string CloudOSRI_destination_dir = "CloudOSRILog";
+
+        /// <summary>The local manifest of a partition ("DELLSUPPORT", "ESP", "SOSWIM", "WREWIM", "sos_drivers"):
+        /// the files found there at the last scan.</summary>
+        public static string GetPartLocalManPath(string label)
+        {
+            return Path.Combine(ExcaliburDataFolder, "LocalManifests", "manifest_" + label + "_local.xml");
+        }
     }
 
     /// <summary>
