@@ -17,6 +17,25 @@ namespace utilities
         private const string CompanyName = "Torritix";
 
         /// <summary>
+        /// True when the BIOS supports the SOS (its caps for Excalibur preboot, asked through
+        /// SystemHelper over WMI). False when the BIOS can't be asked.
+        /// </summary>
+        public static bool isSupported()
+        {
+            try
+            {
+                SystemHelper.SystemHelperFactory factory = SystemHelper.SystemHelperFactory.Instance;
+                factory.Initializer(true);
+                return factory.BiosInterop.IsSupportExcaliburPreboot();
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("UpdateChecker.isSupported: the BIOS can't be asked: " + e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// True when the file is a manifest signed with the company's certificate and unchanged.
         /// </summary>
         public static bool verifyManifest(string file)
