@@ -211,13 +211,24 @@ namespace utilities
             LogWrapper.Logger.Info("Mounted " + volumes[0] + " on " + mountPoint);
         }
 
+        /// <summary>
+        /// A failed unmount is logged, not thrown: callers unmount in finally blocks, also after an
+        /// early return that mounted nothing (LogExportForm.CollectTelemetryFile).
+        /// </summary>
         private static void umount(string mountPoint)
         {
-            if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
+            try
             {
-                throw new Win32Exception(WinAPI.GetLastError());
+                if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
+                {
+                    throw new Win32Exception(WinAPI.GetLastError());
+                }
+                Directory.Delete(mountPoint);
             }
-            Directory.Delete(mountPoint);
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Warn("Unmount " + mountPoint + " failed: " + ex.Message);
+            }
         }
     }
 }

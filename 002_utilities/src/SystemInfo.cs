@@ -31,13 +31,6 @@ namespace utilities
             return null;
         }
 
-        /// <summary>
-        /// The platform ID from the SMBIOS OEM strings; null when absent.
-        /// </summary>
-        public static string GetPlatformID()
-        {
-            return TorritixSystemInfo.Instance.GetBiosPlatformID();
-        }
         private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 
         /// <summary>

@@ -365,7 +365,7 @@ namespace LogCollectionTool
                 lines.Add("CurrentTime:" + DateTime.Now.ToString("yyyyMMddHHmmss.ffff"));
                 lines.Add("BiosVersion:" + SystemInfo.GetBiosVersion());
                 lines.Add("PlatformName:" + SystemInfo.GetPlatformName());
-                lines.Add("PlatformID:" + SystemInfo.GetPlatformID());
+                lines.Add("PlatformID:" + SMbios_utils.getPlatformID());
                 // AppendAllLines adds to an existing file rather than replacing it. The
                 // CurrentTime line marks where each block starts.
                 File.AppendAllLines(dest_file, lines, Encoding.UTF8);
