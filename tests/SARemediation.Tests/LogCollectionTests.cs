@@ -23,20 +23,25 @@ namespace SARemediation.Tests
         public void CollectLogs_CopiesProductLogsIntoWorkFolder_SkipsSecAndClearsOldRun()
         {
             string tempDir = Path.Combine(Path.GetTempPath(), "lct_" + Guid.NewGuid().ToString("N"));
-            string secDir = Path.Combine(ProductLogDir, "sec");
-            string subDir = Path.Combine(ProductLogDir, "lct_sub");
-            Directory.CreateDirectory(secDir);
-            Directory.CreateDirectory(subDir);
-            File.WriteAllText(Path.Combine(ProductLogDir, "lct_agent.log"), "agent line");
-            File.WriteAllText(Path.Combine(subDir, "lct_nested.log"), "nested line");
-            File.WriteAllText(Path.Combine(secDir, "lct_secret.log"), "secret");
-            // A read-only leftover of an earlier run must be cleared first.
-            Directory.CreateDirectory(tempDir);
-            string stale = Path.Combine(tempDir, "stale.txt");
-            File.WriteAllText(stale, "old");
-            File.SetAttributes(stale, FileAttributes.ReadOnly);
+            // The folder is shared with the other programs' logs: set it aside so the run sees only these files.
+            string aside = ProductLogDir + "_lct_" + Guid.NewGuid().ToString("N");
+            bool moved = Directory.Exists(ProductLogDir);
+            if (moved) Directory.Move(ProductLogDir, aside);
             try
             {
+                string secDir = Path.Combine(ProductLogDir, "sec");
+                string subDir = Path.Combine(ProductLogDir, "lct_sub");
+                Directory.CreateDirectory(secDir);
+                Directory.CreateDirectory(subDir);
+                File.WriteAllText(Path.Combine(ProductLogDir, "lct_agent.log"), "agent line");
+                File.WriteAllText(Path.Combine(subDir, "lct_nested.log"), "nested line");
+                File.WriteAllText(Path.Combine(secDir, "lct_secret.log"), "secret");
+                // A read-only leftover of an earlier run must be cleared first.
+                Directory.CreateDirectory(tempDir);
+                string stale = Path.Combine(tempDir, "stale.txt");
+                File.WriteAllText(stale, "old");
+                File.SetAttributes(stale, FileAttributes.ReadOnly);
+
                 LogExportForm form = new LogExportForm(tempDir);
                 form.CollectLogs();
 
@@ -51,9 +56,8 @@ namespace SARemediation.Tests
             }
             finally
             {
-                File.Delete(Path.Combine(ProductLogDir, "lct_agent.log"));
-                Directory.Delete(subDir, true);
-                Directory.Delete(secDir, true);
+                if (Directory.Exists(ProductLogDir)) Directory.Delete(ProductLogDir, true);
+                if (moved) Directory.Move(aside, ProductLogDir);
                 if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true);
             }
         }
