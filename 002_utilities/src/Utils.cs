@@ -1,14 +1,15 @@
 using System;
 using System.Security.Principal;
 using Microsoft.Win32;
-using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Text;
 using System.Linq;
 using System.Runtime.Serialization.Json;
-using System.Text;
 
 namespace utilities
 {
@@ -222,178 +223,122 @@ namespace utilities
             }
         }
 
-        #region update plug-in (PrisaRix)
-
         /// <summary>
-        /// Bytes of a hex string ("0aFF..."), or null when it is empty, of odd length or not hex.
+        /// True on Cyberel-branded platforms (the platform name carries the brand). False when the
+        /// platform name cannot be read.
         /// </summary>
-        public static byte[] HexStrToByte(string hex)
-        {
-            if (string.IsNullOrEmpty(hex) || hex.Length % 2 != 0)
-            {
-                return null;
-            }
-            byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                if (!byte.TryParse(hex.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out bytes[i]))
-                {
-                    return null;
-                }
-            }
-            return bytes;
-        }
-
-        /// <summary>
-        /// Lower-case hex MD5 of a file, or null when it cannot be read.
-        /// </summary>
-        public static string GenerateMD5FromFile(string file)
+        public static bool IsCyberel()
         {
             try
             {
-                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
-                using (System.IO.FileStream stream = System.IO.File.OpenRead(file))
-                {
-                    return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-                }
+                string platformName = SystemInfo.GetPlatformName();
+                return platformName != null && platformName.IndexOf("Cyberel", StringComparison.OrdinalIgnoreCase) >= 0;
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogWrapper.Logger.Error("GenerateMD5FromFile failed: " + file + ", " + e.Message);
-                return null;
-            }
-        }
-
-        /// <summary>
-        /// The folder the product's programs are installed in (where this library is), without a
-        /// trailing separator.
-        /// </summary>
-        public static string GetInstallPath()
-        {
-            return System.IO.Path.GetDirectoryName(typeof(Utils).Assembly.Location);
-        }
-
-        /// <summary>
-        /// Reads a registry value and its kind. False when the key or the value is missing or
-        /// cannot be read.
-        /// </summary>
-        public static bool GetRegistryInfo(RegistryHive root, string key, string valueName, out object data, out RegistryValueKind kind, RegistryView view)
-        {
-            data = null;
-            kind = RegistryValueKind.Unknown;
-            try
-            {
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, view))
-                using (RegistryKey subKey = baseKey.OpenSubKey(key))
-                {
-                    data = subKey?.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
-                    if (data == null)
-                    {
-                        return false;
-                    }
-                    kind = subKey.GetValueKind(valueName);
-                    return true;
-                }
-            }
-            catch (Exception e)
-            {
-                LogWrapper.Logger.Error("GetRegistryInfo failed: " + key + "\\" + valueName + ", " + e.Message);
+                LogWrapper.Logger.Error("IsCyberel failed to read the platform name: " + ex.Message);
                 return false;
             }
         }
 
         /// <summary>
-        /// DisplayVersion of the installed program with this DisplayName and Publisher (Uninstall
-        /// entries of both registry views), or null when it is not installed.
+        /// Deletes a directory whose files may be read-only. A missing directory is left as it is;
+        /// any other failure throws.
         /// </summary>
-        public static string RetrieveProgVersion(string displayName, string publisher)
+        public static void DeleteReadOnlyDirectory(string path, bool recursive)
         {
-            foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            if (!Directory.Exists(path))
             {
-                try
-                {
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKeyPath))
-                    {
-                        foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
-                        {
-                            using (RegistryKey app = uninstall.OpenSubKey(name))
-                            {
-                                if (string.Equals(app?.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase)
-                                    && string.Equals(app.GetValue("Publisher") as string, publisher, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    return app.GetValue("DisplayVersion") as string;
-                                }
-                            }
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    LogWrapper.Logger.Error("RetrieveProgVersion failed: " + e.Message);
-                }
+                return;
             }
-            return null;
+            DirectoryInfo dir = new DirectoryInfo(path);
+            foreach (FileInfo file in dir.GetFiles("*", recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+            {
+                file.Attributes = FileAttributes.Normal;
+            }
+            dir.Delete(recursive);
         }
 
         /// <summary>
-        /// True on an Alienware machine (the computer system's manufacturer or model, WMI).
+        /// Copies the boot configuration stores (BCD, BCD.LOG*) of the mounted ESP into destDir\BCD
+        /// and returns the number of files copied.
         /// </summary>
-        public static bool IsAlienware()
+        public static int ExportBCDFiles(string espMountPoint, string destDir)
+        {
+            string bootDir = Path.Combine(espMountPoint, @"EFI\Microsoft\Boot");
+            string bcdDestDir = Path.Combine(destDir, "BCD");
+            int count = 0;
+            Directory.CreateDirectory(bcdDestDir);
+            foreach (string file in Directory.GetFiles(bootDir, "BCD*"))
+            {
+                File.Copy(file, Path.Combine(bcdDestDir, Path.GetFileName(file)), true);
+                count++;
+            }
+            return count;
+        }
+
+        /// <summary>
+        /// Writes the output of "reagentc /info" to outFile. Failures are logged; no file is then
+        /// written.
+        /// </summary>
+        public static void ExportReagentcInfoOutput(string outFile)
         {
             try
             {
-                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
-                {
-                    foreach (System.Management.ManagementBaseObject system in searcher.Get())
-                    {
-                        if ((system["Manufacturer"] + " " + system["Model"]).IndexOf("Alienware", StringComparison.OrdinalIgnoreCase) >= 0)
-                        {
-                            return true;
-                        }
-                    }
-                }
+                File.WriteAllText(outFile, RunSystemTool("reagentc.exe", "/info"), Encoding.UTF8);
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                LogWrapper.Logger.Error("IsAlienware failed: " + e.Message);
+                LogWrapper.Logger.Error("ExportReagentcInfoOutput failed: " + ex.Message);
             }
-            return false;
         }
-
-        // The plug-in's counters: manifest requests made before the local manifests exist, and
-        // consecutive failed manifest downloads.
-        public static int GetUpdateRequestCount() { return GetPluginCount("UpdateRequestCount"); }
-        public static void SetUpdateRequestCount(int count) { SetPluginCount("UpdateRequestCount", count); }
-        public static int GetDownloadFailCount() { return GetPluginCount("DownloadFailCount"); }
-        public static void SetDownloadFailCount(int count) { SetPluginCount("DownloadFailCount", count); }
 
         /// <summary>
-        /// The product setting that keeps the agent service stopped and disabled.
+        /// Mounts the image partition on mountPoint and writes the WIM files it holds (path, size,
+        /// time) to outFile, then unmounts it. Throws when the partition cannot be mounted.
         /// </summary>
-        public static bool ShouldDisableAgentService()
+        public static void ExportWimsInImagePartition(string outFile, string mountPoint)
         {
-            return GetPluginCount("DisableAgentService") == 1;
-        }
-
-        private const string UninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-
-        private static int GetPluginCount(string name)
-        {
-            object data;
-            RegistryValueKind kind;
-            return GetRegistryInfo(RegistryHive.LocalMachine, UpdaterUtils.UpdaterRegKey, name, out data, out kind, RegistryView.Default) && data is int ? (int)data : 0;
-        }
-
-        private static void SetPluginCount(string name, int count)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UpdaterUtils.UpdaterRegKey))
+            if (!PartitionHelper.TryMountPartition(PartitionHelper.CompID.Image, mountPoint))
             {
-                key.SetValue(name, count, RegistryValueKind.DWord);
+                throw new IOException("Failed to mount the image partition on " + mountPoint);
+            }
+            try
+            {
+                List<string> lines = new List<string>();
+                foreach (string file in Directory.GetFiles(mountPoint, "*", SearchOption.AllDirectories))
+                {
+                    string extension = Path.GetExtension(file).ToLowerInvariant();
+                    if (extension == ".wim" || extension == ".swm" || extension == ".esd")
+                    {
+                        FileInfo info = new FileInfo(file);
+                        lines.Add(file.Substring(mountPoint.Length).TrimStart('\\', '/') + "\t" + info.Length + "\t" + info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                    }
+                }
+                File.WriteAllLines(outFile, lines, Encoding.UTF8);
+            }
+            finally
+            {
+                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.Image, mountPoint);
             }
         }
 
-        #endregion
+        /// <summary>
+        /// Runs a tool from the system directory and returns its exit code and standard output.
+        /// </summary>
+        private static string RunSystemTool(string toolName, string arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, toolName), arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.CreateNoWindow = true;
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return toolName + " " + arguments + "\r\nExitCode:" + p.ExitCode + "\r\n" + output;
+            }
+        }
 
         private const string TelemetrySettingsKey = @"SOFTWARE\TORRITIX\SARemediation\Telemetry";
 
@@ -572,5 +517,178 @@ namespace utilities
                 return text[0] + new string('*', text.Length - 2) + text[text.Length - 1];
             }
         }
+
+        #region update plug-in (PrisaRix)
+
+        /// <summary>
+        /// Bytes of a hex string ("0aFF..."), or null when it is empty, of odd length or not hex.
+        /// </summary>
+        public static byte[] HexStrToByte(string hex)
+        {
+            if (string.IsNullOrEmpty(hex) || hex.Length % 2 != 0)
+            {
+                return null;
+            }
+            byte[] bytes = new byte[hex.Length / 2];
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                if (!byte.TryParse(hex.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber, null, out bytes[i]))
+                {
+                    return null;
+                }
+            }
+            return bytes;
+        }
+
+        /// <summary>
+        /// Lower-case hex MD5 of a file, or null when it cannot be read.
+        /// </summary>
+        public static string GenerateMD5FromFile(string file)
+        {
+            try
+            {
+                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+                using (System.IO.FileStream stream = System.IO.File.OpenRead(file))
+                {
+                    return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                }
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("GenerateMD5FromFile failed: " + file + ", " + e.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The folder the product's programs are installed in (where this library is), without a
+        /// trailing separator.
+        /// </summary>
+        public static string GetInstallPath()
+        {
+            return System.IO.Path.GetDirectoryName(typeof(Utils).Assembly.Location);
+        }
+
+        /// <summary>
+        /// Reads a registry value and its kind. False when the key or the value is missing or
+        /// cannot be read.
+        /// </summary>
+        public static bool GetRegistryInfo(RegistryHive root, string key, string valueName, out object data, out RegistryValueKind kind, RegistryView view)
+        {
+            data = null;
+            kind = RegistryValueKind.Unknown;
+            try
+            {
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, view))
+                using (RegistryKey subKey = baseKey.OpenSubKey(key))
+                {
+                    data = subKey?.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                    if (data == null)
+                    {
+                        return false;
+                    }
+                    kind = subKey.GetValueKind(valueName);
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("GetRegistryInfo failed: " + key + "\\" + valueName + ", " + e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// DisplayVersion of the installed program with this DisplayName and Publisher (Uninstall
+        /// entries of both registry views), or null when it is not installed.
+        /// </summary>
+        public static string RetrieveProgVersion(string displayName, string publisher)
+        {
+            foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            {
+                try
+                {
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                    using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKeyPath))
+                    {
+                        foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
+                        {
+                            using (RegistryKey app = uninstall.OpenSubKey(name))
+                            {
+                                if (string.Equals(app?.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase)
+                                    && string.Equals(app.GetValue("Publisher") as string, publisher, StringComparison.OrdinalIgnoreCase))
+                                {
+                                    return app.GetValue("DisplayVersion") as string;
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    LogWrapper.Logger.Error("RetrieveProgVersion failed: " + e.Message);
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// True on an Alienware machine (the computer system's manufacturer or model, WMI).
+        /// </summary>
+        public static bool IsAlienware()
+        {
+            try
+            {
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
+                {
+                    foreach (System.Management.ManagementBaseObject system in searcher.Get())
+                    {
+                        if ((system["Manufacturer"] + " " + system["Model"]).IndexOf("Alienware", StringComparison.OrdinalIgnoreCase) >= 0)
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("IsAlienware failed: " + e.Message);
+            }
+            return false;
+        }
+
+        // The plug-in's counters: manifest requests made before the local manifests exist, and
+        // consecutive failed manifest downloads.
+        public static int GetUpdateRequestCount() { return GetPluginCount("UpdateRequestCount"); }
+        public static void SetUpdateRequestCount(int count) { SetPluginCount("UpdateRequestCount", count); }
+        public static int GetDownloadFailCount() { return GetPluginCount("DownloadFailCount"); }
+        public static void SetDownloadFailCount(int count) { SetPluginCount("DownloadFailCount", count); }
+
+        /// <summary>
+        /// The product setting that keeps the agent service stopped and disabled.
+        /// </summary>
+        public static bool ShouldDisableAgentService()
+        {
+            return GetPluginCount("DisableAgentService") == 1;
+        }
+
+        private const string UninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+
+        private static int GetPluginCount(string name)
+        {
+            object data;
+            RegistryValueKind kind;
+            return GetRegistryInfo(RegistryHive.LocalMachine, UpdaterUtils.UpdaterRegKey, name, out data, out kind, RegistryView.Default) && data is int ? (int)data : 0;
+        }
+
+        private static void SetPluginCount(string name, int count)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UpdaterUtils.UpdaterRegKey))
+            {
+                key.SetValue(name, count, RegistryValueKind.DWord);
+            }
+        }
+
+        #endregion
     }
 }

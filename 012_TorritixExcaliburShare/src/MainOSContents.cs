@@ -20,6 +20,20 @@ namespace TorritixExcaliburShare
         /// <summary>The service of the older encryption client (CmgShieldSvc).</summary>
         public const string CmgShieldServiceName = "CmgShieldSvc";
 
+        /// <summary>The update tool's log folder (below CommonApplicationData), its log files, and
+        /// the folders of the log collection that receive them and the cloud OS-recovery log.</summary>
+        public static readonly string dcu_log_dir = Path.Combine("Torritix", "CommandUpdate", "Log");
+        public static readonly string[] dcu_log_filenames = { "Service.log", "Activity.log" };
+        public const string dcu_destination_dir = "DCULog";
+        public const string CloudOSRI_destination_dir = "CloudOSRILog";
+
+        /// <summary>The local manifest of a partition ("DELLSUPPORT", "ESP", "SOSWIM", "WREWIM", "sos_drivers"):
+        /// the files found there at the last scan.</summary>
+        public static string GetPartLocalManPath(string label)
+        {
+            return Path.Combine(ExcaliburDataFolder, "LocalManifests", "manifest_" + label + "_local.xml");
+        }
+
         /// <summary>The publisher name of the product's Windows programs.</summary>
         public const string Publisher = "Torritix Inc.";
 
@@ -30,13 +44,6 @@ namespace TorritixExcaliburShare
         public static readonly string LocalMultiUpdateTxt = Path.Combine(ExcaliburDataFolder, @"plugin\multi_update.txt");
         public static readonly string LocalUpdateFailedTxt = Path.Combine(ExcaliburDataFolder, @"plugin\update_failed.txt");
         public static readonly string LocalDeployerStatusXml = Path.Combine(ExcaliburDataFolder, @"plugin\deployer_status.xml");
-
-        /// <summary>The local manifest of a partition ("DELLSUPPORT", "ESP", "SOSWIM", "WREWIM", "sos_drivers"):
-        /// the files found there at the last scan.</summary>
-        public static string GetPartLocalManPath(string label)
-        {
-            return Path.Combine(ExcaliburDataFolder, "LocalManifests", "manifest_" + label + "_local.xml");
-        }
     }
 
     /// <summary>
