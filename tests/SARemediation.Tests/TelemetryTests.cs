@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using SOSDataContract;
@@ -17,7 +19,6 @@ namespace SARemediation.Tests
     /// </summary>
     public class TelemetryTests : IDisposable
     {
-        const int Port = 18790;
         static readonly string MainOSQueue = Path.Combine(TelemetryPathInfo.TelemetryFolderInMainOS, "events.xml");
         readonly TelemetryBackendStub.Server _backend;
         readonly string _dir = Path.Combine(Path.GetTempPath(), "TelemetryTests" + Guid.NewGuid().ToString("N"));
@@ -28,7 +29,11 @@ namespace SARemediation.Tests
         {
             Directory.CreateDirectory(Path.Combine(_dir, "dsp"));
             Directory.CreateDirectory(Path.Combine(_dir, "esp"));
-            _backend = new TelemetryBackendStub.Server(Port, Path.Combine(_dir, "received"));
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            _backend = new TelemetryBackendStub.Server(port, Path.Combine(_dir, "received"));
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ConfigurationData.TelemetryRegKey))
             {
                 _oldUrl = key.GetValue(ConfigurationData.BackendUrlValueName);
