@@ -112,7 +112,7 @@ namespace Deployer
 
             Process myProcess = null;
             // Remains the exit code when Process.Start returns no process.
-            int exitCode = (int)xmlhelper.Result.InstallResultCode.THE_REQUESTED_OPERATION_REQUIRES_ELEVATION;
+            int exitCode = (int)xmlhelper.Result.InstallResultCode.FAIL_AUTHORITY_ERROR;
             try
             {
                 myProcess = Process.Start(start);
@@ -126,12 +126,12 @@ namespace Deployer
             {
                 // User denied to elevate
                 LogWrapper.Logger.Warn(" Win32Exception:" + w32ex);
-                exitCode = (int)xmlhelper.Result.InstallResultCode.INSUFFICIENT_PERMISSIONS;
+                exitCode = (int)xmlhelper.Result.InstallResultCode.FAIL_AUTHORITY_ERROR;
             }
             catch (Exception ex)
             {
                 LogWrapper.Logger.Fatal(" Fail to elevate privileg! Exception=" + ex);
-                exitCode = (int)xmlhelper.Result.InstallResultCode.INTERNAL_EXCEPTION;
+                exitCode = (int)xmlhelper.Result.InstallResultCode.FAIL_UNKNOWN;
             }
 
             LogWrapper.Logger.Info("ElevatePrivilege() exit: " + exitCode);

@@ -10,9 +10,8 @@ using System.Windows;
 
 using PrisaRix;
 using xmlhelper.Win;
-using PrisaRix.su;
 using xmlhelper;
-using xmlhelper.Common;
+using static xmlhelper.Common;
 using utilities;
 using Deployer;
 using xmlhelper.Result;
@@ -123,13 +122,13 @@ namespace Deployer
         /// </summary>
         public Deploy(string[] args)
         {
-            SOS_Installer_ProgramInfo = new utilities.ProgramInfo(xmlhelper.PartitionType.SOS.ToString(), 
+            SOS_Installer_ProgramInfo = new utilities.ProgramInfo(xmlhelper.PartitionType.TorritixSupport.ToString(), 
                 null, SOS_Installer_Publisher);
 
-            WinreWIM_Installer_ProgramInfo = new utilities.ProgramInfo(xmlhelper.PartitionType.WinREWIM.ToString(),
+            WinreWIM_Installer_ProgramInfo = new utilities.ProgramInfo(xmlhelper.PartitionType.WINREWIM.ToString(),
                 null, SOS_Installer_Publisher);
 
-            Windows_Installer_ProgramInfo = new utilities.ProgramInfo(xmlhelper.PartitionType.MainOS.ToString(), 
+            Windows_Installer_ProgramInfo = new utilities.ProgramInfo(xmlhelper.PartitionType.Windows.ToString(), 
                 null, SOS_Installer_Publisher);
 
             bool isSilentModeExist = false;
@@ -233,7 +232,7 @@ namespace Deployer
         }
 
         /// <summary>
-        /// Records USER_CANCELLED against the SOS program, with an empty retry code, as the whole
+        /// Records FAIL_USER_REJECT against the SOS program, with an empty retry code, as the whole
         /// deployment result.
         /// </summary>
         public void OnCancel()
@@ -241,7 +240,7 @@ namespace Deployer
             LogWrapper.Logger.Info("Deployer.OnCancel()");
             List<xmlhelper.Result.InstallResultInfo> insResults = new List<xmlhelper.Result.InstallResultInfo>()
             {
-                new InstallResultInfo(xmlhelper.Result.InstallResultCode.USER_CANCELLED, false, SOS_Installer_ProgramInfo)
+                new InstallResultInfo(xmlhelper.Result.InstallResultCode.FAIL_USER_REJECT, false, SOS_Installer_ProgramInfo)
             };
             _xmlWrapper.BuildDeployResult(insResults, "");
         }
@@ -437,7 +436,7 @@ namespace Deployer
             if (!retStatus)
             {
                 LogWrapper.Logger.Info("Deployer.DeployTaskFunc() _xmlWrapper.GetDeployInfo failed");
-                insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_INVALID_ARGUMENT, false, SOS_Installer_ProgramInfo, null, ERROR_MSG_PARSE_INFO_FAILED);
+                insResult = new InstallResultInfo(InstallResultCode.FAIL_WRONG_PARAMETER, false, SOS_Installer_ProgramInfo, null, ERROR_MSG_PARSE_INFO_FAILED);
                 WindowHelper.NotifyError(insResult.ResultCode);
                 insResults.Add(insResult);
             }
@@ -449,7 +448,7 @@ namespace Deployer
                 if (!isWindowsFilesMatched)
                 {
                     isAllSucceed = false;
-                    insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_INVALID_ARGUMENT, false, Windows_Installer_ProgramInfo, null, ERROR_MSG_WIN_FILES_SIGNATURE_ERROR);
+                    insResult = new InstallResultInfo(InstallResultCode.FAIL_WRONG_PARAMETER, false, Windows_Installer_ProgramInfo, null, ERROR_MSG_WIN_FILES_SIGNATURE_ERROR);
                     errorCode += "Windows:FAIL_CHECKSUM_ERROR,";
                     WindowHelper.NotifyError(insResult.ResultCode);
                     insResults.Add(insResult);
@@ -470,7 +469,7 @@ namespace Deployer
             // folder gives 26214400 / 10485760 = 2, plus 1 = 3 seconds.
             if (soswim_entries != null && soswim_entries.Length != 0)
             {
-                failedReason = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.TorritixSupportAssist);
+                failedReason = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.SOSWIM);
                 totalEstimatedSeconds += failedReason;
                 totalEstimatedSeconds += soswimEstimatedSeconds;
             }
@@ -481,7 +480,7 @@ namespace Deployer
 
             if (winrewim_entries != null && winrewim_entries.Length != 0)
             {
-                wimTimeUpdate = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WinREWIM);
+                wimTimeUpdate = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WINREWIM);
                 totalEstimatedSeconds += wimTimeUpdate;
                 totalEstimatedSeconds += winrewimEstimatedSeconds;
             }
@@ -566,7 +565,7 @@ namespace Deployer
                     // ESP file nodes stay in delNodes, so they are also passed to uninstall below.
                     // On a failed mount, the mount point folder is removed and the node is
                     // skipped.
-                    if (delNodeInfo.Partition == PartitionType.ESPPartition && !delNodeInfo.IsRegisterKey)
+                    if (delNodeInfo.Partition == PartitionType.ESP && !delNodeInfo.IsRegisterKey)
                     {
                         if (!PartitionHelper.TryMountPartition(PartitionHelper.CompID.SACU, PrisaRix.wiminstaller.ESPMP))
                         {
@@ -578,9 +577,9 @@ namespace Deployer
                         {
                             List<BackendFileInfo> espFiles = null;
                             // backendFileInfos is dereferenced here without a null check.
-                            if (backendFileInfos.ContainsKey(PartitionType.ESPPartition))
+                            if (backendFileInfos.ContainsKey(PartitionType.ESP))
                             {
-                                espFiles = backendFileInfos[PartitionType.ESPPartition];
+                                espFiles = backendFileInfos[PartitionType.ESP];
                             }
                             isESPRefreshNeeded = true;
                             LogWrapper.Logger.Info("Try to delete file or folder on ESP, delete node path: " + delNodeInfo.TargetPath);
@@ -635,8 +634,8 @@ namespace Deployer
             {
                 if (winrewim_entries.Length != 0)
                 {
-                    WindowHelper.NotifyError(InstallResultCode.GENERIC_ERROR_INVALID_ARGUMENT);
-                    insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_INVALID_ARGUMENT, false, WinreWIM_Installer_ProgramInfo);
+                    WindowHelper.NotifyError(InstallResultCode.FAIL_WRONG_PARAMETER);
+                    insResult = new InstallResultInfo(InstallResultCode.FAIL_WRONG_PARAMETER, false, WinreWIM_Installer_ProgramInfo);
                     insResults.Add(insResult);
                     errorCode += "WinreWIM: FAIL_CHECKSUM_ERROR,";
                 }
@@ -658,8 +657,8 @@ namespace Deployer
                 if (soswim_entries != null && soswim_entries.Length != 0)
                 {
                     isNeedShowSoSWimInstallResult = true;
-                    sosWimInstallResultCode = InstallResultCode.GENERIC_ERROR_INVALID_ARGUMENT;
-                    WindowHelper.NotifyError(InstallResultCode.GENERIC_ERROR_INVALID_ARGUMENT);
+                    sosWimInstallResultCode = InstallResultCode.FAIL_WRONG_PARAMETER;
+                    WindowHelper.NotifyError(InstallResultCode.FAIL_WRONG_PARAMETER);
                 }
                 soswim_entries = null;
             }
@@ -667,17 +666,17 @@ namespace Deployer
 
             // The support-assist WIM is opened even with no entries when delete nodes or registry
             // changes target that partition; soswim_entries may be null in that call.
-            if (soswim_entries != null || ( null!=delNodes && delNodes.Exists(e=>e.Partition == PartitionType.TorritixSupportAssist) ||
-                (null != registryChanges && registryChanges.Exists(e=>e.Partition == PartitionType.TorritixSupportAssist))))
+            if (soswim_entries != null || ( null!=delNodes && delNodes.Exists(e=>e.Partition == PartitionType.SOSWIM) ||
+                (null != registryChanges && registryChanges.Exists(e=>e.Partition == PartitionType.SOSWIM))))
             {
                 TotalWimUpdateActNum ++;
                 CurrentSosWimUpdateProgress = 0;
                 List<BackendFileInfo> sosFiles = null;
-                if (null != backendFileInfos && backendFileInfos.ContainsKey(PartitionType.TorritixSupportAssist))
+                if (null != backendFileInfos && backendFileInfos.ContainsKey(PartitionType.SOSWIM))
                 {
-                    sosFiles = backendFileInfos[PartitionType.TorritixSupportAssist];
+                    sosFiles = backendFileInfos[PartitionType.SOSWIM];
                 }
-                allSosWimInstallSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.TorritixSupportAssist, soswim_entries, soswimContainerName, zipOutpResultPath, mountSosWimProgressCallBackHandler, null, delNodes, registryChanges, sosFiles);
+                allSosWimInstallSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.SOSWIM, soswim_entries, soswimContainerName, zipOutpResultPath, mountSosWimProgressCallBackHandler, null, delNodes, registryChanges, sosFiles);
                 LogWrapper.Logger.WarnIf(allSosWimInstallSucceed, "Deployer.DeployTaskFunc() SosWiminstaller.start failed");
 
                 // The result comes from install_result.xml in the temp folder; the StartWimUpdate
@@ -687,7 +686,7 @@ namespace Deployer
                 if (!allSosWimInstallSucceed)
                 {
                     LogWrapper.Logger.Info("Deployer.DeployTaskFunc() wimUpdate _xmlWrapper.ParseInstallResult failed");
-                    sosWimInstallResultCode = InstallResultCode.GENERIC_ERROR_EXCEPTION;
+                    sosWimInstallResultCode = InstallResultCode.FAIL_UNKNOWN;
                     errorCode += "SOSWIM: FAIL_UNKNOWN,";
                 }
 
@@ -717,7 +716,7 @@ namespace Deployer
                 // Uses the original support-assist entry state; entries nulled by the precheck
                 // count as not run.
                 WreWimUpdateStep = soswim_entries != null ? 2 : 1;
-                allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WinREWIM, winrewim_entries, winrewimContainerName, zipOutpResultPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
+                allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, zipOutpResultPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
                 LogWrapper.Logger.WarnIf(allWinreWimSucceed, "Deployer.DeployTaskFunc() WinreWiminstaller.start failed");
 
                 allWinreWimSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
@@ -727,7 +726,7 @@ namespace Deployer
                 {
                     LogWrapper.Logger.Info("Deployer.DeployTaskFunc() WinreWimUpdate _xmlWrapper.ParseInstallResult failed");
 
-                    insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_EXCEPTION, false, WinreWIM_Installer_ProgramInfo, null, LACK_INSTALL_RESULT_FILE);
+                    insResult = new InstallResultInfo(InstallResultCode.FAIL_UNKNOWN, false, WinreWIM_Installer_ProgramInfo, null, LACK_INSTALL_RESULT_FILE);
                     errorCode += "WinreWIM: FAIL_UNKNOWN,";
                 }
 
@@ -774,10 +773,10 @@ namespace Deployer
                 {
                     LogWrapper.Logger.Info("Deployer.DeployTaskFunc() _xmlWrapper.ParseInstallResult failed");
 
-                    insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_EXCEPTION, false, SOS_Installer_ProgramInfo, null, LACK_INSTALL_RESULT_FILE);
+                    insResult = new InstallResultInfo(InstallResultCode.FAIL_UNKNOWN, false, SOS_Installer_ProgramInfo, null, LACK_INSTALL_RESULT_FILE);
                     if (InstallResultCode.SUCCESS == sosWimInstallResultCode)
                     {
-                        sosWimInstallResultCode = InstallResultCode.GENERIC_ERROR_EXCEPTION;
+                        sosWimInstallResultCode = InstallResultCode.FAIL_UNKNOWN;
                     }
                     errorCode += "SOS:FAIL_UNKNOWN,";
                 }
@@ -891,8 +890,8 @@ namespace Deployer
                                 if (!Utils.IsSignedByTorritix(MsiFullPath))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
-                                    windowsPerformResultCode = InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE;
-                                    errorCode += installer.Program.DisplayName + ": " + InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE.ToString() + ",";
+                                    windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
+                                    errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
 
                                     break;
                                 }
@@ -908,9 +907,9 @@ namespace Deployer
                                 if (!Utils.IsSignedByTorritix(MsiFullPath))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
-                                    insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE, false, installer.Program);
-                                    windowsPerformResultCode = InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE;
-                                    errorCode += installer.Program.DisplayName + ": " + InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE.ToString() + ",";
+                                    insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
+                                    windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
+                                    errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
 
                                     break;
                                 }
@@ -928,9 +927,9 @@ namespace Deployer
                             if (!Utils.IsSignedByTorritix(outputResultFileFullPath))
                             {
                                 LogWrapper.Logger.Error("The file " + outputResultFileFullPath + " is not signed by Torritix.Ignoring this installer");
-                                insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE, false, installer.Program);
-                                windowsPerformResultCode = InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE;
-                                errorCode += installer.Program.DisplayName + ": " + InstallResultCode.GENERIC_ERROR_INVALID_SIGNATURE.ToString() + ",";
+                                insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
+                                windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
+                                errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
 
                                 break;
                             }
@@ -979,7 +978,7 @@ namespace Deployer
 
                                 if (!isWindowsInstallSucceed)
                                 {
-                                    errorCode += installer.Program.DisplayName + ": " + InstallResultCode.GENERIC_ERROR_RESULT_NOT_FOUND.ToString() + ",";
+                                    errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_LACK_FILE.ToString() + ",";
                                 }
                                 else
                                 {
@@ -990,14 +989,14 @@ namespace Deployer
                         catch (System.ComponentModel.Win32Exception)    // UAC is disabled
                         {
                             LogWrapper.Logger.Info("Deployer.DeployTaskFunc() System.ComponentModel.Win32Exception");
-                            insResult = new InstallResultInfo(InstallResultCode.USER_CANCELLED, false, installer.Program);
-                            errorCode += installer.Program.DisplayName + ": " + InstallResultCode.USER_CANCELLED.ToString() + ",";
+                            insResult = new InstallResultInfo(InstallResultCode.FAIL_USER_REJECT, false, installer.Program);
+                            errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_USER_REJECT.ToString() + ",";
                         }
                         catch (Exception ex)
                         {
                             LogWrapper.Logger.Info("Deployer.DeployTaskFunc() Exception:" + ex);
-                            insResult = new InstallResultInfo(InstallResultCode.GENERIC_ERROR_EXCEPTION, false, installer.Program, null, "Unknown exception:" + ex);
-                             errorCode += installer.Program.DisplayName + ": " + InstallResultCode.GENERIC_ERROR_EXCEPTION.ToString() + ",";
+                            insResult = new InstallResultInfo(InstallResultCode.FAIL_UNKNOWN, false, installer.Program, null, "Unknown exception:" + ex);
+                             errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_UNKNOWN.ToString() + ",";
                         }
 
                         // insResult is read with ?. because it may still be null if no earlier
@@ -1032,7 +1031,7 @@ namespace Deployer
             progressIndicatorWindow.InstallationEnd(isAllSucceed && allSosWimInstallSucceed && allWinreWimSucceed);
             if (!(isAllSucceed && allSosWimInstallSucceed && allWinreWimSucceed))
             {
-                WindowHelper.NotifyError(InstallResultCode.GENERIC_ERROR_EXCEPTION);
+                WindowHelper.NotifyError(InstallResultCode.FAIL_UNKNOWN);
             }
 
             // Result written last so it includes every stage; telemetry is saved only when parsing
@@ -1218,7 +1217,7 @@ namespace Deployer
                 case 1602:
                     {
                         //The user cancelled the installation.
-                        resCode = InstallResultCode.USER_CANCELLED;
+                        resCode = InstallResultCode.FAIL_USER_REJECT;
                         break;
                     }
                 case 1632:
@@ -1227,7 +1226,7 @@ namespace Deployer
                 default:
                     {
                         LogWrapper.Logger.Warn("Deployer.mapMSIExitCodeToInstallResultCode() unknown msiExitCode:" + msiExitCode);
-                        resCode = InstallResultCode.GENERIC_ERROR_EXCEPTION;
+                        resCode = InstallResultCode.FAIL_UNKNOWN;
                         break;
                     }
             }

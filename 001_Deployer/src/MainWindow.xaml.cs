@@ -126,26 +126,26 @@ namespace Deployer
         private void OnPostponeDeployment(object sender, RoutedEventArgs e)
         {
             // The chosen label is mapped to a retry code by comparing it with the current
-            // localised strings. 30 minutes gives REBOOT_APP_FOR_THE_UPDATE, one hour
-            // REBOOT_SERVICES_FOR_THE_UPDATE, two hours SYSTEM_UPDATE_PENDING. Any other text
-            // keeps SYSTEM_UPDATE_PENDING.
+            // localised strings. 30 minutes gives RETRY_AFTER_30M, one hour
+            // RETRY_AFTER_60M, two hours RETRY_AFTER_120M. Any other text
+            // keeps RETRY_AFTER_120M.
             String strPostpone = (String)PostponePeriodCombo.SelectedItem;
-            xmlhelper.Result.InstallResultCode code = xmlhelper.Result.InstallResultCode.SYSTEM_UPDATE_PENDING;
+            xmlhelper.Result.InstallResultCode code = xmlhelper.Result.InstallResultCode.RETRY_AFTER_120M;
 
             LogWrapper.Logger.Info("user delay :" + strPostpone);
             // Detached first, so the Close below is not treated as a cancel.
             this.Closing -= new System.ComponentModel.CancelEventHandler(OnUserCancel);
             if (strPostpone == Resx.Resources.Welcom_period_30mins)
             {
-                code = xmlhelper.Result.InstallResultCode.REBOOT_APP_FOR_THE_UPDATE;
+                code = xmlhelper.Result.InstallResultCode.RETRY_AFTER_30M;
             }
             else if (strPostpone == Resx.Resources.Welcom_period_1hour)
             {
-                code = xmlhelper.Result.InstallResultCode.REBOOT_SERVICES_FOR_THE_UPDATE;
+                code = xmlhelper.Result.InstallResultCode.RETRY_AFTER_60M;
             }
             else if (strPostpone == Resx.Resources.Welcom_period_2hours)
             {
-                code = xmlhelper.Result.InstallResultCode.SYSTEM_UPDATE_PENDING;
+                code = xmlhelper.Result.InstallResultCode.RETRY_AFTER_120M;
             }
             else
             {

@@ -1,5 +1,5 @@
 using TorritixExcaliburShare;
-using PrisaRix.sosinstaller;
+using static PrisaRix.sosinstaller;
 using NativeWrapper;
 using System;
 using System.Collections.Generic;
@@ -8,7 +8,7 @@ using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using utilities;
 using xmlhelper;
-using xmlhelper.Local;
+using static xmlhelper.Local;
 using xmlhelper.Result;
 using xmlhelper.Win;
 
@@ -158,9 +158,9 @@ namespace Deployer
                 LogWrapper.Logger.Warn("No files for TorritixSupport in backend manifest");
                 dspPartitionFiles = new List<BackendFileInfo>();
             }
-            if (partitionFiles.ContainsKey(PartitionType.EFISystem))
+            if (partitionFiles.ContainsKey(PartitionType.ESP))
             {
-                espPartitionFiles = partitionFiles[PartitionType.EFISystem];
+                espPartitionFiles = partitionFiles[PartitionType.ESP];
             }
             else
             {
@@ -185,9 +185,9 @@ namespace Deployer
                 LogWrapper.Logger.Warn("No files for WINREWIM in backend manifest");
                 winrewimPartitionFiles = new List<BackendFileInfo>();
             }
-            if (partitionFiles.ContainsKey(PartitionType.MainOSFiles))
+            if (partitionFiles.ContainsKey(PartitionType.MainOS))
             {
-                mainosPartitionFiles = partitionFiles[PartitionType.MainOSFiles];
+                mainosPartitionFiles = partitionFiles[PartitionType.MainOS];
             }
             else
             {

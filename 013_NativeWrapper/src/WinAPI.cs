@@ -42,5 +42,15 @@ namespace NativeWrapper
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, EntryPoint = "RegUnLoadKeyW", SetLastError = true)]
         public static extern int RegUnLoadKey(uint hKey, string lpSubKey);
+
+        /// <summary>MessageBox styles (MB_*).</summary>
+        public enum MsgBoxStyle : uint
+        {
+            MB_ICONERROR = 0x00000010
+        }
+
+        /// <summary>MessageBox that closes itself after dwMilliseconds (user32, undocumented).</summary>
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "MessageBoxTimeoutW", SetLastError = true)]
+        public static extern int MessageBoxTimeout(IntPtr hWnd, string lpText, string lpCaption, uint uType, short wLanguageId, int dwMilliseconds);
     }
 }

@@ -28,6 +28,8 @@ namespace xmlhelper.Result
       RETRY_AFTER_30M,                    // 18
       RETRY_AFTER_60M,                    // 19
       RETRY_AFTER_120M,                    // 20
-      FAIL_UNKNOWN                       // 21
+      FAIL_UNKNOWN,                      // 21
+      WINDOWS_RECEIVED_CALL_TO_ABORT,    // 22
+      REBOOT_NEEDED                      // 23
    };
 }

@@ -22,7 +22,7 @@ namespace xmlhelper.Result
          InstallResultCode resultCode,
          bool shouldRestartSystem,
          ProgramInfo progInfo, 
-         string logFullPath,
+         string logFullPath = null,
          string fail_reason = null,
          string warning_message = null)
       {

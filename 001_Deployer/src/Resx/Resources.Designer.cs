@@ -1,4 +1,4 @@
-namespace Deployer.Properties
+namespace Deployer.Resx
 {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
@@ -19,7 +19,7 @@ namespace Deployer.Properties
             {
                 if (resourceMan == null)
                 {
-                    resourceMan = new global::System.Resources.ResourceManager("Deployer.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = new global::System.Resources.ResourceManager("Deployer.Resx.Resources", typeof(Resources).Assembly);
                 }
                 return resourceMan;
             }
@@ -67,6 +67,14 @@ namespace Deployer.Properties
             get
             {
                 return ResourceManager.GetString("Result_UpdateResultNoticeOKBtnContent", resourceCulture);
+            }
+        }
+
+        internal static string SOS_Installer_DisplayName
+        {
+            get
+            {
+                return ResourceManager.GetString("SOS_Installer_DisplayName", resourceCulture);
             }
         }
 
@@ -173,5 +181,14 @@ namespace Deployer.Properties
                 return ResourceManager.GetString("Welcom_UpdateNowBtnLabel", resourceCulture);
             }
         }
+
+        internal static string WIM_Installer_DisplayName
+        {
+            get
+            {
+                return ResourceManager.GetString("WIM_Installer_DisplayName", resourceCulture);
+            }
+        }
     }
 }
+
