@@ -52,5 +52,10 @@ namespace NativeWrapper
         /// <summary>MessageBox that closes itself after dwMilliseconds (user32, undocumented).</summary>
         [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "MessageBoxTimeoutW", SetLastError = true)]
         public static extern int MessageBoxTimeout(IntPtr hWnd, string lpText, string lpCaption, uint uType, short wLanguageId, int dwMilliseconds);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "SetVolumeMountPointW", SetLastError = true)]
+        public static extern bool SetVolumeMountPoint(string lpszVolumeMountPoint, string lpszVolumeName);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "DeleteVolumeMountPointW", SetLastError = true)]
+        public static extern bool DeleteVolumeMountPoint(string lpszVolumeMountPoint);
     }
 }
