@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using System.Text;
 using NativeWrapper;
 
@@ -11,8 +13,14 @@ namespace utilities
         public enum CompID
         {
             /// <summary>The TorritixSupport partition: the SOS apps and sources\sos.wim.</summary>
-            SOS
+            SOS,
+            /// <summary>The EFI system partition.</summary>
+            ESP,
+            /// <summary>The WinRE tools partition: Recovery\WindowsRE\winre.wim.</summary>
+            WINRE
         }
+
+        private const string WINRE_LABEL = "WINRETOOLS";
 
         /// <summary>
         /// Mounts the partition of id on the folder mountPoint (created if absent). False when the
@@ -27,6 +35,12 @@ namespace utilities
                 {
                     case CompID.SOS:
                         volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "DELLSUPPORT");
+                        break;
+                    case CompID.ESP:
+                        volumes = SymlnkBroker.FindPartitions(ESP_GUID, null, null);
+                        break;
+                    case CompID.WINRE:
+                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, WINRE_LABEL);
                         break;
                 }
                 if (volumes == null || volumes.Count != 1)
@@ -96,9 +110,104 @@ namespace utilities
             }
         }
 
+        /// <summary>
+        /// True when exactly one TorritixSupport partition holds every path of checkPaths.
+        /// </summary>
+        public static bool IsTorritixSupportPartitionExist(string[] checkPaths)
+        {
+            return IsPartitionExist(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, "DELLSUPPORT");
+        }
+
+        /// <summary>
+        /// True when exactly one WinRE tools partition holds every path of checkPaths.
+        /// </summary>
+        public static bool IsWinREPartitionExist(string[] checkPaths)
+        {
+            return IsPartitionExist(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL);
+        }
+
+        /// <summary>
+        /// Mounts the WinRE tools partition that holds every path of checkPaths on mountPoint;
+        /// throws when it is not found exactly once or the mount fails.
+        /// </summary>
+        public static void mount_wre(string mountPoint, string[] checkPaths = null)
+        {
+            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL), mountPoint, true);
+        }
+
+        private static bool IsPartitionExist(string partitionTypeGuid, string[] checkPaths, string label)
+        {
+            try
+            {
+                return SymlnkBroker.FindPartitions(partitionTypeGuid, checkPaths, label).Count == 1;
+            }
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Error("Partition " + label + " lookup failed: " + ex.Message);
+                return false;
+            }
+        }
+
         private static string MountPointPath(string mountPoint)
         {
             return mountPoint.TrimEnd('\\') + "\\";
+        }
+
+        /// <summary>GPT type of the EFI system partition.</summary>
+        private const string ESP_GUID = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
+
+        /// <summary>
+        /// Mounts the TorritixSupport partition (of file system label label, any when null) that
+        /// holds every path of checkPaths on mountPoint, creating the folder when createMountPoint
+        /// is set. Throws when the partition is not found exactly once or the mount fails.
+        /// </summary>
+        public static void mount_dellsupport(string mountPoint, string label = null, bool createMountPoint = true, IEnumerable<string> checkPaths = null)
+        {
+            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths?.ToArray(), label), mountPoint, createMountPoint);
+        }
+
+        public static void umount_dellsupport(string mountPoint)
+        {
+            umount(mountPoint);
+        }
+
+        /// <summary>
+        /// Mounts the EFI system partition on mountPoint; throws on failure.
+        /// </summary>
+        public static void mount_esp(string mountPoint)
+        {
+            mount(SymlnkBroker.FindPartitions(ESP_GUID, null, null), mountPoint, true);
+        }
+
+        public static void umount_esp(string mountPoint)
+        {
+            umount(mountPoint);
+        }
+
+        private static void mount(IList<string> volumes, string mountPoint, bool createMountPoint)
+        {
+            if (volumes.Count != 1)
+            {
+                throw new IOException(string.Format("{0} partitions found for {1}", volumes.Count, mountPoint));
+            }
+            if (createMountPoint)
+            {
+                Directory.CreateDirectory(mountPoint);
+            }
+            if (!WinAPI.SetVolumeMountPoint(MountPointPath(mountPoint), volumes[0]))
+            {
+                throw new Win32Exception(WinAPI.GetLastError());
+            }
+            LogWrapper.Logger.Info("Mounted " + volumes[0] + " on " + mountPoint);
+        }
+
+        private static void umount(string mountPoint)
+        {
+            if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
+            {
+                throw new Win32Exception(WinAPI.GetLastError());
+            }
+            Directory.Delete(mountPoint);
         }
     }
 }
