@@ -504,7 +504,7 @@ namespace Deployer
                     LogWrapper.Logger.Info("Delete node path: " + delNodeInfo.TargetPath + " partition: " + delNodeInfo.Partition);
                     // MainOS registry nodes are handled here and always removed from the list,
                     // even if parsing the path fails.
-                    if (delNodeInfo.Partition == PartitionType.MainOS && delNodeInfo.IsRegisterKey)
+                    if (delNodeInfo.Partition == PartitionType.Windows && delNodeInfo.IsRegisterKey)
                     {
                         LogWrapper.Logger.Info("Try to delete windows register key: " + delNodeInfo.TargetPath);
                         string regPath = delNodeInfo.TargetPath;
@@ -567,7 +567,7 @@ namespace Deployer
                     // skipped.
                     if (delNodeInfo.Partition == PartitionType.ESP && !delNodeInfo.IsRegisterKey)
                     {
-                        if (!PartitionHelper.TryMountPartition(PartitionHelper.CompID.SACU, PrisaRix.wiminstaller.ESPMP))
+                        if (!PartitionHelper.TryMountPartition(PartitionHelper.CompID.ESP, PrisaRix.wiminstaller.ESPMP))
                         {
                             FileUtils.DeleteDirQuietly(PrisaRix.wiminstaller.ESPMP, true);
                             continue;
@@ -594,7 +594,7 @@ namespace Deployer
                         {
                             // Unmounts in finally so the ESP is released even when the delete
                             // throws.
-                            PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.SACU, PrisaRix.wiminstaller.ESPMP);
+                            PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.ESP, PrisaRix.wiminstaller.ESPMP);
                         }
                     }
                 }
@@ -1056,7 +1056,7 @@ namespace Deployer
             string destTemFolder = Path.Combine(TorritixExcaliburShare.MainOSContents.ExcaliburDataFolder, "installersTemp");
             try
             {
-                if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.DSP, dspPartition))
+                if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.SOS, dspPartition))
                 {
 
                     string installersPath = Path.Combine(dspPartition, @"apps\bin\osri\mainos", "installers.zip");
@@ -1124,7 +1124,7 @@ namespace Deployer
             }
             finally
             {
-                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.DSP, dspPartition);
+                PartitionHelper.TryUnmountPartition(PartitionHelper.CompID.SOS, dspPartition);
                 FileUtils.DeleteDirQuietly(destTemFolder, true);
             }
             LogWrapper.Logger.Debug("Deployer.SelfUpdateTaskFunc() exit");

@@ -11,5 +11,14 @@ namespace utilities
         {
             LogWrapper.Logger.Fatal(string.Format("Unhandled exception (terminating: {0}): {1}", e.IsTerminating, e.ExceptionObject));
         }
+
+        /// <summary>
+        /// WPF Application.DispatcherUnhandledException handler: logs the exception; it stays
+        /// unhandled, so the program ends as it would without the handler.
+        /// </summary>
+        public static void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+        {
+            LogWrapper.Logger.Fatal("Unhandled dispatcher exception: " + e.Exception);
+        }
     }
 }

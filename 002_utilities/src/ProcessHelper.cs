@@ -251,5 +251,28 @@ namespace utilities
                 }
             }
         }
+
+        /// <summary>
+        /// Runs exe with args hidden, waits for it and returns its exit code; output holds what it
+        /// wrote to stdout and stderr.
+        /// </summary>
+        public static int ExecuteCMD(string exe, string args, out string output)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo(exe, args ?? string.Empty)
+            {
+                CreateNoWindow = true,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process p = Process.Start(psi))
+            {
+                System.Threading.Tasks.Task<string> error = p.StandardError.ReadToEndAsync();
+                output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                output += error.Result;
+                return p.ExitCode;
+            }
+        }
     }
 }

@@ -103,5 +103,18 @@ namespace utilities
             }
             return false;
         }
+
+        /// <summary>
+        /// True when the installed program (this DisplayName and Publisher) is newer than this
+        /// DisplayVersion.
+        /// </summary>
+        public bool IsVersionDowngrade()
+        {
+            Version installed, wanted;
+            string installedVersion = Utils.RetrieveProgVersion(DisplayName, Publisher);
+            bool downgrade = Version.TryParse(installedVersion, out installed) && Version.TryParse(DisplayVersion, out wanted) && wanted < installed;
+            LogWrapper.Logger.Info("IsVersionDowngrade " + DisplayName + " " + DisplayVersion + ", installed:" + installedVersion + ", downgrade:" + downgrade);
+            return downgrade;
+        }
     }
 }

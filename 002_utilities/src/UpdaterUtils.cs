@@ -328,5 +328,13 @@ namespace utilities
                 LogWrapper.Logger.Error("GetManyUpdateInfo failed: " + e.Message);
             }
         }
+
+        /// <summary>
+        /// Debug switch: Deployer asks for a debugger when it starts.
+        /// </summary>
+        public static bool ShouldDeployerAttachToDebugger()
+        {
+            return ReadSwitch(DebugRegKey, "DeployerAttachToDebugger", false);
+        }
     }
 }

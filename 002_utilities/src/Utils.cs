@@ -404,5 +404,99 @@ namespace utilities
                 return key != null && 1 == Convert.ToInt32(key.GetValue("DisableTelemetryPosting", 0));
             }
         }
+
+        #region Deployer
+
+        private const string SetupStateKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State";
+
+        /// <summary>
+        /// True once Windows setup has finished on this PC (ImageState IMAGE_STATE_COMPLETE);
+        /// false during imaging, OOBE or when the state can't be read.
+        /// </summary>
+        public static bool IsImageComplete()
+        {
+            object state;
+            RegistryValueKind kind;
+            bool complete = GetRegistryInfo(RegistryHive.LocalMachine, SetupStateKey, "ImageState", out state, out kind, RegistryView.Registry64)
+                && "IMAGE_STATE_COMPLETE".Equals(state as string, StringComparison.OrdinalIgnoreCase);
+            LogWrapper.Logger.Info("IsImageComplete: " + complete);
+            return complete;
+        }
+
+        /// <summary>
+        /// Deletes a registry value; false when it can't be deleted (a missing value is no error).
+        /// </summary>
+        public static bool DelRegistry(RegistryHive root, string key, string valueName, RegistryView view)
+        {
+            try
+            {
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, view))
+                using (RegistryKey subKey = baseKey.OpenSubKey(key, true))
+                {
+                    subKey?.DeleteValue(valueName, false);
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("DelRegistry failed: " + key + "\\" + valueName + ", " + e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Writes a registry value of kind, creating the key. False when it can't be written.
+        /// </summary>
+        public static bool SetRegistryInfo(RegistryHive root, string key, string valueName, object data, RegistryValueKind kind, RegistryView view)
+        {
+            try
+            {
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(root, view))
+                using (RegistryKey subKey = baseKey.CreateSubKey(key))
+                {
+                    subKey.SetValue(valueName, data, kind);
+                    return true;
+                }
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("SetRegistryInfo failed: " + key + "\\" + valueName + ", " + e.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A new folder path under the temp folder, named prefix plus a random part; the folder
+        /// itself is not created.
+        /// </summary>
+        public static string GenerateRandomTempPath(string prefix)
+        {
+            return Path.Combine(Path.GetTempPath(), prefix + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
+        }
+
+        public static bool IsWhiteSpaceIncluded(string text)
+        {
+            return text != null && text.IndexOfAny(new[] { ' ', '\t' }) >= 0;
+        }
+
+        /// <summary>
+        /// True when the installer's product version is newer than the installed program named
+        /// displayName, or the program isn't installed.
+        /// </summary>
+        public static bool IsUpdateNeeded(string displayName, string installerFile)
+        {
+            string version = null;
+            try
+            {
+                version = System.Diagnostics.FileVersionInfo.GetVersionInfo(installerFile).ProductVersion;
+            }
+            catch (Exception e)
+            {
+                LogWrapper.Logger.Error("IsUpdateNeeded can't read the version of " + installerFile + ": " + e.Message);
+            }
+            return new ProgramInfo(displayName, version, null).IsUpdateNeeded();
+        }
+
+        #endregion
     }
 }

@@ -23,6 +23,9 @@ namespace TorritixExcaliburShare
         /// <summary>The publisher name of the product's Windows programs.</summary>
         public const string Publisher = "Torritix Inc.";
 
+        /// <summary>The update plug-in as an installed program (its DisplayName).</summary>
+        public const string SAUpdatePluginName = "Torritix SupportAssist Remediation Plugin";
+
         /// <summary>The backend's override file (platform exclusion, version bounds), signed.</summary>
         public const string PropertyOverrides = "property_overrides.xml";
 
