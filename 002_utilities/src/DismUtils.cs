@@ -32,16 +32,17 @@ namespace utilities
         }
 
         /// <summary>
-        /// Mounts image 1 of the WIM read-write into an empty folder.
+        /// Mounts image 1 of the WIM read-write into an empty folder; progress, when given, gets
+        /// DISM's progress.
         /// </summary>
-        public bool MountImage(string wimFile, string mountDir)
+        public bool MountImage(string wimFile, string mountDir, DismProgressCallback progress = null)
         {
             lock (sessionLock)
             {
                 try
                 {
                     EnsureInitialized();
-                    DismApi.MountImage(wimFile, mountDir, 1, false, null);
+                    DismApi.MountImage(wimFile, mountDir, 1, false, progress);
                     Logger.Info("Mounted " + wimFile + " at " + mountDir);
                     return true;
                 }
@@ -56,14 +57,14 @@ namespace utilities
         /// <summary>
         /// Unmounts the image mounted at the folder, committing or discarding its changes.
         /// </summary>
-        public bool UnmountImage(string mountDir, bool commit)
+        public bool UnmountImage(string mountDir, bool commit, DismProgressCallback progress = null)
         {
             lock (sessionLock)
             {
                 try
                 {
                     EnsureInitialized();
-                    DismApi.UnmountImage(mountDir, commit, null);
+                    DismApi.UnmountImage(mountDir, commit, progress);
                     Logger.Info("Unmounted " + mountDir + (commit ? " (committed)" : " (discarded)"));
                     return true;
                 }
