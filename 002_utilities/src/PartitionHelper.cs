@@ -17,7 +17,9 @@ namespace utilities
             /// <summary>The EFI system partition.</summary>
             ESP,
             /// <summary>The WinRE tools partition: Recovery\WindowsRE\winre.wim.</summary>
-            WINRE
+            WINRE,
+            /// <summary>The factory image partition (label "Image"): the OS image WIMs.</summary>
+            Image
         }
 
         private const string WINRE_LABEL = "WINRETOOLS";
@@ -41,6 +43,9 @@ namespace utilities
                         break;
                     case CompID.WINRE:
                         volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, WINRE_LABEL);
+                        break;
+                    case CompID.Image:
+                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "Image");
                         break;
                 }
                 if (volumes == null || volumes.Count != 1)
@@ -135,6 +140,11 @@ namespace utilities
             mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths, WINRE_LABEL), mountPoint, true);
         }
 
+        public static void umount_wre(string mountPoint)
+        {
+            umount(mountPoint);
+        }
+
         private static bool IsPartitionExist(string partitionTypeGuid, string[] checkPaths, string label)
         {
             try
@@ -201,13 +211,24 @@ namespace utilities
             LogWrapper.Logger.Info("Mounted " + volumes[0] + " on " + mountPoint);
         }
 
+        /// <summary>
+        /// A failed unmount is logged, not thrown: callers unmount in finally blocks, also after an
+        /// early return that mounted nothing (LogExportForm.CollectTelemetryFile).
+        /// </summary>
         private static void umount(string mountPoint)
         {
-            if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
+            try
             {
-                throw new Win32Exception(WinAPI.GetLastError());
+                if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
+                {
+                    throw new Win32Exception(WinAPI.GetLastError());
+                }
+                Directory.Delete(mountPoint);
             }
-            Directory.Delete(mountPoint);
+            catch (Exception ex)
+            {
+                LogWrapper.Logger.Warn("Unmount " + mountPoint + " failed: " + ex.Message);
+            }
         }
     }
 }
