@@ -25,9 +25,12 @@ namespace SARemediation.Tests
             return new X509Certificate2(Path.Combine(DataDir, pfx), "test", X509KeyStorageFlags.Exportable);
         }
 
-        public XmlHelperCertFixture() { WithRoot(s => s.AddRange(new X509Certificate2Collection(_trusted))); }
+        // Test classes running in parallel each hold a fixture: the certificates stay trusted until the last one ends.
+        static int _users;
 
-        public void Dispose() { WithRoot(s => s.RemoveRange(new X509Certificate2Collection(_trusted))); }
+        public XmlHelperCertFixture() { lock (DataDir) { if (0 == _users++) WithRoot(s => s.AddRange(new X509Certificate2Collection(_trusted))); } }
+
+        public void Dispose() { lock (DataDir) { if (0 == --_users) WithRoot(s => s.RemoveRange(new X509Certificate2Collection(_trusted))); } }
 
         static void WithRoot(Action<X509Store> act)
         {
