@@ -273,8 +273,8 @@ namespace PrisaRix
                     string root = mountPoint.TrimEnd('\\', '/');
                     foreach (string file in Directory.GetFiles(target, "*", SearchOption.AllDirectories))
                     {
-                        string rel = Utils.UnifyFileFullName("\\" + file.Substring(root.Length));
-                        if (null == files || !files.Exists(f => string.Equals(Utils.UnifyFileFullName("\\" + f.FileInfo.TargetPath), rel, StringComparison.OrdinalIgnoreCase)))
+                        string rel = Utils.UnifyFileFullName(file.Substring(root.Length).TrimStart('\\', '/'));
+                        if (null == files || !files.Exists(f => string.Equals(Utils.UnifyFileFullName(f.FileInfo.TargetPath.TrimStart('\\', '/')), rel, StringComparison.OrdinalIgnoreCase)))
                         {
                             File.Delete(file);
                         }
