@@ -1,12 +1,12 @@
-using System.Net;
 using System;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 
 namespace CryptoUtilities
 {
     /// <summary>
-    /// Cryptographic helpers shared by the product's programs.
+    /// Hashing and transport-security helpers of the product.
     /// </summary>
     public static class CryptoUtils
     {
