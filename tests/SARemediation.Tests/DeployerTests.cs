@@ -36,23 +36,6 @@ namespace SARemediation.Tests
             return Utils.GenerateMD5FromFile(P(rel));
         }
 
-        static void WriteSigned(string path, string contentXml)
-        {
-            X509Certificate2 cert = XmlHelperCertFixture.Load("torritix-signer.pfx");
-            XmlDocument content = new XmlDocument();
-            content.LoadXml(contentXml);
-            SignedXml signed = new SignedXml(new XmlDocument()) { SigningKey = cert.PrivateKey };
-            signed.AddObject(new DataObject { Id = "WindowsManifest", Data = content.ChildNodes });
-            signed.AddReference(new Reference("#WindowsManifest") { DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256" });
-            signed.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
-            signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
-            signed.KeyInfo = new KeyInfo();
-            signed.KeyInfo.AddClause(new KeyInfoX509Data(cert));
-            signed.ComputeSignature();
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, signed.GetXml().OuterXml);
-        }
-
         static string FileNode(string attrs, string target, string md5)
         {
             return "<filenode " + attrs + "><target_path>" + target + "</target_path><md5>" + md5 + "</md5><url>u" + target.Replace('\\', '/') + "</url></filenode>";
@@ -72,8 +55,8 @@ namespace SARemediation.Tests
                 FileNode("partition='MainOS'", @"\m.txt", WriteFile(@"sos/m.txt", "M")) + "</sos>";
             string windows = "<windows><installer><program><DisplayName>Tool</DisplayName><DisplayVersion>1.0</DisplayVersion><Publisher>Torritix</Publisher></program>" +
                 FileNode("", "tool.exe", WriteFile(@"windows/tool.exe", "T")) + "<arguments>/s</arguments></installer></windows>";
-            WriteSigned(P("ManifestCopy", "manifest_sos_backend.xml"), sos);
-            WriteSigned(P("ManifestCopy", "manifest_windows_backend.xml"), windows);
+            XmlHelperCertFixture.WriteSigned(P("ManifestCopy", "manifest_sos_backend.xml"), sos);
+            XmlHelperCertFixture.WriteSigned(P("ManifestCopy", "manifest_windows_backend.xml"), windows);
 
             var copies = new List<SOSCopyItem> {
                 new SOSCopyItem("a.bin", "TorritixSupport", @"\a.bin", "", false),

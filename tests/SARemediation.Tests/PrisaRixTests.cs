@@ -56,21 +56,6 @@ namespace SARemediation.Tests
             }
         }
 
-        static void WriteSigned(string path, string contentXml)
-        {
-            X509Certificate2 cert = XmlHelperCertFixture.Load("torritix-signer.pfx");
-            XmlDocument content = new XmlDocument();
-            content.LoadXml(contentXml);
-            SignedXml signed = new SignedXml(new XmlDocument()) { SigningKey = cert.PrivateKey };
-            signed.AddObject(new DataObject { Id = "WindowsManifest", Data = content.ChildNodes });
-            signed.AddReference(new Reference("#WindowsManifest"));
-            signed.KeyInfo = new KeyInfo();
-            signed.KeyInfo.AddClause(new KeyInfoX509Data(cert));
-            signed.ComputeSignature();
-            Directory.CreateDirectory(Path.GetDirectoryName(Utils.UnifyFileFullName(path)));
-            File.WriteAllText(path, signed.GetXml().OuterXml);
-        }
-
         string BaseDir { get { return Utils.UnifyFileFullName(_dir + "\\SARemediation\\DownloadFiles\\"); } }
 
         static ResourceInfo Res(string path, string url = "http://127.0.0.1/x", string md5 = null)
@@ -129,8 +114,8 @@ namespace SARemediation.Tests
             plugin.Initialize(_dir);
             string sos = Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.SOS, BaseDir);
             string win = Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.Windows, BaseDir);
-            WriteSigned(sos, string.Format(SosManifest, Locales("<locale>all</locale>")));
-            WriteSigned(win, string.Format(WinManifest, Locales("<locale>*</locale>")));
+            XmlHelperCertFixture.WriteSigned(sos, string.Format(SosManifest, Locales("<locale>all</locale>")));
+            XmlHelperCertFixture.WriteSigned(win, string.Format(WinManifest, Locales("<locale>*</locale>")));
             DownloadInfo manifests = new DownloadInfo { listResources = new List<ResourceInfo> { Res(sos), Res(win) } };
 
             DownloadInfo files = plugin.DoUpdateCheck(manifests, new DownloadInfo { listResources = new List<ResourceInfo>() });
@@ -215,7 +200,7 @@ namespace SARemediation.Tests
         public void UpdateRequirement_OverrideFile_GroupChoiceExclusionBuildsAndSilentWindow()
         {
             string file = Path.Combine(_dir, MainOSContents.PropertyOverrides);
-            WriteSigned(file, "<overrides xmlns='" + Ns + "'>" +
+            XmlHelperCertFixture.WriteSigned(file, "<overrides xmlns='" + Ns + "'>" +
                 "<group><platforms><biosid>any</biosid></platforms><property key='requiredosversion.maxversion'>RS1</property></group>" +
                 "<group><platforms><biosid>any</biosid></platforms><property key='isexcluded' isexcluded=''>True</property>" +
                 "<property key='requireddupversion.minversion'>*</property><property key='requiredosversion.minversion'>1809</property></group>" +
@@ -241,14 +226,14 @@ namespace SARemediation.Tests
         {
             string file = Path.Combine(_dir, "m.xml");
             bool parseError;
-            WriteSigned(file, "<sos><RequiredOSVersion maxosversion='any' minosversion='21h2'/></sos>");
+            XmlHelperCertFixture.WriteSigned(file, "<sos><RequiredOSVersion maxosversion='any' minosversion='21h2'/></sos>");
             // OsversionRange upper-cases "any"; it still means no bound.
             Assert.True(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
             SetOsVersion("19043");
             Assert.False(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
             Assert.False(parseError);
 
-            WriteSigned(file, "<sos><RequiredOSVersion maxosversion='1903'/></sos>");
+            XmlHelperCertFixture.WriteSigned(file, "<sos><RequiredOSVersion maxosversion='1903'/></sos>");
             Assert.False(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
             File.WriteAllText(file, File.ReadAllText(file).Replace("1903", "2004"));
             Assert.False(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
@@ -260,17 +245,17 @@ namespace SARemediation.Tests
         {
             string file = Path.Combine(_dir, "m.xml");
             SupportedLangFilter filter = null;
-            WriteSigned(file, "<windows>" + Locales("<locale>xx-qq</locale>") + "</windows>");
+            XmlHelperCertFixture.WriteSigned(file, "<windows>" + Locales("<locale>xx-qq</locale>") + "</windows>");
             Assert.True(SupportedLocalesParser.ParseBackendLocaleList(file, ref filter));
             Assert.False(SupportedLocalesParser.IsSupportAllLocale);
             Assert.True(filter.Qualify("xx-qq"));
             Assert.False(filter.Qualify("yy-zz"));
 
-            WriteSigned(file, "<windows>" + Locales("<locale>ALL</locale>") + "</windows>");
+            XmlHelperCertFixture.WriteSigned(file, "<windows>" + Locales("<locale>ALL</locale>") + "</windows>");
             Assert.True(SupportedLocalesParser.ParseBackendLocaleList(file, ref filter));
             Assert.True(SupportedLocalesParser.IsSupportAllLocale);
 
-            WriteSigned(file, "<windows/>");
+            XmlHelperCertFixture.WriteSigned(file, "<windows/>");
             Assert.False(SupportedLocalesParser.ParseBackendLocaleList(file, ref filter));
         }
 
@@ -293,7 +278,7 @@ namespace SARemediation.Tests
             string file = Path.Combine(_dir, "sos.xml");
             string sep = Path.DirectorySeparatorChar.ToString();
             // Target paths are rooted with this platform's separator, as the scan writes them.
-            WriteSigned(file, string.Format(("<sos><filenode partition='TorritixSupport'><target_path>/apps/keep.bin</target_path><md5>{0}</md5><url>keep.bin</url></filenode>" +
+            XmlHelperCertFixture.WriteSigned(file, string.Format(("<sos><filenode partition='TorritixSupport'><target_path>/apps/keep.bin</target_path><md5>{0}</md5><url>keep.bin</url></filenode>" +
                 "<filenode partition='TorritixSupport'><target_path>/apps/new.bin</target_path><md5>ff</md5><url>new.bin</url></filenode>" +
                 "<filenode partition='ESP' ifos='1507'><target_path>/efi/x.efi</target_path><md5>ff</md5><url>x.efi</url></filenode>" +
                 "<deletenode partition='TorritixSupport' shouldmirror='true'><target_path>/</target_path></deletenode>" +

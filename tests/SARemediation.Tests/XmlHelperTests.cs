@@ -32,6 +32,24 @@ namespace SARemediation.Tests
 
         public void Dispose() { lock (DataDir) { if (0 == --_users) WithRoot(s => s.RemoveRange(new X509Certificate2Collection(_trusted))); } }
 
+        /// <summary>Writes content as the product's signed manifest (enveloping signature over Object "WindowsManifest").</summary>
+        public static void WriteSigned(string path, string contentXml, string pfx = "torritix-signer.pfx")
+        {
+            X509Certificate2 cert = Load(pfx);
+            XmlDocument content = new XmlDocument();
+            content.LoadXml(contentXml);
+            SignedXml signed = new SignedXml(new XmlDocument()) { SigningKey = cert.PrivateKey };
+            signed.AddObject(new DataObject { Id = "WindowsManifest", Data = content.ChildNodes });
+            signed.AddReference(new Reference("#WindowsManifest") { DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256" });
+            signed.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
+            signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
+            signed.KeyInfo = new KeyInfo();
+            signed.KeyInfo.AddClause(new KeyInfoX509Data(cert));
+            signed.ComputeSignature();
+            Directory.CreateDirectory(Path.GetDirectoryName(Utils.UnifyFileFullName(path)));
+            File.WriteAllText(path, signed.GetXml().OuterXml);
+        }
+
         static void WithRoot(Action<X509Store> act)
         {
             X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
@@ -54,24 +72,6 @@ namespace SARemediation.Tests
         }
 
         string P(params string[] parts) { return Path.Combine(new[] { _dir }.Concat(parts).ToArray()); }
-
-        /// <summary>Writes content as the product's signed manifest (enveloping signature over Object "WindowsManifest").</summary>
-        static void WriteSigned(string path, string contentXml, string pfx = "torritix-signer.pfx")
-        {
-            X509Certificate2 cert = XmlHelperCertFixture.Load(pfx);
-            XmlDocument content = new XmlDocument();
-            content.LoadXml(contentXml);
-            SignedXml signed = new SignedXml(new XmlDocument()) { SigningKey = cert.PrivateKey };
-            signed.AddObject(new DataObject { Id = "WindowsManifest", Data = content.ChildNodes });
-            signed.AddReference(new Reference("#WindowsManifest") { DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256" });
-            signed.SignedInfo.SignatureMethod = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
-            signed.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
-            signed.KeyInfo = new KeyInfo();
-            signed.KeyInfo.AddClause(new KeyInfoX509Data(cert));
-            signed.ComputeSignature();
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, signed.GetXml().OuterXml);
-        }
 
         const string SosManifest = @"<sos><app_version>1.2.3.4</app_version><date>20240131_0930</date><ReqiredDUPVer MinVersion='*'/>
   <filenode partition='TorritixSupport'><target_path>a.bin</target_path><md5>AA</md5><url>sos/a.bin</url></filenode>
@@ -168,8 +168,8 @@ namespace SARemediation.Tests
         [Fact]
         public void BackendManifestsCopy_BacksUpParsesAndHashesSignedManifests()
         {
-            WriteSigned(Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.SOS, _dir), SosManifest);
-            WriteSigned(Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.Windows, _dir), WinManifest);
+            XmlHelperCertFixture.WriteSigned(Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.SOS, _dir), SosManifest);
+            XmlHelperCertFixture.WriteSigned(Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.Windows, _dir), WinManifest);
             BackendManifestsCopy.VerBuildName = string.Empty;
 
             Assert.True(BackendManifestsCopy.Build(_dir));
@@ -198,9 +198,9 @@ namespace SARemediation.Tests
         public void SignedManifest_RejectsTamperedForeignAndUntrustedSigners()
         {
             string good = P("good.xml"), tampered = P("tampered.xml"), other = P("other.xml"), untrusted = P("untrusted.xml"), plain = P("plain.xml");
-            WriteSigned(good, SosManifest);
-            WriteSigned(other, SosManifest, "other-signer.pfx");
-            WriteSigned(untrusted, SosManifest, "torritix-untrusted.pfx");
+            XmlHelperCertFixture.WriteSigned(good, SosManifest);
+            XmlHelperCertFixture.WriteSigned(other, SosManifest, "other-signer.pfx");
+            XmlHelperCertFixture.WriteSigned(untrusted, SosManifest, "torritix-untrusted.pfx");
             File.WriteAllText(tampered, File.ReadAllText(good).Replace("a.bin", "b.bin"));
             File.WriteAllText(plain, SosManifest);
 
@@ -246,7 +246,7 @@ namespace SARemediation.Tests
         [Fact]
         public void ManifestVersionDateAndRequiredDUPVersion()
         {
-            WriteSigned(P("m.xml"), SosManifest);
+            XmlHelperCertFixture.WriteSigned(P("m.xml"), SosManifest);
             Assert.Equal(new Version(1, 2, 3, 4), Backend.ManifestConfig.GetBackendSOSVersion(P("m.xml")));
             Assert.Equal(new DateTime(2024, 1, 31, 9, 30, 0), Backend.ManifestConfig.GetBackendSOSReleaseDate(P("m.xml")));
             Assert.Null(Backend.ManifestConfig.GetBackendSOSReleaseDate(P("missing.xml")));
@@ -265,7 +265,7 @@ namespace SARemediation.Tests
         [Fact]
         public void PostInstallConfig_PicksPlatformSettings_CountsRuns_AndRunsOnlySignedTools()
         {
-            WriteSigned(P("custom_action.xml"), "<custom_action><platform name='any'><setting name='plugin.custom.installer.path'>any.exe</setting></platform>" +
+            XmlHelperCertFixture.WriteSigned(P("custom_action.xml"), "<custom_action><platform name='any'><setting name='plugin.custom.installer.path'>any.exe</setting></platform>" +
                 "<platform name='0A1B'><setting name='plugin.custom.installer.path'>tools/post.exe</setting><setting name='plugin.custom.installer.signature'>ABC</setting>" +
                 "<setting name='plugin.custom.installer.expireafter'>2999-01-01T00:00:00+08:00</setting><setting name='plugin.custom.installer.maxruns'>2</setting></platform></custom_action>");
             Backend.ManifestConfig.PlatformID = "0A1B";
