@@ -8,7 +8,8 @@ namespace Deployer
     /// <summary>
     /// Progress of a deployment: the program being installed, the remaining time and at the end
     /// the result. Deploy calls it from its worker thread, so every public method hands its work
-    /// to this window's dispatcher. In silent mode the window is never shown.
+    /// to this window's dispatcher. In silent mode the window is never shown, and it closes itself at
+    /// the end so the application can exit.
     /// </summary>
     public partial class UpdatingWindow : Window
     {
@@ -69,11 +70,16 @@ namespace Deployer
         }
 
         /// <summary>
-        /// Shows the result and the OK button that closes the window.
+        /// Shows the result and the OK button that closes the window; in silent mode closes it.
         /// </summary>
         public void InstallationEnd(bool success)
         {
             LogWrapper.Logger.Info("UpdatingWindow.InstallationEnd success:" + success);
+            if (_isSilentMode)
+            {
+                Dispatcher.BeginInvoke(new Action(Close));
+                return;
+            }
             RunOnUI(() =>
             {
                 _countDownTimer.Stop();

@@ -34,8 +34,8 @@ namespace utilities
         private const string CurrentVersionKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
 
         /// <summary>
-        /// The running Windows version "major.minor.build.UBR" from the registry (e.g.
-        /// "10.0.19045.3693"), or null when it cannot be read.
+        /// The running Windows version "major.minor.build" from the registry (e.g. "10.0.19045"),
+        /// the form SystemBuildInfo gives build names, or null when it cannot be read.
         /// </summary>
         public static string GetOsVer()
         {
@@ -46,8 +46,8 @@ namespace utilities
                 {
                     if (key != null && key.GetValue("CurrentMajorVersionNumber") != null && key.GetValue("CurrentBuildNumber") != null)
                     {
-                        return string.Format("{0}.{1}.{2}.{3}", key.GetValue("CurrentMajorVersionNumber"), key.GetValue("CurrentMinorVersionNumber", 0),
-                            key.GetValue("CurrentBuildNumber"), key.GetValue("UBR", 0));
+                        return string.Format("{0}.{1}.{2}", key.GetValue("CurrentMajorVersionNumber"), key.GetValue("CurrentMinorVersionNumber", 0),
+                            key.GetValue("CurrentBuildNumber"));
                     }
                 }
             }

@@ -344,11 +344,11 @@ namespace PrisaRix
         }
 
         /// <summary>
-        /// The main OS's system drive root, e.g. "C:\".
+        /// The folder the main OS files' target paths are relative to, where the plug-in looks for them.
         /// </summary>
         static string GetMainOSRoot()
         {
-            return Path.GetPathRoot(Environment.SystemDirectory);
+            return MainOSPartition.GetLocalFullPath(string.Empty);
         }
 
         /// <summary>

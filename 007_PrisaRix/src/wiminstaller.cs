@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 using LogWrapper;
 using Microsoft.Dism;
@@ -88,6 +89,20 @@ namespace PrisaRix
                 code = InstallResultCode.FAIL_UNKNOWN;
                 failReason = e.Message;
                 Logger.Error("StartWimUpdate failed: " + e);
+            }
+            if (InstallResultCode.SUCCESS == code)
+            {
+                // The committed image no longer matches its local manifest, so it is scanned
+                // again; the drivers injected into sos.wim are recorded so the next check skips them.
+                if (isWinRE)
+                {
+                    WimScanner.ScanWreWim();
+                }
+                else
+                {
+                    WimScanner.ScanSosWim();
+                    SOSDrvManifest.UpdateManifest((entries ?? new sosinstaller.InstallEntry[0]).Where(e => e.DriverInject).Select(e => new DriverFileInfo(e.TargetPath, e.MD5)).ToList());
+                }
             }
             return sosinstaller.WriteInstallResult(type, resultXmlPath, code, failReason);
         }

@@ -159,6 +159,20 @@ namespace SARemediation.Tests
         }
 
         [Fact]
+        public void Engine_MainOSFiles_InstalledAndDeletedWhereThePluginLooks()
+        {
+            string target = @"\DeployerTests_" + Guid.NewGuid().ToString("N") + ".txt";
+            var entry = new sosinstaller.InstallEntry(Backend.Windows, P("m.txt"), target, WriteFile("m.txt", "M"), false);
+            string local = MainOSPartition.GetLocalFullPath(target.Substring(1));
+
+            Assert.True(sosinstaller.start(new[] { entry }, P("tmp", "install_result.xml"), false, false));
+            Assert.Equal(entry.MD5, Utils.GenerateMD5FromFile(local));
+
+            Assert.True(sosinstaller.uninstall(new List<DeleteNodeInfo> { new DeleteNodeInfo(PartitionType.Windows, false, target, null) }, null, out bool refreshSupport));
+            Assert.False(File.Exists(local));
+        }
+
+        [Fact]
         public void UninstallSimpleNode_MirrorKeepsListedFiles_PlainNodeDeletesAll()
         {
             WriteFile(@"mp/apps/keep.txt", "k");

@@ -229,6 +229,9 @@ namespace SARemediation.Tests
             XmlHelperCertFixture.WriteSigned(file, "<sos><RequiredOSVersion maxosversion='any' minosversion='21h2'/></sos>");
             // OsversionRange upper-cases "any"; it still means no bound.
             Assert.True(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
+            // The machine's own release (with an update revision) is within a range that ends there.
+            XmlHelperCertFixture.WriteSigned(file, "<sos><RequiredOSVersion maxosversion='22h2' minosversion='21h2'/></sos>");
+            Assert.True(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
             SetOsVersion("19043");
             Assert.False(ResolveOSVersion.VerifyBackendOSRange(null, file, out parseError));
             Assert.False(parseError);
