@@ -52,8 +52,8 @@ namespace PrisaRix
         }
 
         /// <summary>
-        /// Mounts the partition, mounts its image read-only, writes the image's files into the
-        /// local manifest, and unmounts both.
+        /// Mounts the partition, mounts its image (read-write, as DismUtils mounts), writes the
+        /// image's files into the local manifest, and unmounts both, discarding the image's changes.
         /// </summary>
         static bool ScanWim(PartitionHelper.CompID partition, string wimRelPath, string manifestFile)
         {
