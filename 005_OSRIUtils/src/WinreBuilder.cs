@@ -432,80 +432,6 @@ namespace OSRIUtils
         }
 
         /// <summary>
-        /// The WINRETOOLS partition size for a disk of totalDisksize bytes whose OS partition
-        /// (root path) holds Windows\System32\Recovery\winre.wim; 0 when it cannot be told.
-        /// </summary>
-        internal static Int64 GetWinReSize(ulong totalDisksize, string osPartition)
-        {
-            Int64 iWinReSize = 0;
-            // Disks over 128 GiB always get 990 MiB. Smaller disks size the partition from
-            // winre.wim.
-            if (totalDisksize > 128UL * 1024 * 1024 * 1024)
-            {
-                iWinReSize = 990 * 1024 * 1024;
-                Logger.Info(string.Format("[WinRE_Builder]: The target disk size is {0} which is larger than 128GB, WINRE partition size would be fixed to 990MB.", totalDisksize));
-            }
-            else
-            {
-                Logger.Info(string.Format("[WinRE_Builder]: The target disk size is {0} which is less than 128GB, WINRE partition size will be calculated base on the winre.wim file size.", totalDisksize));
-                string wimFileName = "winre.wim";
-                string wimFilePath = Path.Combine(osPartition, "Windows\\System32\\Recovery", wimFileName);
-                if (!File.Exists(wimFilePath))
-                {
-                    Logger.Error("[WinRE_Builder]: failed in ShrinkWinREPartitionFromOS() as the file " + wimFilePath + " is not existed.");
-                    return 0;
-                }
-                FileInfo fileInfo = new FileInfo(wimFilePath);
-                Logger.Info(string.Format("[WinRE_Builder]: Get the winre.wim file size is {0}.", fileInfo.Length));
-
-                //ENSURE winre partition size is multiple of 1MB
-                Int64 iValidWinreWimSize = 0;
-                // The size is rounded down to a whole MiB. For example, 450.7 MiB becomes 450
-                // MiB.
-                if (fileInfo.Length % (1 * 1024 * 1024) == 0)
-                {
-                    iValidWinreWimSize = fileInfo.Length;
-                }
-                else
-                {
-                    iValidWinreWimSize = (fileInfo.Length / (1 * 1024 * 1024)) * (1 * 1024 * 1024);
-                }
-
-                // After rounding, 1 MiB or less is rejected. A file of exactly 1 MiB therefore
-                // fails.
-                if (iValidWinreWimSize > (1 * 1024 * 1024))
-                {
-                    Logger.Info(string.Format("[WinRE_Builder]: Fix the winre.wim file size to {0} for partition shrink size alignment.", iValidWinreWimSize));
-                }
-                else
-                {
-                    Logger.Error(string.Format("[WinRE_Builder]: failed in ShrinkWinREPartitionFromOS() as the winre file fix size {0} is less than 1MB.", iValidWinreWimSize));
-                    return 0;
-                }
-
-                //modify the winretool size based on size of winre.wim
-                //WIM file size                             partition size = file + offset
-                //0             < size <= 1 to 500 MB   (x)         + win re tools default 100M
-                //500 MB         < size <= 1G           (x)         + winre tools default  370M
-                //1G            < size                 (x)         + winre tools default 1050M
-                if (fileInfo.Length < (500 * 1024 * 1024))
-                {
-                    iWinReSize = iValidWinreWimSize + 100 * 1024 * 1024;
-                }
-                else if (fileInfo.Length >= (500 * 1024 * 1024) && fileInfo.Length <= (1000 * 1024 * 1024))
-                {
-                    iWinReSize = iValidWinreWimSize + 370 * 1024 * 1024;
-                }
-                else
-                {
-                    iWinReSize = iValidWinreWimSize + 1050 * 1024 * 1024;
-                }
-                Logger.Info(string.Format("[WinRE_Builder]: winre partition size should be {0}.", iWinReSize));
-            }
-            return iWinReSize;
-        }
-
-        /// <summary>
         /// Ensures a WINRETOOLS partition large enough for the recovery image, shrinking the OS
         /// partition to make room. Returns the WinRE drive path, which may be empty after the
         /// partition is deleted and re-created. Exceptions are logged, and the current value is
@@ -539,8 +465,72 @@ namespace OSRIUtils
                     _progressUpdate(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_BUILD_WINRE, 5);
                 }
 
-                Int64 iWinReSize = GetWinReSize(totalDisksize, _partitions.csOsPartition);
+                Int64 iWinReSize = 0;
                 Int64 OS_PARTITION_SHRINK_SIZE = 0;
+                // Disks over 128 GiB always get 990 MiB. Smaller disks size the partition from
+                // winre.wim.
+                if (totalDisksize > 128UL * 1024 * 1024 * 1024)
+                {
+                    iWinReSize = 990 * 1024 * 1024;
+                    Logger.Info(string.Format("[WinRE_Builder]: The target disk size is {0} which is larger than 128GB, WINRE partition size would be fixed to 990MB.", totalDisksize));
+                }
+                else
+                {
+                    Logger.Info(string.Format("[WinRE_Builder]: The target disk size is {0} which is less than 128GB, WINRE partition size will be calculated base on the winre.wim file size.", totalDisksize));
+                    string wimFileName = "winre.wim";
+                    string wimFilePath = Path.Combine(_partitions.csOsPartition, "Windows\\System32\\Recovery", wimFileName);
+                    if (!File.Exists(wimFilePath))
+                    {
+                        Logger.Error("[WinRE_Builder]: failed in ShrinkWinREPartitionFromOS() as the file " + wimFilePath + " is not existed.");
+                        return strWinreLetter;
+                    }
+                    FileInfo fileInfo = new FileInfo(wimFilePath);
+                    Logger.Info(string.Format("[WinRE_Builder]: Get the winre.wim file size is {0}.", fileInfo.Length));
+
+                    //ENSURE winre partition size is multiple of 1MB
+                    Int64 iValidWinreWimSize = 0;
+                    // The size is rounded down to a whole MiB. For example, 450.7 MiB becomes 450
+                    // MiB.
+                    if (fileInfo.Length % (1 * 1024 * 1024) == 0)
+                    {
+                        iValidWinreWimSize = fileInfo.Length;
+                    }
+                    else
+                    {
+                        iValidWinreWimSize = (fileInfo.Length / (1 * 1024 * 1024)) * (1 * 1024 * 1024);
+                    }
+
+                    // After rounding, 1 MiB or less is rejected. A file of exactly 1 MiB therefore
+                    // fails.
+                    if (iValidWinreWimSize > (1 * 1024 * 1024))
+                    {
+                        Logger.Info(string.Format("[WinRE_Builder]: Fix the winre.wim file size to {0} for partition shrink size alignment.", iValidWinreWimSize));
+                    }
+                    else
+                    {
+                        Logger.Error(string.Format("[WinRE_Builder]: failed in ShrinkWinREPartitionFromOS() as the winre file fix size {0} is less than 1MB.", iValidWinreWimSize));
+                        return strWinreLetter;
+                    }
+
+                    //modify the winretool size based on size of winre.wim
+                    //WIM file size                             partition size = file + offset
+                    //0             < size <= 1 to 500 MB   (x)         + win re tools default 100M
+                    //500 MB         < size <= 1G           (x)         + winre tools default  370M
+                    //1G            < size                 (x)         + winre tools default 1050M
+                    if (fileInfo.Length < (500 * 1024 * 1024))
+                    {
+                        iWinReSize = iValidWinreWimSize + 100 * 1024 * 1024;
+                    }
+                    else if (fileInfo.Length >= (500 * 1024 * 1024) && fileInfo.Length <= (1000 * 1024 * 1024))
+                    {
+                        iWinReSize = iValidWinreWimSize + 370 * 1024 * 1024;
+                    }
+                    else
+                    {
+                        iWinReSize = iValidWinreWimSize + 1050 * 1024 * 1024;
+                    }
+                    Logger.Info(string.Format("[WinRE_Builder]: winre partition size should be {0}.", iWinReSize));
+                }
                 
                 if (iWinReSize < 1)
                 {

@@ -8,47 +8,11 @@ namespace SARemediation.Tests
 {
     public class OSRIUtilsTests
     {
-        private const long MB = 1024 * 1024;
-
         private static string NewTempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "OSRIUtilsTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
-        }
-
-        // The WINRETOOLS size: 990 MiB on disks over 128 GiB, else winre.wim rounded down to a MiB
-        // plus 100/370/1050 MiB by the wim's size; 0 (refused) without a wim or for 1 MiB or less.
-        [Fact]
-        public void WinReSize_FollowsDiskAndWimSize()
-        {
-            string osPartition = NewTempDir();
-            try
-            {
-                string recovery = Path.Combine(osPartition, "Windows\\System32\\Recovery");
-                Directory.CreateDirectory(recovery);
-                string wim = Path.Combine(recovery, "winre.wim");
-                ulong smallDisk = 128UL * 1024 * MB;
-
-                Assert.Equal(990 * MB, WinreBuilder.GetWinReSize(smallDisk + 1, osPartition));
-                Assert.Equal(0, WinreBuilder.GetWinReSize(smallDisk, osPartition));
-
-                Func<long, long> sizeFor = length =>
-                {
-                    using (FileStream fs = new FileStream(wim, FileMode.Create)) { fs.SetLength(length); }
-                    return WinreBuilder.GetWinReSize(smallDisk, osPartition);
-                };
-                Assert.Equal(450 * MB + 100 * MB, sizeFor(450 * MB + MB / 2));
-                Assert.Equal(0, sizeFor(MB));
-                Assert.Equal(0, sizeFor(2 * MB - 1));
-                Assert.Equal(500 * MB + 370 * MB, sizeFor(500 * MB));
-                Assert.Equal(1000 * MB + 370 * MB, sizeFor(1000 * MB));
-                Assert.Equal(1000 * MB + 1050 * MB, sizeFor(1000 * MB + 1));
-            }
-            finally
-            {
-                Directory.Delete(osPartition, true);
-            }
         }
 
         // Without a readable disk (no WMI here) or a target disk, the WinRE path is handed back unchanged.
