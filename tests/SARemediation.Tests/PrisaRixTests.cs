@@ -131,14 +131,12 @@ namespace SARemediation.Tests
             Assert.Equal("PrisaRixTests Agent", deploy.WindowsInstallers.Single().Program.DisplayName);
             Assert.True(deploy.Copies.Single().IsMainOSUpdate());
 
-            // The update runs Deployer.exe from the install folder; it isn't here, so the result
-            // says the process could not be created, which the adapter reports as failed.
+            // The update runs Deployer.exe from the install folder, utilities.dll's; the runner
+            // shadow-copies each assembly to a folder of its own (xunit.runner.json), so it isn't
+            // there and the result says the process could not be created, reported as failed.
             files.listResources.ForEach(r => { Utils.CreateFileDirectory(r.absolutePath); File.WriteAllText(r.absolutePath, "x"); });
             UpdateResult result = plugin.InitiateUpdate(files, null);
-            if (!File.Exists(Path.Combine(Utils.GetInstallPath(), "Deployer.exe")))
-            {
-                Assert.Equal("FAIL_CREATE_PROCESS", result.installResults.Single().status);
-            }
+            Assert.Equal("FAIL_CREATE_PROCESS", result.installResults.Single().status);
             object adapter = Activator.CreateInstance(typeof(DUPlugin).Assembly.GetType("PrisaRix.DUPluginAdapter"), true);
             Assert.Equal(UpdateState.Failed, (UpdateState)Call(adapter, "ConvertInstallResult", result.installResults.Single().status));
         }
