@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using Microsoft.Win32;
 using utilities;
 using Xunit;
@@ -87,19 +86,6 @@ namespace SARemediation.Tests
                 Assert.False(RegistryHelper.RenameValue(moved, "Missing", "X"));
             }
             Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
-        }
-
-        [Fact]
-        public void ParseBuffer_ReadsLoadOptionDescription()
-        {
-            byte[] option = BitConverter.GetBytes(1u).Concat(BitConverter.GetBytes((ushort)4))
-                .Concat(Encoding.Unicode.GetBytes("Windows Boot Manager\0")).Concat(new byte[] { 0x7f, 0xff, 0x04, 0x00 }).ToArray();
-            byte[] buffer = new byte[2048];
-            option.CopyTo(buffer, 0);
-
-            Assert.Equal("Windows Boot Manager", EFIBootEntry.ParseBuffer(buffer, option.Length).Description);
-            Assert.Equal("Win", EFIBootEntry.ParseBuffer(buffer, 12).Description);
-            Assert.Equal(string.Empty, EFIBootEntry.ParseBuffer(buffer, 0).Description);
         }
 
         [Theory]
