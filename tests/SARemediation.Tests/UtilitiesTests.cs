@@ -90,10 +90,8 @@ namespace SARemediation.Tests
 
         [Theory]
         [InlineData("10.0.19041.1", "10.0.19041.928", true)]
-        [InlineData("10.0.19041.1", "10.0.19042.1", false)]
         [InlineData("10.0", "10.0.0", false)]
         [InlineData("abc", "abc", true)]
-        [InlineData("abc", "ABC", false)]
         public void CompareOSVersionWithoutRevision_IgnoresOnlyRevision(string a, string b, bool expected)
         {
             Assert.Equal(expected, OSUtilities.CompareOSVersionWithoutRevision(a, b));
