@@ -8,11 +8,6 @@ using Xunit;
 
 namespace SARemediation.Tests
 {
-    // Copies the product's shared log folder, which other test classes write to: run alone.
-    [CollectionDefinition("LogCollection", DisableParallelization = true)]
-    public class LogCollectionDefinition { }
-
-    [Collection("LogCollection")]
     public class LogCollectionTests
     {
         // Where the product writes its main-OS logs (ProgramData; /usr/share under Mono).

@@ -10,11 +10,6 @@ using Xunit;
 
 namespace SARemediation.Tests
 {
-    [CollectionDefinition("MainMailBox", DisableParallelization = true)]
-    public class MainMailBoxCollection { }
-
-    // MainMailBox is a process-wide singleton: these tests run alone.
-    [Collection("MainMailBox")]
     public class MailboxTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "MailboxTests_" + Guid.NewGuid().ToString("N"));

@@ -16,8 +16,9 @@ using utilities;
 using xmlhelper;
 using Xunit;
 
-// The plug-in's settings (UpdaterUtils' key), the OS version key and the trusted test signer are
-// shared with other test classes, so the tests of this assembly run one at a time.
+// The plug-in's settings (UpdaterUtils' key), the OS version key, the trusted test signer, the
+// MainMailBox singleton and the product's log folder are shared between test classes, so the
+// tests of this assembly run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SARemediation.Tests

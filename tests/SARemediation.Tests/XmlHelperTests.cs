@@ -25,12 +25,9 @@ namespace SARemediation.Tests
             return new X509Certificate2(Path.Combine(DataDir, pfx), "test", X509KeyStorageFlags.Exportable);
         }
 
-        // Test classes running in parallel each hold a fixture: the certificates stay trusted until the last one ends.
-        static int _users;
+        public XmlHelperCertFixture() { WithRoot(s => s.AddRange(new X509Certificate2Collection(_trusted))); }
 
-        public XmlHelperCertFixture() { lock (DataDir) { if (0 == _users++) WithRoot(s => s.AddRange(new X509Certificate2Collection(_trusted))); } }
-
-        public void Dispose() { lock (DataDir) { if (0 == --_users) WithRoot(s => s.RemoveRange(new X509Certificate2Collection(_trusted))); } }
+        public void Dispose() { WithRoot(s => s.RemoveRange(new X509Certificate2Collection(_trusted))); }
 
         /// <summary>Writes content as the product's signed manifest (enveloping signature over Object "WindowsManifest").</summary>
         public static void WriteSigned(string path, string contentXml, string pfx = "torritix-signer.pfx")
