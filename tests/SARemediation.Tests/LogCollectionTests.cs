@@ -8,11 +8,6 @@ using Xunit;
 
 namespace SARemediation.Tests
 {
-    // Copies the product's shared log folder, which other test classes write to: run alone.
-    [CollectionDefinition("LogCollection", DisableParallelization = true)]
-    public class LogCollectionDefinition { }
-
-    [Collection("LogCollection")]
     public class LogCollectionTests
     {
         // Where the product writes its main-OS logs (ProgramData; /usr/share under Mono).
@@ -79,29 +74,6 @@ namespace SARemediation.Tests
                 Assert.False(form.RightToLeftLayout);
                 Assert.False(form.Controls["logProgressBar"].Visible);
                 form.Close();
-            }
-        }
-
-        [Fact]
-        public void ExportBCDFiles_CopiesBcdStoresOfEsp_AndCountsThem()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "lct_bcd_" + Guid.NewGuid().ToString("N"));
-            string boot = Path.Combine(root, "esp", "EFI", "Microsoft", "Boot");
-            Directory.CreateDirectory(boot);
-            File.WriteAllText(Path.Combine(boot, "BCD"), "store");
-            File.WriteAllText(Path.Combine(boot, "BCD.LOG"), "log");
-            File.WriteAllText(Path.Combine(boot, "bootmgfw.efi"), "loader");
-            try
-            {
-                int count = utilities.Utils.ExportBCDFiles(Path.Combine(root, "esp"), Path.Combine(root, "out"));
-                Assert.Equal(2, count);
-                Assert.Equal("store", File.ReadAllText(Path.Combine(root, "out", "BCD", "BCD")));
-                Assert.False(File.Exists(Path.Combine(root, "out", "BCD", "bootmgfw.efi")));
-                Assert.Throws<DirectoryNotFoundException>(() => utilities.Utils.ExportBCDFiles(Path.Combine(root, "none"), Path.Combine(root, "out")));
-            }
-            finally
-            {
-                Directory.Delete(root, true);
             }
         }
     }

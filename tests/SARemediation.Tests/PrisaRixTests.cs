@@ -16,8 +16,9 @@ using utilities;
 using xmlhelper;
 using Xunit;
 
-// The plug-in's settings (UpdaterUtils' key), the OS version key and the trusted test signer are
-// shared with other test classes, so the tests of this assembly run one at a time.
+// The plug-in's settings (UpdaterUtils' key), the OS version key, the trusted test signer, the
+// MainMailBox singleton and the product's log folder are shared between test classes, so the
+// tests of this assembly run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SARemediation.Tests
@@ -131,14 +132,12 @@ namespace SARemediation.Tests
             Assert.Equal("PrisaRixTests Agent", deploy.WindowsInstallers.Single().Program.DisplayName);
             Assert.True(deploy.Copies.Single().IsMainOSUpdate());
 
-            // The update runs Deployer.exe from the install folder; it isn't here, so the result
-            // says the process could not be created, which the adapter reports as failed.
+            // The update runs Deployer.exe from the install folder, utilities.dll's; the runner
+            // shadow-copies each assembly to a folder of its own (xunit.runner.json), so it isn't
+            // there and the result says the process could not be created, reported as failed.
             files.listResources.ForEach(r => { Utils.CreateFileDirectory(r.absolutePath); File.WriteAllText(r.absolutePath, "x"); });
             UpdateResult result = plugin.InitiateUpdate(files, null);
-            if (!File.Exists(Path.Combine(Utils.GetInstallPath(), "Deployer.exe")))
-            {
-                Assert.Equal("FAIL_CREATE_PROCESS", result.installResults.Single().status);
-            }
+            Assert.Equal("FAIL_CREATE_PROCESS", result.installResults.Single().status);
             object adapter = Activator.CreateInstance(typeof(DUPlugin).Assembly.GetType("PrisaRix.DUPluginAdapter"), true);
             Assert.Equal(UpdateState.Failed, (UpdateState)Call(adapter, "ConvertInstallResult", result.installResults.Single().status));
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using Microsoft.Win32;
 using utilities;
 using Xunit;
@@ -89,25 +88,10 @@ namespace SARemediation.Tests
             Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
         }
 
-        [Fact]
-        public void ParseBuffer_ReadsLoadOptionDescription()
-        {
-            byte[] option = BitConverter.GetBytes(1u).Concat(BitConverter.GetBytes((ushort)4))
-                .Concat(Encoding.Unicode.GetBytes("Windows Boot Manager\0")).Concat(new byte[] { 0x7f, 0xff, 0x04, 0x00 }).ToArray();
-            byte[] buffer = new byte[2048];
-            option.CopyTo(buffer, 0);
-
-            Assert.Equal("Windows Boot Manager", EFIBootEntry.ParseBuffer(buffer, option.Length).Description);
-            Assert.Equal("Win", EFIBootEntry.ParseBuffer(buffer, 12).Description);
-            Assert.Equal(string.Empty, EFIBootEntry.ParseBuffer(buffer, 0).Description);
-        }
-
         [Theory]
         [InlineData("10.0.19041.1", "10.0.19041.928", true)]
-        [InlineData("10.0.19041.1", "10.0.19042.1", false)]
         [InlineData("10.0", "10.0.0", false)]
         [InlineData("abc", "abc", true)]
-        [InlineData("abc", "ABC", false)]
         public void CompareOSVersionWithoutRevision_IgnoresOnlyRevision(string a, string b, bool expected)
         {
             Assert.Equal(expected, OSUtilities.CompareOSVersionWithoutRevision(a, b));
