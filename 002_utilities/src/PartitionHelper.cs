@@ -167,13 +167,13 @@ namespace utilities
         private const string ESP_GUID = "{c12a7328-f81f-11d2-ba4b-00a0c93ec93b}";
 
         /// <summary>
-        /// Mounts the TorritixSupport partition (of file system label label, any when null) that
+        /// Mounts the TorritixSupport partition (of file system label label, DELLSUPPORT when null) that
         /// holds every path of checkPaths on mountPoint, creating the folder when createMountPoint
         /// is set. Throws when the partition is not found exactly once or the mount fails.
         /// </summary>
         public static void mount_dellsupport(string mountPoint, string label = null, bool createMountPoint = true, IEnumerable<string> checkPaths = null)
         {
-            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths?.ToArray(), label), mountPoint, createMountPoint);
+            mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, checkPaths?.ToArray(), label ?? "DELLSUPPORT"), mountPoint, createMountPoint);
         }
 
         public static void umount_dellsupport(string mountPoint)
