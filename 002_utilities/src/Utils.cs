@@ -260,21 +260,16 @@ namespace utilities
         }
 
         /// <summary>
-        /// Copies the boot configuration stores (BCD, BCD.LOG*) of the mounted ESP into destDir\BCD
-        /// and returns the number of files copied.
+        /// Exports the system boot configuration store (the mounted ESP's BCD, which Windows keeps
+        /// open, so it is not copied) with "bcdedit /export" into destDir\BCD and returns the number
+        /// of files written there (the store and its logs).
         /// </summary>
         public static int ExportBCDFiles(string espMountPoint, string destDir)
         {
-            string bootDir = Path.Combine(espMountPoint, @"EFI\Microsoft\Boot");
             string bcdDestDir = Path.Combine(destDir, "BCD");
-            int count = 0;
             Directory.CreateDirectory(bcdDestDir);
-            foreach (string file in Directory.GetFiles(bootDir, "BCD*"))
-            {
-                File.Copy(file, Path.Combine(bcdDestDir, Path.GetFileName(file)), true);
-                count++;
-            }
-            return count;
+            LogWrapper.Logger.Info(RunSystemTool("bcdedit.exe", "/export \"" + Path.Combine(bcdDestDir, "BCD") + "\""));
+            return Directory.GetFiles(bcdDestDir, "BCD*").Length;
         }
 
         /// <summary>

@@ -81,28 +81,5 @@ namespace SARemediation.Tests
                 form.Close();
             }
         }
-
-        [Fact]
-        public void ExportBCDFiles_CopiesBcdStoresOfEsp_AndCountsThem()
-        {
-            string root = Path.Combine(Path.GetTempPath(), "lct_bcd_" + Guid.NewGuid().ToString("N"));
-            string boot = Path.Combine(root, "esp", "EFI", "Microsoft", "Boot");
-            Directory.CreateDirectory(boot);
-            File.WriteAllText(Path.Combine(boot, "BCD"), "store");
-            File.WriteAllText(Path.Combine(boot, "BCD.LOG"), "log");
-            File.WriteAllText(Path.Combine(boot, "bootmgfw.efi"), "loader");
-            try
-            {
-                int count = utilities.Utils.ExportBCDFiles(Path.Combine(root, "esp"), Path.Combine(root, "out"));
-                Assert.Equal(2, count);
-                Assert.Equal("store", File.ReadAllText(Path.Combine(root, "out", "BCD", "BCD")));
-                Assert.False(File.Exists(Path.Combine(root, "out", "BCD", "bootmgfw.efi")));
-                Assert.Throws<DirectoryNotFoundException>(() => utilities.Utils.ExportBCDFiles(Path.Combine(root, "none"), Path.Combine(root, "out")));
-            }
-            finally
-            {
-                Directory.Delete(root, true);
-            }
-        }
     }
 }
