@@ -46,7 +46,7 @@ namespace utilities
             if (!Convert.ToBoolean(result["ReturnValue"]))
             {
                 LogWrapper.Logger.Error(string.Format("EnumerateObjects {0:X} failed in store \"{1}\"", (uint)type, _storePath));
-                return null;
+                return new BCDObject[0];
             }
             ManagementBaseObject[] objects = (ManagementBaseObject[])result["Objects"] ?? new ManagementBaseObject[0];
             return objects.Select(o => new BCDObject(_scope, (string)o["Id"], _storePath)).ToArray();
