@@ -7,7 +7,7 @@ namespace TorritixExcaliburShare
 {
     /// <summary>
     /// The SOS system settings (apps\bin\sys_settings_sos.xml below the running system's root):
-    /// &lt;setting name="..." value="..."/&gt; elements, read once.
+    /// &lt;setting name="..."&gt;value&lt;/setting&gt; elements, read once.
     /// </summary>
     public class CloudSystemSetting
     {
@@ -43,7 +43,7 @@ namespace TorritixExcaliburShare
                 doc.Load(file);
                 foreach (XmlElement setting in doc.GetElementsByTagName("setting"))
                 {
-                    values[setting.GetAttribute("name")] = setting.GetAttribute("value");
+                    values[setting.GetAttribute("name")] = setting.InnerText.Trim();
                 }
             }
             catch (Exception)
