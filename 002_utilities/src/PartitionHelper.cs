@@ -32,34 +32,21 @@ namespace utilities
         {
             try
             {
-                IList<string> volumes = null;
                 switch (id)
                 {
                     case CompID.SOS:
-                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "DELLSUPPORT");
+                        mount_dellsupport(mountPoint);
                         break;
                     case CompID.ESP:
-                        volumes = SymlnkBroker.FindPartitions(ESP_GUID, null, null);
+                        mount_esp(mountPoint);
                         break;
                     case CompID.WINRE:
-                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, WINRE_LABEL);
+                        mount_wre(mountPoint);
                         break;
                     case CompID.Image:
-                        volumes = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "Image");
+                        mount(SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, null, "Image"), mountPoint, true);
                         break;
                 }
-                if (volumes == null || volumes.Count != 1)
-                {
-                    LogWrapper.Logger.Error("TryMountPartition " + id + ": partitions found: " + (volumes == null ? 0 : volumes.Count));
-                    return false;
-                }
-                Directory.CreateDirectory(mountPoint);
-                if (!WinAPI.SetVolumeMountPoint(MountPointPath(mountPoint), volumes[0]))
-                {
-                    LogWrapper.Logger.Error("SetVolumeMountPoint " + mountPoint + " failed: " + WinAPI.GetLastError());
-                    return false;
-                }
-                LogWrapper.Logger.Info("Mounted " + id + " (" + volumes[0] + ") on " + mountPoint);
                 return true;
             }
             catch (Exception ex)
@@ -74,21 +61,7 @@ namespace utilities
         /// </summary>
         public static bool TryUnmountPartition(CompID id, string mountPoint)
         {
-            try
-            {
-                if (!WinAPI.DeleteVolumeMountPoint(MountPointPath(mountPoint)))
-                {
-                    LogWrapper.Logger.Warn("DeleteVolumeMountPoint " + mountPoint + " (" + id + ") failed: " + WinAPI.GetLastError());
-                    return false;
-                }
-                Directory.Delete(mountPoint);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                LogWrapper.Logger.Warn("TryUnmountPartition " + id + " on " + mountPoint + " failed: " + ex.Message);
-                return false;
-            }
+            return umount(mountPoint);
         }
 
         /// <summary>
@@ -215,7 +188,7 @@ namespace utilities
         /// A failed unmount is logged, not thrown: callers unmount in finally blocks, also after an
         /// early return that mounted nothing (LogExportForm.CollectTelemetryFile).
         /// </summary>
-        private static void umount(string mountPoint)
+        private static bool umount(string mountPoint)
         {
             try
             {
@@ -224,10 +197,12 @@ namespace utilities
                     throw new Win32Exception(WinAPI.GetLastError());
                 }
                 Directory.Delete(mountPoint);
+                return true;
             }
             catch (Exception ex)
             {
                 LogWrapper.Logger.Warn("Unmount " + mountPoint + " failed: " + ex.Message);
+                return false;
             }
         }
     }
