@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Win32;
 
 namespace utilities
@@ -28,38 +30,12 @@ namespace utilities
         public bool IsUpdateNeeded()
         {
             Version installed = null;
-            foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+            foreach (KeyValuePair<string, string> program in FindInstalled(DisplayName, Publisher, RegistryView.Registry64, RegistryView.Registry32))
             {
-                try
+                Version version;
+                if (Version.TryParse(program.Value, out version) && (installed == null || version > installed))
                 {
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKey))
-                    {
-                        if (uninstall == null)
-                        {
-                            continue;
-                        }
-                        foreach (string name in uninstall.GetSubKeyNames())
-                        {
-                            using (RegistryKey program = uninstall.OpenSubKey(name))
-                            {
-                                if (program == null || !string.Equals(program.GetValue("DisplayName") as string, DisplayName, StringComparison.OrdinalIgnoreCase)
-                                    || (!string.IsNullOrEmpty(Publisher) && !string.Equals(program.GetValue("Publisher") as string, Publisher, StringComparison.OrdinalIgnoreCase)))
-                                {
-                                    continue;
-                                }
-                                Version version;
-                                if (Version.TryParse(program.GetValue("DisplayVersion") as string, out version) && (installed == null || version > installed))
-                                {
-                                    installed = version;
-                                }
-                            }
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    LogWrapper.Logger.Error("ProgramInfo.IsUpdateNeeded registry read failed: " + e.Message);
+                    installed = version;
                 }
             }
             Version wanted;
@@ -78,30 +54,44 @@ namespace utilities
         /// </summary>
         public static bool IsAppInstalled(string displayName, out string version, RegistryView view)
         {
-            version = null;
-            try
+            KeyValuePair<string, string> program = FindInstalled(displayName, null, view).FirstOrDefault();
+            version = program.Value;
+            return program.Key != null;
+        }
+
+        /// <summary>
+        /// The Uninstall entries of views with this DisplayName (and Publisher, when given): each
+        /// entry's key name (an MSI's product code) and DisplayVersion. Read failures are logged.
+        /// </summary>
+        internal static List<KeyValuePair<string, string>> FindInstalled(string displayName, string publisher, params RegistryView[] views)
+        {
+            List<KeyValuePair<string, string>> found = new List<KeyValuePair<string, string>>();
+            foreach (RegistryView view in views)
             {
-                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKey))
+                try
                 {
-                    foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
+                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+                    using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKey))
                     {
-                        using (RegistryKey program = uninstall.OpenSubKey(name))
+                        foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
                         {
-                            if (program != null && string.Equals(program.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase))
+                            using (RegistryKey program = uninstall.OpenSubKey(name))
                             {
-                                version = program.GetValue("DisplayVersion") as string;
-                                return true;
+                                if (string.Equals(program?.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase)
+                                    && (string.IsNullOrEmpty(publisher) || string.Equals(program.GetValue("Publisher") as string, publisher, StringComparison.OrdinalIgnoreCase)))
+                                {
+                                    found.Add(new KeyValuePair<string, string>(name, program.GetValue("DisplayVersion") as string));
+                                }
                             }
                         }
                     }
                 }
+                catch (Exception e)
+                {
+                    LogWrapper.Logger.Error("Reading the Uninstall entries of " + displayName + " failed: " + e.Message);
+                }
             }
-            catch (Exception e)
-            {
-                LogWrapper.Logger.Error("ProgramInfo.IsAppInstalled registry read failed: " + e.Message);
-            }
-            return false;
+            return found;
         }
 
         /// <summary>

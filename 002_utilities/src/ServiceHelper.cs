@@ -90,28 +90,16 @@ namespace utilities
         {
             try
             {
-                foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+                string productCode = ProgramInfo.FindInstalled(MainOSContents.WinServiceAppName, MainOSContents.Publisher, RegistryView.Registry64, RegistryView.Registry32)
+                    .Select(p => p.Key).FirstOrDefault();
+                if (productCode != null)
                 {
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    LogWrapper.Logger.Info("UninstallAgentFunc: uninstalling " + productCode);
+                    return Process.Start(new ProcessStartInfo("msiexec.exe", "/x " + productCode + " /qn /norestart")
                     {
-                        foreach (string productCode in uninstall?.GetSubKeyNames() ?? new string[0])
-                        {
-                            using (RegistryKey app = uninstall.OpenSubKey(productCode))
-                            {
-                                if (string.Equals(app?.GetValue("DisplayName") as string, MainOSContents.WinServiceAppName, StringComparison.OrdinalIgnoreCase)
-                                    && string.Equals(app.GetValue("Publisher") as string, MainOSContents.Publisher, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    LogWrapper.Logger.Info("UninstallAgentFunc: uninstalling " + productCode);
-                                    return Process.Start(new ProcessStartInfo("msiexec.exe", "/x " + productCode + " /qn /norestart")
-                                    {
-                                        CreateNoWindow = true,
-                                        UseShellExecute = false
-                                    });
-                                }
-                            }
-                        }
-                    }
+                        CreateNoWindow = true,
+                        UseShellExecute = false
+                    });
                 }
                 LogWrapper.Logger.Info("UninstallAgentFunc: the agent is not installed");
             }

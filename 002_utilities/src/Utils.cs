@@ -599,32 +599,7 @@ namespace utilities
         /// </summary>
         public static string RetrieveProgVersion(string displayName, string publisher)
         {
-            foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
-            {
-                try
-                {
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKeyPath))
-                    {
-                        foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
-                        {
-                            using (RegistryKey app = uninstall.OpenSubKey(name))
-                            {
-                                if (string.Equals(app?.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase)
-                                    && string.Equals(app.GetValue("Publisher") as string, publisher, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    return app.GetValue("DisplayVersion") as string;
-                                }
-                            }
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    LogWrapper.Logger.Error("RetrieveProgVersion failed: " + e.Message);
-                }
-            }
-            return null;
+            return ProgramInfo.FindInstalled(displayName, publisher, RegistryView.Registry64, RegistryView.Registry32).Select(p => p.Value).FirstOrDefault();
         }
 
         /// <summary>
@@ -666,8 +641,6 @@ namespace utilities
         {
             return GetPluginCount("DisableAgentService") == 1;
         }
-
-        private const string UninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
         private static int GetPluginCount(string name)
         {
