@@ -215,12 +215,7 @@ namespace utilities
             {
                 return false;
             }
-            using (MD5 hasher = MD5.Create())
-            using (FileStream stream = File.OpenRead(file))
-            {
-                string fileMd5 = BitConverter.ToString(hasher.ComputeHash(stream)).Replace("-", string.Empty);
-                return string.Equals(fileMd5, md5.Trim(), StringComparison.OrdinalIgnoreCase);
-            }
+            return string.Equals(GenerateMD5FromFile(file), md5.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -371,9 +366,14 @@ namespace utilities
         /// </summary>
         public static string GetMD5(byte[] bytes)
         {
+            return GetMD5(new MemoryStream(bytes));
+        }
+
+        private static string GetMD5(Stream stream)
+        {
             using (MD5 md5 = MD5.Create())
             {
-                return string.Concat(md5.ComputeHash(bytes).Select(b => b.ToString("x2")));
+                return string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
             }
         }
 
@@ -542,10 +542,9 @@ namespace utilities
         {
             try
             {
-                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
-                using (System.IO.FileStream stream = System.IO.File.OpenRead(file))
+                using (FileStream stream = File.OpenRead(file))
                 {
-                    return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                    return GetMD5(stream);
                 }
             }
             catch (Exception e)
