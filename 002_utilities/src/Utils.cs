@@ -316,7 +316,7 @@ namespace utilities
         /// <summary>
         /// Runs a tool from the system directory and returns its exit code and standard output.
         /// </summary>
-        private static string RunSystemTool(string toolName, string arguments)
+        public static string RunSystemTool(string toolName, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, toolName), arguments);
             info.UseShellExecute = false;

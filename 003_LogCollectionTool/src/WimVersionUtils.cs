@@ -1,7 +1,6 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text;
+using utilities;
 
 namespace LogCollectionTool
 {
@@ -20,17 +19,7 @@ namespace LogCollectionTool
             {
                 throw new FileNotFoundException("WIM file not found", wimPath);
             }
-            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "dism.exe"),
-                "/English /Get-WimInfo /WimFile:\"" + wimPath + "\" /Index:1");
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            info.CreateNoWindow = true;
-            using (Process p = Process.Start(info))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                File.AppendAllText(outFile, "WimFile:" + wimPath + "\r\nExitCode:" + p.ExitCode + "\r\n" + output, Encoding.UTF8);
-            }
+            File.AppendAllText(outFile, Utils.RunSystemTool("dism.exe", "/English /Get-WimInfo /WimFile:\"" + wimPath + "\" /Index:1"), Encoding.UTF8);
         }
     }
 }
