@@ -16,11 +16,6 @@ namespace diskmgmt
             _partition = msftPartition;
         }
 
-        public uint DiskNumber
-        {
-            get { return (uint)_partition["DiskNumber"]; }
-        }
-
         public uint PartitionIndex
         {
             get { return (uint)_partition["PartitionNumber"]; }
