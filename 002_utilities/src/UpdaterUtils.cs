@@ -14,6 +14,21 @@ namespace utilities
         private const string ValBackendReleasePath = "BackendReleasePath";
         private const string ValBackendType = "BackendType";
         private const string ValStage = "Stage";
+        // The plug-in's own settings and records (same key); debug switches under its Debug subkey.
+        private const string DebugRegKey = UpdaterRegKey + @"\Debug";
+        private const string ValPlatformID = "PlatformID";
+        private const string ValAllowDowngradeSOS = "AllowDowngradeSOS";
+        private const string ValAllowUnlimitedUpdates = "AllowUnlimitedUpdates";
+        private const string ValInstallSilently = "InstallSilently";
+        private const string ValRunDeployerInUIMode = "RunDeployerInUIMode";
+        private const string ValPreserveDownloadFolder = "PreserveDownloadFolder";
+        private const string ValSourceReadOnly = "SourceReadOnly";
+        private const string ValBackendUser = "BackendUser";
+        private const string ValBackendPassword = "BackendPassword";
+        private const string ValUpdateAttempts = "UpdateAttempts";
+        private const string ValLastUpdateSignature = "LastUpdateSignature";
+        private const string ValLastUpdateVersion = "LastUpdateVersion";
+        private const string ValLastUpdateResult = "LastUpdateResult";
 
         private static object ReadValue(string key, string name)
         {
@@ -142,21 +157,6 @@ namespace utilities
                 LogWrapper.Logger.Error("SetPostInstallerRunCount failed: " + e.Message);
             }
         }
-        // The plug-in's own settings and records (same key); debug switches under its Debug subkey.
-        private const string DebugRegKey = UpdaterRegKey + @"\Debug";
-        private const string ValPlatformID = "PlatformID";
-        private const string ValAllowDowngradeSOS = "AllowDowngradeSOS";
-        private const string ValAllowUnlimitedUpdates = "AllowUnlimitedUpdates";
-        private const string ValInstallSilently = "InstallSilently";
-        private const string ValRunDeployerInUIMode = "RunDeployerInUIMode";
-        private const string ValPreserveDownloadFolder = "PreserveDownloadFolder";
-        private const string ValSourceReadOnly = "SourceReadOnly";
-        private const string ValBackendUser = "BackendUser";
-        private const string ValBackendPassword = "BackendPassword";
-        private const string ValUpdateAttempts = "UpdateAttempts";
-        private const string ValLastUpdateSignature = "LastUpdateSignature";
-        private const string ValLastUpdateVersion = "LastUpdateVersion";
-        private const string ValLastUpdateResult = "LastUpdateResult";
 
         private static bool ReadSwitch(string key, string name, bool defaultValue)
         {
