@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Management;
 using System.Text;
 using System.Linq;
 using System.Runtime.Serialization.Json;
@@ -513,7 +514,7 @@ namespace utilities
             }
         }
 
-        #region update plug-in (PrisaRix)
+        #region Hex and MD5 strings, registry reads, installed programs, plug-in counters
 
         /// <summary>
         /// Bytes of a hex string ("0aFF..."), or null when it is empty, of odd length or not hex.
@@ -560,7 +561,7 @@ namespace utilities
         /// </summary>
         public static string GetInstallPath()
         {
-            return System.IO.Path.GetDirectoryName(typeof(Utils).Assembly.Location);
+            return Path.GetDirectoryName(typeof(Utils).Assembly.Location);
         }
 
         /// <summary>
@@ -608,9 +609,9 @@ namespace utilities
         {
             try
             {
-                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
                 {
-                    foreach (System.Management.ManagementBaseObject system in searcher.Get())
+                    foreach (ManagementBaseObject system in searcher.Get())
                     {
                         if ((system["Manufacturer"] + " " + system["Model"]).IndexOf("Alienware", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
@@ -658,7 +659,7 @@ namespace utilities
 
         #endregion
 
-        #region Deployer
+        #region Setup state, registry writes, temp paths, installer versions
 
         private const string SetupStateKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State";
 
@@ -741,7 +742,7 @@ namespace utilities
             string version = null;
             try
             {
-                version = System.Diagnostics.FileVersionInfo.GetVersionInfo(installerFile).ProductVersion;
+                version = FileVersionInfo.GetVersionInfo(installerFile).ProductVersion;
             }
             catch (Exception e)
             {
