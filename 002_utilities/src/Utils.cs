@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Management;
 using System.Text;
 using System.Linq;
 using System.Runtime.Serialization.Json;
@@ -215,12 +216,7 @@ namespace utilities
             {
                 return false;
             }
-            using (MD5 hasher = MD5.Create())
-            using (FileStream stream = File.OpenRead(file))
-            {
-                string fileMd5 = BitConverter.ToString(hasher.ComputeHash(stream)).Replace("-", string.Empty);
-                return string.Equals(fileMd5, md5.Trim(), StringComparison.OrdinalIgnoreCase);
-            }
+            return string.Equals(GenerateMD5FromFile(file), md5.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -260,21 +256,16 @@ namespace utilities
         }
 
         /// <summary>
-        /// Copies the boot configuration stores (BCD, BCD.LOG*) of the mounted ESP into destDir\BCD
-        /// and returns the number of files copied.
+        /// Exports the system boot configuration store (the mounted ESP's BCD, which Windows keeps
+        /// open, so it is not copied) with "bcdedit /export" into destDir\BCD and returns the number
+        /// of files written there (the store and its logs).
         /// </summary>
         public static int ExportBCDFiles(string espMountPoint, string destDir)
         {
-            string bootDir = Path.Combine(espMountPoint, @"EFI\Microsoft\Boot");
             string bcdDestDir = Path.Combine(destDir, "BCD");
-            int count = 0;
             Directory.CreateDirectory(bcdDestDir);
-            foreach (string file in Directory.GetFiles(bootDir, "BCD*"))
-            {
-                File.Copy(file, Path.Combine(bcdDestDir, Path.GetFileName(file)), true);
-                count++;
-            }
-            return count;
+            LogWrapper.Logger.Info(RunSystemTool("bcdedit.exe", "/export \"" + Path.Combine(bcdDestDir, "BCD") + "\""));
+            return Directory.GetFiles(bcdDestDir, "BCD*").Length;
         }
 
         /// <summary>
@@ -326,7 +317,7 @@ namespace utilities
         /// <summary>
         /// Runs a tool from the system directory and returns its exit code and standard output.
         /// </summary>
-        private static string RunSystemTool(string toolName, string arguments)
+        public static string RunSystemTool(string toolName, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, toolName), arguments);
             info.UseShellExecute = false;
@@ -376,9 +367,14 @@ namespace utilities
         /// </summary>
         public static string GetMD5(byte[] bytes)
         {
+            return GetMD5(new MemoryStream(bytes));
+        }
+
+        private static string GetMD5(Stream stream)
+        {
             using (MD5 md5 = MD5.Create())
             {
-                return string.Concat(md5.ComputeHash(bytes).Select(b => b.ToString("x2")));
+                return string.Concat(md5.ComputeHash(stream).Select(b => b.ToString("x2")));
             }
         }
 
@@ -518,7 +514,7 @@ namespace utilities
             }
         }
 
-        #region update plug-in (PrisaRix)
+        #region Hex and MD5 strings, registry reads, installed programs, plug-in counters
 
         /// <summary>
         /// Bytes of a hex string ("0aFF..."), or null when it is empty, of odd length or not hex.
@@ -547,10 +543,9 @@ namespace utilities
         {
             try
             {
-                using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
-                using (System.IO.FileStream stream = System.IO.File.OpenRead(file))
+                using (FileStream stream = File.OpenRead(file))
                 {
-                    return BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
+                    return GetMD5(stream);
                 }
             }
             catch (Exception e)
@@ -566,7 +561,7 @@ namespace utilities
         /// </summary>
         public static string GetInstallPath()
         {
-            return System.IO.Path.GetDirectoryName(typeof(Utils).Assembly.Location);
+            return Path.GetDirectoryName(typeof(Utils).Assembly.Location);
         }
 
         /// <summary>
@@ -604,32 +599,7 @@ namespace utilities
         /// </summary>
         public static string RetrieveProgVersion(string displayName, string publisher)
         {
-            foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
-            {
-                try
-                {
-                    using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                    using (RegistryKey uninstall = baseKey.OpenSubKey(UninstallKeyPath))
-                    {
-                        foreach (string name in uninstall?.GetSubKeyNames() ?? new string[0])
-                        {
-                            using (RegistryKey app = uninstall.OpenSubKey(name))
-                            {
-                                if (string.Equals(app?.GetValue("DisplayName") as string, displayName, StringComparison.OrdinalIgnoreCase)
-                                    && string.Equals(app.GetValue("Publisher") as string, publisher, StringComparison.OrdinalIgnoreCase))
-                                {
-                                    return app.GetValue("DisplayVersion") as string;
-                                }
-                            }
-                        }
-                    }
-                }
-                catch (Exception e)
-                {
-                    LogWrapper.Logger.Error("RetrieveProgVersion failed: " + e.Message);
-                }
-            }
-            return null;
+            return ProgramInfo.FindInstalled(displayName, publisher, RegistryView.Registry64, RegistryView.Registry32).Select(p => p.Value).FirstOrDefault();
         }
 
         /// <summary>
@@ -639,9 +609,9 @@ namespace utilities
         {
             try
             {
-                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Manufacturer, Model FROM Win32_ComputerSystem"))
                 {
-                    foreach (System.Management.ManagementBaseObject system in searcher.Get())
+                    foreach (ManagementBaseObject system in searcher.Get())
                     {
                         if ((system["Manufacturer"] + " " + system["Model"]).IndexOf("Alienware", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
@@ -672,8 +642,6 @@ namespace utilities
             return GetPluginCount("DisableAgentService") == 1;
         }
 
-        private const string UninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-
         private static int GetPluginCount(string name)
         {
             object data;
@@ -691,7 +659,7 @@ namespace utilities
 
         #endregion
 
-        #region Deployer
+        #region Setup state, registry writes, temp paths, installer versions
 
         private const string SetupStateKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State";
 
@@ -774,7 +742,7 @@ namespace utilities
             string version = null;
             try
             {
-                version = System.Diagnostics.FileVersionInfo.GetVersionInfo(installerFile).ProductVersion;
+                version = FileVersionInfo.GetVersionInfo(installerFile).ProductVersion;
             }
             catch (Exception e)
             {
