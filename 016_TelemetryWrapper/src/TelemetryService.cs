@@ -28,7 +28,6 @@ namespace TelemetryWrapper
 
         private readonly object sync = new object();
         private readonly ManualResetEvent stopped = new ManualResetEvent(false);
-        private readonly List<XElement> pending = new List<XElement>();
         private TelemetryBackend.AgentEnum agent;
         private IDictionary<string, string> config;
         private int sendTime;
@@ -41,25 +40,17 @@ namespace TelemetryWrapper
                 this.config = config;
                 stopped.Reset();
                 Logger.Info(string.Format("TelemetryService init: agent {0}, events {1}", agent, config[KeyEventFile]));
-                // Events posted before Init join the queue now.
-                pending.ForEach(Enqueue);
-                pending.Clear();
             }
         }
 
         /// <summary>
-        /// Queues an event and, once the service is initialized, tries to send the queue before
-        /// returning. What could not be sent stays queued.
+        /// Queues an event and tries to send the queue before returning. What could not be sent
+        /// stays queued.
         /// </summary>
         public void PostEvent(XElement ev)
         {
             lock (sync)
             {
-                if (config == null)
-                {
-                    pending.Add(ev);
-                    return;
-                }
                 Enqueue(ev);
                 SendQueued();
             }
@@ -101,7 +92,7 @@ namespace TelemetryWrapper
         {
             lock (sync)
             {
-                return config == null ? pending.Count : LoadQueue().Elements().Count();
+                return config == null ? 0 : LoadQueue().Elements().Count();
             }
         }
 
