@@ -10,7 +10,6 @@ namespace utilities
     public class DismUtils
     {
         private static readonly DismUtils instance = new DismUtils();
-        private readonly object sessionLock = new object();
         private bool initialized = false;
 
         public static DismUtils Instance
@@ -37,20 +36,17 @@ namespace utilities
         /// </summary>
         public bool MountImage(string wimFile, string mountDir, DismProgressCallback progress = null)
         {
-            lock (sessionLock)
+            try
             {
-                try
-                {
-                    EnsureInitialized();
-                    DismApi.MountImage(wimFile, mountDir, 1, false, progress);
-                    Logger.Info("Mounted " + wimFile + " at " + mountDir);
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error("Failed to mount " + wimFile + " at " + mountDir, ex);
-                    return false;
-                }
+                EnsureInitialized();
+                DismApi.MountImage(wimFile, mountDir, 1, false, progress);
+                Logger.Info("Mounted " + wimFile + " at " + mountDir);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Failed to mount " + wimFile + " at " + mountDir, ex);
+                return false;
             }
         }
 
@@ -59,20 +55,17 @@ namespace utilities
         /// </summary>
         public bool UnmountImage(string mountDir, bool commit, DismProgressCallback progress = null)
         {
-            lock (sessionLock)
+            try
             {
-                try
-                {
-                    EnsureInitialized();
-                    DismApi.UnmountImage(mountDir, commit, progress);
-                    Logger.Info("Unmounted " + mountDir + (commit ? " (committed)" : " (discarded)"));
-                    return true;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error("Failed to unmount " + mountDir, ex);
-                    return false;
-                }
+                EnsureInitialized();
+                DismApi.UnmountImage(mountDir, commit, progress);
+                Logger.Info("Unmounted " + mountDir + (commit ? " (committed)" : " (discarded)"));
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Failed to unmount " + mountDir, ex);
+                return false;
             }
         }
 
@@ -81,20 +74,17 @@ namespace utilities
         /// </summary>
         public void Cleanup()
         {
-            lock (sessionLock)
+            try
             {
-                try
-                {
-                    EnsureInitialized();
-                    DismApi.CleanupMountpoints();
-                    DismApi.Shutdown();
-                }
-                catch (Exception ex)
-                {
-                    Logger.Error("DISM cleanup failed", ex);
-                }
-                initialized = false;
+                EnsureInitialized();
+                DismApi.CleanupMountpoints();
+                DismApi.Shutdown();
             }
+            catch (Exception ex)
+            {
+                Logger.Error("DISM cleanup failed", ex);
+            }
+            initialized = false;
         }
     }
 }
