@@ -7,25 +7,14 @@ namespace Microsoft.Dism
 {
     public enum DismLogLevel
     {
-        LogErrors = 0,
-        LogErrorsWarnings = 1,
-        LogErrorsWarningsInfo = 2
+        LogErrors = 0
     }
 
     /// <summary>
-    /// One DISM progress report: Current out of Total.
+    /// One DISM progress report.
     /// </summary>
     public sealed class DismProgress
     {
-        internal DismProgress(int current, int total)
-        {
-            Current = current;
-            Total = total;
-        }
-
-        public int Current { get; private set; }
-
-        public int Total { get; private set; }
     }
 
     public delegate void DismProgressCallback(DismProgress progress);
@@ -97,7 +86,7 @@ namespace Microsoft.Dism
             {
                 return null;
             }
-            return (current, total, userData) => progressCallback(new DismProgress((int)current, (int)total));
+            return (current, total, userData) => progressCallback(new DismProgress());
         }
 
         // S_OK and the other success codes (S_FALSE, DISMAPI_S_RELOAD_IMAGE_SESSION_REQUIRED) are not failures.

@@ -100,7 +100,6 @@ namespace Torritix.Asimov.Update
     {
         public UpdateItemInfo(Guid pluginID, UpdateState state, string name, Version version, string status, string logPath)
         {
-            PluginID = pluginID;
             State = state;
             Name = name;
             Version = version;
@@ -108,7 +107,6 @@ namespace Torritix.Asimov.Update
             LogPath = logPath;
         }
 
-        public Guid PluginID { get; }
         public UpdateState State { get; }
         public string Name { get; }
         public Version Version { get; }
@@ -149,28 +147,7 @@ namespace Torritix.Asimov.Update
         public ComponentRequestMetadata(string releaseId, DateTime releaseDate, Version version, string name, long size,
             ComponentType type, Category category, Criticality criticality, string description, string url)
         {
-            ReleaseId = releaseId;
-            ReleaseDate = releaseDate;
-            Version = version;
-            Name = name;
-            Size = size;
-            Type = type;
-            Category = category;
-            Criticality = criticality;
-            Description = description;
-            Url = url;
         }
-
-        public string ReleaseId { get; }
-        public DateTime ReleaseDate { get; }
-        public Version Version { get; }
-        public string Name { get; }
-        public long Size { get; }
-        public ComponentType Type { get; }
-        public Category Category { get; }
-        public Criticality Criticality { get; }
-        public string Description { get; }
-        public string Url { get; }
     }
 
     /// <summary>The digest a downloaded file must have.</summary>

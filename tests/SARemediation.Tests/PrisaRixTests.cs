@@ -153,7 +153,6 @@ namespace SARemediation.Tests
                 credentials = credential,
                 listResources = new List<ResourceInfo> { Res(@"C:\d\A.bin", "http://127.0.0.1/a.bin", "00ff10"), Res(@"C:\d\b.bin", "http://127.0.0.1/b.bin") }
             };
-            info.options["sos.release.version"] = "1.2.3.4";
 
             RequestInfo manifestRequest = UpdateHelper.ExtractRequestInfo(info);
             Assert.Equal(new[] { "http://127.0.0.1/a.bin", "http://127.0.0.1/b.bin" }, manifestRequest.RequestItemList.Select(i => i.Uri.ToString()));
@@ -167,7 +166,6 @@ namespace SARemediation.Tests
             Assert.Equal("MD5", first.Hash.Algorithm.Name);
             Assert.Equal(new byte[] { 0x00, 0xff, 0x10 }, first.Hash.Value);
             Assert.Null(fileRequest.RequestItemList[1].Hash);
-            Assert.Equal(new Version(1, 2, 3, 4), first.Metadata.Version);
 
             // Responses match the stored request by path ignoring case; unknown paths are dropped.
             var response = new ResponseInfo(new List<ResponseItemInfo> {

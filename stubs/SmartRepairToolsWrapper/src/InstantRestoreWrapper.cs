@@ -23,11 +23,8 @@ namespace SmartRepairToolsWrapper
 
     public interface IRepairLogger
     {
-        void Debug(string text2Log);
         void Info(string text2Log);
-        void Warn(string text2Log);
         void Error(string text2Log);
-        void Fatal(string text2Log);
     }
 
     public class InstantRestoreWrapper
