@@ -27,18 +27,78 @@ namespace LogWrapper
             }
         }
 
-        public static void Debug(string msg) { if (debugEnabled) Write("DEBUG", msg); }
-        public static void Info(string msg) { Write("INFO", msg); }
-        public static void Warn(string msg) { Write("WARN", msg); }
-        public static void Error(string msg) { Write("ERROR", msg); }
-        public static void Error(string msg, Exception ex) { Write("ERROR", msg + " " + ex); }
-        public static void Fatal(string msg) { Write("FATAL", msg); }
+        public static void Debug(string msg)
+        {
+            if (debugEnabled)
+            {
+                Write("DEBUG", msg);
+            }
+        }
 
-        public static void DebugIf(bool condition, string msg) { if (!condition) Debug(msg); }
-        public static void InfoIf(bool condition, string msg) { if (!condition) Info(msg); }
-        public static void WarnIf(bool condition, string msg) { if (!condition) Warn(msg); }
-        public static void ErrorIf(bool condition, string msg) { if (!condition) Error(msg); }
-        public static void FatalIf(bool condition, string msg) { if (!condition) Fatal(msg); }
+        public static void Info(string msg)
+        {
+            Write("INFO", msg);
+        }
+
+        public static void Warn(string msg)
+        {
+            Write("WARN", msg);
+        }
+
+        public static void Error(string msg)
+        {
+            Write("ERROR", msg);
+        }
+
+        public static void Error(string msg, Exception ex)
+        {
+            Write("ERROR", msg + " " + ex);
+        }
+
+        public static void Fatal(string msg)
+        {
+            Write("FATAL", msg);
+        }
+
+        public static void DebugIf(bool condition, string msg)
+        {
+            if (!condition)
+            {
+                Debug(msg);
+            }
+        }
+
+        public static void InfoIf(bool condition, string msg)
+        {
+            if (!condition)
+            {
+                Info(msg);
+            }
+        }
+
+        public static void WarnIf(bool condition, string msg)
+        {
+            if (!condition)
+            {
+                Warn(msg);
+            }
+        }
+
+        public static void ErrorIf(bool condition, string msg)
+        {
+            if (!condition)
+            {
+                Error(msg);
+            }
+        }
+
+        public static void FatalIf(bool condition, string msg)
+        {
+            if (!condition)
+            {
+                Fatal(msg);
+            }
+        }
 
         private static void Write(string level, string msg)
         {
