@@ -11,6 +11,9 @@ namespace Deployer
         public PowerCheckNotifyUI()
         {
             InitializeComponent();
+            NoticeTB.Text = Resx.Resources.PowerCheck_NoticeTBText;
+            ContinueBtn.Content = Resx.Resources.PowerCheck_ContinueBtnContent;
+            CancelBtn.Content = Resx.Resources.PowerCheck_CancelBtnContent;
             Title = WindowHelper.GetWindowTitleString();
             this.FlowDirection = App.Direction;
         }

@@ -24,7 +24,7 @@ namespace LogCollectionTool
         {
             bool isDone = DiagDriverBridge.Instance.SetSosEnabled(false);
             Logger.Info("DisableSos SetSosEnabled(false) returned " + isDone);
-            MessageBox.Show(isDone ? "SupportAssist OS Recovery has been disabled." : "Failed to disable SupportAssist OS Recovery.", this.Text);
+            MessageBox.Show(LogExportForm.GetApplicationResource(isDone ? "DISABLE_SOS_DONE" : "DISABLE_SOS_FAILED"), this.Text);
             if (isDone)
             {
                 this.Close();
@@ -43,14 +43,14 @@ namespace LogCollectionTool
             this.MessageLabel.Location = new System.Drawing.Point(12, 12);
             this.MessageLabel.Name = "MessageLabel";
             this.MessageLabel.Size = new System.Drawing.Size(336, 48);
-            this.MessageLabel.Text = "Disable SupportAssist OS Recovery on this computer?";
+            this.MessageLabel.Text = LogExportForm.GetApplicationResource("DISABLE_SOS_QUESTION");
             // 
             // DisableBtn
             // 
             this.DisableBtn.Location = new System.Drawing.Point(168, 72);
             this.DisableBtn.Name = "DisableBtn";
             this.DisableBtn.Size = new System.Drawing.Size(86, 28);
-            this.DisableBtn.Text = "Disable";
+            this.DisableBtn.Text = LogExportForm.GetApplicationResource("DISABLE_SOS_BUTTON");
             this.DisableBtn.Click += new System.EventHandler(this.DisableBtn_Click);
             // 
             // CancelBtn
@@ -59,7 +59,7 @@ namespace LogCollectionTool
             this.CancelBtn.Location = new System.Drawing.Point(262, 72);
             this.CancelBtn.Name = "CancelBtn";
             this.CancelBtn.Size = new System.Drawing.Size(86, 28);
-            this.CancelBtn.Text = "Cancel";
+            this.CancelBtn.Text = LogExportForm.GetApplicationResource("DISABLE_SOS_CANCEL");
             // 
             // DisableSos
             // 
@@ -74,7 +74,7 @@ namespace LogCollectionTool
             this.MinimizeBox = false;
             this.Name = "DisableSos";
             this.ShowInTaskbar = false;
-            this.Text = "Disable SOS";
+            this.Text = LogExportForm.GetApplicationResource("DISABLE_SOS_TITLE");
             this.ResumeLayout(false);
         }
     }

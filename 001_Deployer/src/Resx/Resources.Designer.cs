@@ -46,6 +46,30 @@ namespace Deployer.Resx
             }
         }
 
+        internal static string PowerCheck_CancelBtnContent
+        {
+            get
+            {
+                return ResourceManager.GetString("PowerCheck_CancelBtnContent", resourceCulture);
+            }
+        }
+
+        internal static string PowerCheck_ContinueBtnContent
+        {
+            get
+            {
+                return ResourceManager.GetString("PowerCheck_ContinueBtnContent", resourceCulture);
+            }
+        }
+
+        internal static string PowerCheck_NoticeTBText
+        {
+            get
+            {
+                return ResourceManager.GetString("PowerCheck_NoticeTBText", resourceCulture);
+            }
+        }
+
         internal static string Result_ResultTextLabelTextFailed
         {
             get
