@@ -131,14 +131,15 @@ namespace SARemediation.Tests
         public void TelemetryUtility_SendCapStopsRetriesAndKeepsTheQueue()
         {
             Assert.Equal(0, PostOnce(string.Format("/d \"{0}\" /v RMHELPAPP", Path.Combine(_dir, "none", "dsp"))));
-            string log = Path.Combine(MainOSContents.MainOSLogDir, "TelemetryUtility.log");
-            long logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
+            _backend.Status = 500;
+            _backend.Start();
 
             string output;
             Assert.Equal(0, Run("TelemetryUtility.exe", "App 1.0 1", out output));
 
-            // Stopped once the send count passed the cap of 1, the event still queued.
-            Assert.Contains("TelemetryService stopped after 2 sends", File.ReadAllText(log).Substring((int)logStart));
+            // Stopped once the send count passed the cap of 1: the backend got two failed posts
+            // and the event is still queued.
+            Assert.Equal(2, _backend.Count);
             Assert.Equal("HelpToolOperation", (string)Queued(MainOSQueue).Single().Attribute("Type"));
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the product's telemetry backend (not available here): a small HTTP server on
-// 127.0.0.1 that accepts every POSTed event, answers 200 and keeps what it received, one file per
-// event (received-<n>.xml) plus one line per event in received.log.
+// 127.0.0.1 that takes every POSTed event, answers 200 (or the Status a test sets, to make posts
+// fail) and keeps what it received, one file per event (received-<n>.xml) plus one line per event
+// in received.log.
 // Start: TelemetryBackendStub.exe [port=8790] [folder=received]
 using System;
 using System.IO;
@@ -26,6 +27,8 @@ namespace TelemetryBackendStub
         public string Url { get; }
 
         public int Count => count;
+
+        public int Status { get; set; } = 200;
 
         public void Start()
         {
@@ -58,7 +61,7 @@ namespace TelemetryBackendStub
                 File.WriteAllText(Path.Combine(folder, string.Format("received-{0}.xml", n)), body);
                 File.AppendAllText(Path.Combine(folder, "received.log"), DateTime.Now.ToString("s") + " " + body.Replace(Environment.NewLine, " ") + Environment.NewLine);
                 Console.WriteLine("received " + body);
-                ctx.Response.StatusCode = 200;
+                ctx.Response.StatusCode = Status;
                 ctx.Response.Close();
             }
         }
