@@ -153,6 +153,7 @@ namespace SARemediation.Tests
                 credentials = credential,
                 listResources = new List<ResourceInfo> { Res(@"C:\d\A.bin", "http://127.0.0.1/a.bin", "00ff10"), Res(@"C:\d\b.bin", "http://127.0.0.1/b.bin") }
             };
+            info.options["sos.release.version"] = "1.2.3.4";
 
             RequestInfo manifestRequest = UpdateHelper.ExtractRequestInfo(info);
             Assert.Equal(new[] { "http://127.0.0.1/a.bin", "http://127.0.0.1/b.bin" }, manifestRequest.RequestItemList.Select(i => i.Uri.ToString()));
