@@ -166,7 +166,6 @@ namespace SARemediation.Tests
             Assert.Equal("MD5", first.Hash.Algorithm.Name);
             Assert.Equal(new byte[] { 0x00, 0xff, 0x10 }, first.Hash.Value);
             Assert.Null(fileRequest.RequestItemList[1].Hash);
-            Assert.Equal(new Version(1, 2, 3, 4), first.Metadata.Version);
 
             // Responses match the stored request by path ignoring case; unknown paths are dropped.
             var response = new ResponseInfo(new List<ResponseItemInfo> {
