@@ -6,29 +6,6 @@ namespace utilities
 {
     public class ProcessHelper
     {
-        private const uint TOKEN_ADJUST_PRIVILEGES = 0x0020;
-        private const uint TOKEN_QUERY = 0x0008;
-        private const uint SE_PRIVILEGE_ENABLED = 0x00000002;
-        private const int ERROR_NOT_ALL_ASSIGNED = 1300;
-
-        [StructLayout(LayoutKind.Sequential, Pack = 4)]
-        private struct TOKEN_PRIVILEGES
-        {
-            public uint PrivilegeCount;
-            public long Luid;
-            public uint Attributes;
-        }
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
-
-        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool LookupPrivilegeValue(string systemName, string name, out long luid);
-
-        [DllImport("advapi32.dll", SetLastError = true)]
-        private static extern bool AdjustTokenPrivileges(IntPtr tokenHandle, bool disableAllPrivileges, ref TOKEN_PRIVILEGES newState,
-            uint bufferLength, IntPtr previousState, IntPtr returnLength);
-
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CloseHandle(IntPtr handle);
 
@@ -38,40 +15,15 @@ namespace utilities
         /// </summary>
         public static bool AdjustProcessTokenPrivileges(IntPtr process, string privilege)
         {
-            IntPtr token = IntPtr.Zero;
             try
             {
-                if (!OpenProcessToken(process, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out token))
-                {
-                    LogWrapper.Logger.Error("OpenProcessToken failed: " + Marshal.GetLastWin32Error());
-                    return false;
-                }
-                TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = SE_PRIVILEGE_ENABLED };
-                if (!LookupPrivilegeValue(null, privilege, out tp.Luid))
-                {
-                    LogWrapper.Logger.Error("LookupPrivilegeValue " + privilege + " failed: " + Marshal.GetLastWin32Error());
-                    return false;
-                }
-                bool ok = AdjustTokenPrivileges(token, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
-                int error = Marshal.GetLastWin32Error();
-                if (!ok || error == ERROR_NOT_ALL_ASSIGNED)
-                {
-                    LogWrapper.Logger.Error("AdjustTokenPrivileges " + privilege + " failed: " + error);
-                    return false;
-                }
+                NativeWrapper.WinAPI.EnablePrivilege(process, privilege);
                 return true;
             }
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("AdjustProcessTokenPrivileges " + privilege + " failed: " + ex.Message);
                 return false;
-            }
-            finally
-            {
-                if (token != IntPtr.Zero)
-                {
-                    CloseHandle(token);
-                }
             }
         }
 

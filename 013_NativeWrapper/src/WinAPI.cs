@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -58,5 +59,61 @@ namespace NativeWrapper
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, EntryPoint = "DeleteVolumeMountPointW", SetLastError = true)]
         public static extern bool DeleteVolumeMountPoint(string lpszVolumeMountPoint);
+
+        private const uint TOKEN_ADJUST_PRIVILEGES = 0x0020;
+        private const uint TOKEN_QUERY = 0x0008;
+        private const uint SE_PRIVILEGE_ENABLED = 0x00000002;
+        private const int ERROR_NOT_ALL_ASSIGNED = 1300;
+
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
+        private struct TOKEN_PRIVILEGES
+        {
+            public uint PrivilegeCount;
+            public long Luid;
+            public uint Attributes;
+        }
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool LookupPrivilegeValue(string systemName, string name, out long luid);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern bool AdjustTokenPrivileges(IntPtr tokenHandle, bool disableAllPrivileges, ref TOKEN_PRIVILEGES newState,
+            uint bufferLength, IntPtr previousState, IntPtr returnLength);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
+
+        /// <summary>
+        /// Enables privilege (e.g. "SeSystemEnvironmentPrivilege") on the process token. Throws a
+        /// Win32Exception with the Windows error when the token cannot be opened or the privilege
+        /// is not held.
+        /// </summary>
+        public static void EnablePrivilege(IntPtr process, string privilege)
+        {
+            IntPtr token;
+            if (!OpenProcessToken(process, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out token))
+            {
+                int error = GetLastError();
+                throw new Win32Exception(error, "OpenProcessToken failed: " + error);
+            }
+            try
+            {
+                TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = SE_PRIVILEGE_ENABLED };
+                bool ok = LookupPrivilegeValue(null, privilege, out tp.Luid)
+                    && AdjustTokenPrivileges(token, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+                int error = GetLastError();
+                if (!ok || error == ERROR_NOT_ALL_ASSIGNED)
+                {
+                    throw new Win32Exception(error, "Enabling " + privilege + " failed: " + error);
+                }
+            }
+            finally
+            {
+                CloseHandle(token);
+            }
+        }
     }
 }
