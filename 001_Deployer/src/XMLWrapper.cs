@@ -202,7 +202,7 @@ namespace Deployer
                 // lists; every other item is looked up among the ESP files.
                 if (copyItem.IsDSPUpdate())
                 {
-                    fileInfos = dspPartitionFiles;
+                    fileInfos = new List<BackendFileInfo>(dspPartitionFiles);
                     fileInfos.AddRange(soswimPartitionFiles);  // Add soswim partition's files also
                 }
                 else if (copyItem.IsMainOSUpdate())

@@ -95,6 +95,11 @@ namespace SARemediation.Tests
             Assert.Equal(PartitionType.ESP, dels.Single().Partition);
             Assert.Equal("tool.exe", windowsFiles.Single().FileInfo.TargetPath);
 
+            // Support-partition copies are looked up among the SOS WIM's files too, but the
+            // per-partition lists handed back keep only their own files.
+            new XMLWrapper(_dir).GetDeployInfo(out _, out _, out _, out _, out _, out var partitionFiles, out _, out _, out _, out _, out _, out _, out _);
+            Assert.Equal(new[] { @"\a.bin" }, partitionFiles[PartitionType.TorritixSupport].Select(f => f.FileInfo.TargetPath));
+
             // What the engine and Deployer check next: the downloads match their manifest MD5s.
             Assert.True(sosinstaller.needStartInstall(sos) && sosinstaller.needStartInstall(soswim) && sosinstaller.needStartInstall(winre));
             Assert.True(new XMLWrapper(_dir).AreWindowsFilesSignatureMatched(windowsFiles));
