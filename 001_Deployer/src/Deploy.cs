@@ -884,12 +884,10 @@ namespace Deployer
 
                             if (isMSI)
                             {
-                                // In the MSI signature failure path, insResult keeps the previous
-                                // stage's value, and the result check after the loop reads that
-                                // value.
                                 if (!Utils.IsSignedByTorritix(MsiFullPath))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
+                                    insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
                                     windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
                                     errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
 
