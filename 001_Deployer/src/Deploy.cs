@@ -976,6 +976,7 @@ namespace Deployer
 
                                 if (!isWindowsInstallSucceed)
                                 {
+                                    insResult = new InstallResultInfo(InstallResultCode.FAIL_LACK_FILE, false, installer.Program, null, LACK_INSTALL_RESULT_FILE);
                                     errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_LACK_FILE.ToString() + ",";
                                 }
                                 else
@@ -997,8 +998,6 @@ namespace Deployer
                              errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_UNKNOWN.ToString() + ",";
                         }
 
-                        // insResult is read with ?. because it may still be null if no earlier
-                        // stage set it.
                         if (InstallResultCode.SUCCESS == insResult?.ResultCode ||
                             failedCount >= 10)
                         {
