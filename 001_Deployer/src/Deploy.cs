@@ -884,7 +884,7 @@ namespace Deployer
 
                             if (isMSI)
                             {
-                                if (!Utils.IsSignedByTorritix(MsiFullPath))
+                                if (!Utils.IsSignedByTorritix(MsiFullPath.Trim('"')))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
                                     insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
@@ -902,7 +902,7 @@ namespace Deployer
                             }
                             else
                             {
-                                if (!Utils.IsSignedByTorritix(MsiFullPath))
+                                if (!Utils.IsSignedByTorritix(MsiFullPath.Trim('"')))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
                                     insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
