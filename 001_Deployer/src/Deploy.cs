@@ -694,6 +694,7 @@ namespace Deployer
                 {
                     LogWrapper.Logger.Error("Deployer.DeployTaskFunc() wimUpdate insResult.ResultCode failed:" + insResult.ResultCode);
                     allSosWimInstallSucceed = false;
+                    sosWimInstallResultCode = insResult.ResultCode;
                     errorCode += "SOSWim: " + insResult.ResultCode.ToString() + ",";
                     WindowHelper.NotifyError(insResult.ResultCode);
   
