@@ -706,6 +706,9 @@ namespace Deployer
                     utilities.DismUtils.Instance.Cleanup();
                 }
 
+                // The SOS partition stage reuses allSosWimInstallSucceed, so this stage's failure
+                // is kept in isAllSucceed.
+                isAllSucceed &= allSosWimInstallSucceed;
                 isNeedShowSoSWimInstallResult = true;
                 totalSeconds -= soswimEstimatedSeconds;
                 totalSeconds -= failedReason;
