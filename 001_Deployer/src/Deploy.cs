@@ -717,9 +717,8 @@ namespace Deployer
             bool allWinreWimSucceed = true;
             if (winrewim_entries != null)
             {
-                // Uses the original support-assist entry state; entries nulled by the precheck
-                // count as not run.
-                WreWimUpdateStep = soswim_entries != null ? 2 : 1;
+                // The WinRE WIM runs last, so its step is the count of WIM updates that run.
+                WreWimUpdateStep = TotalWimUpdateActNum;
                 allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, zipOutpResultPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
                 LogWrapper.Logger.WarnIf(allWinreWimSucceed, "Deployer.DeployTaskFunc() WinreWiminstaller.start failed");
 
