@@ -1000,6 +1000,10 @@ namespace Deployer
                             insResult = new InstallResultInfo(InstallResultCode.FAIL_UNKNOWN, false, installer.Program, null, "Unknown exception:" + ex);
                              errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_UNKNOWN.ToString() + ",";
                         }
+                        finally
+                        {
+                            process?.Dispose();
+                        }
 
                         if (InstallResultCode.SUCCESS == insResult?.ResultCode ||
                             failedCount >= 10)
