@@ -139,12 +139,13 @@ namespace Deployer
             LogWrapper.Logger.Info("Command args:" + args);
             LogWrapper.Logger.FatalIf(null != args, "Deploy() args can't be null!");
 
-            // Self-update mode is decided only by args[1], case-insensitive. It returns early, so
-            // _xmlWrapper and _downloadRootPath stay unset, and every later method must check
-            // _isSelfUpdate first.
+            // Self-update mode is decided only by args[1], case-insensitive. It has no UI. It
+            // returns early, so _xmlWrapper and _downloadRootPath stay unset, and every later
+            // method must check _isSelfUpdate first.
             if ("-selfupdate".Equals(args?.Length > 1 ? args[1].ToLower() : null))
             {
                 _isSelfUpdate = true;
+                _isNoUIMode = true;
                 selfUpdateDeployerLogPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), SOS_Installer_Publisher, "SARemediation", "log");
                 bool debugMode = !Utils.IsReleaseBuild();
                 LogWrapper.Logger.Init(Path.Combine(selfUpdateDeployerLogPath, SelfUpdate_Deployer_LogFile), null, debugMode);

@@ -24,7 +24,8 @@ namespace Deployer
         private object _lock = new object();
 
         /// <summary>
-        /// The deployment runs straight from the constructor. A WrongParameterException from Deploy
+        /// A silent or no-UI run deploys straight from the constructor; otherwise the window waits
+        /// for the user to update now or postpone. A WrongParameterException from Deploy
         /// reports an abort code, shows an error box that closes itself after 10 seconds, and
         /// closes the window.
         /// </summary>
@@ -46,7 +47,10 @@ namespace Deployer
                 // detaches this handler.
                 this.Closing += new System.ComponentModel.CancelEventHandler(OnUserCancel);
 
-                executeDeploy();
+                if (_deploy.IsSilentMode() || _deploy.IsNoUIMode())
+                {
+                    executeDeploy();
+                }
             }
             catch (WrongParameterException ex)
             {
