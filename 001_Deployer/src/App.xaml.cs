@@ -7,6 +7,7 @@ using System.Windows;
 using utilities;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using TorritixExcaliburShare;
 
 namespace Deployer
@@ -96,10 +97,12 @@ namespace Deployer
             foreach (string s in e.Args)
             {
                 string argument;
-                // An argument with a space is quoted to stay one argument; a b becomes "a b".
-                if(s.Contains(" "))
+                // An empty argument, or one with a space, tab, newline or quote, is quoted to stay one
+                // argument, by the Windows rules: backslashes before a quote or before the closing
+                // quote are doubled and a quote is escaped; a b\ becomes "a b\\", a"b becomes "a\"b".
+                if(s.Length == 0 || s.IndexOfAny(new char[] { ' ', '\t', '\n', '\v', '"' }) >= 0)
                 {
-                    argument = "\"" + s + "\"";
+                    argument = "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", @"$1$1") + "\"";
                 }
                 else
                 {
