@@ -888,7 +888,7 @@ namespace Deployer
 
                             if (isMSI)
                             {
-                                if (!Utils.IsSignedByTorritix(MsiFullPath.Trim('"')))
+                                if (!Utils.IsSignedByTorritix(MsiFullPath))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
                                     insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
@@ -906,7 +906,7 @@ namespace Deployer
                             }
                             else
                             {
-                                if (!Utils.IsSignedByTorritix(MsiFullPath.Trim('"')))
+                                if (!Utils.IsSignedByTorritix(MsiFullPath))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
                                     insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
