@@ -139,12 +139,13 @@ namespace Deployer
             LogWrapper.Logger.Info("Command args:" + args);
             LogWrapper.Logger.FatalIf(null != args, "Deploy() args can't be null!");
 
-            // Self-update mode is decided only by args[1], case-insensitive. It returns early, so
-            // _xmlWrapper and _downloadRootPath stay unset, and every later method must check
-            // _isSelfUpdate first.
+            // Self-update mode is decided only by args[1], case-insensitive. It has no UI. It
+            // returns early, so _xmlWrapper and _downloadRootPath stay unset, and every later
+            // method must check _isSelfUpdate first.
             if ("-selfupdate".Equals(args?.Length > 1 ? args[1].ToLower() : null))
             {
                 _isSelfUpdate = true;
+                _isNoUIMode = true;
                 selfUpdateDeployerLogPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), SOS_Installer_Publisher, "SARemediation", "log");
                 bool debugMode = !Utils.IsReleaseBuild();
                 LogWrapper.Logger.Init(Path.Combine(selfUpdateDeployerLogPath, SelfUpdate_Deployer_LogFile), null, debugMode);
@@ -694,6 +695,7 @@ namespace Deployer
                 {
                     LogWrapper.Logger.Error("Deployer.DeployTaskFunc() wimUpdate insResult.ResultCode failed:" + insResult.ResultCode);
                     allSosWimInstallSucceed = false;
+                    sosWimInstallResultCode = insResult.ResultCode;
                     errorCode += "SOSWim: " + insResult.ResultCode.ToString() + ",";
                     WindowHelper.NotifyError(insResult.ResultCode);
   
@@ -705,6 +707,9 @@ namespace Deployer
                     utilities.DismUtils.Instance.Cleanup();
                 }
 
+                // The SOS partition stage reuses allSosWimInstallSucceed, so this stage's failure
+                // is kept in isAllSucceed.
+                isAllSucceed &= allSosWimInstallSucceed;
                 isNeedShowSoSWimInstallResult = true;
                 totalSeconds -= soswimEstimatedSeconds;
                 totalSeconds -= failedReason;
@@ -713,9 +718,8 @@ namespace Deployer
             bool allWinreWimSucceed = true;
             if (winrewim_entries != null)
             {
-                // Uses the original support-assist entry state; entries nulled by the precheck
-                // count as not run.
-                WreWimUpdateStep = soswim_entries != null ? 2 : 1;
+                // The WinRE WIM runs last, so its step is the count of WIM updates that run.
+                WreWimUpdateStep = TotalWimUpdateActNum;
                 allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, zipOutpResultPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
                 LogWrapper.Logger.WarnIf(allWinreWimSucceed, "Deployer.DeployTaskFunc() WinreWiminstaller.start failed");
 
@@ -884,12 +888,10 @@ namespace Deployer
 
                             if (isMSI)
                             {
-                                // In the MSI signature failure path, insResult keeps the previous
-                                // stage's value, and the result check after the loop reads that
-                                // value.
                                 if (!Utils.IsSignedByTorritix(MsiFullPath))
                                 {
                                     LogWrapper.Logger.Error("The file " + MsiFullPath + " is not signed by Torritix.Ignoring this installer");
+                                    insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
                                     windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
                                     errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
 
@@ -978,6 +980,7 @@ namespace Deployer
 
                                 if (!isWindowsInstallSucceed)
                                 {
+                                    insResult = new InstallResultInfo(InstallResultCode.FAIL_LACK_FILE, false, installer.Program, null, LACK_INSTALL_RESULT_FILE);
                                     errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_LACK_FILE.ToString() + ",";
                                 }
                                 else
@@ -998,9 +1001,11 @@ namespace Deployer
                             insResult = new InstallResultInfo(InstallResultCode.FAIL_UNKNOWN, false, installer.Program, null, "Unknown exception:" + ex);
                              errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_UNKNOWN.ToString() + ",";
                         }
+                        finally
+                        {
+                            process?.Dispose();
+                        }
 
-                        // insResult is read with ?. because it may still be null if no earlier
-                        // stage set it.
                         if (InstallResultCode.SUCCESS == insResult?.ResultCode ||
                             failedCount >= 10)
                         {
