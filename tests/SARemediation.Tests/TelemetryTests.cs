@@ -4,7 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization.Json;
+using System.Text;
 using System.Xml.Linq;
+using InstantRestore;
 using Microsoft.Win32;
 using SOSDataContract;
 using TorritixExcaliburShare;
@@ -107,6 +110,22 @@ namespace SARemediation.Tests
             Assert.Equal((string)ev.Attribute("Id"), (string)XElement.Load(TelemetryPathInfo.last_Event_fullpath_mainos).Attribute("Id"));
             // Instant Restore removal runs for RMAGENT; here the engine's setup fails and is logged.
             Assert.Contains("Failed to uninstall Instant Restore", File.ReadAllText(log).Substring((int)logStart));
+        }
+
+        [Fact]
+        public void InstantRestoreConfig_ReadsAndWritesTheConfigFileKeys()
+        {
+            string json = "{\"installed\":1,\"mode\":\"eco\",\"systemimage\":\"D:\\\\image.wim\",\"snapshotpath\":\"D:\\\\Snapshots\"}";
+            DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(InstantRestoreConfig));
+
+            InstantRestoreConfig config = (InstantRestoreConfig)serializer.ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+            Assert.True(config.IsInstalled);
+            Assert.Equal(SmartRepairToolsWrapper.SnapshotsMode.Eco, config.CurrentSnapshotsMode);
+            Assert.Equal(@"D:\Snapshots", config.SnapshotPath);
+
+            MemoryStream written = new MemoryStream();
+            serializer.WriteObject(written, config);
+            Assert.Equal(json, Encoding.UTF8.GetString(written.ToArray()));
         }
 
         [Fact]

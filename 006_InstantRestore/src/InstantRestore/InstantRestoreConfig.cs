@@ -11,6 +11,7 @@ namespace InstantRestore
     /// Configuration for the snapshot restore component. Its DataMember properties are the
     /// serialised form, and the plain properties hold the values in memory.
     /// </summary>
+    [DataContract]
     public class InstantRestoreConfig
     {
         public static readonly Dictionary<SmartRepairToolsWrapper.SnapshotsMode, string> MODE_DICT = new Dictionary<SmartRepairToolsWrapper.SnapshotsMode, string> { { SmartRepairToolsWrapper.SnapshotsMode.Unknown, "unknown" }, { SmartRepairToolsWrapper.SnapshotsMode.Eco, "eco" }, { SmartRepairToolsWrapper.SnapshotsMode.Perf, "perf" } };
