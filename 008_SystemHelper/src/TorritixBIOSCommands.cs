@@ -949,8 +949,9 @@ namespace SystemHelper
             }
             catch (Exception e)
             {
-                if (e.InnerException != null)
-                    throw e;
+                // A failed write has no result to report it, so every failure goes on to the
+                // caller, with or without an inner exception.
+                throw e;
             }
         }
 
