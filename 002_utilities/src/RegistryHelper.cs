@@ -418,8 +418,7 @@ namespace utilities
             {
                 using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(APP_RUNONCE_SUBKEY, true))
                 {
-                    AddKeyStringValue(rk, appName, appExePath);
-                    return true;
+                    return AddKeyStringValue(rk, appName, appExePath);
                 }
             }
             catch (Exception)
@@ -434,8 +433,7 @@ namespace utilities
             {
                 using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(APP_RUNONCE_SUBKEY, true))
                 {
-                    AddKeyStringValue(rk, appName, appExePath);
-                    return true;
+                    return AddKeyStringValue(rk, appName, appExePath);
                 }
             }
             catch (Exception)
@@ -452,8 +450,7 @@ namespace utilities
                 {
                     // If the RunOnce key cannot be opened, rk is null and DeleteKeyStringValue's
                     // catch turns the error into false.
-                    DeleteKeyStringValue(rk, appName);
-                    return true;
+                    return DeleteKeyStringValue(rk, appName);
                 }
             }
             catch (Exception)

@@ -88,6 +88,18 @@ namespace SARemediation.Tests
             Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
         }
 
+        [Fact]
+        public void RunOnce_ReportsWhetherTheEntryWasWritten()
+        {
+            const string name = "SARemediation.UtilitiesTests";
+            bool added = RegistryHelper.AddAppToStartup(name, "/bin/true");
+            bool addedLocalMachine = RegistryHelper.AddLocalMachineRunOnce(name, "/bin/true");
+            object written = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", name, null);
+            RegistryHelper.RemoveAppFromStartup(name);
+            Assert.Equal(written != null, added);
+            Assert.Equal(written != null, addedLocalMachine);
+        }
+
         [Theory]
         [InlineData("10.0.19041.1", "10.0.19041.928", true)]
         [InlineData("10.0", "10.0.0", false)]
