@@ -620,7 +620,7 @@ namespace utilities
                 {
                     // The text must be a decimal number from 0 to 4294967295. Parse throws on
                     // anything else, and the catch returns false.
-                    registryKey.SetValue(name, UInt32.Parse(value), RegistryValueKind.DWord);
+                    registryKey.SetValue(name, unchecked((int)UInt32.Parse(value)), RegistryValueKind.DWord);
                 }
                 else if (string.Compare(kind, "MultiString", true) == 0)
                 {

@@ -49,6 +49,7 @@ namespace SARemediation.Tests
         [InlineData("ExpandString", "C:\\x", "c:\\X", true)]
         [InlineData("Binary", "bytes", "bytes", true)]
         [InlineData("DWord", "2147483647", "2147483647", true)]
+        [InlineData("DWord", "4294967295", "4294967295", true)]
         [InlineData("DWord", "5", "6", false)]
         [InlineData("MultiString", "a,b,c", "a,b,c", true)]
         [InlineData("QWord", "-9000000000", "-9000000000", true)]
