@@ -681,8 +681,9 @@ namespace utilities
                 if (CopyKey(registryKey, subKeyName, newSubKeyName))
                 {
                     registryKey.DeleteSubKeyTree(subKeyName);
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception)
             {
@@ -723,15 +724,16 @@ namespace utilities
                     destinationKey.SetValue(valueName, objValue, valKind);
                 }
 
+                bool copied = true;
                 foreach (var sourceSubKeyName in sourceKey.GetSubKeyNames())
                 {
                     var sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
                     var destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-                    RecurseCopyKey(sourceSubKey, destSubKey);
+                    copied = RecurseCopyKey(sourceSubKey, destSubKey) && copied;
                 }
                 sourceKey.Close();
                 destinationKey.Close();
-                return true;
+                return copied;
             }
             catch (Exception)
             {

@@ -87,6 +87,7 @@ namespace SARemediation.Tests
                 Assert.False(RegistryHelper.RenameValue(moved, "Missing", "X"));
             }
             Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
+            Assert.False(RegistryHelper.RenameSubKey(_key, "Missing", "Other"));
         }
 
         [Fact]
