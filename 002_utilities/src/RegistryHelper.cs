@@ -654,7 +654,7 @@ namespace utilities
             {
                 // The new value is written before the old one is deleted, so a failed write leaves
                 // the original in place. An existing value named newValueName is overwritten.
-                object value = registryKey.GetValue(valueName);
+                object value = registryKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind kind = registryKey.GetValueKind(valueName);
                 registryKey.SetValue(newValueName, value, kind);
                 registryKey.DeleteValue(valueName, false);
@@ -719,7 +719,7 @@ namespace utilities
             {
                 foreach (var valueName in sourceKey.GetValueNames())
                 {
-                    object objValue = sourceKey.GetValue(valueName);
+                    object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                     destinationKey.SetValue(valueName, objValue, valKind);
                 }
@@ -814,7 +814,7 @@ namespace utilities
                 if (RegistryHelper.IsKeyValueExist(registryKey, keyname))
                 {
                     string realKind = null;
-                    object realValueObj = registryKey.GetValue(keyname);
+                    object realValueObj = registryKey.GetValue(keyname, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 
                     if (registryKey.GetValueKind(keyname) == RegistryValueKind.String)
                     {

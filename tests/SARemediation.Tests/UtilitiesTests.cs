@@ -75,6 +75,10 @@ namespace SARemediation.Tests
             {
                 src.SetValue("Q", 42L, RegistryValueKind.QWord);
             }
+            using (RegistryKey src = _key.CreateSubKey("Src"))
+            {
+                src.SetValue("E", @"%HOME%\bin", RegistryValueKind.ExpandString);
+            }
             Assert.True(RegistryHelper.CopyKey(_key, "Src", "Copy"));
             Assert.True(RegistryHelper.RenameSubKey(_key, "Src", "Moved"));
             Assert.Equal(new[] { "copy", "moved" }, _key.GetSubKeyNames().Select(n => n.ToLowerInvariant()).OrderBy(n => n).ToArray());
@@ -85,6 +89,12 @@ namespace SARemediation.Tests
                 Assert.Equal(new[] { "R" }, moved.GetValueNames());
                 Assert.True(RegistryHelper.IsKeyValueEqual(moved, "R", "42", "QWord"));
                 Assert.False(RegistryHelper.RenameValue(moved, "Missing", "X"));
+            }
+            using (RegistryKey moved = _key.OpenSubKey("Moved", true))
+            {
+                Assert.True(RegistryHelper.IsKeyValueEqual(moved, "E", @"%HOME%\bin", "ExpandString"));
+                Assert.True(RegistryHelper.RenameValue(moved, "E", "F"));
+                Assert.True(RegistryHelper.IsKeyValueEqual(moved, "F", @"%HOME%\bin", "ExpandString"));
             }
             Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
             Assert.False(RegistryHelper.RenameSubKey(_key, "Missing", "Other"));
