@@ -839,7 +839,7 @@ namespace utilities
                     {
                         realKind = "Binary";
                         if ((string.Compare(kind, realKind, true) == 0)
-                            && (value == Encoding.UTF8.GetString((byte[])realValueObj)))
+                            && (value == Encoding.Default.GetString((byte[])realValueObj)))
                         {
                             return true;
                         }
