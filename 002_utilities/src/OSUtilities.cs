@@ -609,8 +609,8 @@ namespace utilities
         public static bool SetUser(byte[] byteArray)
         {
             ProcessHelper.AdjustProcessTokenPrivileges(NativeWrapper.WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
-            // The size passed is always 200 bytes, not byteArray.Length.
-            bool ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, UefiVar_User_LengthMax);
+            // The size passed is byteArray.Length, at most 200 bytes.
+            bool ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, (uint)Math.Min(byteArray.Length, UefiVar_User_LengthMax));
             if (ret)
             {
                 LogWrapper.Logger.Info(string.Format("{0} has been set as {1}", UefiVar_User, byteArray.ToString()));
@@ -659,8 +659,8 @@ namespace utilities
             ProcessHelper.AdjustProcessTokenPrivileges(NativeWrapper.WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
             try
             {
-                // The size passed is always 2048 bytes, not byteArray.Length.
-                ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, UefiVar_BcURL_LengthMax);
+                // The size passed is byteArray.Length, at most 2048 bytes.
+                ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, (uint)Math.Min(byteArray.Length, UefiVar_BcURL_LengthMax));
                 if (!ret)
                 {
                     LogWrapper.Logger.Error("Cannot set uefi variable csosbaseurl");
