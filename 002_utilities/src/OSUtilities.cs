@@ -367,9 +367,9 @@ namespace utilities
             return commandResult;
         }
         /// <summary>
-        /// Always rebuilds the entry. Any loader with the fixed id is deleted and then re-added, so
-        /// it points at the partition as found now. path == null means the system store, the same
-        /// as "".
+        /// Always rebuilds the entry. Any loader with the fixed id is deleted, with its device
+        /// options object, and then re-added, so it points at the partition as found now.
+        /// path == null means the system store, the same as "".
         /// </summary>
         public static bool CreateSOSBootEntry(string path= null)
         {
@@ -382,6 +382,7 @@ namespace utilities
                 if (sosBootEntry != null)
                 {
                     WMIBCDStore.DeleteObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7a}");
+                    WMIBCDStore.DeleteObject("{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}");
                 }
                 ret = AddSOSBootEntry(WMIBCDStore);
                 LogWrapper.Logger.Info("CreateSOSBootEntry :" + ret.ToString());
