@@ -91,8 +91,8 @@ namespace utilities
                     System.Reflection.BindingFlags.InvokeMethod,
                     null, wmiObj, new object[] { "Select * from Win32_OperatingSystem" }))
                 {
-                    // Arguments are timeout, comment, reason code and flags. Any failure is only
-                    // logged, so callers cannot tell whether the machine is actually going down.
+                    // Arguments are timeout, comment, reason code and flags. A failure is logged and
+                    // clears the shutdown flag; callers cannot tell whether the machine is going down.
                     os.GetType().InvokeMember(
                         "Win32ShutdownTracker",
                         System.Reflection.BindingFlags.InvokeMethod,
@@ -102,6 +102,7 @@ namespace utilities
             catch(Exception ex)
             {
                 LogWrapper.Logger.Error("Failed when calling Win32ShutdownTracker. Error: " + ex.Message);
+                _isShutdownInitiated = false;
             }
         }
 
@@ -114,14 +115,14 @@ namespace utilities
         /// </summary>
         public static void Shutdown(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
 		{
-            manualEvent = new ManualResetEvent(false);
-            // The flag is set once and never cleared here, so only the first Shutdown, Reboot or
-            // BootToRecovery request in the process goes ahead. Later calls return at once.
+            // The flag is cleared only when the WMI shutdown call fails, so once a Shutdown, Reboot
+            // or BootToRecovery request goes ahead, later calls return at once.
             if (_isShutdownInitiated)
             {
                 return;
             }
             _isShutdownInitiated = true;
+            manualEvent = new ManualResetEvent(false);
             LogWrapper.Logger.Info("Shutdown request raised");
 
             if (SystemChanged != null)
@@ -149,12 +150,12 @@ namespace utilities
         /// </summary>
         public static void Reboot(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
         {
-            manualEvent = new ManualResetEvent(false);
             if (_isShutdownInitiated)
             {
                 return;
             }
             _isShutdownInitiated = true;
+            manualEvent = new ManualResetEvent(false);
             LogWrapper.Logger.Info("Reboot request raised");
 
             if (SystemChanged != null)
