@@ -255,8 +255,8 @@ namespace utilities
 
         /// <summary>
         /// Rebuilds the drive-letter to ProtectionStatus map from the encryptable-volume WMI class.
-        /// The shared field is replaced only when every instance parses. A partial or failed read
-        /// keeps the old list, or null if none was ever loaded.
+        /// The shared field is replaced only when every instance with a letter parses. A partial or
+        /// failed read keeps the old list, or null if none was ever loaded.
         /// </summary>
         private static bool RefreshSWEncSts()
         {
@@ -293,8 +293,12 @@ namespace utilities
                             try
                             {
                                 // Only the first character of DriveLetter is kept, so "C:" becomes
-                                // 'C'. A volume without a letter makes ToString throw, and the
-                                // catch below then abandons the whole refresh.
+                                // 'C'. A volume without a letter, such as a recovery partition, is
+                                // skipped and has no entry.
+                                if (obj["DriveLetter"] == null)
+                                {
+                                    continue;
+                                }
                                 char driveChar = Char.ToUpper(obj["DriveLetter"].ToString()[0]);
                                 int protectStatus;
                                 if (int.TryParse(obj["ProtectionStatus"].ToString(), out protectStatus))
@@ -492,6 +496,10 @@ namespace utilities
                             try
                             {
                                 char drvLetter;
+                                if (obj["DriveLetter"] == null)
+                                {
+                                    continue;
+                                }
                                 drvLetter = Char.ToUpper(obj["DriveLetter"].ToString()[0]);
 
                                 if (drvLetter == Char.ToUpper(volLetter))
@@ -614,9 +622,8 @@ namespace utilities
                             }
                             catch (Exception exp)
                             {
-                                // A failure on one instance, including one with no DriveLetter,
-                                // stops the whole search. The result is then whatever encrypt_type
-                                // held before, usually ENC_NONE.
+                                // A failure on one instance stops the whole search. The result
+                                // is then whatever encrypt_type held before, usually ENC_NONE.
                                 LogWrapper.Logger.Error("Can't parse encryption status for vol:"
                                     + obj.ToString() + ", Exception:" + exp);
                                 isSuccessful = false;
