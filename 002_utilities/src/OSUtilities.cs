@@ -91,8 +91,8 @@ namespace utilities
                     System.Reflection.BindingFlags.InvokeMethod,
                     null, wmiObj, new object[] { "Select * from Win32_OperatingSystem" }))
                 {
-                    // Arguments are timeout, comment, reason code and flags. Any failure is only
-                    // logged, so callers cannot tell whether the machine is actually going down.
+                    // Arguments are timeout, comment, reason code and flags. A failure is logged and
+                    // clears the shutdown flag; callers cannot tell whether the machine is going down.
                     os.GetType().InvokeMember(
                         "Win32ShutdownTracker",
                         System.Reflection.BindingFlags.InvokeMethod,
@@ -102,6 +102,7 @@ namespace utilities
             catch(Exception ex)
             {
                 LogWrapper.Logger.Error("Failed when calling Win32ShutdownTracker. Error: " + ex.Message);
+                _isShutdownInitiated = false;
             }
         }
 
@@ -114,14 +115,14 @@ namespace utilities
         /// </summary>
         public static void Shutdown(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
 		{
-            manualEvent = new ManualResetEvent(false);
-            // The flag is set once and never cleared here, so only the first Shutdown, Reboot or
-            // BootToRecovery request in the process goes ahead. Later calls return at once.
+            // The flag is cleared only when the WMI shutdown call fails, so once a Shutdown, Reboot
+            // or BootToRecovery request goes ahead, later calls return at once.
             if (_isShutdownInitiated)
             {
                 return;
             }
             _isShutdownInitiated = true;
+            manualEvent = new ManualResetEvent(false);
             LogWrapper.Logger.Info("Shutdown request raised");
 
             if (SystemChanged != null)
@@ -149,12 +150,12 @@ namespace utilities
         /// </summary>
         public static void Reboot(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
         {
-            manualEvent = new ManualResetEvent(false);
             if (_isShutdownInitiated)
             {
                 return;
             }
             _isShutdownInitiated = true;
+            manualEvent = new ManualResetEvent(false);
             LogWrapper.Logger.Info("Reboot request raised");
 
             if (SystemChanged != null)
@@ -367,9 +368,9 @@ namespace utilities
             return commandResult;
         }
         /// <summary>
-        /// Always rebuilds the entry. Any loader with the fixed id is deleted and then re-added, so
-        /// it points at the partition as found now. path == null means the system store, the same
-        /// as "".
+        /// Always rebuilds the entry. Any loader with the fixed id is deleted, with its device
+        /// options object, and then re-added, so it points at the partition as found now.
+        /// path == null means the system store, the same as "".
         /// </summary>
         public static bool CreateSOSBootEntry(string path= null)
         {
@@ -382,6 +383,7 @@ namespace utilities
                 if (sosBootEntry != null)
                 {
                     WMIBCDStore.DeleteObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7a}");
+                    WMIBCDStore.DeleteObject("{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}");
                 }
                 ret = AddSOSBootEntry(WMIBCDStore);
                 LogWrapper.Logger.Info("CreateSOSBootEntry :" + ret.ToString());
@@ -609,8 +611,8 @@ namespace utilities
         public static bool SetUser(byte[] byteArray)
         {
             ProcessHelper.AdjustProcessTokenPrivileges(NativeWrapper.WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
-            // The size passed is always 200 bytes, not byteArray.Length.
-            bool ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, UefiVar_User_LengthMax);
+            // The size passed is byteArray.Length, at most 200 bytes.
+            bool ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, (uint)Math.Min(byteArray.Length, UefiVar_User_LengthMax));
             if (ret)
             {
                 LogWrapper.Logger.Info(string.Format("{0} has been set as {1}", UefiVar_User, byteArray.ToString()));
@@ -659,8 +661,8 @@ namespace utilities
             ProcessHelper.AdjustProcessTokenPrivileges(NativeWrapper.WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
             try
             {
-                // The size passed is always 2048 bytes, not byteArray.Length.
-                ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, UefiVar_BcURL_LengthMax);
+                // The size passed is byteArray.Length, at most 2048 bytes.
+                ret = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, (uint)Math.Min(byteArray.Length, UefiVar_BcURL_LengthMax));
                 if (!ret)
                 {
                     LogWrapper.Logger.Error("Cannot set uefi variable csosbaseurl");

@@ -418,8 +418,7 @@ namespace utilities
             {
                 using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(APP_RUNONCE_SUBKEY, true))
                 {
-                    AddKeyStringValue(rk, appName, appExePath);
-                    return true;
+                    return AddKeyStringValue(rk, appName, appExePath);
                 }
             }
             catch (Exception)
@@ -434,8 +433,7 @@ namespace utilities
             {
                 using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(APP_RUNONCE_SUBKEY, true))
                 {
-                    AddKeyStringValue(rk, appName, appExePath);
-                    return true;
+                    return AddKeyStringValue(rk, appName, appExePath);
                 }
             }
             catch (Exception)
@@ -452,8 +450,7 @@ namespace utilities
                 {
                     // If the RunOnce key cannot be opened, rk is null and DeleteKeyStringValue's
                     // catch turns the error into false.
-                    DeleteKeyStringValue(rk, appName);
-                    return true;
+                    return DeleteKeyStringValue(rk, appName);
                 }
             }
             catch (Exception)
@@ -623,7 +620,7 @@ namespace utilities
                 {
                     // The text must be a decimal number from 0 to 4294967295. Parse throws on
                     // anything else, and the catch returns false.
-                    registryKey.SetValue(name, UInt32.Parse(value), RegistryValueKind.DWord);
+                    registryKey.SetValue(name, unchecked((int)UInt32.Parse(value)), RegistryValueKind.DWord);
                 }
                 else if (string.Compare(kind, "MultiString", true) == 0)
                 {
@@ -657,7 +654,7 @@ namespace utilities
             {
                 // The new value is written before the old one is deleted, so a failed write leaves
                 // the original in place. An existing value named newValueName is overwritten.
-                object value = registryKey.GetValue(valueName);
+                object value = registryKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind kind = registryKey.GetValueKind(valueName);
                 registryKey.SetValue(newValueName, value, kind);
                 registryKey.DeleteValue(valueName, false);
@@ -684,8 +681,9 @@ namespace utilities
                 if (CopyKey(registryKey, subKeyName, newSubKeyName))
                 {
                     registryKey.DeleteSubKeyTree(subKeyName);
+                    return true;
                 }
-                return true;
+                return false;
             }
             catch (Exception)
             {
@@ -721,20 +719,21 @@ namespace utilities
             {
                 foreach (var valueName in sourceKey.GetValueNames())
                 {
-                    object objValue = sourceKey.GetValue(valueName);
+                    object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                     destinationKey.SetValue(valueName, objValue, valKind);
                 }
 
+                bool copied = true;
                 foreach (var sourceSubKeyName in sourceKey.GetSubKeyNames())
                 {
                     var sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
                     var destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-                    RecurseCopyKey(sourceSubKey, destSubKey);
+                    copied = RecurseCopyKey(sourceSubKey, destSubKey) && copied;
                 }
                 sourceKey.Close();
                 destinationKey.Close();
-                return true;
+                return copied;
             }
             catch (Exception)
             {
@@ -815,7 +814,7 @@ namespace utilities
                 if (RegistryHelper.IsKeyValueExist(registryKey, keyname))
                 {
                     string realKind = null;
-                    object realValueObj = registryKey.GetValue(keyname);
+                    object realValueObj = registryKey.GetValue(keyname, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 
                     if (registryKey.GetValueKind(keyname) == RegistryValueKind.String)
                     {
@@ -840,7 +839,7 @@ namespace utilities
                     {
                         realKind = "Binary";
                         if ((string.Compare(kind, realKind, true) == 0)
-                            && (value == Encoding.UTF8.GetString((byte[])realValueObj)))
+                            && (value == Encoding.Default.GetString((byte[])realValueObj)))
                         {
                             return true;
                         }

@@ -49,6 +49,7 @@ namespace SARemediation.Tests
         [InlineData("ExpandString", "C:\\x", "c:\\X", true)]
         [InlineData("Binary", "bytes", "bytes", true)]
         [InlineData("DWord", "2147483647", "2147483647", true)]
+        [InlineData("DWord", "4294967295", "4294967295", true)]
         [InlineData("DWord", "5", "6", false)]
         [InlineData("MultiString", "a,b,c", "a,b,c", true)]
         [InlineData("QWord", "-9000000000", "-9000000000", true)]
@@ -74,6 +75,10 @@ namespace SARemediation.Tests
             {
                 src.SetValue("Q", 42L, RegistryValueKind.QWord);
             }
+            using (RegistryKey src = _key.CreateSubKey("Src"))
+            {
+                src.SetValue("E", @"%HOME%\bin", RegistryValueKind.ExpandString);
+            }
             Assert.True(RegistryHelper.CopyKey(_key, "Src", "Copy"));
             Assert.True(RegistryHelper.RenameSubKey(_key, "Src", "Moved"));
             Assert.Equal(new[] { "copy", "moved" }, _key.GetSubKeyNames().Select(n => n.ToLowerInvariant()).OrderBy(n => n).ToArray());
@@ -85,7 +90,26 @@ namespace SARemediation.Tests
                 Assert.True(RegistryHelper.IsKeyValueEqual(moved, "R", "42", "QWord"));
                 Assert.False(RegistryHelper.RenameValue(moved, "Missing", "X"));
             }
+            using (RegistryKey moved = _key.OpenSubKey("Moved", true))
+            {
+                Assert.True(RegistryHelper.IsKeyValueEqual(moved, "E", @"%HOME%\bin", "ExpandString"));
+                Assert.True(RegistryHelper.RenameValue(moved, "E", "F"));
+                Assert.True(RegistryHelper.IsKeyValueEqual(moved, "F", @"%HOME%\bin", "ExpandString"));
+            }
             Assert.False(RegistryHelper.CopyKey(_key, "Missing", "Copy2"));
+            Assert.False(RegistryHelper.RenameSubKey(_key, "Missing", "Other"));
+        }
+
+        [Fact]
+        public void RunOnce_ReportsWhetherTheEntryWasWritten()
+        {
+            const string name = "SARemediation.UtilitiesTests";
+            bool added = RegistryHelper.AddAppToStartup(name, "/bin/true");
+            bool addedLocalMachine = RegistryHelper.AddLocalMachineRunOnce(name, "/bin/true");
+            object written = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", name, null);
+            RegistryHelper.RemoveAppFromStartup(name);
+            Assert.Equal(written != null, added);
+            Assert.Equal(written != null, addedLocalMachine);
         }
 
         [Theory]
