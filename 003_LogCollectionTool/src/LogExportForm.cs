@@ -338,7 +338,6 @@ namespace LogCollectionTool
             catch (System.Exception exception)
             {
                 Console.WriteLine(exception.GetBaseException().Message);
-                _logThread.Abort();
             }
             this.logProgressBar.Hide();
             this.CaptureBtn.Text = GetApplicationResource("COLLECT_FINISH");

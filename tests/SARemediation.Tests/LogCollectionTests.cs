@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using LogCollectionTool;
 using Xunit;
@@ -74,6 +76,45 @@ namespace SARemediation.Tests
                 Assert.False(form.RightToLeftLayout);
                 Assert.False(form.Controls["logProgressBar"].Visible);
                 form.Close();
+            }
+        }
+
+        // Here the step that reads the event logs throws out of the collection (Mono has no event
+        // log reader): the window must still end the run and offer the Finish button.
+        [Fact]
+        public void Capture_StepThrows_WindowShowsFinishAfterRun()
+        {
+            typeof(LogExportForm).Assembly.GetType("LogCollectionTool.Resx.Resource")
+                .GetProperty("Culture", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, CultureInfo.GetCultureInfo("en-US"));
+            string workDir = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SARemediation", "LogCollect");
+            using (LogExportForm form = new LogExportForm())
+            {
+                form.Show();
+                Application.DoEvents();
+                // What Capture does once the user picked the zip file.
+                Thread worker = new Thread(form.LogThreadCallBack);
+                typeof(LogExportForm).GetField("_logThread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, worker);
+                worker.Start();
+                form.Controls["logProgressBar"].Show();
+                form.Controls["CaptureBtn"].Hide();
+                while (worker.IsAlive)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+                try
+                {
+                    Assert.True(form.Controls["CaptureBtn"].Visible);
+                    Assert.Equal("Finish", form.Controls["CaptureBtn"].Text);
+                    Assert.False(form.Controls["logProgressBar"].Visible);
+                }
+                finally
+                {
+                    form.Close();
+                    if (Directory.Exists(workDir)) Directory.Delete(workDir, true);
+                }
             }
         }
     }
