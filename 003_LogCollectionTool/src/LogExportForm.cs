@@ -1450,6 +1450,10 @@ namespace LogCollectionTool
                 LogWrapper.Logger.Error("Failed while collect BCD files. (Error: " + ex.ToString() + ")");
                 return false;
             }
+            finally
+            {
+                PartitionHelper.umount_esp(this.bcd_mnt_base);
+            }
         }
 
         private bool CollectWindowsSetupLogs()
