@@ -739,6 +739,7 @@ namespace LogCollectionTool
             {
                 result = false;
                 LogWrapper.Logger.Error("CollectWINRELog not supported platform!");
+                return result;
             }
             try
             {
@@ -1793,7 +1794,7 @@ namespace LogCollectionTool
             updateProgress(18);
             wholeWorkflow_Result = CollectWINRELog() && wholeWorkflow_Result;
 
-            updateProgress(55);
+            updateProgress(19);
             // NVRAM data is collected only outside release builds.
             if (!Utils.IsReleaseBuild())
             {
