@@ -629,9 +629,12 @@ namespace OSRIUtils
                     _progressUpdate(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_BUILD_WINRE, 30);
                 }
 
-                // Formatting runs on every path, including an existing partition that was big
-                // enough, so its contents are erased.
-                winTools.Format(diskmgmt.FileSystem.NTFS, "WINRETOOLS", true);
+                // Only a created or re-created partition is formatted. An existing partition that
+                // was big enough keeps its contents.
+                if (OS_PARTITION_SHRINK_SIZE > 0)
+                {
+                    winTools.Format(diskmgmt.FileSystem.NTFS, "WINRETOOLS", true);
+                }
                 
                 if (String.IsNullOrEmpty(strWinreLetter))
                 {
