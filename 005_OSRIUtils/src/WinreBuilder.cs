@@ -259,9 +259,11 @@ namespace OSRIUtils
                                                         & ~FileAttributes.ReadOnly & ~FileAttributes.NotContentIndexed;
                         Logger.Info("Set boot.sdi file atttributes:" + sdiTargetPath + " -h -s - r -i");
 
-                        // Unlike winre.wim, a failed boot.sdi copy is ignored and the build
-                        // continues.
-                        FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath);
+                        if (!FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath))
+                        {
+                            Logger.Error("Copy boot.sdi file failed.");
+                            return false;
+                        }
     
                         //Restore the original file attributes
                         File.SetAttributes(sdiTargetPath, srcAttributes);
@@ -269,7 +271,11 @@ namespace OSRIUtils
                     }
                     else
                     {
-                        FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath);
+                        if (!FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath))
+                        {
+                            Logger.Error("Copy boot.sdi file failed.");
+                            return false;
+                        }
                     }
                     
                     if (null != _progressUpdate)
