@@ -313,6 +313,7 @@ namespace OSRIUtils
                         if (!FileUtils.CreateDirQuietly(winreUtilPath))
                         {
                             Logger.Error("Failed to create folder for winre util.");
+                            DismUtils.Instance.UnmountImage(winreMountPath, false);
                             FileUtils.DeleteDirQuietly(winreContainerPath, true);
                             return false;
                         }
@@ -324,6 +325,8 @@ namespace OSRIUtils
                         if (!FileUtils.CopyDirectory(winreUtilPath, winreMountPath))
                         {
                             Logger.Error("Failed to copy winre stuffs.");
+                            DismUtils.Instance.UnmountImage(winreMountPath, false);
+                            FileUtils.DeleteDirQuietly(winreContainerPath, true);
                             return false;
                         }
 
