@@ -338,7 +338,6 @@ namespace LogCollectionTool
             catch (System.Exception exception)
             {
                 Console.WriteLine(exception.GetBaseException().Message);
-                _logThread.Abort();
             }
             this.logProgressBar.Hide();
             this.CaptureBtn.Text = GetApplicationResource("COLLECT_FINISH");
@@ -740,6 +739,7 @@ namespace LogCollectionTool
             {
                 result = false;
                 LogWrapper.Logger.Error("CollectWINRELog not supported platform!");
+                return result;
             }
             try
             {
@@ -1451,6 +1451,10 @@ namespace LogCollectionTool
                 LogWrapper.Logger.Error("Failed while collect BCD files. (Error: " + ex.ToString() + ")");
                 return false;
             }
+            finally
+            {
+                PartitionHelper.umount_esp(this.bcd_mnt_base);
+            }
         }
 
         private bool CollectWindowsSetupLogs()
@@ -1790,7 +1794,7 @@ namespace LogCollectionTool
             updateProgress(18);
             wholeWorkflow_Result = CollectWINRELog() && wholeWorkflow_Result;
 
-            updateProgress(55);
+            updateProgress(19);
             // NVRAM data is collected only outside release builds.
             if (!Utils.IsReleaseBuild())
             {

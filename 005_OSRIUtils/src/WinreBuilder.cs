@@ -259,9 +259,11 @@ namespace OSRIUtils
                                                         & ~FileAttributes.ReadOnly & ~FileAttributes.NotContentIndexed;
                         Logger.Info("Set boot.sdi file atttributes:" + sdiTargetPath + " -h -s - r -i");
 
-                        // Unlike winre.wim, a failed boot.sdi copy is ignored and the build
-                        // continues.
-                        FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath);
+                        if (!FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath))
+                        {
+                            Logger.Error("Copy boot.sdi file failed.");
+                            return false;
+                        }
     
                         //Restore the original file attributes
                         File.SetAttributes(sdiTargetPath, srcAttributes);
@@ -269,7 +271,11 @@ namespace OSRIUtils
                     }
                     else
                     {
-                        FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath);
+                        if (!FileUtils.CopyFileQuietly(sdiSourcePath, sdiTargetPath))
+                        {
+                            Logger.Error("Copy boot.sdi file failed.");
+                            return false;
+                        }
                     }
                     
                     if (null != _progressUpdate)
@@ -307,6 +313,7 @@ namespace OSRIUtils
                         if (!FileUtils.CreateDirQuietly(winreUtilPath))
                         {
                             Logger.Error("Failed to create folder for winre util.");
+                            DismUtils.Instance.UnmountImage(winreMountPath, false);
                             FileUtils.DeleteDirQuietly(winreContainerPath, true);
                             return false;
                         }
@@ -318,6 +325,8 @@ namespace OSRIUtils
                         if (!FileUtils.CopyDirectory(winreUtilPath, winreMountPath))
                         {
                             Logger.Error("Failed to copy winre stuffs.");
+                            DismUtils.Instance.UnmountImage(winreMountPath, false);
+                            FileUtils.DeleteDirQuietly(winreContainerPath, true);
                             return false;
                         }
 
@@ -629,9 +638,12 @@ namespace OSRIUtils
                     _progressUpdate(CloudOSRIMsgTag.CreateLocalSOS, CloudOSRIStepNames.CREATE_SOS_BUILD_WINRE, 30);
                 }
 
-                // Formatting runs on every path, including an existing partition that was big
-                // enough, so its contents are erased.
-                winTools.Format(diskmgmt.FileSystem.NTFS, "WINRETOOLS", true);
+                // Only a created or re-created partition is formatted. An existing partition that
+                // was big enough keeps its contents.
+                if (OS_PARTITION_SHRINK_SIZE > 0)
+                {
+                    winTools.Format(diskmgmt.FileSystem.NTFS, "WINRETOOLS", true);
+                }
                 
                 if (String.IsNullOrEmpty(strWinreLetter))
                 {
