@@ -60,9 +60,8 @@ namespace xmlhelper
         }
 
         /// <summary>
-        /// Fills dupparas from deploy_config.xml and the related SOS and manifest data. The result
-        /// of DeployConfig.Parse is overwritten below, so only the manifest parse decides the
-        /// returned value.
+        /// Fills dupparas from deploy_config.xml and the related SOS and manifest data. True only
+        /// when the config, the SOS actions (if an SOS base folder is set) and the manifests parse.
         /// </summary>
         public static bool Parse(ref DUPluginParameters dupparas)
         {
@@ -100,20 +99,15 @@ namespace xmlhelper
             // delete and registry lists stay null.
             if (!string.IsNullOrWhiteSpace(dupparas.Sos_base_folder))
             {
-                SOSAction.Parse(utilities.Utils.UnifyFileFullName(dupparas.DownloadDir +
+                isSuccessful &= SOSAction.Parse(utilities.Utils.UnifyFileFullName(dupparas.DownloadDir +
                      utilities.Utils.PATH_SEPARATOR_WINDOWS_STRING +
                      dupparas.Sos_base_folder),
                      out copyNodeInfoList,
                      out delNodes,
                      out registryChanges);
-                isSuccessful = true;
-            }
-            else
-            {
-                isSuccessful = true;
             }
 
-            // The &= keeps true from the branch above only if the manifest parse also succeeds.
+            // The &= keeps true from the steps above only if the manifest parse also succeeds.
             isSuccessful &= BackendManifestsCopy.Parse(
                 dupparas.DownloadDir,
                 out scanFiles);
@@ -215,6 +209,7 @@ namespace xmlhelper
                 }
                 catch (Exception ex)
                 {
+                    isSuccessful = false;
                     LogWrapper.Logger.Fatal("doc.Save exception:" + ex);
                 }
             }

@@ -109,6 +109,14 @@ namespace SARemediation.Tests
             Assert.Equal(PartitionType.SOSWIM, para.RegistryChanges[0].Partition);
             Assert.Equal(new[] { "value", "New", null, null, "Old" }, new[] { obj.Type, obj.Name, obj.Kind, obj.Value, obj.OldName });
             Assert.Empty(para.PartitionFiles);
+
+            // A failed step fails the whole: an unreadable copy node, no deploy_config.xml, a config that can't be saved.
+            File.WriteAllText(P("sos", "actions.xml"), "<action><copies><copy><source_file>a</source_file></copy></copies></action>");
+            Assert.False(Deployment.Parse(ref para));
+            File.Delete(P("deploy_config.xml"));
+            Assert.False(Deployment.Parse(ref para));
+            Directory.CreateDirectory(P("deploy_config.xml"));
+            Assert.False(Deployment.Build(_dir, "sos", "soswim", "winre", null, copies, dels, regs));
         }
 
         [Fact]
