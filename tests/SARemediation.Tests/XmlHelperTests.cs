@@ -310,6 +310,10 @@ namespace SARemediation.Tests
             Assert.False(deploy.Parse(_dir, out retry, out list));
             deploy.Clean(_dir);
             Assert.False(File.Exists(P("deploy_result.xml")));
+
+            // A result file that can't be saved (a folder in its place) is not reported written.
+            Directory.CreateDirectory(P("deploy_result.xml"));
+            Assert.False(deploy.Build(_dir, "", new List<InstallResultInfo> { info }));
         }
 
         // ---- upgrade exceptions, OS range, platforms and languages ----

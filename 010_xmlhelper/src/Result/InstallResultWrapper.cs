@@ -53,9 +53,8 @@ namespace xmlhelper.Result
       }
 
       /// <summary>
-      /// Writes the result document and returns false only when the directory cannot be created. A
-      /// failed Save is logged, but isSuccessful is already true from the directory step, so the
-      /// method still returns true.
+      /// Writes the result document; returns false when the directory cannot be created or the
+      /// Save fails.
       /// </summary>
       public bool Build(string basePath, string strRetryUpdate, List<InstallResultInfo> resultList)
       {
@@ -108,6 +107,7 @@ namespace xmlhelper.Result
             }
             catch (Exception exp)
             {
+               isSuccessful = false;
                LogWrapper.Logger.Fatal("doc.Save exception:" + exp);
             }
          }
