@@ -79,6 +79,7 @@ namespace xmlhelper
                 {
                     // Zero version nodes leaves upList null yet still reports success.
                     nodeList = utilities.Utils.SelectNodes(nodeList[0], VerNodeTag);
+                    bRet = true;
                     if (nodeList != null && 0 != nodeList.Count)
                     {
                         upList = new List<BackendUpInfo>();
@@ -88,9 +89,8 @@ namespace xmlhelper
                             childNode = utilities.Utils.SelectSingleNode(itemNode, SOSVerNodeTag);
                             if (childNode == null)
                             {
-                                // The first invalid version stops the loop. The flag set after the
-                                // loop then resets it to true, and entries already added stay in
-                                // upList.
+                                // The first invalid version stops the loop and fails the parse;
+                                // entries already added stay in upList.
                                 bRet = false;
                                 break;
                             }
@@ -123,7 +123,6 @@ namespace xmlhelper
                             upList.Add(upInfo);
                         }
                     }
-                    bRet = true;
                 }
             }
             catch (Exception e)
@@ -152,11 +151,11 @@ namespace xmlhelper
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.Load(filenName);
                     XmlNodeList nodeList = xmlDoc.GetElementsByTagName(RelExceptNodeTag);
+                    bRet = true;
                     if (nodeList != null && 1 == nodeList.Count)
                     {
-                        ParseBackendExceptionInfo(nodeList[0], out reList);
+                        bRet = ParseBackendExceptionInfo(nodeList[0], out reList);
                     }
-                    bRet = true;
                 }
                 catch (Exception e)
                 {

@@ -337,6 +337,17 @@ namespace SARemediation.Tests
             Assert.Equal("<upgradeexceptions><supported_release><version /></supported_release></upgradeexceptions>",
                 SOSRelException.BuildExceptElement(new List<XElement> { new XElement("version") }).ToString(SaveOptions.DisableFormatting));
             Assert.Null(SOSRelException.BuildExceptElement(null));
+
+            // A bad version entry after a good one fails the parse: no sos_version, a bad minimum version, two locale sections.
+            foreach (string bad in new[] { "<ReqiredDUPVer MinVersion='2.0'/>", "<sos_version>1.2</sos_version><ReqiredDUPVer MinVersion='x'/>",
+                "<sos_version>1.2</sos_version><supported_locales/><supported_locales/>" })
+            {
+                File.WriteAllText(P("ue.xml"), "<upgradeexceptions><supported_release><version><sos_version>1.0</sos_version><supported_locales><locale>*</locale></supported_locales></version><version>" + bad + "</version></supported_release></upgradeexceptions>");
+                XmlDocument doc = new XmlDocument();
+                doc.Load(P("ue.xml"));
+                Assert.False(SOSRelException.ParseBackendExceptionInfo(doc.DocumentElement, out ups));
+                Assert.False(SOSRelException.ParseSOSBackendFileException(P("ue.xml"), out ups));
+            }
         }
 
         [Fact]
