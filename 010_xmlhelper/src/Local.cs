@@ -158,7 +158,7 @@ namespace xmlhelper {
                     }
                 }
 
-                return true;
+                return ret;
 
             }
 										   

@@ -403,6 +403,8 @@ namespace SARemediation.Tests
             Assert.True(man.ParseAllSubFiles(doc.DocumentElement, out var local));
             var server = new BackendFileInfo(new FullFileInfo("a.BIN", "AA", "u", null));
             Assert.True(local.Single().isSameFile(server));
+            doc.LoadXml("<localfiles><filenode><target_path>\\A.bin</target_path></filenode><filenode><DriverInject>yes</DriverInject></filenode></localfiles>");
+            Assert.False(man.ParseAllSubFiles(doc.DocumentElement, out local));
         }
 
         [Fact]
