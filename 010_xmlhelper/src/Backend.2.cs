@@ -496,6 +496,7 @@ namespace xmlhelper {
                         }
                     } catch(Exception) {
                             LogWrapper.Logger.Fatal("ReqiredDUPVerConfig failed to get MinVersion attribute(MinVersion! Node: " + nodes[0].OuterXml);
+                            ret = false;
                         }                          
                     }          
                 return ret;
@@ -629,9 +630,9 @@ namespace xmlhelper {
                                 // parse the strDateTime as "DateTime.Now.ToString(DATE_TIME_FORMAT)" 
                                 try
                                 {
-                                    // The culture only affects culture-sensitive parts of the
-                                    // format; this one is all digits and an underscore.
-                                    releaseDate = DateTime.ParseExact(strDateTime, DATE_TIME_FORMAT, CultureInfo.CurrentUICulture);
+                                    // The invariant culture reads the digits as Gregorian, whatever
+                                    // calendar the user's culture has.
+                                    releaseDate = DateTime.ParseExact(strDateTime, DATE_TIME_FORMAT, CultureInfo.InvariantCulture);
                                     ret = true;
                                 }
                                 catch (Exception e)

@@ -265,6 +265,20 @@ namespace SARemediation.Tests
             Assert.False(Backend.ReleaseDateConfig.Parse(doc.DocumentElement, out DateTime date));
             Assert.Equal("MinVersion=\"3.1\"", Backend.ReqiredDUPVerConfig.Build("3.1").FirstAttribute.ToString());
             Assert.Null(Backend.ReqiredDUPVerConfig.Build("bad"));
+            doc.LoadXml("<sos><ReqiredDUPVer/></sos>");
+            Assert.False(Backend.ReqiredDUPVerConfig.Parse(doc.DocumentElement, out min));
+
+            // The date's digits are Gregorian whatever calendar the user's culture has.
+            var ui = System.Threading.Thread.CurrentThread.CurrentUICulture;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(new DateTime(2024, 1, 31, 9, 30, 0), Backend.ManifestConfig.GetBackendSOSReleaseDate(P("m.xml")));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentUICulture = ui;
+            }
         }
 
         [Fact]
