@@ -95,10 +95,9 @@ namespace xmlhelper
                   foreach (XmlNode launchWaveNode in lauchWaveNodeList)
                   {
                      List<string> languages = new List<string>();
-                     // Indexing Attributes here has no null check, so a launchwave element without
-                     // a wave attribute throws. ParseFile catches that and returns null for the
-                     // whole file.
-                     if (Int32.TryParse(launchWaveNode.Attributes[AttrWaveName].Value?.Trim(), out wave))
+                     // A launchwave element without a wave attribute is skipped, as one with a
+                     // wave that is not an integer.
+                     if (Int32.TryParse(launchWaveNode.Attributes[AttrWaveName]?.Value?.Trim(), out wave))
                      {
                         XmlNodeList languageNodeList = Utils.SelectNodes(launchWaveNode, NodeLanguageName);
 

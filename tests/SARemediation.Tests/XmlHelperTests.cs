@@ -379,7 +379,7 @@ namespace SARemediation.Tests
         [Fact]
         public void SupportedPlatforms_ParseFile_GivesEachPlatformItsOwnFlags()
         {
-            File.WriteAllText(P("platforms.xml"), "<platforms><launch><pluginwaves><launchwave wave='1'><language>en</language><language> </language></launchwave></pluginwaves>" +
+            File.WriteAllText(P("platforms.xml"), "<platforms><launch><pluginwaves><launchwave wave='1'><language>en</language><language> </language></launchwave><launchwave><language>de</language></launchwave></pluginwaves>" +
                 "<osriwaves><launchwave wave='2'/><launchwave wave='x'/></osriwaves></launch>" +
                 "<platform id='0A1B'><pluginsupport launch='true'><wave>1</wave><wave>3</wave></pluginsupport><osrisupport launch='TRUE'><wave>2</wave></osrisupport><alias><alternateid>0A1C</alternateid></alias></platform>" +
                 "<platform id='0C2D'/><platform id=' '/></platforms>");
