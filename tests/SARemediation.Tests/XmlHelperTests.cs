@@ -109,6 +109,14 @@ namespace SARemediation.Tests
             Assert.Equal(PartitionType.SOSWIM, para.RegistryChanges[0].Partition);
             Assert.Equal(new[] { "value", "New", null, null, "Old" }, new[] { obj.Type, obj.Name, obj.Kind, obj.Value, obj.OldName });
             Assert.Empty(para.PartitionFiles);
+
+            // A failed step fails the whole: an unreadable copy node, no deploy_config.xml, a config that can't be saved.
+            File.WriteAllText(P("sos", "actions.xml"), "<action><copies><copy><source_file>a</source_file></copy></copies></action>");
+            Assert.False(Deployment.Parse(ref para));
+            File.Delete(P("deploy_config.xml"));
+            Assert.False(Deployment.Parse(ref para));
+            Directory.CreateDirectory(P("deploy_config.xml"));
+            Assert.False(Deployment.Build(_dir, "sos", "soswim", "winre", null, copies, dels, regs));
         }
 
         [Fact]
@@ -257,6 +265,20 @@ namespace SARemediation.Tests
             Assert.False(Backend.ReleaseDateConfig.Parse(doc.DocumentElement, out DateTime date));
             Assert.Equal("MinVersion=\"3.1\"", Backend.ReqiredDUPVerConfig.Build("3.1").FirstAttribute.ToString());
             Assert.Null(Backend.ReqiredDUPVerConfig.Build("bad"));
+            doc.LoadXml("<sos><ReqiredDUPVer/></sos>");
+            Assert.False(Backend.ReqiredDUPVerConfig.Parse(doc.DocumentElement, out min));
+
+            // The date's digits are Gregorian whatever calendar the user's culture has.
+            var ui = System.Threading.Thread.CurrentThread.CurrentUICulture;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(new DateTime(2024, 1, 31, 9, 30, 0), Backend.ManifestConfig.GetBackendSOSReleaseDate(P("m.xml")));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentUICulture = ui;
+            }
         }
 
         [Fact]
@@ -302,6 +324,10 @@ namespace SARemediation.Tests
             Assert.False(deploy.Parse(_dir, out retry, out list));
             deploy.Clean(_dir);
             Assert.False(File.Exists(P("deploy_result.xml")));
+
+            // A result file that can't be saved (a folder in its place) is not reported written.
+            Directory.CreateDirectory(P("deploy_result.xml"));
+            Assert.False(deploy.Build(_dir, "", new List<InstallResultInfo> { info }));
         }
 
         // ---- upgrade exceptions, OS range, platforms and languages ----
@@ -325,6 +351,17 @@ namespace SARemediation.Tests
             Assert.Equal("<upgradeexceptions><supported_release><version /></supported_release></upgradeexceptions>",
                 SOSRelException.BuildExceptElement(new List<XElement> { new XElement("version") }).ToString(SaveOptions.DisableFormatting));
             Assert.Null(SOSRelException.BuildExceptElement(null));
+
+            // A bad version entry after a good one fails the parse: no sos_version, a bad minimum version, two locale sections.
+            foreach (string bad in new[] { "<ReqiredDUPVer MinVersion='2.0'/>", "<sos_version>1.2</sos_version><ReqiredDUPVer MinVersion='x'/>",
+                "<sos_version>1.2</sos_version><supported_locales/><supported_locales/>" })
+            {
+                File.WriteAllText(P("ue.xml"), "<upgradeexceptions><supported_release><version><sos_version>1.0</sos_version><supported_locales><locale>*</locale></supported_locales></version><version>" + bad + "</version></supported_release></upgradeexceptions>");
+                XmlDocument doc = new XmlDocument();
+                doc.Load(P("ue.xml"));
+                Assert.False(SOSRelException.ParseBackendExceptionInfo(doc.DocumentElement, out ups));
+                Assert.False(SOSRelException.ParseSOSBackendFileException(P("ue.xml"), out ups));
+            }
         }
 
         [Fact]
@@ -342,7 +379,7 @@ namespace SARemediation.Tests
         [Fact]
         public void SupportedPlatforms_ParseFile_GivesEachPlatformItsOwnFlags()
         {
-            File.WriteAllText(P("platforms.xml"), "<platforms><launch><pluginwaves><launchwave wave='1'><language>en</language><language> </language></launchwave></pluginwaves>" +
+            File.WriteAllText(P("platforms.xml"), "<platforms><launch><pluginwaves><launchwave wave='1'><language>en</language><language> </language></launchwave><launchwave><language>de</language></launchwave></pluginwaves>" +
                 "<osriwaves><launchwave wave='2'/><launchwave wave='x'/></osriwaves></launch>" +
                 "<platform id='0A1B'><pluginsupport launch='true'><wave>1</wave><wave>3</wave></pluginsupport><osrisupport launch='TRUE'><wave>2</wave></osrisupport><alias><alternateid>0A1C</alternateid></alias></platform>" +
                 "<platform id='0C2D'/><platform id=' '/></platforms>");
@@ -380,6 +417,8 @@ namespace SARemediation.Tests
             Assert.True(man.ParseAllSubFiles(doc.DocumentElement, out var local));
             var server = new BackendFileInfo(new FullFileInfo("a.BIN", "AA", "u", null));
             Assert.True(local.Single().isSameFile(server));
+            doc.LoadXml("<localfiles><filenode><target_path>\\A.bin</target_path></filenode><filenode><DriverInject>yes</DriverInject></filenode></localfiles>");
+            Assert.False(man.ParseAllSubFiles(doc.DocumentElement, out local));
         }
 
         [Fact]
