@@ -57,17 +57,16 @@ namespace Mailbox
 
 
         /// <summary>
-        /// Changes the given mailbox's network objects in place and replaces its user list. Users
-        /// whose account is not a local WinAcctLocal are left out of the result, so exclusion also
-        /// drops those users entirely.
+        /// Clears the passwords in a copy of the given mailbox and returns the copy, so the
+        /// caller's mailbox keeps them. Users whose account is not a local WinAcctLocal are kept
+        /// as they are.
         /// </summary>
         private IMailBox ExcludeSensitiveInfo(IMailBox data)
         {
+            data = Utils.AsJSONObject(Utils.AsJSONBytes(data), data.GetType()) as IMailBox;
             var networks = data.GetWifiNetworks();
             foreach (var wifiNetwork in networks)
             {
-                // Each network object is changed directly, so the caller's Wi-Fi entries lose
-                // their passwords too.
                 wifiNetwork.Password = "";
             }
             data.SetWifiNetworks(networks);
@@ -86,6 +85,10 @@ namespace Mailbox
                         user.SOSRole, user.KeyBoard, user.Language,
                         onlyUserPass);
                     u.Add(userSetting);
+                }
+                else
+                {
+                    u.Add(user);
                 }
             }
             data.SetWindowsUsers(u);

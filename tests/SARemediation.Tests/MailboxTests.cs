@@ -58,13 +58,13 @@ namespace SARemediation.Tests
             _mb.SetWebPortalURL("https://127.0.0.1/portal");
         }
 
-        private void AssertFilled(bool withSecrets, int userCount = 2)
+        private void AssertFilled(bool withSecrets)
         {
             Assert.Equal("PC-01", _mb.GetHostName());
             List<WindowsUserSettings> users = _mb.GetWindowsUsers();
-            Assert.Equal(new[] { "alice", "bob" }.Take(userCount), users.Select(u => u.LocalUserName));
+            Assert.Equal(new[] { "alice", "bob" }, users.Select(u => u.LocalUserName));
             Assert.Equal(withSecrets ? "pa55word" : "", ((WinAcctLocal)users[0].AccountInfo).Password ?? "");
-            Assert.Equal("bob@example.com", (users.Skip(1).FirstOrDefault()?.AccountInfo as WinAcctMSA)?.Email ?? "bob@example.com");
+            Assert.Equal("bob@example.com", ((WinAcctMSA)users[1].AccountInfo).Email);
             WifiNetwork wifi = _mb.GetWifiNetworks().Single();
             Assert.Equal("HomeAP", wifi.SSID);
             Assert.Equal(withSecrets ? "wifi-secret" : "", wifi.Password ?? "");
@@ -122,11 +122,11 @@ namespace SARemediation.Tests
             string export = Path.Combine(_dir, "export." + format);
             Assert.True(_mb.Export2LocalFile(export, type, excludePrivate));
             Assert.StartsWith(format + ":1.0:", Encoding.ASCII.GetString(File.ReadAllBytes(export), 0, 12));
+            AssertFilled(true); // the mailbox in memory keeps its secrets and users
 
             Assert.True(_mb.LoadMailboxData(false, export));
             Assert.Equal(type, _mb.GetLoadedFormat());
-            // JSON exclusion keeps only local accounts (JsonPersistableMailbox.ExcludeSensitiveInfo).
-            AssertFilled(!excludePrivate, excludePrivate && type == MailboxType.Json ? 1 : 2);
+            AssertFilled(!excludePrivate);
         }
 
         [Fact]
