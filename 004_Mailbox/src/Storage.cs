@@ -26,7 +26,7 @@ namespace Mailbox
             byte[] mbRawBytes = GetBytes();
             LogWrapper.Logger.Info("Storage.Extract() GetBytes(). bytes len:" + (mbRawBytes == null ? "null" : mbRawBytes.Length.ToString()));
             // Anything shorter than 64 bytes cannot hold a header, so it is rejected before
-            // CanRead, whose check copies 64 bytes unconditionally.
+            // CanRead.
             if (mbRawBytes != null && mbRawBytes.Count() >= 64 )
             {
                 if (!CanRead(mbRawBytes))
@@ -186,17 +186,16 @@ namespace Mailbox
         protected abstract Results SaveTo(byte[] bytes);
 
         /// <summary>
-        /// Returns false for null input, an unparsable header, a payload shorter than
-        /// PayloadLength, or a bad signature. Throws when the stored SecureNo exceeds this class's
-        /// SecureNo. Input shorter than 64 bytes makes the header copy throw, so callers check
-        /// length first.
+        /// Returns false for null input, input shorter than the 64-byte header, an unparsable
+        /// header, a payload shorter than PayloadLength, or a bad signature. Throws when the
+        /// stored SecureNo exceeds this class's SecureNo.
         /// </summary>
         private bool DataCheck(byte[] bytes)
         {
             LogWrapper.Logger.Info("Storage.DataCheck() bytes len:" + (bytes == null ? "null" : bytes.Length.ToString()));
-            if (bytes == null)
+            if (bytes == null || bytes.Length < 64)
             {
-                LogWrapper.Logger.Error("Storage.DataCheck() bytes is null.");
+                LogWrapper.Logger.Error("Storage.DataCheck() bytes is null or shorter than the header.");
                 return false;
             }
 

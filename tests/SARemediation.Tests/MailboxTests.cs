@@ -129,6 +129,23 @@ namespace SARemediation.Tests
             AssertFilled(!excludePrivate);
         }
 
+        private class BlankStorage : Storage
+        {
+            public byte[] Written;
+            protected override byte[] GetBytes() { return new byte[0]; }
+            protected override Results SaveTo(byte[] bytes) { Written = bytes; return Results.Success; }
+            public override Results Reset(bool forceReset = false) { return Results.Success; }
+        }
+
+        [Fact]
+        public void Save_WritesOverStoredDataShorterThanAHeader()
+        {
+            LoadFixture();
+            BlankStorage storage = new BlankStorage(); // as a blank NVRAM mailbox reads before its first save
+            Assert.Equal(Results.Success, storage.Save(_mb));
+            Assert.StartsWith("gpb:1.0:", Encoding.ASCII.GetString(storage.Written, 0, 8));
+        }
+
         [Fact]
         public void Load_RejectsDataThatFailsTheHeaderCheck()
         {
