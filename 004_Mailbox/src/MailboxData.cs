@@ -1193,8 +1193,26 @@ namespace Mailbox
         [DataMember(Name = "mainOSProfile", IsRequired = true)]
         MainOSProfileInfo _mainOSProfile = new MainOSProfileInfo();
 
+        /// <summary>
+        /// Created when missing, for the same reason as userPreferences.
+        /// </summary>
         [DataMember(Name = "sosRepairSessionInfo", IsRequired = false)]
-        SosRepairSessionInfo _sosRepairSessionInfo = new SosRepairSessionInfo();
+        SosRepairSessionInfo sosRepairSessionInfo
+        {
+            get
+            {
+                if (this._sosRepairSessionInfo == null)
+                {
+                    this._sosRepairSessionInfo = new SosRepairSessionInfo();
+                }
+                return this._sosRepairSessionInfo;
+            }
+            set
+            {
+                this._sosRepairSessionInfo = value;
+            }
+        }
+        SosRepairSessionInfo _sosRepairSessionInfo;
 
         /// <summary>
         /// This getter creates the list when it is missing, because loaded data that lacks the
@@ -1735,56 +1753,56 @@ namespace Mailbox
 
         public uint GetLastPassedRepairSessionID()
         {
-            return this._sosRepairSessionInfo.LastPassedRepairSessionID;
+            return this.sosRepairSessionInfo.LastPassedRepairSessionID;
         }
 
         public Results SetLastPassedSOSRepairSessionID(uint sessionID)
         {
-            this._sosRepairSessionInfo.LastPassedRepairSessionID = sessionID;
+            this.sosRepairSessionInfo.LastPassedRepairSessionID = sessionID;
             return Results.Success;
         }
 
         public Results SetSOSRepairSessionID(uint sessionID)
         {
-            this._sosRepairSessionInfo.RepairSessionID = sessionID;
+            this.sosRepairSessionInfo.RepairSessionID = sessionID;
             return Results.Success;
         }
 
         public uint GetSOSRepairSessionID()
         {
-            return this._sosRepairSessionInfo.RepairSessionID;
+            return this.sosRepairSessionInfo.RepairSessionID;
         }
 
         public Int64 GetSOSRepairTimeStamp()
         {
-            return this._sosRepairSessionInfo.RepairUtcTimeStamp;
+            return this.sosRepairSessionInfo.RepairUtcTimeStamp;
         }
 
         public Results SetSOSRepairTimeStamp(Int64 utcTimeTicks)
         {
-            this._sosRepairSessionInfo.RepairUtcTimeStamp = utcTimeTicks;
+            this.sosRepairSessionInfo.RepairUtcTimeStamp = utcTimeTicks;
             return Results.Success;
         }
 
         public uint GetSOSRepairAttempts()
         {
-            return this._sosRepairSessionInfo.RepairAttempts;
+            return this.sosRepairSessionInfo.RepairAttempts;
         }
 
         public Results SetSOSRepairAttempts(uint attempt)
         {
-            this._sosRepairSessionInfo.RepairAttempts = attempt;
+            this.sosRepairSessionInfo.RepairAttempts = attempt;
             return Results.Success;
         }
 
         public SosRepairStatus GetSOSRepairStatus()
         {
-            return this._sosRepairSessionInfo.RepairStatus;
+            return this.sosRepairSessionInfo.RepairStatus;
         }
 
         public Results SetSOSRepairStatus(SosRepairStatus type)
         {
-            this._sosRepairSessionInfo.RepairStatus = type;
+            this.sosRepairSessionInfo.RepairStatus = type;
             return Results.Success;
         }
 

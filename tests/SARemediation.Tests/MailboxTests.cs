@@ -27,10 +27,10 @@ namespace SARemediation.Tests
         }
 
         // An empty mailbox saved as JSON (header + payload), as the local-file debug switch keeps it.
-        private string LoadFixture(string name = "mailbox.data")
+        private string LoadFixture(string name = "mailbox.data", string fixture = "mailbox.json.data")
         {
             string file = Path.Combine(_dir, name);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailboxTestData", "mailbox.json.data"), file);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailboxTestData", fixture), file);
             Assert.True(_mb.LoadMailboxData(false, file));
             return file;
         }
@@ -144,6 +144,15 @@ namespace SARemediation.Tests
             BlankStorage storage = new BlankStorage(); // as a blank NVRAM mailbox reads before its first save
             Assert.Equal(Results.Success, storage.Save(_mb));
             Assert.StartsWith("gpb:1.0:", Encoding.ASCII.GetString(storage.Written, 0, 8));
+        }
+
+        [Fact]
+        public void Load_DataWithoutTheOptionalRepairSession()
+        {
+            LoadFixture(fixture: "mailbox.norepair.json.data");
+            Assert.Equal(0u, _mb.GetSOSRepairSessionID());
+            Assert.Equal(Results.Success, _mb.SetSOSRepairStatus(SosRepairStatus.Inprogress));
+            Assert.Equal(SosRepairStatus.Inprogress, _mb.GetSOSRepairStatus());
         }
 
         [Fact]
