@@ -636,7 +636,7 @@ namespace Mailbox
         public bool Equal(ProxyConfiguration proxy)
         {
             bool isEqual = false;
-            if (proxy != null && this.proxyName.Equals(proxy.proxyName) && this.port == proxy.port
+            if (proxy != null && this.enableProxy == proxy.enableProxy && this.proxyName.Equals(proxy.proxyName) && this.port == proxy.port
                 && this.authFlag == proxy.authFlag)
             {
                 if (this.authFlag)

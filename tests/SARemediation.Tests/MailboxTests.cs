@@ -220,6 +220,9 @@ namespace SARemediation.Tests
             List<WifiNetwork> wifis = _mb.GetWifiNetworks();
             Assert.Equal(incoming.Select(w => w.SSID).Concat(new[] { "Old0" }), wifis.Select(w => w.SSID));
             Assert.False(wifis.Single(w => w.SSID == "Old1").AutoConnect); // the stored flag is kept
+            _mb.AddWifiNetwork(new WifiNetwork("Old1", "q", WifiSecurity.WPA2PSK, false, false, "", new ProxyConfiguration(true, "proxy")), false);
+            _mb.AddWifiNetwork(new WifiNetwork("Old1", "q", WifiSecurity.WPA2PSK, false, false, "", new ProxyConfiguration(false, "proxy")), false);
+            Assert.False(_mb.GetWifiNetworks().Single(w => w.SSID == "Old1").WifiProxy.enableProxy); // disabling the proxy is a change
 
             _mb.AddWifiNetwork(new WifiNetwork("Newest", "p"));
             Assert.Equal(new[] { "Newest", "New0" }, _mb.GetWifiNetworks().Take(2).Select(w => w.SSID));
