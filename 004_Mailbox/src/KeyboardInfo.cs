@@ -58,7 +58,7 @@ namespace Mailbox
             new KeyboardInfo("Canadian French (Legacy)",3084),
             new KeyboardInfo("Canadian Multilingual Standard",  69641),
             new KeyboardInfo("Central Atlas Tamazight", 2143),
-            new KeyboardInfo("Central Kurdish",         1065),
+            new KeyboardInfo("Central Kurdish",         1170),
             new KeyboardInfo("Cherokee Nation",         1116),
             new KeyboardInfo("Cherokee Nation Phonetic",    66652),
             new KeyboardInfo("Chinese (Simplified) - US Keyboard",  2052),
@@ -82,7 +82,7 @@ namespace Mailbox
             new KeyboardInfo("French",                  1036),
             new KeyboardInfo("Futhark",                 3072),
             new KeyboardInfo("Gaelic",                  71689),
-            new KeyboardInfo("Georgian",                55),
+            new KeyboardInfo("Georgian",                1079),
             new KeyboardInfo("Georgian (Ergonomic)",    132151),
             new KeyboardInfo("Georgian (QWERTY)",       66615),
             new KeyboardInfo("Georgian Ministry of Education and Science Schools",  197687),
@@ -95,7 +95,7 @@ namespace Mailbox
             new KeyboardInfo("Greek (220) Latin",       197640),
             new KeyboardInfo("Greek (319)",             132104),
             new KeyboardInfo("Greek (319) Latin",       263176),
-            new KeyboardInfo("Greek Latin",             328713),
+            new KeyboardInfo("Greek Latin",             328712),
             new KeyboardInfo("Greek Polytonic",         394248),
             new KeyboardInfo("Greenlandic",             1135),
             new KeyboardInfo("Guarani",                 1140),
@@ -208,7 +208,7 @@ namespace Mailbox
             new KeyboardInfo("Turkish F",               66591),
             new KeyboardInfo("Turkish Q",               1055),
             new KeyboardInfo("Turkmen",                 1090),
-            new KeyboardInfo("Uyghur",                  66568),
+            new KeyboardInfo("Uyghur",                  66688),
             new KeyboardInfo("Uyghur (Legacy)",         1152),
             new KeyboardInfo("Ukrainian",               1058),
             new KeyboardInfo("Ukrainian (Enhanced)",    132130),
@@ -271,8 +271,8 @@ namespace Mailbox
                 if (name != null)
                 {
                     // Name match is exact and case-sensitive, and the first entry wins. The ID
-                    // part of a display name is ignored, so "Uyghur_#66688" resolves to the first
-                    // "Uyghur" entry, 66568.
+                    // part of a display name is ignored, so "Greek_#66568" resolves to the
+                    // "Greek" entry, 1032.
                     var keyboardInfo = _commonKeyboards.Find(k => k.Name.Equals(name));
                     if (keyboardInfo != null)
                     {

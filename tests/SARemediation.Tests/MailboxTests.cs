@@ -255,6 +255,16 @@ namespace SARemediation.Tests
         }
 
         [Fact]
+        public void KeyboardLayoutNames_ResolveToTheirWindowsLayoutIDs()
+        {
+            Assert.Equal(66688, KeyboardInfo.DisplayName2ID("Uyghur"));
+            Assert.Equal(1079, KeyboardInfo.DisplayName2ID("Georgian_#1079"));
+            Assert.Equal("Georgian_#1079", KeyboardInfo.ID2DisplayName(1079));
+            Assert.Equal(328712, KeyboardInfo.DisplayName2ID("Greek Latin"));
+            Assert.Equal(1170, KeyboardInfo.DisplayName2ID("Central Kurdish"));
+        }
+
+        [Fact]
         public void ModifiedPages_AreFullPaddedPagesThatDiffer()
         {
             byte[] old = Enumerable.Repeat((byte)1, 12).ToArray();
