@@ -93,8 +93,8 @@ namespace Mailbox
         public static MainMailBox GetInstance()
         {
             // This is double-checked locking on the volatile field, so after the first call no
-            // lock is taken. Init runs inside the lock, so a concurrent caller never sees an
-            // instance before its first load has been attempted.
+            // lock is taken. The field is set only after Init, so a concurrent caller never sees
+            // an instance before its first load has been attempted.
             if (_mainmailbox == null)
             {
                 lock (_syncRoot)
@@ -103,8 +103,9 @@ namespace Mailbox
                     {
                         LogWrapper.Logger.Info(string.Format("DiagDriverBridge initialized={0}.", DiagDriverBridge.Instance.Initialized));
 
-                        _mainmailbox = new MainMailBox();
-                        _mainmailbox.Init();
+                        MainMailBox mainmailbox = new MainMailBox();
+                        mainmailbox.Init();
+                        _mainmailbox = mainmailbox;
 
                     }
                 }
