@@ -223,7 +223,7 @@ namespace Mailbox
                 // 8192 bytes, and the stream grows if more is written.
                 using (MemoryStream ms = new MemoryStream((int)(dbInterop.SOSPageSize * dbInterop.SOSNumPages) * 2))
                 {
-                    for (ushort pageIndex = dbInterop.SOSPageIdxMin; pageIndex < dbInterop.SOSNumPages; pageIndex++)
+                    for (ushort pageIndex = dbInterop.SOSPageIdxMin; pageIndex < dbInterop.SOSPageIdxMin + dbInterop.SOSNumPages; pageIndex++)
                     {
                         byte[] item = null;
                         item = dbInterop.GetSOSMailboxPage(pageIndex);
@@ -289,7 +289,7 @@ namespace Mailbox
             }
 
             //Calculate how many pages need to be written to the flash storage
-            int pageCount = (int)(Math.Ceiling(((double)data.Length) / ((double)dbInterop.SOSPageSize)));
+            int pageCount = (int)(Math.Ceiling(((double)buffer.Length) / ((double)dbInterop.SOSPageSize)));
 
             LogWrapper.Logger.Debug("DumpMailboxToFlash: Completed verification and preparation on mailbox data to dump.");
 
