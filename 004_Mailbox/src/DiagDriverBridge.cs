@@ -95,10 +95,11 @@ namespace Mailbox
                         if (null == _instance)
                         {
                             LogWrapper.Logger.Debug("DiagDriverBridge.Instance before new DiagDriverBridge()");
-                            _instance = new DiagDriverBridge();
+                            DiagDriverBridge instance = new DiagDriverBridge();
 
                             LogWrapper.Logger.Debug("DiagDriverBridge.Instance before Initialize");
-                            _instance.Initialize();
+                            instance.Initialize();
+                            _instance = instance;
                         }
                     }
                 }
