@@ -284,7 +284,7 @@ namespace Mailbox
                         && this.KeyBoard == eqUserSetting.KeyBoard
                         && this.Language == eqUserSetting.Language
                         && this.DisplayName == eqUserSetting.DisplayName;
-                    isEqual &= AccountInfo.Equals(eqUserSetting.AccountInfo);
+                    isEqual &= Equals(AccountInfo, eqUserSetting.AccountInfo);
                 }
             }
             return isEqual;
@@ -595,8 +595,8 @@ namespace Mailbox
         }
         public override int GetHashCode()
         {
-            return this.ChatContinuityToken.GetHashCode() ^
-                    this.ChatSpecURL.GetHashCode();
+            return (this.ChatContinuityToken ?? string.Empty).GetHashCode() ^
+                    (this.ChatSpecURL ?? string.Empty).GetHashCode();
         }
         #endregion//override functions
     }//public class ChatSettings
@@ -840,7 +840,7 @@ namespace Mailbox
                 SystemRoot.GetHashCode() ^
                 CurrentMajorVersion.GetHashCode() ^
                 CurrentMinorVersion.GetHashCode() ^
-                OSName.GetHashCode()
+                (OSName ?? string.Empty).GetHashCode()
                 ;
         }
 
