@@ -73,6 +73,11 @@ namespace Mailbox
                 return false;
             }
             SecureNo = secureNo;
+            if (!FormatString2Type.ContainsKey(subSections[Constants.MailBoxHeaderSubSectionIndex_Format]))
+            {
+                LogWrapper.Logger.Error("MailboxHeader. InitFromHeader(). unknown format:" + subSections[Constants.MailBoxHeaderSubSectionIndex_Format]);
+                return false;
+            }
             _formatString = subSections[Constants.MailBoxHeaderSubSectionIndex_Format];
             VersionInfo = subSections[Constants.MailBoxHeaderSubSectionIndex_Version];
             Signature = subSections[Constants.MailBoxHeaderSubSectionIndex_Signature];
