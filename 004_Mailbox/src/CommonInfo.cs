@@ -284,7 +284,7 @@ namespace Mailbox
                         && this.KeyBoard == eqUserSetting.KeyBoard
                         && this.Language == eqUserSetting.Language
                         && this.DisplayName == eqUserSetting.DisplayName;
-                    isEqual &= AccountInfo.Equals(eqUserSetting.AccountInfo);
+                    isEqual &= Equals(AccountInfo, eqUserSetting.AccountInfo);
                 }
             }
             return isEqual;
@@ -595,8 +595,8 @@ namespace Mailbox
         }
         public override int GetHashCode()
         {
-            return this.ChatContinuityToken.GetHashCode() ^
-                    this.ChatSpecURL.GetHashCode();
+            return (this.ChatContinuityToken ?? string.Empty).GetHashCode() ^
+                    (this.ChatSpecURL ?? string.Empty).GetHashCode();
         }
         #endregion//override functions
     }//public class ChatSettings
@@ -636,7 +636,7 @@ namespace Mailbox
         public bool Equal(ProxyConfiguration proxy)
         {
             bool isEqual = false;
-            if (proxy != null && this.proxyName.Equals(proxy.proxyName) && this.port == proxy.port
+            if (proxy != null && this.enableProxy == proxy.enableProxy && this.proxyName.Equals(proxy.proxyName) && this.port == proxy.port
                 && this.authFlag == proxy.authFlag)
             {
                 if (this.authFlag)
@@ -840,7 +840,7 @@ namespace Mailbox
                 SystemRoot.GetHashCode() ^
                 CurrentMajorVersion.GetHashCode() ^
                 CurrentMinorVersion.GetHashCode() ^
-                OSName.GetHashCode()
+                (OSName ?? string.Empty).GetHashCode()
                 ;
         }
 

@@ -95,10 +95,11 @@ namespace Mailbox
                         if (null == _instance)
                         {
                             LogWrapper.Logger.Debug("DiagDriverBridge.Instance before new DiagDriverBridge()");
-                            _instance = new DiagDriverBridge();
+                            DiagDriverBridge instance = new DiagDriverBridge();
 
                             LogWrapper.Logger.Debug("DiagDriverBridge.Instance before Initialize");
-                            _instance.Initialize();
+                            instance.Initialize();
+                            _instance = instance;
                         }
                     }
                 }
@@ -223,7 +224,7 @@ namespace Mailbox
                 // 8192 bytes, and the stream grows if more is written.
                 using (MemoryStream ms = new MemoryStream((int)(dbInterop.SOSPageSize * dbInterop.SOSNumPages) * 2))
                 {
-                    for (ushort pageIndex = dbInterop.SOSPageIdxMin; pageIndex < dbInterop.SOSNumPages; pageIndex++)
+                    for (ushort pageIndex = dbInterop.SOSPageIdxMin; pageIndex < dbInterop.SOSPageIdxMin + dbInterop.SOSNumPages; pageIndex++)
                     {
                         byte[] item = null;
                         item = dbInterop.GetSOSMailboxPage(pageIndex);
@@ -289,7 +290,7 @@ namespace Mailbox
             }
 
             //Calculate how many pages need to be written to the flash storage
-            int pageCount = (int)(Math.Ceiling(((double)data.Length) / ((double)dbInterop.SOSPageSize)));
+            int pageCount = (int)(Math.Ceiling(((double)buffer.Length) / ((double)dbInterop.SOSPageSize)));
 
             LogWrapper.Logger.Debug("DumpMailboxToFlash: Completed verification and preparation on mailbox data to dump.");
 

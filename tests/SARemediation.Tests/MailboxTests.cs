@@ -27,10 +27,10 @@ namespace SARemediation.Tests
         }
 
         // An empty mailbox saved as JSON (header + payload), as the local-file debug switch keeps it.
-        private string LoadFixture(string name = "mailbox.data")
+        private string LoadFixture(string name = "mailbox.data", string fixture = "mailbox.json.data")
         {
             string file = Path.Combine(_dir, name);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailboxTestData", "mailbox.json.data"), file);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MailboxTestData", fixture), file);
             Assert.True(_mb.LoadMailboxData(false, file));
             return file;
         }
@@ -58,13 +58,13 @@ namespace SARemediation.Tests
             _mb.SetWebPortalURL("https://127.0.0.1/portal");
         }
 
-        private void AssertFilled(bool withSecrets, int userCount = 2)
+        private void AssertFilled(bool withSecrets)
         {
             Assert.Equal("PC-01", _mb.GetHostName());
             List<WindowsUserSettings> users = _mb.GetWindowsUsers();
-            Assert.Equal(new[] { "alice", "bob" }.Take(userCount), users.Select(u => u.LocalUserName));
+            Assert.Equal(new[] { "alice", "bob" }, users.Select(u => u.LocalUserName));
             Assert.Equal(withSecrets ? "pa55word" : "", ((WinAcctLocal)users[0].AccountInfo).Password ?? "");
-            Assert.Equal("bob@example.com", (users.Skip(1).FirstOrDefault()?.AccountInfo as WinAcctMSA)?.Email ?? "bob@example.com");
+            Assert.Equal("bob@example.com", ((WinAcctMSA)users[1].AccountInfo).Email);
             WifiNetwork wifi = _mb.GetWifiNetworks().Single();
             Assert.Equal("HomeAP", wifi.SSID);
             Assert.Equal(withSecrets ? "wifi-secret" : "", wifi.Password ?? "");
@@ -122,11 +122,37 @@ namespace SARemediation.Tests
             string export = Path.Combine(_dir, "export." + format);
             Assert.True(_mb.Export2LocalFile(export, type, excludePrivate));
             Assert.StartsWith(format + ":1.0:", Encoding.ASCII.GetString(File.ReadAllBytes(export), 0, 12));
+            AssertFilled(true); // the mailbox in memory keeps its secrets and users
 
             Assert.True(_mb.LoadMailboxData(false, export));
             Assert.Equal(type, _mb.GetLoadedFormat());
-            // JSON exclusion keeps only local accounts (JsonPersistableMailbox.ExcludeSensitiveInfo).
-            AssertFilled(!excludePrivate, excludePrivate && type == MailboxType.Json ? 1 : 2);
+            AssertFilled(!excludePrivate);
+        }
+
+        private class BlankStorage : Storage
+        {
+            public byte[] Written;
+            protected override byte[] GetBytes() { return new byte[0]; }
+            protected override Results SaveTo(byte[] bytes) { Written = bytes; return Results.Success; }
+            public override Results Reset(bool forceReset = false) { return Results.Success; }
+        }
+
+        [Fact]
+        public void Save_WritesOverStoredDataShorterThanAHeader()
+        {
+            LoadFixture();
+            BlankStorage storage = new BlankStorage(); // as a blank NVRAM mailbox reads before its first save
+            Assert.Equal(Results.Success, storage.Save(_mb));
+            Assert.StartsWith("gpb:1.0:", Encoding.ASCII.GetString(storage.Written, 0, 8));
+        }
+
+        [Fact]
+        public void Load_DataWithoutTheOptionalRepairSession()
+        {
+            LoadFixture(fixture: "mailbox.norepair.json.data");
+            Assert.Equal(0u, _mb.GetSOSRepairSessionID());
+            Assert.Equal(Results.Success, _mb.SetSOSRepairStatus(SosRepairStatus.Inprogress));
+            Assert.Equal(SosRepairStatus.Inprogress, _mb.GetSOSRepairStatus());
         }
 
         [Fact]
@@ -194,6 +220,9 @@ namespace SARemediation.Tests
             List<WifiNetwork> wifis = _mb.GetWifiNetworks();
             Assert.Equal(incoming.Select(w => w.SSID).Concat(new[] { "Old0" }), wifis.Select(w => w.SSID));
             Assert.False(wifis.Single(w => w.SSID == "Old1").AutoConnect); // the stored flag is kept
+            _mb.AddWifiNetwork(new WifiNetwork("Old1", "q", WifiSecurity.WPA2PSK, false, false, "", new ProxyConfiguration(true, "proxy")), false);
+            _mb.AddWifiNetwork(new WifiNetwork("Old1", "q", WifiSecurity.WPA2PSK, false, false, "", new ProxyConfiguration(false, "proxy")), false);
+            Assert.False(_mb.GetWifiNetworks().Single(w => w.SSID == "Old1").WifiProxy.enableProxy); // disabling the proxy is a change
 
             _mb.AddWifiNetwork(new WifiNetwork("Newest", "p"));
             Assert.Equal(new[] { "Newest", "New0" }, _mb.GetWifiNetworks().Take(2).Select(w => w.SSID));
@@ -223,6 +252,16 @@ namespace SARemediation.Tests
                 Assert.True(fresh.LoadMailboxData(false, file));
                 Assert.Equal(new[] { "keep" }, fresh.GetWindowsUsers().Select(u => u.LocalUserName));
             }
+        }
+
+        [Fact]
+        public void KeyboardLayoutNames_ResolveToTheirWindowsLayoutIDs()
+        {
+            Assert.Equal(66688, KeyboardInfo.DisplayName2ID("Uyghur"));
+            Assert.Equal(1079, KeyboardInfo.DisplayName2ID("Georgian_#1079"));
+            Assert.Equal("Georgian_#1079", KeyboardInfo.ID2DisplayName(1079));
+            Assert.Equal(328712, KeyboardInfo.DisplayName2ID("Greek Latin"));
+            Assert.Equal(1170, KeyboardInfo.DisplayName2ID("Central Kurdish"));
         }
 
         [Fact]
