@@ -1180,9 +1180,8 @@ namespace PrisaRix
             ResourceInfo resInfo = GetManifestResource(manifestList, ManifestType.Windows, isPrevious);
             ResourceInfo sosResInfo = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
 
-            // The hash covers both manifests. Both entries must exist here, because a null entry
-            // would throw on absolutePath.
-            value = BackendManifestsCopy.GenCombinedFilesHash(resInfo.absolutePath, sosResInfo.absolutePath);
+            // The hash covers both manifests. A missing Windows manifest hashes as empty.
+            value = BackendManifestsCopy.GenCombinedFilesHash(resInfo?.absolutePath, sosResInfo.absolutePath);
 
             string lastValue = UpdaterUtils.GetLastUpdateSignature();
             // An empty hash never counts as the same, so a failed hash cannot block updates.
