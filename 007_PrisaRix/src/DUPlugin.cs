@@ -1517,9 +1517,15 @@ namespace PrisaRix
                         // scan and a deploy never overlap. While the deployer runs, both the timer
                         // handler and DoUpdateCheck see the flag and back off.
                         _genManifestInProgress = true;
-                        exitCode = ProcessHelper.CreateUIProcessFromLocalSystem(deployProgFullPath, downloadFolderNoPath, true, false);
-                        isDeployerRun = true;
-                        _genManifestInProgress = false;
+                        try
+                        {
+                            exitCode = ProcessHelper.CreateUIProcessFromLocalSystem(deployProgFullPath, downloadFolderNoPath, true, false);
+                            isDeployerRun = true;
+                        }
+                        finally
+                        {
+                            _genManifestInProgress = false;
+                        }
                     }
                 }
                 Logger.Info("Deployer existed : exitCode" + exitCode);

@@ -143,6 +143,28 @@ namespace SARemediation.Tests
         }
 
         [Fact]
+        public void UpdateCheck_SosManifestOnly_ThenUpdateInUserSessionFails_CheckRunsAgain()
+        {
+            DUPlugin plugin = new DUPlugin();
+            plugin.Initialize(_dir);
+            string sos = Backend.ManifestConfig.GetLocalManifestName(Backend.ManifestType.SOS, BaseDir);
+            XmlHelperCertFixture.WriteSigned(sos, string.Format(SosManifest, Locales("<locale>all</locale>")));
+            DownloadInfo manifests = new DownloadInfo { listResources = new List<ResourceInfo> { Res(sos) } };
+
+            // Without the Windows manifest only the SOS manifest's files are asked for.
+            DownloadInfo files = plugin.DoUpdateCheck(manifests, new DownloadInfo { listResources = new List<ResourceInfo>() });
+            Assert.Equal(new[] { "tool.dll" }, files.listResources.Select(r => Path.GetFileName(Utils.UnifyFileFullName(r.absolutePath))));
+
+            // A support-partition copy (listed where the partition is present) needs the deployer in
+            // the user's session, which can't be created here; the next check still runs.
+            var copies = new List<SOSCopyItem> { new SOSCopyItem(@"sos\a.bin", "TorritixSupport", @"\apps\a.bin", "", false) };
+            Assert.True(Deployment.Build(BaseDir, "sos", "soswim", "winre", null, copies, null, null));
+            files.listResources.ForEach(r => { Utils.CreateFileDirectory(r.absolutePath); File.WriteAllText(r.absolutePath, "x"); });
+            Assert.Equal("FAIL_CREATE_PROCESS", plugin.InitiateUpdate(files, null).installResults.Single().status);
+            Assert.NotNull(plugin.DoUpdateCheck(manifests, new DownloadInfo { listResources = new List<ResourceInfo>() }));
+        }
+
+        [Fact]
         public void Adapter_ConvertsRequestsResponsesAndResults()
         {
             var credential = new System.Net.NetworkCredential("user", "pw");
