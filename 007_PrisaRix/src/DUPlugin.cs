@@ -1711,11 +1711,11 @@ namespace PrisaRix
             {
                 // Results are matched by display name against the partition type name. The WINREWIM,
                 // TorritixSupport and Windows entries give the WinRE, SOS and Windows app status.
-                result = deployResult?.Find(e => PartitionType.WINREWIM.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.WINREWIM.ToString().Equals(e.ProgInfo?.DisplayName));
                 status.WinreStatus = result != null ? result.ResultCode.ToString() : "None";
-                result = deployResult?.Find(e => PartitionType.TorritixSupport.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.TorritixSupport.ToString().Equals(e.ProgInfo?.DisplayName));
                 status.SosStatus = result != null ? result.ResultCode.ToString() : "None";
-                result = deployResult?.Find(e => PartitionType.Windows.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.Windows.ToString().Equals(e.ProgInfo?.DisplayName));
                 status.WinAppStatus = result != null ? result.ResultCode.ToString() : "None";
                 status.TargetVersion = this._downloadedVersion;
 
