@@ -1813,6 +1813,11 @@ namespace PrisaRix
                 _manifestTimer.Dispose();
                 _manifestTimer = null;
             }
+            if (_telemetryTimer != null)
+            {
+                _telemetryTimer.Dispose();
+                _telemetryTimer = null;
+            }
             WimHealthHelper.GetInstance().Dispose();
             Logger.Info("DUPlugin Dispose() exit");
         }

@@ -99,6 +99,14 @@ namespace SARemediation.Tests
             DUPlugin direct = new DUPlugin();
             Assert.False(direct.Initialize(_dir));
             Assert.Null(direct.PreUpdateCheck());
+
+            // Once the host disposes the plug-in, the repeating telemetry launch stops.
+            var telemetry = (System.Timers.Timer)typeof(DUPlugin).GetField("_telemetryTimer", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            direct.Dispose();
+            // Dispose also ends the process-wide WIM health checker; a host disposes its plug-in
+            // once, but the next tests' plug-ins run in this process and need a fresh one.
+            typeof(WimHealthHelper).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            Assert.False(telemetry.Enabled);
         }
 
         class Context : IUpdatePluginContext
