@@ -2359,7 +2359,7 @@ namespace PrisaRix
                         Logger.Info("Telemetry resend enable, resend date: " + resendDate);
                         // The resend date must have the form yyyy/MM/dd, for example 2024/01/31.
                         // Other forms throw and are logged below.
-                        DateTime dt = DateTime.ParseExact(resendDate, "yyyy/MM/dd", CultureInfo.CurrentUICulture);
+                        DateTime dt = DateTime.ParseExact(resendDate, "yyyy/MM/dd", CultureInfo.InvariantCulture);
                         string targetFile = Path.Combine(TelemetryPathInfo.LocalTelemetryFolderInMainOS, "Last_Posted_" + dt.ToString("yyyyMMdd") + ".bak");
                         // The rename happens once per resend date. An existing backup is never
                         // overwritten.
