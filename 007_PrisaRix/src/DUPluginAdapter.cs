@@ -267,8 +267,7 @@ namespace PrisaRix
 
         /// <summary>
         /// Defaults are a null version, yesterday's date and a null id. Options fill them in only
-        /// when the options map is non-empty. A failed TryParse resets the date to
-        /// DateTime.MinValue, not yesterday.
+        /// when the options map is non-empty. A date that doesn't parse keeps yesterday.
         /// </summary>
         private ComponentRequestMetadata CreateRequestMetadata(DownloadInfo downloadInfo)
         {
@@ -292,7 +291,11 @@ namespace PrisaRix
                         var strDate = downloadInfo.options["sos.release.date"];
                         if (!string.IsNullOrEmpty(strDate))
                         {
-                            DateTime.TryParse(strDate, out dateRelease);
+                            DateTime parsedDate;
+                            if (DateTime.TryParse(strDate, out parsedDate))
+                            {
+                                dateRelease = parsedDate;
+                            }
                         }
                     }
                     var pluginObj = _plugin as DUPlugin;
@@ -409,9 +412,7 @@ namespace PrisaRix
                         // Fall back to the supported package version when the reported version cannot be parsed
                         if (!Version.TryParse(installInfo.version, out version))
                         {
-                            // This throws if options is null. The per-item catch then drops that
-                            // result.
-                            if (!_downloadInfo.options.ContainsKey("sos.release.version") || !Version.TryParse(_downloadInfo.options["sos.release.version"], out version))
+                            if (_downloadInfo.options?.ContainsKey("sos.release.version") != true || !Version.TryParse(_downloadInfo.options["sos.release.version"], out version))
                             {
                                 // The last fallback is Version 0.0.
                                 version = new Version();
