@@ -1180,9 +1180,8 @@ namespace PrisaRix
             ResourceInfo resInfo = GetManifestResource(manifestList, ManifestType.Windows, isPrevious);
             ResourceInfo sosResInfo = GetManifestResource(manifestList, ManifestType.SOS, isPrevious);
 
-            // The hash covers both manifests. Both entries must exist here, because a null entry
-            // would throw on absolutePath.
-            value = BackendManifestsCopy.GenCombinedFilesHash(resInfo.absolutePath, sosResInfo.absolutePath);
+            // The hash covers both manifests. A missing Windows manifest hashes as empty.
+            value = BackendManifestsCopy.GenCombinedFilesHash(resInfo?.absolutePath, sosResInfo.absolutePath);
 
             string lastValue = UpdaterUtils.GetLastUpdateSignature();
             // An empty hash never counts as the same, so a failed hash cannot block updates.
@@ -1518,9 +1517,15 @@ namespace PrisaRix
                         // scan and a deploy never overlap. While the deployer runs, both the timer
                         // handler and DoUpdateCheck see the flag and back off.
                         _genManifestInProgress = true;
-                        exitCode = ProcessHelper.CreateUIProcessFromLocalSystem(deployProgFullPath, downloadFolderNoPath, true, false);
-                        isDeployerRun = true;
-                        _genManifestInProgress = false;
+                        try
+                        {
+                            exitCode = ProcessHelper.CreateUIProcessFromLocalSystem(deployProgFullPath, downloadFolderNoPath, true, false);
+                            isDeployerRun = true;
+                        }
+                        finally
+                        {
+                            _genManifestInProgress = false;
+                        }
                     }
                 }
                 Logger.Info("Deployer existed : exitCode" + exitCode);
@@ -1706,11 +1711,11 @@ namespace PrisaRix
             {
                 // Results are matched by display name against the partition type name. The WINREWIM,
                 // TorritixSupport and Windows entries give the WinRE, SOS and Windows app status.
-                result = deployResult?.Find(e => PartitionType.WINREWIM.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.WINREWIM.ToString().Equals(e.ProgInfo?.DisplayName));
                 status.WinreStatus = result != null ? result.ResultCode.ToString() : "None";
-                result = deployResult?.Find(e => PartitionType.TorritixSupport.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.TorritixSupport.ToString().Equals(e.ProgInfo?.DisplayName));
                 status.SosStatus = result != null ? result.ResultCode.ToString() : "None";
-                result = deployResult?.Find(e => PartitionType.Windows.ToString().Equals(e.ProgInfo.DisplayName));
+                result = deployResult?.Find(e => PartitionType.Windows.ToString().Equals(e.ProgInfo?.DisplayName));
                 status.WinAppStatus = result != null ? result.ResultCode.ToString() : "None";
                 status.TargetVersion = this._downloadedVersion;
 
@@ -1807,6 +1812,11 @@ namespace PrisaRix
             {
                 _manifestTimer.Dispose();
                 _manifestTimer = null;
+            }
+            if (_telemetryTimer != null)
+            {
+                _telemetryTimer.Dispose();
+                _telemetryTimer = null;
             }
             WimHealthHelper.GetInstance().Dispose();
             Logger.Info("DUPlugin Dispose() exit");
@@ -2349,7 +2359,7 @@ namespace PrisaRix
                         Logger.Info("Telemetry resend enable, resend date: " + resendDate);
                         // The resend date must have the form yyyy/MM/dd, for example 2024/01/31.
                         // Other forms throw and are logged below.
-                        DateTime dt = DateTime.ParseExact(resendDate, "yyyy/MM/dd", CultureInfo.CurrentUICulture);
+                        DateTime dt = DateTime.ParseExact(resendDate, "yyyy/MM/dd", CultureInfo.InvariantCulture);
                         string targetFile = Path.Combine(TelemetryPathInfo.LocalTelemetryFolderInMainOS, "Last_Posted_" + dt.ToString("yyyyMMdd") + ".bak");
                         // The rename happens once per resend date. An existing backup is never
                         // overwritten.
