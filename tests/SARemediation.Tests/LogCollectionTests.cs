@@ -59,13 +59,18 @@ namespace SARemediation.Tests
             }
         }
 
+        // What Program.Main does before the form loads.
+        private static void UseEnglishResources()
+        {
+            typeof(LogExportForm).Assembly.GetType("LogCollectionTool.Resx.Resource")
+                .GetProperty("Culture", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, CultureInfo.GetCultureInfo("en-US"));
+        }
+
         [Fact]
         public void Form_LoadsLocalizedTexts_AndCaptureButtonIsShown()
         {
-            // What Program.Main does before the form loads.
-            typeof(LogExportForm).Assembly.GetType("LogCollectionTool.Resx.Resource")
-                .GetProperty("Culture", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
-                .SetValue(null, CultureInfo.GetCultureInfo("en-US"));
+            UseEnglishResources();
             using (LogExportForm form = new LogExportForm())
             {
                 form.Show();
@@ -84,9 +89,7 @@ namespace SARemediation.Tests
         [Fact]
         public void Capture_StepThrows_WindowShowsFinishAfterRun()
         {
-            typeof(LogExportForm).Assembly.GetType("LogCollectionTool.Resx.Resource")
-                .GetProperty("Culture", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, CultureInfo.GetCultureInfo("en-US"));
+            UseEnglishResources();
             string workDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "SARemediation", "LogCollect");
             using (LogExportForm form = new LogExportForm())
