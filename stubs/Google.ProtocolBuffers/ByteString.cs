@@ -1,5 +1,5 @@
 // Stands in for Google.ProtocolBuffers (protobuf-csharp-port 2.x), which the package registry does not
-// serve: only the runtime type the mailbox code names. The message classes (004_Mailbox/src/
+// serve: only the runtime type the mailbox code names. The message classes (Mailbox/src/
 // MailboxProtobuf.cs) hand their wire encoding to the Google.Protobuf package this project references.
 using System;
 
