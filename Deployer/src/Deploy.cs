@@ -400,10 +400,10 @@ namespace Deployer
             int osEstimatedSeconds;
             int soswimEstimatedSeconds;
             int winrewimEstimatedSeconds;
-            // Despite its name, this holds the estimated copy seconds for the support-assist WIM
-            // from ComputeWimDeployerTime.
-            int failedReason = 0;
-            int wimTimeUpdate = 0;
+            // The estimated copy seconds for the support-assist WIM and the WinRE WIM, from
+            // ComputeWimDeployerTime.
+            int soswimCopySeconds = 0;
+            int winrewimCopySeconds = 0;
             bool shouldRestartSystem = false;
             bool isNeedRestartSystem = false;
             string soswimContainerName, winrewimContainerName;
@@ -470,8 +470,8 @@ namespace Deployer
             // folder gives 26214400 / 10485760 = 2, plus 1 = 3 seconds.
             if (soswim_entries != null && soswim_entries.Length != 0)
             {
-                failedReason = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.SOSWIM);
-                totalEstimatedSeconds += failedReason;
+                soswimCopySeconds = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.SOSWIM);
+                totalEstimatedSeconds += soswimCopySeconds;
                 totalEstimatedSeconds += soswimEstimatedSeconds;
             }
             else
@@ -481,8 +481,8 @@ namespace Deployer
 
             if (winrewim_entries != null && winrewim_entries.Length != 0)
             {
-                wimTimeUpdate = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WINREWIM);
-                totalEstimatedSeconds += wimTimeUpdate;
+                winrewimCopySeconds = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WINREWIM);
+                totalEstimatedSeconds += winrewimCopySeconds;
                 totalEstimatedSeconds += winrewimEstimatedSeconds;
             }
             else
@@ -622,7 +622,7 @@ namespace Deployer
                 LogWrapper.Logger.Info(string.Format("Deployer.DeployTaskFunc() soswiminstall_entries.Length{0},winrewim_install_entries.length{1}:",
                     soswim_entries.Length, winrewim_entries.Length));
                 // Last argument is the remaining time after both WIM stages.
-                progressIndicatorWindow.InstallationStart(WIM_Installer_DisplayName, totalEstimatedSeconds, totalSeconds, totalSeconds - soswimEstimatedSeconds - failedReason - wimTimeUpdate - winrewimEstimatedSeconds);
+                progressIndicatorWindow.InstallationStart(WIM_Installer_DisplayName, totalEstimatedSeconds, totalSeconds, totalSeconds - soswimEstimatedSeconds - soswimCopySeconds - winrewimCopySeconds - winrewimEstimatedSeconds);
             }
 
             string folderPostFix = utilities.Utils.GenerateRandomTempPath(DUPlugin_Temporary_Folder_Prefix);
@@ -712,7 +712,7 @@ namespace Deployer
                 isAllSucceed &= allSosWimInstallSucceed;
                 isNeedShowSoSWimInstallResult = true;
                 totalSeconds -= soswimEstimatedSeconds;
-                totalSeconds -= failedReason;
+                totalSeconds -= soswimCopySeconds;
             }
 
             bool allWinreWimSucceed = true;
@@ -744,7 +744,7 @@ namespace Deployer
                 }
 
                 insResults.Add(insResult);
-                totalSeconds -= wimTimeUpdate;
+                totalSeconds -= winrewimCopySeconds;
                 totalSeconds -= winrewimEstimatedSeconds;
             }
           
