@@ -625,8 +625,8 @@ namespace Deployer
                 progressIndicatorWindow.InstallationStart(WIM_Installer_DisplayName, totalEstimatedSeconds, totalSeconds, totalSeconds - soswimEstimatedSeconds - soswimCopySeconds - winrewimCopySeconds - winrewimEstimatedSeconds);
             }
 
-            string folderPostFix = utilities.Utils.GenerateRandomTempPath(DUPlugin_Temporary_Folder_Prefix);
-            string zipOutpResultPath = Path.Combine(folderPostFix, "install_result.xml");
+            string tempResultFolder = utilities.Utils.GenerateRandomTempPath(DUPlugin_Temporary_Folder_Prefix);
+            string resultXmlPath = Path.Combine(tempResultFolder, "install_result.xml");
             bool allSosWimInstallSucceed = true;
             TotalWimUpdateActNum = 0;
             // needStartInstall false with non-empty entries is recorded as a WinRE failure. Null
@@ -677,12 +677,12 @@ namespace Deployer
                 {
                     sosFiles = backendFileInfos[PartitionType.SOSWIM];
                 }
-                allSosWimInstallSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.SOSWIM, soswim_entries, soswimContainerName, zipOutpResultPath, mountSosWimProgressCallBackHandler, null, delNodes, registryChanges, sosFiles);
+                allSosWimInstallSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.SOSWIM, soswim_entries, soswimContainerName, resultXmlPath, mountSosWimProgressCallBackHandler, null, delNodes, registryChanges, sosFiles);
                 LogWrapper.Logger.WarnIf(allSosWimInstallSucceed, "Deployer.DeployTaskFunc() SosWiminstaller.start failed");
 
                 // The result comes from install_result.xml in the temp folder; the StartWimUpdate
                 // return value is overwritten.
-                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
+                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(tempResultFolder, out insResult);
 
                 if (!allSosWimInstallSucceed)
                 {
@@ -720,10 +720,10 @@ namespace Deployer
             {
                 // The WinRE WIM runs last, so its step is the count of WIM updates that run.
                 WreWimUpdateStep = TotalWimUpdateActNum;
-                allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, zipOutpResultPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
+                allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, resultXmlPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
                 LogWrapper.Logger.WarnIf(allWinreWimSucceed, "Deployer.DeployTaskFunc() WinreWiminstaller.start failed");
 
-                allWinreWimSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
+                allWinreWimSucceed = _xmlWrapper.ParseInstallResult(tempResultFolder, out insResult);
                 utilities.DismUtils.Instance.Cleanup();
                 
                 if (!allWinreWimSucceed)
@@ -768,10 +768,10 @@ namespace Deployer
             // The same temp result file is reused, so each stage must read it right after it runs.
             if (install_entries != null && install_entries.Length != 0)
             {
-                allSosWimInstallSucceed = PrisaRix.sosinstaller.start(install_entries, zipOutpResultPath, isTorritixSupportRefreshNeeded, isESPRefreshNeeded);
+                allSosWimInstallSucceed = PrisaRix.sosinstaller.start(install_entries, resultXmlPath, isTorritixSupportRefreshNeeded, isESPRefreshNeeded);
                 LogWrapper.Logger.WarnIf(allSosWimInstallSucceed, "Deployer.DeployTaskFunc( sosinstaller.start failed");
 
-                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
+                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(tempResultFolder, out insResult);
 
                 if (!allSosWimInstallSucceed)
                 {
