@@ -838,7 +838,7 @@ namespace Deployer
                 {
                     bool isMSI = isInstallerMSI(installer);
                     string eventLogPath = null;
-                    string outputResultFileFullPath = null;
+                    string installerFullPath = null;
                     string result_file_folder_container = null;
 
                     LogWrapper.Logger.Info("Deployer.DeployTaskFunc() installer: DisplayName:" + installer.Program.DisplayName + ", isMSI:" + isMSI +", IsWinInstaller:" + installer.IsWinInstaller);
@@ -925,10 +925,10 @@ namespace Deployer
                         }
                         else
                         {
-                            outputResultFileFullPath = Utils.UnifyFileFullName(_downloadRootPath + installer.TargetPath);
-                            if (!Utils.IsSignedByTorritix(outputResultFileFullPath))
+                            installerFullPath = Utils.UnifyFileFullName(_downloadRootPath + installer.TargetPath);
+                            if (!Utils.IsSignedByTorritix(installerFullPath))
                             {
-                                LogWrapper.Logger.Error("The file " + outputResultFileFullPath + " is not signed by Torritix.Ignoring this installer");
+                                LogWrapper.Logger.Error("The file " + installerFullPath + " is not signed by Torritix.Ignoring this installer");
                                 insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
                                 windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
                                 errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
@@ -937,11 +937,11 @@ namespace Deployer
                             }
                             // The installer writes install_result.xml next to itself. The old one
                             // is cleared so a leftover file is not read as this attempt's result.
-                            result_file_folder_container = new FileInfo(outputResultFileFullPath).DirectoryName;
+                            result_file_folder_container = new FileInfo(installerFullPath).DirectoryName;
                             _xmlWrapper.CleanInstallResult(result_file_folder_container);
                             processStartInfo = new ProcessStartInfo()
                             {
-                                FileName = outputResultFileFullPath,
+                                FileName = installerFullPath,
                                 Arguments = installer.Arguments
                             };
                         }
