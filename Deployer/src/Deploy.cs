@@ -577,7 +577,6 @@ namespace Deployer
                         try
                         {
                             List<BackendFileInfo> espFiles = null;
-                            // backendFileInfos is dereferenced here without a null check.
                             if (backendFileInfos.ContainsKey(PartitionType.ESP))
                             {
                                 espFiles = backendFileInfos[PartitionType.ESP];
