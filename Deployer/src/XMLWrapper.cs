@@ -65,8 +65,8 @@ namespace Deployer
             // These defaults survive only when there is no download root. After parsing they are
             // always replaced by the manifest values, even if parsing failed.
             SOSCopyEstimatedSeconds = 8;
-            SOSWIMcopyEstimatedSeconds = 37;
-            WINREWIMcopyEstimatedSeconds = 32;
+            SOSWIMcopyEstimatedSeconds = Backend.DEFAULT_SOSWIM_Copy_EstimatedSeconds;
+            WINREWIMcopyEstimatedSeconds = Backend.DEFAULT_WINREWIM_Copy_EstimatedSeconds;
 
             if (null == _downloadRootPath)
             {
