@@ -346,18 +346,18 @@ namespace Deployer
             string localFileMd5;
 
             // windowsFiles must be non-null here, since foreach over null throws.
-            foreach (BackendFileInfo h in windowsFiles)
+            foreach (BackendFileInfo windowsFile in windowsFiles)
             {
-                localFile = local.GetLocalSavedFileFullPath(_downloadRootPath, h.FileInfo.TargetPath);
+                localFile = local.GetLocalSavedFileFullPath(_downloadRootPath, windowsFile.FileInfo.TargetPath);
                 if (File.Exists(localFile))
                 {
                     localFileMd5 = Utils.GenerateMD5FromFile(localFile);
                     // The compare ignores case, so upper- and lower-case hex digests match. The
                     // first mismatch ends the check.
-                    if (false == Utils.isStringEqualIgoreCase(h.FileInfo.MD5, localFileMd5))
+                    if (false == Utils.isStringEqualIgoreCase(windowsFile.FileInfo.MD5, localFileMd5))
                     {
                         LogWrapper.Logger.Warn("File's signature isn't matched! File:" + localFile +
-                            ", MD5 backend:" + h.FileInfo.MD5 + ", local:" + localFileMd5);
+                            ", MD5 backend:" + windowsFile.FileInfo.MD5 + ", local:" + localFileMd5);
                         isValid = false;
                         break;
                     }
