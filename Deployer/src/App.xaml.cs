@@ -53,9 +53,9 @@ namespace Deployer
 
             if (e.Args != null)
             {
-                foreach (String i in e.Args)
+                foreach (String arg in e.Args)
                 {
-                    arguments.Append(" "+i);
+                    arguments.Append(" "+arg);
                 }
             }
             bool isAdmin = Utils.IsAdministrator();
