@@ -1163,10 +1163,10 @@ namespace Deployer
             int totalseconds = 1;
             try
             {
-                string installersPostfix = xmlhelper.Local.LocalFolderConfig.GetWimSubFolder(type);
-                long installersSize = utilities.FileSysUtils.CalculateFolderSize(Path.Combine(strWimRoot, installersPostfix));
+                string wimSubFolder = xmlhelper.Local.LocalFolderConfig.GetWimSubFolder(type);
+                long wimFolderSize = utilities.FileSysUtils.CalculateFolderSize(Path.Combine(strWimRoot, wimSubFolder));
                 //estimate time
-                totalseconds = (int)(installersSize / FileCopySpeed) + 1;
+                totalseconds = (int)(wimFolderSize / FileCopySpeed) + 1;
             }
             catch (Exception ex)
             {
