@@ -400,10 +400,10 @@ namespace Deployer
             int osEstimatedSeconds;
             int soswimEstimatedSeconds;
             int winrewimEstimatedSeconds;
-            // Despite its name, this holds the estimated copy seconds for the support-assist WIM
-            // from ComputeWimDeployerTime.
-            int failedReason = 0;
-            int wimTimeUpdate = 0;
+            // The estimated copy seconds for the support-assist WIM and the WinRE WIM, from
+            // ComputeWimDeployerTime.
+            int soswimCopySeconds = 0;
+            int winrewimCopySeconds = 0;
             bool shouldRestartSystem = false;
             bool isNeedRestartSystem = false;
             string soswimContainerName, winrewimContainerName;
@@ -470,8 +470,8 @@ namespace Deployer
             // folder gives 26214400 / 10485760 = 2, plus 1 = 3 seconds.
             if (soswim_entries != null && soswim_entries.Length != 0)
             {
-                failedReason = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.SOSWIM);
-                totalEstimatedSeconds += failedReason;
+                soswimCopySeconds = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.SOSWIM);
+                totalEstimatedSeconds += soswimCopySeconds;
                 totalEstimatedSeconds += soswimEstimatedSeconds;
             }
             else
@@ -481,8 +481,8 @@ namespace Deployer
 
             if (winrewim_entries != null && winrewim_entries.Length != 0)
             {
-                wimTimeUpdate = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WINREWIM);
-                totalEstimatedSeconds += wimTimeUpdate;
+                winrewimCopySeconds = ComputeWimDeployerTime(this._downloadRootPath, PartitionType.WINREWIM);
+                totalEstimatedSeconds += winrewimCopySeconds;
                 totalEstimatedSeconds += winrewimEstimatedSeconds;
             }
             else
@@ -577,7 +577,6 @@ namespace Deployer
                         try
                         {
                             List<BackendFileInfo> espFiles = null;
-                            // backendFileInfos is dereferenced here without a null check.
                             if (backendFileInfos.ContainsKey(PartitionType.ESP))
                             {
                                 espFiles = backendFileInfos[PartitionType.ESP];
@@ -622,11 +621,11 @@ namespace Deployer
                 LogWrapper.Logger.Info(string.Format("Deployer.DeployTaskFunc() soswiminstall_entries.Length{0},winrewim_install_entries.length{1}:",
                     soswim_entries.Length, winrewim_entries.Length));
                 // Last argument is the remaining time after both WIM stages.
-                progressIndicatorWindow.InstallationStart(WIM_Installer_DisplayName, totalEstimatedSeconds, totalSeconds, totalSeconds - soswimEstimatedSeconds - failedReason - wimTimeUpdate - winrewimEstimatedSeconds);
+                progressIndicatorWindow.InstallationStart(WIM_Installer_DisplayName, totalEstimatedSeconds, totalSeconds, totalSeconds - soswimEstimatedSeconds - soswimCopySeconds - winrewimCopySeconds - winrewimEstimatedSeconds);
             }
 
-            string folderPostFix = utilities.Utils.GenerateRandomTempPath(DUPlugin_Temporary_Folder_Prefix);
-            string zipOutpResultPath = Path.Combine(folderPostFix, "install_result.xml");
+            string tempResultFolder = utilities.Utils.GenerateRandomTempPath(DUPlugin_Temporary_Folder_Prefix);
+            string resultXmlPath = Path.Combine(tempResultFolder, "install_result.xml");
             bool allSosWimInstallSucceed = true;
             TotalWimUpdateActNum = 0;
             // needStartInstall false with non-empty entries is recorded as a WinRE failure. Null
@@ -677,12 +676,12 @@ namespace Deployer
                 {
                     sosFiles = backendFileInfos[PartitionType.SOSWIM];
                 }
-                allSosWimInstallSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.SOSWIM, soswim_entries, soswimContainerName, zipOutpResultPath, mountSosWimProgressCallBackHandler, null, delNodes, registryChanges, sosFiles);
+                allSosWimInstallSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.SOSWIM, soswim_entries, soswimContainerName, resultXmlPath, mountSosWimProgressCallBackHandler, null, delNodes, registryChanges, sosFiles);
                 LogWrapper.Logger.WarnIf(allSosWimInstallSucceed, "Deployer.DeployTaskFunc() SosWiminstaller.start failed");
 
                 // The result comes from install_result.xml in the temp folder; the StartWimUpdate
                 // return value is overwritten.
-                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
+                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(tempResultFolder, out insResult);
 
                 if (!allSosWimInstallSucceed)
                 {
@@ -712,7 +711,7 @@ namespace Deployer
                 isAllSucceed &= allSosWimInstallSucceed;
                 isNeedShowSoSWimInstallResult = true;
                 totalSeconds -= soswimEstimatedSeconds;
-                totalSeconds -= failedReason;
+                totalSeconds -= soswimCopySeconds;
             }
 
             bool allWinreWimSucceed = true;
@@ -720,10 +719,10 @@ namespace Deployer
             {
                 // The WinRE WIM runs last, so its step is the count of WIM updates that run.
                 WreWimUpdateStep = TotalWimUpdateActNum;
-                allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, zipOutpResultPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
+                allWinreWimSucceed = PrisaRix.wiminstaller.StartWimUpdate(PartitionType.WINREWIM, winrewim_entries, winrewimContainerName, resultXmlPath, mountWreWimProgressCallBackHandler, null, delNodes, null, null);
                 LogWrapper.Logger.WarnIf(allWinreWimSucceed, "Deployer.DeployTaskFunc() WinreWiminstaller.start failed");
 
-                allWinreWimSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
+                allWinreWimSucceed = _xmlWrapper.ParseInstallResult(tempResultFolder, out insResult);
                 utilities.DismUtils.Instance.Cleanup();
                 
                 if (!allWinreWimSucceed)
@@ -744,7 +743,7 @@ namespace Deployer
                 }
 
                 insResults.Add(insResult);
-                totalSeconds -= wimTimeUpdate;
+                totalSeconds -= winrewimCopySeconds;
                 totalSeconds -= winrewimEstimatedSeconds;
             }
           
@@ -768,10 +767,10 @@ namespace Deployer
             // The same temp result file is reused, so each stage must read it right after it runs.
             if (install_entries != null && install_entries.Length != 0)
             {
-                allSosWimInstallSucceed = PrisaRix.sosinstaller.start(install_entries, zipOutpResultPath, isTorritixSupportRefreshNeeded, isESPRefreshNeeded);
+                allSosWimInstallSucceed = PrisaRix.sosinstaller.start(install_entries, resultXmlPath, isTorritixSupportRefreshNeeded, isESPRefreshNeeded);
                 LogWrapper.Logger.WarnIf(allSosWimInstallSucceed, "Deployer.DeployTaskFunc( sosinstaller.start failed");
 
-                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(folderPostFix, out insResult);
+                allSosWimInstallSucceed = _xmlWrapper.ParseInstallResult(tempResultFolder, out insResult);
 
                 if (!allSosWimInstallSucceed)
                 {
@@ -838,7 +837,7 @@ namespace Deployer
                 {
                     bool isMSI = isInstallerMSI(installer);
                     string eventLogPath = null;
-                    string outputResultFileFullPath = null;
+                    string installerFullPath = null;
                     string result_file_folder_container = null;
 
                     LogWrapper.Logger.Info("Deployer.DeployTaskFunc() installer: DisplayName:" + installer.Program.DisplayName + ", isMSI:" + isMSI +", IsWinInstaller:" + installer.IsWinInstaller);
@@ -925,10 +924,10 @@ namespace Deployer
                         }
                         else
                         {
-                            outputResultFileFullPath = Utils.UnifyFileFullName(_downloadRootPath + installer.TargetPath);
-                            if (!Utils.IsSignedByTorritix(outputResultFileFullPath))
+                            installerFullPath = Utils.UnifyFileFullName(_downloadRootPath + installer.TargetPath);
+                            if (!Utils.IsSignedByTorritix(installerFullPath))
                             {
-                                LogWrapper.Logger.Error("The file " + outputResultFileFullPath + " is not signed by Torritix.Ignoring this installer");
+                                LogWrapper.Logger.Error("The file " + installerFullPath + " is not signed by Torritix.Ignoring this installer");
                                 insResult = new InstallResultInfo(InstallResultCode.FAIL_INVALID_SIGNATURE, false, installer.Program);
                                 windowsPerformResultCode = InstallResultCode.FAIL_INVALID_SIGNATURE;
                                 errorCode += installer.Program.DisplayName + ": " + InstallResultCode.FAIL_INVALID_SIGNATURE.ToString() + ",";
@@ -937,11 +936,11 @@ namespace Deployer
                             }
                             // The installer writes install_result.xml next to itself. The old one
                             // is cleared so a leftover file is not read as this attempt's result.
-                            result_file_folder_container = new FileInfo(outputResultFileFullPath).DirectoryName;
+                            result_file_folder_container = new FileInfo(installerFullPath).DirectoryName;
                             _xmlWrapper.CleanInstallResult(result_file_folder_container);
                             processStartInfo = new ProcessStartInfo()
                             {
-                                FileName = outputResultFileFullPath,
+                                FileName = installerFullPath,
                                 Arguments = installer.Arguments
                             };
                         }
@@ -1164,10 +1163,10 @@ namespace Deployer
             int totalseconds = 1;
             try
             {
-                string installersPostfix = xmlhelper.Local.LocalFolderConfig.GetWimSubFolder(type);
-                long installersSize = utilities.FileSysUtils.CalculateFolderSize(Path.Combine(strWimRoot, installersPostfix));
+                string wimSubFolder = xmlhelper.Local.LocalFolderConfig.GetWimSubFolder(type);
+                long wimFolderSize = utilities.FileSysUtils.CalculateFolderSize(Path.Combine(strWimRoot, wimSubFolder));
                 //estimate time
-                totalseconds = (int)(installersSize / FileCopySpeed) + 1;
+                totalseconds = (int)(wimFolderSize / FileCopySpeed) + 1;
             }
             catch (Exception ex)
             {
