@@ -432,10 +432,10 @@ namespace utilities
                 if (SOSDevice != null)
                 {
                     SOSDevice.SetStringElement(sdiPath, 838860804);
-                    SOSDevice.SetPartitionDeviceElement(dspOffset, 822083587, "", 2);
+                    SOSDevice.SetPartitionDeviceElement(dspOffset, 822083587, "", (uint)WmiBcdstore.BCDDeviceType.Partition);
 
                     //Create new bootmanager object 
-                    var BootManager = wmiBcdStore.CreateObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7a}", 270532611);
+                    var BootManager = wmiBcdStore.CreateObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7a}", (uint)BCDObjectType.BCDAPPLICATION_OSLOADER);
                     if (BootManager != null)
                     {
 
@@ -445,8 +445,8 @@ namespace utilities
                         BootManager.SetObjectListElement(new string[] { "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}" }, 335544326);
 
                         //Configure Boot Manager
-                        BootManager.SetFileDeviceElement(0x11000001, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", 0x2, "", dspOffset);
-                        BootManager.SetFileDeviceElement(0x21000001, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", 0x2, "", dspOffset);
+                        BootManager.SetFileDeviceElement((uint)WmiBcdstore.BuiltinElementType.BcdLibraryDevice_ApplicationDevice, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", (uint)WmiBcdstore.BCDDeviceType.Partition, "", dspOffset);
+                        BootManager.SetFileDeviceElement(BcdOSLoaderDevice_OSDevice, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", (uint)WmiBcdstore.BCDDeviceType.Partition, "", dspOffset);
                         BootManager.SetStringElement(systemRoot, 570425346);
                         BootManager.SetIntegerElement(0x0, 620757024);
                         BootManager.SetIntegerElement(0x1, 620757186);
@@ -687,7 +687,7 @@ namespace utilities
                     // For UEFI variable, get current epsa version(from SBIOS) , variable ernum size is 20.
                     // Actually maximum length of epsa is 7, so we just need get first 7 part of variable buffer.
                     byte[] content = buffer.Where(d => d > 0).ToArray();
-                    retStr = System.Text.Encoding.ASCII.GetString(content).Substring(0, content.Length > 7 ? 7 : content.Length);
+                    retStr = System.Text.Encoding.ASCII.GetString(content).Substring(0, content.Length > UefiVar_Epsa_Length ? UefiVar_Epsa_Length : content.Length);
                     LogWrapper.Logger.Debug(String.Format("length:{0}, content:{1}", ret, retStr));
                 }
             }
