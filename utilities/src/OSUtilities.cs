@@ -295,11 +295,11 @@ namespace utilities
                 LogWrapper.Logger.Info("Got recovery sequnce variable in default boot device settings : " + recoverySequenceID);
 
                 var BootMgrObjectRecBootSequenceTypeIds = new string[] { recoverySequenceID };
-                ManagementBaseObject BootMgrObjectRecoverySequenceIDs;
-                bool hasRecoverySequence = GetElement(windowsBootManObj, BcdBootMgrObjectList_BootSequence, out BootMgrObjectRecoverySequenceIDs);
+                ManagementBaseObject BootMgrObjectBootSequence;
+                bool hasBootSequence = GetElement(windowsBootManObj, BcdBootMgrObjectList_BootSequence, out BootMgrObjectBootSequence);
                 // An existing boot sequence is removed first, so the list set below holds only the
                 // recovery entry.
-                if (hasRecoverySequence)
+                if (hasBootSequence)
                 {
                     DeleteElement(windowsBootManObj, BcdBootMgrObjectList_BootSequence);
                 }
@@ -411,8 +411,8 @@ namespace utilities
                     return false;
                 }
 
-                var dspOffset = PartitionHelper.GetSymbolicLinkTarget(dspPartitions[0]);
-                if (dspOffset == null)
+                var dspDevice = PartitionHelper.GetSymbolicLinkTarget(dspPartitions[0]);
+                if (dspDevice == null)
                 {
                     LogWrapper.Logger.Error("Failed to find the symbolic link target");
                     LogWrapper.Logger.Debug("Leaving AddSOSBootEntry with false");
@@ -432,25 +432,25 @@ namespace utilities
                 if (SOSDevice != null)
                 {
                     SOSDevice.SetStringElement(sdiPath, 838860804);
-                    SOSDevice.SetPartitionDeviceElement(dspOffset, 822083587, "", (uint)WmiBcdstore.BCDDeviceType.Partition);
+                    SOSDevice.SetPartitionDeviceElement(dspDevice, 822083587, "", (uint)WmiBcdstore.BCDDeviceType.Partition);
 
-                    //Create new bootmanager object 
-                    var BootManager = wmiBcdStore.CreateObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7a}", (uint)BCDObjectType.BCDAPPLICATION_OSLOADER);
-                    if (BootManager != null)
+                    //Create new SOS loader object 
+                    var SOSLoader = wmiBcdStore.CreateObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7a}", (uint)BCDObjectType.BCDAPPLICATION_OSLOADER);
+                    if (SOSLoader != null)
                     {
 
-                        BootManager.SetStringElement(winloadFile, 301989890);
-                        BootManager.SetStringElement(osDescription, 301989892);
-                        BootManager.SetStringElement(msgLocale, 301989893);
-                        BootManager.SetObjectListElement(new string[] { "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}" }, 335544326);
+                        SOSLoader.SetStringElement(winloadFile, 301989890);
+                        SOSLoader.SetStringElement(osDescription, 301989892);
+                        SOSLoader.SetStringElement(msgLocale, 301989893);
+                        SOSLoader.SetObjectListElement(new string[] { "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}" }, 335544326);
 
-                        //Configure Boot Manager
-                        BootManager.SetFileDeviceElement((uint)WmiBcdstore.BuiltinElementType.BcdLibraryDevice_ApplicationDevice, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", (uint)WmiBcdstore.BCDDeviceType.Partition, "", dspOffset);
-                        BootManager.SetFileDeviceElement(BcdOSLoaderDevice_OSDevice, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", (uint)WmiBcdstore.BCDDeviceType.Partition, "", dspOffset);
-                        BootManager.SetStringElement(systemRoot, 570425346);
-                        BootManager.SetIntegerElement(0x0, 620757024);
-                        BootManager.SetIntegerElement(0x1, 620757186);
-                        BootManager.SetBooleanElement(true, 637534242);
+                        //Configure SOS loader
+                        SOSLoader.SetFileDeviceElement((uint)WmiBcdstore.BuiltinElementType.BcdLibraryDevice_ApplicationDevice, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", (uint)WmiBcdstore.BCDDeviceType.Partition, "", dspDevice);
+                        SOSLoader.SetFileDeviceElement(BcdOSLoaderDevice_OSDevice, wimPath, 0x04, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", (uint)WmiBcdstore.BCDDeviceType.Partition, "", dspDevice);
+                        SOSLoader.SetStringElement(systemRoot, 570425346);
+                        SOSLoader.SetIntegerElement(0x0, 620757024);
+                        SOSLoader.SetIntegerElement(0x1, 620757186);
+                        SOSLoader.SetBooleanElement(true, 637534242);
                         LogWrapper.Logger.Debug("Leaving AddSOSBootEntry with true");
                         return true;
                     }
@@ -778,9 +778,9 @@ namespace utilities
                 // The first OS loader whose application device is a partition that maps to a drive
                 // letter wins. Other loaders, such as the support entry, are matched by the same
                 // rule if they come first.
-                foreach (var BCDObject in entries)
+                foreach (var bcdObject in entries)
                 {
-                    var bcdDeviceElement = BCDObject.elementsDict[WmiBcdstore.BuiltinElementType.BcdLibraryDevice_ApplicationDevice] as BcdDeviceElement;
+                    var bcdDeviceElement = bcdObject.elementsDict[WmiBcdstore.BuiltinElementType.BcdLibraryDevice_ApplicationDevice] as BcdDeviceElement;
                     if (bcdDeviceElement != null)
                     {
                         if (bcdDeviceElement.Device?.DeviceType == (uint)WmiBcdstore.BCDDeviceType.Partition)
