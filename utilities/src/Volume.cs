@@ -62,11 +62,8 @@ namespace utilities
             //in PC's case Volume is a logicalDisk
             foreach (ManagementObject mob in insts)
             {
-                //Construct the path which use to compare
-                ManagementPath comparepath = logdiskpath;
-
                 //get the value of the dependent of the LogicalDiskToPartition instance
-                if (String.Equals(comparepath.Path, mob["Dependent"].ToString(), StringComparison.InvariantCultureIgnoreCase))
+                if (String.Equals(logdiskpath.Path, mob["Dependent"].ToString(), StringComparison.InvariantCultureIgnoreCase))
                 {
                     //RETRIEVE the associated Partition objects
                     ManagementObject antpartition = new ManagementObject(mob["Antecedent"].ToString());//Antecedent is a partition. ie partition 0 is part of disk 0 partition one is part of disk 1 Now one volume can have multiple partitions.
