@@ -1033,12 +1033,12 @@ namespace utilities
             {
                 using (DirectoryEntry group = machine.Children.Find("Administrators", "Group"))
                 {
-                    String foundMachineName = null;
+                    String schemaClassName = null;
                     foreach (object member in (System.Collections.IEnumerable)group.Invoke("Members", null))
                     {
                         DirectoryEntry de = new DirectoryEntry(member);
-                        foundMachineName = de.SchemaClassName;
-                        if (foundMachineName == null || !foundMachineName.Equals("User", StringComparison.CurrentCultureIgnoreCase))
+                        schemaClassName = de.SchemaClassName;
+                        if (schemaClassName == null || !schemaClassName.Equals("User", StringComparison.CurrentCultureIgnoreCase))
                         {
                             //not a user, might be a group inside administrators group
                             de.Close();
