@@ -97,7 +97,7 @@ namespace utilities
         /// <summary>
         /// Get the Read Write Access to this Volume
         /// </summary>
-        /// <returns>a ENUM of DDP_VolumeAccessiable</returns>
+        /// <returns>a ENUM of Accessiable</returns>
         public Accessiable Access
         {
             get
