@@ -2070,16 +2070,16 @@ namespace LogCollectionTool
             return strResource;
         }
 
-        private void label3_MouseDown(object sender, MouseEventArgs e)
+        private void CollectTitle_MouseDown(object sender, MouseEventArgs e)
         {
-            // The label3_* handlers are wired to CollectTitle and the label4_* handlers to the
+            // The CollectTitle_* handlers are wired to CollectTitle and the label4_* handlers to the
             // header strip. Both move the form by the mouse delta since the last event.
             mov = true;
             xpos = Control.MousePosition.X;
             ypos = Control.MousePosition.Y;
         }
 
-        private void label3_MouseLeave(object sender, EventArgs e)
+        private void CollectTitle_MouseLeave(object sender, EventArgs e)
         {
             // Leaving the label ends the drag, so a pointer that slips off stops moving the form.
             xpos = 0;
@@ -2087,7 +2087,7 @@ namespace LogCollectionTool
             mov = false;
         }
 
-        private void label3_MouseMove(object sender, MouseEventArgs e)
+        private void CollectTitle_MouseMove(object sender, MouseEventArgs e)
         {
             if (mov)
             {
@@ -2100,7 +2100,7 @@ namespace LogCollectionTool
             }
         }
 
-        private void label3_MouseUp(object sender, MouseEventArgs e)
+        private void CollectTitle_MouseUp(object sender, MouseEventArgs e)
         {
             mov = false;
         }
@@ -2311,10 +2311,10 @@ namespace LogCollectionTool
             this.CollectTitle.Size = new System.Drawing.Size(227, 39);
             this.CollectTitle.TabIndex = 5;
             this.CollectTitle.Text = "SupportAssist";
-            this.CollectTitle.MouseDown += new System.Windows.Forms.MouseEventHandler(this.label3_MouseDown);
-            this.CollectTitle.MouseLeave += new System.EventHandler(this.label3_MouseLeave);
-            this.CollectTitle.MouseMove += new System.Windows.Forms.MouseEventHandler(this.label3_MouseMove);
-            this.CollectTitle.MouseUp += new System.Windows.Forms.MouseEventHandler(this.label3_MouseUp);
+            this.CollectTitle.MouseDown += new System.Windows.Forms.MouseEventHandler(this.CollectTitle_MouseDown);
+            this.CollectTitle.MouseLeave += new System.EventHandler(this.CollectTitle_MouseLeave);
+            this.CollectTitle.MouseMove += new System.Windows.Forms.MouseEventHandler(this.CollectTitle_MouseMove);
+            this.CollectTitle.MouseUp += new System.Windows.Forms.MouseEventHandler(this.CollectTitle_MouseUp);
             // 
             // Delllogo
             // 
