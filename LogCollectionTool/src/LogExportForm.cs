@@ -878,21 +878,21 @@ namespace LogCollectionTool
             {
                 try
                 {
-                    string staticTime = "";
-                    string staticLevel = "";
-                    string staticSource = "";
-                    string staticDis = "";
+                    string eventTime = "";
+                    string eventLevel = "";
+                    string eventSource = "";
+                    string eventDescription = "";
                      
                     // Keeps the percent at 0 during this first step while refreshing the file
                     // count on the label.
                     updateProgress(0);
                     if (eventInstance.TimeCreated != null)
                     {
-                        staticTime = eventInstance.TimeCreated.ToString();
+                        eventTime = eventInstance.TimeCreated.ToString();
                     }
                     if (eventInstance.ProviderName != null)
                     {
-                        staticSource = eventInstance.ProviderName;
+                        eventSource = eventInstance.ProviderName;
                     }
 
                     try
@@ -900,22 +900,22 @@ namespace LogCollectionTool
                         
                         if (eventInstance.LevelDisplayName != null)
                         {
-                            staticLevel = eventInstance.LevelDisplayName;
+                            eventLevel = eventInstance.LevelDisplayName;
                         }     
-                        if ((staticDis = eventInstance.FormatDescription()) == null)
+                        if ((eventDescription = eventInstance.FormatDescription()) == null)
                         {
-                            staticDis = "";
+                            eventDescription = "";
                         }
                     }
                     catch (EventLogException e)
                     {
                         LogWrapper.Logger.Error("the discription for event Id 0 cannot be found." + e.ToString());
-                        staticDis = "N/A";
-                        staticLevel = "N/A";
+                        eventDescription = "N/A";
+                        eventLevel = "N/A";
                     }
                     
                        
-                    string newLine = "[" + staticTime + "] [" + staticLevel + "] [" + staticSource + "] [" + staticDis + "]" + "\r\n";
+                    string newLine = "[" + eventTime + "] [" + eventLevel + "] [" + eventSource + "] [" + eventDescription + "]" + "\r\n";
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(newLine);
                     f.Write(data, 0, data.Length);
 
@@ -978,10 +978,10 @@ namespace LogCollectionTool
                 {
                     try
                     {
-                        string staticTime = "";
-                        string staticLevel = "";
-                        string staticSource = "";
-                        string staticDis = "";
+                        string eventTime = "";
+                        string eventLevel = "";
+                        string eventSource = "";
+                        string eventDescription = "";
                         // percentBegin is incremented after use, so the first update shows 31 and
                         // each later one is one higher.
                         if (tempCount >= countEveryPercent)
@@ -993,11 +993,11 @@ namespace LogCollectionTool
                         }
                         if (eventInstance.TimeCreated != null)
                         {
-                            staticTime = eventInstance.TimeCreated.ToString();
+                            eventTime = eventInstance.TimeCreated.ToString();
                         }
                         if (eventInstance.ProviderName != null)
                         {
-                            staticSource = eventInstance.ProviderName;
+                            eventSource = eventInstance.ProviderName;
                         }
 
                         try
@@ -1005,22 +1005,22 @@ namespace LogCollectionTool
 
                             if (eventInstance.LevelDisplayName != null)
                             {
-                                staticLevel = eventInstance.LevelDisplayName;
+                                eventLevel = eventInstance.LevelDisplayName;
                             }
-                            if ((staticDis = eventInstance.FormatDescription()) == null)
+                            if ((eventDescription = eventInstance.FormatDescription()) == null)
                             {
-                                staticDis = "";
+                                eventDescription = "";
                             }
                         }
                         catch (EventLogException e)
                         {
                             LogWrapper.Logger.Error("the discription for event Id 0 cannot be found." + e.ToString());
-                            staticDis = "N/A";
-                            staticLevel = "N/A";
+                            eventDescription = "N/A";
+                            eventLevel = "N/A";
                         }
 
 
-                        string newLine = "[" + staticTime + "] [" + staticLevel + "] [" + staticSource + "] [" + staticDis + "]" + "\r\n";
+                        string newLine = "[" + eventTime + "] [" + eventLevel + "] [" + eventSource + "] [" + eventDescription + "]" + "\r\n";
                         byte[] data = System.Text.Encoding.UTF8.GetBytes(newLine);
                         f.Write(data, 0, data.Length);
                         tempCount++;
