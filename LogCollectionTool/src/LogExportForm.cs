@@ -66,8 +66,8 @@ namespace LogCollectionTool
         private readonly string image_mnt_base;
         private readonly string dest_raw_mailbox_path;
 
-        private readonly static string SystemDirectory = Path.GetPathRoot(Environment.SystemDirectory + "\\");
-        private readonly static string winre_mount = Path.Combine(SystemDirectory, "tmp");
+        private readonly static string SystemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory + "\\");
+        private readonly static string winre_mount = Path.Combine(SystemDriveRoot, "tmp");
         /// <summary>
         /// Computed once per process, so every instance and every run in that process shares one
         /// work and mount subfolder name. The format gives 14 digits, a dot and 4 fraction digits,
