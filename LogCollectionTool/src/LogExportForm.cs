@@ -131,10 +131,10 @@ namespace LogCollectionTool
             this.Text = string.Empty;
             // Read in the constructor, before LogExportForm_Load changes CurrentUICulture, so the
             // font choice follows the culture the thread had at construction.
-            string tradition = Thread.CurrentThread.CurrentUICulture.Name;
+            string cultureName = Thread.CurrentThread.CurrentUICulture.Name;
             // Traditional Chinese locales use JhengHei for the two 16 pt texts. All other text
             // uses the Roboto family from Program.
-            if (tradition.Equals(zhTW) || tradition.Equals(zhHK) || tradition.Equals(zhMO))
+            if (cultureName.Equals(zhTW) || cultureName.Equals(zhHK) || cultureName.Equals(zhMO))
             {
                 this.CollectionName.Font = new Font(font_JhengHei, 16.0f);
                 this.CaptureBtn.Font = new Font(font_JhengHei, 16.0f);
