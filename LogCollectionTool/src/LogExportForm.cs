@@ -1399,9 +1399,9 @@ namespace LogCollectionTool
             // The source is resolved under the main OS partition (osRootDir) and the destination
             // under the work folder. Both relative parts come from the LogSource entry.
             string sourceDirOnMainOS = Path.Combine(sourceBaseDirecotry, source.SourceDirectory);
-            string destinationDirInIsoWimAfterCollected = Path.Combine(destinationBaseDirecotry, source.OutputDirectory);
+            string destinationDirInWorkFolder = Path.Combine(destinationBaseDirecotry, source.OutputDirectory);
 
-            return CollectLogsImpl(sourceDirOnMainOS, destinationDirInIsoWimAfterCollected, source.Name);
+            return CollectLogsImpl(sourceDirOnMainOS, destinationDirInWorkFolder, source.Name);
         }
 
         private bool CollectLogsImpl(string sourceDir, string destinationDir, string toolName)
