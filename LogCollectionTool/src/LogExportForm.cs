@@ -66,8 +66,8 @@ namespace LogCollectionTool
         private readonly string image_mnt_base;
         private readonly string dest_raw_mailbox_path;
 
-        private readonly static string SystemDirectory = Path.GetPathRoot(Environment.SystemDirectory + "\\");
-        private readonly static string winre_mount = Path.Combine(SystemDirectory, "tmp");
+        private readonly static string SystemDriveRoot = Path.GetPathRoot(Environment.SystemDirectory + "\\");
+        private readonly static string winre_mount = Path.Combine(SystemDriveRoot, "tmp");
         /// <summary>
         /// Computed once per process, so every instance and every run in that process shares one
         /// work and mount subfolder name. The format gives 14 digits, a dot and 4 fraction digits,
@@ -131,10 +131,10 @@ namespace LogCollectionTool
             this.Text = string.Empty;
             // Read in the constructor, before LogExportForm_Load changes CurrentUICulture, so the
             // font choice follows the culture the thread had at construction.
-            string tradition = Thread.CurrentThread.CurrentUICulture.Name;
+            string cultureName = Thread.CurrentThread.CurrentUICulture.Name;
             // Traditional Chinese locales use JhengHei for the two 16 pt texts. All other text
             // uses the Roboto family from Program.
-            if (tradition.Equals(zhTW) || tradition.Equals(zhHK) || tradition.Equals(zhMO))
+            if (cultureName.Equals(zhTW) || cultureName.Equals(zhHK) || cultureName.Equals(zhMO))
             {
                 this.CollectionName.Font = new Font(font_JhengHei, 16.0f);
                 this.CaptureBtn.Font = new Font(font_JhengHei, 16.0f);
@@ -878,21 +878,21 @@ namespace LogCollectionTool
             {
                 try
                 {
-                    string staticTime = "";
-                    string staticLevel = "";
-                    string staticSource = "";
-                    string staticDis = "";
+                    string eventTime = "";
+                    string eventLevel = "";
+                    string eventSource = "";
+                    string eventDescription = "";
                      
                     // Keeps the percent at 0 during this first step while refreshing the file
                     // count on the label.
                     updateProgress(0);
                     if (eventInstance.TimeCreated != null)
                     {
-                        staticTime = eventInstance.TimeCreated.ToString();
+                        eventTime = eventInstance.TimeCreated.ToString();
                     }
                     if (eventInstance.ProviderName != null)
                     {
-                        staticSource = eventInstance.ProviderName;
+                        eventSource = eventInstance.ProviderName;
                     }
 
                     try
@@ -900,22 +900,22 @@ namespace LogCollectionTool
                         
                         if (eventInstance.LevelDisplayName != null)
                         {
-                            staticLevel = eventInstance.LevelDisplayName;
+                            eventLevel = eventInstance.LevelDisplayName;
                         }     
-                        if ((staticDis = eventInstance.FormatDescription()) == null)
+                        if ((eventDescription = eventInstance.FormatDescription()) == null)
                         {
-                            staticDis = "";
+                            eventDescription = "";
                         }
                     }
                     catch (EventLogException e)
                     {
                         LogWrapper.Logger.Error("the discription for event Id 0 cannot be found." + e.ToString());
-                        staticDis = "N/A";
-                        staticLevel = "N/A";
+                        eventDescription = "N/A";
+                        eventLevel = "N/A";
                     }
                     
                        
-                    string newLine = "[" + staticTime + "] [" + staticLevel + "] [" + staticSource + "] [" + staticDis + "]" + "\r\n";
+                    string newLine = "[" + eventTime + "] [" + eventLevel + "] [" + eventSource + "] [" + eventDescription + "]" + "\r\n";
                     byte[] data = System.Text.Encoding.UTF8.GetBytes(newLine);
                     f.Write(data, 0, data.Length);
 
@@ -978,10 +978,10 @@ namespace LogCollectionTool
                 {
                     try
                     {
-                        string staticTime = "";
-                        string staticLevel = "";
-                        string staticSource = "";
-                        string staticDis = "";
+                        string eventTime = "";
+                        string eventLevel = "";
+                        string eventSource = "";
+                        string eventDescription = "";
                         // percentBegin is incremented after use, so the first update shows 31 and
                         // each later one is one higher.
                         if (tempCount >= countEveryPercent)
@@ -993,11 +993,11 @@ namespace LogCollectionTool
                         }
                         if (eventInstance.TimeCreated != null)
                         {
-                            staticTime = eventInstance.TimeCreated.ToString();
+                            eventTime = eventInstance.TimeCreated.ToString();
                         }
                         if (eventInstance.ProviderName != null)
                         {
-                            staticSource = eventInstance.ProviderName;
+                            eventSource = eventInstance.ProviderName;
                         }
 
                         try
@@ -1005,22 +1005,22 @@ namespace LogCollectionTool
 
                             if (eventInstance.LevelDisplayName != null)
                             {
-                                staticLevel = eventInstance.LevelDisplayName;
+                                eventLevel = eventInstance.LevelDisplayName;
                             }
-                            if ((staticDis = eventInstance.FormatDescription()) == null)
+                            if ((eventDescription = eventInstance.FormatDescription()) == null)
                             {
-                                staticDis = "";
+                                eventDescription = "";
                             }
                         }
                         catch (EventLogException e)
                         {
                             LogWrapper.Logger.Error("the discription for event Id 0 cannot be found." + e.ToString());
-                            staticDis = "N/A";
-                            staticLevel = "N/A";
+                            eventDescription = "N/A";
+                            eventLevel = "N/A";
                         }
 
 
-                        string newLine = "[" + staticTime + "] [" + staticLevel + "] [" + staticSource + "] [" + staticDis + "]" + "\r\n";
+                        string newLine = "[" + eventTime + "] [" + eventLevel + "] [" + eventSource + "] [" + eventDescription + "]" + "\r\n";
                         byte[] data = System.Text.Encoding.UTF8.GetBytes(newLine);
                         f.Write(data, 0, data.Length);
                         tempCount++;
@@ -1399,9 +1399,9 @@ namespace LogCollectionTool
             // The source is resolved under the main OS partition (osRootDir) and the destination
             // under the work folder. Both relative parts come from the LogSource entry.
             string sourceDirOnMainOS = Path.Combine(sourceBaseDirecotry, source.SourceDirectory);
-            string destinationDirInIsoWimAfterCollected = Path.Combine(destinationBaseDirecotry, source.OutputDirectory);
+            string destinationDirInWorkFolder = Path.Combine(destinationBaseDirecotry, source.OutputDirectory);
 
-            return CollectLogsImpl(sourceDirOnMainOS, destinationDirInIsoWimAfterCollected, source.Name);
+            return CollectLogsImpl(sourceDirOnMainOS, destinationDirInWorkFolder, source.Name);
         }
 
         private bool CollectLogsImpl(string sourceDir, string destinationDir, string toolName)
@@ -2070,16 +2070,16 @@ namespace LogCollectionTool
             return strResource;
         }
 
-        private void label3_MouseDown(object sender, MouseEventArgs e)
+        private void CollectTitle_MouseDown(object sender, MouseEventArgs e)
         {
-            // The label3_* handlers are wired to CollectTitle and the label4_* handlers to the
+            // The CollectTitle_* handlers are wired to CollectTitle and the label4_* handlers to the
             // header strip. Both move the form by the mouse delta since the last event.
             mov = true;
             xpos = Control.MousePosition.X;
             ypos = Control.MousePosition.Y;
         }
 
-        private void label3_MouseLeave(object sender, EventArgs e)
+        private void CollectTitle_MouseLeave(object sender, EventArgs e)
         {
             // Leaving the label ends the drag, so a pointer that slips off stops moving the form.
             xpos = 0;
@@ -2087,7 +2087,7 @@ namespace LogCollectionTool
             mov = false;
         }
 
-        private void label3_MouseMove(object sender, MouseEventArgs e)
+        private void CollectTitle_MouseMove(object sender, MouseEventArgs e)
         {
             if (mov)
             {
@@ -2100,7 +2100,7 @@ namespace LogCollectionTool
             }
         }
 
-        private void label3_MouseUp(object sender, MouseEventArgs e)
+        private void CollectTitle_MouseUp(object sender, MouseEventArgs e)
         {
             mov = false;
         }
@@ -2311,10 +2311,10 @@ namespace LogCollectionTool
             this.CollectTitle.Size = new System.Drawing.Size(227, 39);
             this.CollectTitle.TabIndex = 5;
             this.CollectTitle.Text = "SupportAssist";
-            this.CollectTitle.MouseDown += new System.Windows.Forms.MouseEventHandler(this.label3_MouseDown);
-            this.CollectTitle.MouseLeave += new System.EventHandler(this.label3_MouseLeave);
-            this.CollectTitle.MouseMove += new System.Windows.Forms.MouseEventHandler(this.label3_MouseMove);
-            this.CollectTitle.MouseUp += new System.Windows.Forms.MouseEventHandler(this.label3_MouseUp);
+            this.CollectTitle.MouseDown += new System.Windows.Forms.MouseEventHandler(this.CollectTitle_MouseDown);
+            this.CollectTitle.MouseLeave += new System.EventHandler(this.CollectTitle_MouseLeave);
+            this.CollectTitle.MouseMove += new System.Windows.Forms.MouseEventHandler(this.CollectTitle_MouseMove);
+            this.CollectTitle.MouseUp += new System.Windows.Forms.MouseEventHandler(this.CollectTitle_MouseUp);
             // 
             // Delllogo
             // 
