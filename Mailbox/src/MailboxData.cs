@@ -385,7 +385,7 @@ namespace Mailbox
                 set      
                 {
                     string tmp = null == value ? string.Empty : value.Trim();
-                    if (tmp.Length > 255)
+                    if (tmp.Length > Constants.MaxStringLengthHostName)
                     {
                         log.Logger.Warn("Invalid host name (too long!). Skip the name: " + tmp);
                         return;
@@ -571,7 +571,7 @@ namespace Mailbox
                 {
                     if (this._keyboard == 0)
                     {
-                        return 1033;
+                        return KeyboardInfo.Default_Keyboard;
                     }
                     return this._keyboard;
                 }
@@ -847,7 +847,7 @@ namespace Mailbox
                         {
                             // The setter does not enforce the limit of 4 servers.
                             // SetIpv4Configurations rejects more than 4 before anything is stored.
-                            log.Logger.FatalIf((4 >= value.Count), "Constants.MaxCountDns >= value.Count");
+                            log.Logger.FatalIf((Constants.MaxCountDns >= value.Count), "Constants.MaxCountDns >= value.Count");
                             p = new List<UInt32>();
                             UInt32 tmpUInt32;
                             foreach (string str in value)
@@ -1430,10 +1430,10 @@ namespace Mailbox
                 this.userPreferences.Clear();
                 ret = Results.Success;
             }
-            else if (users.Count() > 12)
+            else if (users.Count() > Constants.MaxCountUsers)
             {
                 ret = Results.Overflow;
-                log.Logger.Error("users.Count(" + users.Count() + ") exceeds limit " + 12);
+                log.Logger.Error("users.Count(" + users.Count() + ") exceeds limit " + Constants.MaxCountUsers);
             }
             else
             {
@@ -1541,10 +1541,10 @@ namespace Mailbox
                 this.netConfig.wiredIPv4.Clear();
                 ret = Results.Success;
             }
-            else if (ipv4s.Count > 2)
+            else if (ipv4s.Count > Constants.MaxCountIPv4Settings)
             {
                 ret = Results.Overflow;
-                log.Logger.Fatal("ipv4s.Count(" + ipv4s.Count + ") exceeds limit " + 2);
+                log.Logger.Fatal("ipv4s.Count(" + ipv4s.Count + ") exceeds limit " + Constants.MaxCountIPv4Settings);
             }
             else
             {
@@ -1552,10 +1552,10 @@ namespace Mailbox
                 List<IPV4AdderssConfig> list = new List<IPV4AdderssConfig>();
                 foreach (IPV4Configuration p in ipv4s)
                 {
-                    if (p.DNSs != null && p.DNSs.Count > 4)
+                    if (p.DNSs != null && p.DNSs.Count > Constants.MaxCountDns)
                     {
                         ret = Results.Overflow;
-                        log.Logger.Fatal("DNS.Count(" + p.DNSs.Count + ") exceeds limit " + 4);
+                        log.Logger.Fatal("DNS.Count(" + p.DNSs.Count + ") exceeds limit " + Constants.MaxCountDns);
                         break;
                     }
 
@@ -1629,10 +1629,10 @@ namespace Mailbox
                 this.netConfig.WIFIConnection.Clear();
                 ret = Results.Success;
             }
-            else if (settings.Count() > 12)
+            else if (settings.Count() > Constants.MaxCountWifiSettings)
             {
                 ret = Results.Overflow;
-                log.Logger.Error("settings.Count(" + settings.Count() + ") exceeds limit " + 12);
+                log.Logger.Error("settings.Count(" + settings.Count() + ") exceeds limit " + Constants.MaxCountWifiSettings);
             }
             else
             {
@@ -1642,8 +1642,8 @@ namespace Mailbox
                     if (null == wifiSettings || string.IsNullOrEmpty(wifiSettings.SSID))
                         return Results.BadParameter;
 
-                    if (wifiSettings.SSID.Length > 32 ||
-                        (null != wifiSettings.Password && wifiSettings.Password.Length > 64))
+                    if (wifiSettings.SSID.Length > Constants.MaxStringLengthWIFISSID ||
+                        (null != wifiSettings.Password && wifiSettings.Password.Length > Constants.MaxStringLengthWIFIPassword))
                         return Results.StringOverflow;
 
                     // Compares the raw SSIDs exactly, so letter case counts and the trimming done
@@ -1698,14 +1698,14 @@ namespace Mailbox
             }
 
             //In this situation, only protect length overflow, null is also valid!         
-            if (null != settings.ChatContinuityToken && 64 < settings.ChatContinuityToken.Length)
+            if (null != settings.ChatContinuityToken && Constants.MaxStringLengthChatContinuityToken < settings.ChatContinuityToken.Length)
             {
-                log.Logger.Error("settings.ChatContinuityToken.Length(" + settings.ChatContinuityToken.Length + " exceeds limit " + 64);
+                log.Logger.Error("settings.ChatContinuityToken.Length(" + settings.ChatContinuityToken.Length + " exceeds limit " + Constants.MaxStringLengthChatContinuityToken);
                 return Results.StringOverflow;
             }
-            if (null != settings.ChatSpecURL && 128 < settings.ChatSpecURL.Length)
+            if (null != settings.ChatSpecURL && Constants.MaxStringLengthURLChatSpec < settings.ChatSpecURL.Length)
             {
-                log.Logger.Error("settings.ChatSpecURL.Length(" + settings.ChatSpecURL.Length + " exceeds limit " + 128);
+                log.Logger.Error("settings.ChatSpecURL.Length(" + settings.ChatSpecURL.Length + " exceeds limit " + Constants.MaxStringLengthURLChatSpec);
                 return Results.StringOverflow;
             }
 
@@ -1876,9 +1876,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (myAccountRefreshToken.Length > 256)
+            if (myAccountRefreshToken.Length > Constants.MaxStringLengthMyAccountRefreshToken)
             {
-                log.Logger.Info("myAccountRefreshToken.Length(" + myAccountRefreshToken.Length + ") exceeds limit " + 256);
+                log.Logger.Info("myAccountRefreshToken.Length(" + myAccountRefreshToken.Length + ") exceeds limit " + Constants.MaxStringLengthMyAccountRefreshToken);
                 return Results.StringOverflow;
             }
 
@@ -1907,9 +1907,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (alerts.Count() > 5)
+            if (alerts.Count() > Constants.MaxCountDDVAlertCodes)
             {
-                log.Logger.Info("alerts.Count(" + alerts.Count() + ") exceeds limit " + 5);
+                log.Logger.Info("alerts.Count(" + alerts.Count() + ") exceeds limit " + Constants.MaxCountDDVAlertCodes);
                 return Results.Overflow;
             }
             
@@ -1923,10 +1923,10 @@ namespace Mailbox
                     break;
                 }
 
-                if (alert.Length > 18)
+                if (alert.Length > Constants.MaxStringLengthDDVAlertCode)
                 {
                     ret = Results.StringOverflow;
-                    log.Logger.Error("alert.Length(" + alert.Length + ") exceeds limit " + 18);
+                    log.Logger.Error("alert.Length(" + alert.Length + ") exceeds limit " + Constants.MaxStringLengthDDVAlertCode);
                     break;
                 }
             }
@@ -1964,9 +1964,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (codes.Count() > 5)
+            if (codes.Count() > Constants.MaxCountSOSReasonCodes)
             {
-                log.Logger.Info("codes.Count(" + codes.Count() + ") exceeds limit " + 5);
+                log.Logger.Info("codes.Count(" + codes.Count() + ") exceeds limit " + Constants.MaxCountSOSReasonCodes);
                 return Results.Overflow;
             }
 
@@ -2045,9 +2045,9 @@ namespace Mailbox
                 this.UserActivityLogPath = string.Empty;
                 return Results.Success;
             }
-            else if (path.Length > 64)
+            else if (path.Length > Constants.MaxStringLengthUserActivityLogPath)
             {
-                log.Logger.Error("path.Length(" + path.Length + ") exceeds limit " + 64);
+                log.Logger.Error("path.Length(" + path.Length + ") exceeds limit " + Constants.MaxStringLengthUserActivityLogPath);
                 return Results.StringOverflow;
             }
 
@@ -2073,9 +2073,9 @@ namespace Mailbox
                 this.WebPortalURL = string.Empty;
                 return Results.Success;
             }
-            else if (url.Length > 128)
+            else if (url.Length > Constants.MaxStringLengthURLWebPortal)
             {
-                log.Logger.Error("url.Length(" + url.Length + ") exceeds limit " + 128);
+                log.Logger.Error("url.Length(" + url.Length + ") exceeds limit " + Constants.MaxStringLengthURLWebPortal);
                 return Results.StringOverflow;
             }
 
@@ -2129,7 +2129,7 @@ namespace Mailbox
         /// </summary>
         public Results SetDiagsLogNumber(string nr)
         {
-            if (null == nr || 10 < nr.Length)
+            if (null == nr || Constants.MaxDiagsLogNumLen < nr.Length)
                 return Results.Failure;
 
             this.DiagsLogNumber = nr;
