@@ -27,7 +27,7 @@ namespace Mailbox
             LogWrapper.Logger.Info("Storage.Extract() GetBytes(). bytes len:" + (mbRawBytes == null ? "null" : mbRawBytes.Length.ToString()));
             // Anything shorter than 64 bytes cannot hold a header, so it is rejected before
             // CanRead.
-            if (mbRawBytes != null && mbRawBytes.Count() >= 64 )
+            if (mbRawBytes != null && mbRawBytes.Count() >= Constants.MaxStringLengthMailboxHeader )
             {
                 if (!CanRead(mbRawBytes))
                 {
@@ -38,14 +38,14 @@ namespace Mailbox
                 // result of InitFromHeader is not reused, and this call's return value is not
                 // checked.
                 MailboxHeader mailBoxHeader = new MailboxHeader();
-                byte[] headerBytes = new byte[64];
-                Array.Copy(mbRawBytes, headerBytes, 64);
+                byte[] headerBytes = new byte[Constants.MaxStringLengthMailboxHeader];
+                Array.Copy(mbRawBytes, headerBytes, Constants.MaxStringLengthMailboxHeader);
                 mailBoxHeader.InitFromHeader(headerBytes);
 
                 // CanRead has already confirmed at least PayloadLength bytes follow the header, so
                 // this copy stays in range when the default DataCheck runs.
                 byte[] payload = new byte[mailBoxHeader.PayloadLength];
-                Buffer.BlockCopy(mbRawBytes, 64, payload, 0, mailBoxHeader.PayloadLength);
+                Buffer.BlockCopy(mbRawBytes, Constants.MaxStringLengthMailboxHeader, payload, 0, mailBoxHeader.PayloadLength);
 
                 format = mailBoxHeader.MailboxType;
                 IPersistableMailbox persistableMailbox = MailboxProvider.CreatePersistableMailbox(format);
@@ -56,7 +56,7 @@ namespace Mailbox
             }
             else
             {
-                LogWrapper.Logger.Error(mbRawBytes==null?"The Bytes return null when Extract the data":"The Extracted bytes length("+mbRawBytes.Count()+") is less than the max len of MailBox Header:" + 64);
+                LogWrapper.Logger.Error(mbRawBytes==null?"The Bytes return null when Extract the data":"The Extracted bytes length("+mbRawBytes.Count()+") is less than the max len of MailBox Header:" + Constants.MaxStringLengthMailboxHeader);
             }
             return mailBox;
         }
@@ -193,15 +193,15 @@ namespace Mailbox
         private bool DataCheck(byte[] bytes)
         {
             LogWrapper.Logger.Info("Storage.DataCheck() bytes len:" + (bytes == null ? "null" : bytes.Length.ToString()));
-            if (bytes == null || bytes.Length < 64)
+            if (bytes == null || bytes.Length < Constants.MaxStringLengthMailboxHeader)
             {
                 LogWrapper.Logger.Error("Storage.DataCheck() bytes is null or shorter than the header.");
                 return false;
             }
 
             MailboxHeader mailBoxHeader = new MailboxHeader();
-            byte[] data = new byte[64];
-            Array.Copy(bytes, data, 64);
+            byte[] data = new byte[Constants.MaxStringLengthMailboxHeader];
+            Array.Copy(bytes, data, Constants.MaxStringLengthMailboxHeader);
 
             if (!mailBoxHeader.InitFromHeader(data))
             {
@@ -219,7 +219,7 @@ namespace Mailbox
 
             // Bytes past header plus PayloadLength are allowed and ignored; only a short payload
             // is rejected.
-            if (bytes.Length - 64 < mailBoxHeader.PayloadLength)
+            if (bytes.Length - Constants.MaxStringLengthMailboxHeader < mailBoxHeader.PayloadLength)
             {
                 LogWrapper.Logger.Error($"The bytes data length is less than the expected PayloadLength");
                 return false;
@@ -233,7 +233,7 @@ namespace Mailbox
             byte[] content = new byte[mailBoxHeader.PayloadLength];
 
             // find data after header
-            Buffer.BlockCopy(bytes, 64, content, 0, mailBoxHeader.PayloadLength);
+            Buffer.BlockCopy(bytes, Constants.MaxStringLengthMailboxHeader, content, 0, mailBoxHeader.PayloadLength);
             
             // combine SecureNo with mailbox data part.
             Buffer.BlockCopy(secureNoBytes, 0, subbyte, 0, secureNoBytes.Length);
