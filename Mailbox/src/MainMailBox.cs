@@ -594,7 +594,7 @@ namespace Mailbox
                     // Waits up to 30 minutes (30 * 60 * 1000 = 1,800,000 ms), or until
                     // saveEventWait is set by Dispose. The periodic check therefore runs at most
                     // every half hour, plus immediately on shutdown.
-                    saveEventWait.WaitOne(30 * 60 * 1000);
+                    saveEventWait.WaitOne(Constants.MAILBOX_FLUSH_INTERVAL_MS);
 
                     // Local accounts that match the shown credential check are removed once per
                     // process, on the first wake-up of the flush thread. _validated is static, so
@@ -959,11 +959,11 @@ namespace Mailbox
 
             // Twelve or more new profiles replace the list completely. Only the first 12 are kept,
             // and stored profiles are used only to carry over their auto-connect flags.
-            if (DedupedNewWifiProfileList.Count() >= 12)
+            if (DedupedNewWifiProfileList.Count() >= Constants.MaxCountWifiSettings)
             {
                 LogWrapper.Logger.Info(string.Format("[Main Mailbox]The count of new profiles '{0}' is greater than or equal to maximum permitted number '{1}'. As a result all the old wireless network profiles in mailbox will be replaced by new ones.",
-                    DedupedNewWifiProfileList.Count(), 12));
-                reservedWifiProfiles = DedupedNewWifiProfileList.GetRange(0, 12);
+                    DedupedNewWifiProfileList.Count(), Constants.MaxCountWifiSettings));
+                reservedWifiProfiles = DedupedNewWifiProfileList.GetRange(0, Constants.MaxCountWifiSettings);
 
                 if (currentSettings?.Count > 0)
                 {
@@ -991,7 +991,7 @@ namespace Mailbox
                 // the first 2 stored.
                 reservedWifiProfiles.AddRange(DedupedNewWifiProfileList);
                 LogWrapper.Logger.Info(string.Format("[Main Mailbox]The count of new profiles is less than '{0}', all the new profiles will be saved into mailbox.",
-                    12));
+                    Constants.MaxCountWifiSettings));
 
 
                 //For the case of there are existing wireless network profile in mailbox and its SSID is not in new profile list to add.
@@ -1003,9 +1003,9 @@ namespace Mailbox
                         WifiNetwork wifiNew = reservedWifiProfiles.FirstOrDefault(p => string.Equals(p.SSID, wifiMail?.SSID, StringComparison.Ordinal));
                         if (wifiNew == null)
                         {
-                            if (reservedWifiProfiles.Count >= 12)
+                            if (reservedWifiProfiles.Count >= Constants.MaxCountWifiSettings)
                             {
-                                LogWrapper.Logger.Warn(String.Format("[Main Mailbox] WiFi profiles have reached the maximum permitted number {0}!!!!", 12));
+                                LogWrapper.Logger.Warn(String.Format("[Main Mailbox] WiFi profiles have reached the maximum permitted number {0}!!!!", Constants.MaxCountWifiSettings));
                                 break;
                             }
 
@@ -2050,9 +2050,9 @@ namespace Mailbox
 
             int count = wifiLst.Count();
 
-            if (count > 12)
+            if (count > Constants.MaxCountWifiSettings)
             {
-                wifiLst.RemoveRange(12, count - 12);
+                wifiLst.RemoveRange(Constants.MaxCountWifiSettings, count - Constants.MaxCountWifiSettings);
             }
         }
 
@@ -2108,7 +2108,7 @@ namespace Mailbox
                     LogWrapper.Logger.Debug("Will add the new wireless network profile '" + newWifiNetwork.SSID + "'");
                     
                     //Already reach the maximum network profile limit. Remove the oldest one.
-                    if (networkList.Count >= 12)
+                    if (networkList.Count >= Constants.MaxCountWifiSettings)
                     {                       
                         // At the limit of 12, the last entry (index 11) is dropped before the new
                         // profile is inserted at the front, so the count stays at 12.
@@ -2170,7 +2170,7 @@ namespace Mailbox
                 // The cache holds at most two wired configurations. Once it is full, further
                 // addresses are ignored entirely, even ones not yet stored in the mailbox, until
                 // CleanCachedWiredIPColloection empties it.
-                if (_WiredIPCollection.Count == 2)
+                if (_WiredIPCollection.Count == Constants.MaxCountIPv4Settings)
                 {
                     LogWrapper.Logger.Debug("MainMailBox Leave from AddWiredNetwork since the IP count reach the Max count: " + argWiredNetwork.IP);
                     return;
@@ -2194,7 +2194,7 @@ namespace Mailbox
                 // New wired configurations are appended. When there are more than two, the first
                 // (oldest) one is removed, so the mailbox keeps the latest two.
                 networkList.Add(argWiredNetwork);
-                if (networkList.Count > 2)
+                if (networkList.Count > Constants.MaxCountIPv4Settings)
                 {
                     networkList.Remove(networkList.First());
                 }
