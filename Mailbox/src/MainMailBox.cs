@@ -14,9 +14,6 @@ namespace Mailbox
     /// </summary>
     public class MainMailBox : IMailBox, IDisposable
     {
-        /// <summary>
-        /// This constant is not read anywhere in the shown code.
-        /// </summary>
         private const int instance_spinlock_timeout_ms = 100;
         private volatile IMailBox _mailbox = null;
 
@@ -71,9 +68,6 @@ namespace Mailbox
             return _lastError;
         }
 
-        /// <summary>
-        /// No member of this enum is used in the shown code.
-        /// </summary>
         public enum InstanceCreateOption
         {
             Create,
