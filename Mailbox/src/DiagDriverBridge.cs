@@ -189,7 +189,7 @@ namespace Mailbox
             {
                 // Capacity is page size times page count; for example 512 × 8 = 4096 bytes passes
                 // the minimum, while 512 × 4 = 2048 is rejected and size stays 0.
-                mailBoxSize = (int)dbInterop.SOSPageSize * (int)dbInterop.SOSNumPages;
+                mailBoxSize = dbInterop.SOSPageSize * dbInterop.SOSNumPages;
                 if (min_mailbox_storage_bytes > mailBoxSize)
                 {
                     // should never happen now!
@@ -198,7 +198,7 @@ namespace Mailbox
                 else
                 {
                     // Success!
-                    size = (int)mailBoxSize;
+                    size = mailBoxSize;
                     isSuccess = true;
                     LogWrapper.Logger.Debug("GetMailboxSize succeeded! Size:" + mailBoxSize);
                 }
@@ -222,7 +222,7 @@ namespace Mailbox
             {
                 // The capacity is only an initial hint; for 512-byte pages and 8 pages it reserves
                 // 8192 bytes, and the stream grows if more is written.
-                using (MemoryStream ms = new MemoryStream((int)(dbInterop.SOSPageSize * dbInterop.SOSNumPages) * 2))
+                using (MemoryStream ms = new MemoryStream(dbInterop.SOSPageSize * dbInterop.SOSNumPages * 2))
                 {
                     for (ushort pageIndex = dbInterop.SOSPageIdxMin; pageIndex < dbInterop.SOSPageIdxMin + dbInterop.SOSNumPages; pageIndex++)
                     {
@@ -267,11 +267,11 @@ namespace Mailbox
 
             TorritixBiosInterop dbInterop = factory.BiosInterop;
 
-            int mailboxSize = (int)dbInterop.SOSPageSize * (int)dbInterop.SOSNumPages;
+            int mailboxSize = dbInterop.SOSPageSize * dbInterop.SOSNumPages;
 
             // Rejects null, empty, and anything larger than the mailbox; data equal to the
             // capacity is accepted unchanged.
-            if ((data == null) || ((int)data.Count() <= 0) || ((int)data.Count() > mailboxSize))
+            if ((data == null) || (data.Count() <= 0) || (data.Count() > mailboxSize))
             {
                 LogWrapper.Logger.Error("DumpMailboxToFlash: Invalid 'data' parameter");
                 return false;
@@ -279,7 +279,7 @@ namespace Mailbox
 
             // To avoid keeping the remained part no changed.
             byte[] buffer = data;
-            int dataSize = (int)data.Count();
+            int dataSize = data.Count();
             // When the data is shorter than the mailbox it is copied into a zeroed full-size
             // buffer; for example 100 bytes into a 4096-byte mailbox gives a 4096-byte buffer
             // whose last 3996 bytes are zero.
@@ -302,15 +302,15 @@ namespace Mailbox
 
                 using (MemoryStream ms = new MemoryStream(buffer))
                 {
-                    UInt16 pageIndex = (UInt16)dbInterop.SOSPageIdxMin;
-                    byte[] pageData = new byte[(UInt16)dbInterop.SOSPageSize];
+                    UInt16 pageIndex = dbInterop.SOSPageIdxMin;
+                    byte[] pageData = new byte[dbInterop.SOSPageSize];
                     do
                     {
                         //Clear the buffer, preapred for the page data writing into the buffer
                         Array.Clear(pageData, 0, pageData.Length);
 
                         // Ends the loop early once the stream has no bytes left.
-                        if (ms.Read(pageData, 0, (UInt16)dbInterop.SOSPageSize) == 0)
+                        if (ms.Read(pageData, 0, dbInterop.SOSPageSize) == 0)
                         {
                             break;
                         }
@@ -365,7 +365,7 @@ namespace Mailbox
 
                 TorritixBiosInterop dbInterop = factory.BiosInterop;
 
-                int mailboxSize = (int)dbInterop.SOSPageSize * (int)dbInterop.SOSNumPages;
+                int mailboxSize = dbInterop.SOSPageSize * dbInterop.SOSNumPages;
 
                 if (data.Length > mailboxSize)
                 {
@@ -393,7 +393,7 @@ namespace Mailbox
 
                 // Pages are compared in units of SOSPageSize and the keys are page numbers counted
                 // from zero, so only pages that differ are written.
-                SortedDictionary<int, List<byte>> modifiedPages = utilities.Utils.GetModifiedBytePages(buffer, oldmailboxdata, (int)dbInterop.SOSPageSize, 0x0);
+                SortedDictionary<int, List<byte>> modifiedPages = utilities.Utils.GetModifiedBytePages(buffer, oldmailboxdata, dbInterop.SOSPageSize, 0x0);
 
                 if (null == modifiedPages || modifiedPages.Count <= 0)
                 {
@@ -428,12 +428,12 @@ namespace Mailbox
                             // The dictionary key is relative, so the firmware page number is the
                             // key plus SOSPageIdxMin; for example key 3 with a minimum index of 1
                             // writes page 4.
-                            int index = ((int)dbInterop.SOSPageIdxMin) + page.Key;
+                            int index = dbInterop.SOSPageIdxMin + page.Key;
 
                             // The index must fit in a UInt16 for SetSOSMailboxPage and lie inside
                             // the mailbox range; returning here leaves pages already written in
                             // this loop in place, and the finally still releases the mutex.
-                            if ((index < 0) || (index > UInt16.MaxValue) || (index > ((int)dbInterop.SOSPageIdxMin + dbInterop.SOSNumPages)) || (index < (int)dbInterop.SOSPageIdxMin))
+                            if ((index < 0) || (index > UInt16.MaxValue) || (index > (dbInterop.SOSPageIdxMin + dbInterop.SOSNumPages)) || (index < dbInterop.SOSPageIdxMin))
                             {
                                 LogWrapper.Logger.Error(string.Format("TryDumpMailboxToFlash: page index {0} out of range(valid range is from {1} to {2})!", index, dbInterop.SOSPageIdxMin, (dbInterop.SOSPageIdxMin + dbInterop.SOSNumPages - 1)));
                                 return false;
