@@ -141,10 +141,9 @@ namespace Mailbox
         /// </summary>
         static IAccountInfo convertUserData2Win(IDataAccountInfo dataAcctInfo)
         {
-            IDataAccountInfo p = dataAcctInfo;
-            if (p != null)
+            if (dataAcctInfo != null)
             {
-                return p.ToWinAccount();
+                return dataAcctInfo.ToWinAccount();
             }
             else
             {
@@ -730,8 +729,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    UInt32 fieldVal = Utils.ConvertIPv4StringToUInt32(value);
-                    _IP = fieldVal;
+                    _IP = Utils.ConvertIPv4StringToUInt32(value);
                 }
             }
             public UInt32 IP
@@ -750,8 +748,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    UInt32 fieldVal = Utils.ConvertIPv4StringToUInt32(value);
-                    _mask = fieldVal;
+                    _mask = Utils.ConvertIPv4StringToUInt32(value);
                 }
             }
             public UInt32 Mask
@@ -770,8 +767,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    UInt32 fieldVal = Utils.ConvertIPv4StringToUInt32(value);
-                    _gateway = fieldVal;                 
+                    _gateway = Utils.ConvertIPv4StringToUInt32(value);                 
                 }
             }
             public UInt32 Gateway
@@ -819,20 +815,18 @@ namespace Mailbox
                     {
                         if (0 < _dnsList.Count)
                         {
-                            List<String> p = new List<String>();
-                            string tmpStr;
+                            List<String> dnsStrings = new List<String>();
                             foreach (UInt32 v in _dnsList)
                             {
                                 if (utilities.Utils.IsValidIPv4AddressUInt32(v))
                                 {
-                                    tmpStr = utilities.Utils.ConvertUInt32ToIPv4String(v);
-                                    p.Add(tmpStr);
+                                    dnsStrings.Add(utilities.Utils.ConvertUInt32ToIPv4String(v));
                                 }
                                 else
                                     log.Logger.Fatal("DNS int is invalid :" + v);
                             }
 
-                            return p;
+                            return dnsStrings;
                         }
                     }
 
@@ -840,7 +834,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    List<UInt32> p;
+                    List<UInt32> dnsList;
                     if (null != value)
                     {
                         if (0 < value.Count)
@@ -848,21 +842,21 @@ namespace Mailbox
                             // The setter does not enforce the limit of 4 servers.
                             // SetIpv4Configurations rejects more than 4 before anything is stored.
                             log.Logger.FatalIf((Constants.MaxCountDns >= value.Count), "Constants.MaxCountDns >= value.Count");
-                            p = new List<UInt32>();
-                            UInt32 tmpUInt32;
+                            dnsList = new List<UInt32>();
+                            UInt32 dnsValue;
                             foreach (string str in value)
                             {
-                                tmpUInt32 = Utils.ConvertIPv4StringToUInt32(str);
-                                if (!utilities.Utils.IsValidIPv4AddressUInt32(tmpUInt32))
+                                dnsValue = Utils.ConvertIPv4StringToUInt32(str);
+                                if (!utilities.Utils.IsValidIPv4AddressUInt32(dnsValue))
                                 {
                                     log.Logger.Fatal("DNS string is invalid:" + str);
                                     continue;
                                 }
 
-                                p.Add(tmpUInt32);
+                                dnsList.Add(dnsValue);
                             }
 
-                            this._dnsList = p;
+                            this._dnsList = dnsList;
                             return;
                         }
                     }
@@ -1461,8 +1455,7 @@ namespace Mailbox
                     // stored list stays as it was.
                     if (user.IsValid())
                     {
-                        ExcaliburUser p = new ExcaliburUser(user);
-                        list.Add(p);
+                        list.Add(new ExcaliburUser(user));
                     }
                     else
                     {
@@ -1506,8 +1499,7 @@ namespace Mailbox
                     continue;
                 }
 
-                WindowsUserSettings v = user.ToWindowsUserSettings();
-                ret.Add(v);
+                ret.Add(user.ToWindowsUserSettings());
             }
 
             return ret;
@@ -2228,9 +2220,9 @@ namespace Mailbox
             if (this.userPreferences != null && this.userPreferences.Count > 0)
             {
                 strBuilder.Append(this.userPreferences.Count).Append(" users.\n");
-                foreach (ExcaliburUser p in this.userPreferences)
+                foreach (ExcaliburUser user in this.userPreferences)
                 {
-                    strBuilder.Append(p.ToString()).Append("\n");
+                    strBuilder.Append(user.ToString()).Append("\n");
                 }
             }
             else
