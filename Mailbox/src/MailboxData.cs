@@ -383,13 +383,13 @@ namespace Mailbox
                 // still reports Success.
                 set      
                 {
-                    string tmp = null == value ? string.Empty : value.Trim();
-                    if (tmp.Length > Constants.MaxStringLengthHostName)
+                    string hostName = null == value ? string.Empty : value.Trim();
+                    if (hostName.Length > Constants.MaxStringLengthHostName)
                     {
-                        log.Logger.Warn("Invalid host name (too long!). Skip the name: " + tmp);
+                        log.Logger.Warn("Invalid host name (too long!). Skip the name: " + hostName);
                         return;
                     }
-                    _hostName = tmp;
+                    _hostName = hostName;
                 }
             }
             string _hostName;
@@ -816,14 +816,14 @@ namespace Mailbox
                         if (0 < _dnsList.Count)
                         {
                             List<String> dnsStrings = new List<String>();
-                            foreach (UInt32 v in _dnsList)
+                            foreach (UInt32 dns in _dnsList)
                             {
-                                if (utilities.Utils.IsValidIPv4AddressUInt32(v))
+                                if (utilities.Utils.IsValidIPv4AddressUInt32(dns))
                                 {
-                                    dnsStrings.Add(utilities.Utils.ConvertUInt32ToIPv4String(v));
+                                    dnsStrings.Add(utilities.Utils.ConvertUInt32ToIPv4String(dns));
                                 }
                                 else
-                                    log.Logger.Fatal("DNS int is invalid :" + v);
+                                    log.Logger.Fatal("DNS int is invalid :" + dns);
                             }
 
                             return dnsStrings;
@@ -935,9 +935,9 @@ namespace Mailbox
                 if (this.DNSList != null && this.DNSList.Count > 0)
                 {
                     dnsStr = ", DNSs:" ;
-                    foreach (uint p in this.DNSList)
+                    foreach (uint dns in this.DNSList)
                     {
-                        dnsStr = dnsStr + utilities.Utils.ConvertUInt32ToIPv4String(p) + " ";
+                        dnsStr = dnsStr + utilities.Utils.ConvertUInt32ToIPv4String(dns) + " ";
                     }
                 }
                 else
@@ -1542,25 +1542,25 @@ namespace Mailbox
             {
                 ret = Results.Success;
                 List<IPV4AdderssConfig> list = new List<IPV4AdderssConfig>();
-                foreach (IPV4Configuration p in ipv4s)
+                foreach (IPV4Configuration ipv4 in ipv4s)
                 {
-                    if (p.DNSs != null && p.DNSs.Count > Constants.MaxCountDns)
+                    if (ipv4.DNSs != null && ipv4.DNSs.Count > Constants.MaxCountDns)
                     {
                         ret = Results.Overflow;
-                        log.Logger.Fatal("DNS.Count(" + p.DNSs.Count + ") exceeds limit " + Constants.MaxCountDns);
+                        log.Logger.Fatal("DNS.Count(" + ipv4.DNSs.Count + ") exceeds limit " + Constants.MaxCountDns);
                         break;
                     }
 
-                    IPV4AdderssConfig e = new IPV4AdderssConfig(p.DHCP, p.IP, p.Mask, p.Gateway, p.MacAddress, p.DNSs, p.WiredProxy);
+                    IPV4AdderssConfig config = new IPV4AdderssConfig(ipv4.DHCP, ipv4.IP, ipv4.Mask, ipv4.Gateway, ipv4.MacAddress, ipv4.DNSs, ipv4.WiredProxy);
                     // Uses IPV4AdderssConfig.Equals, so two settings that differ only in DNS order
                     // both count as distinct and are both kept.
-                    if (list.Contains(e))
+                    if (list.Contains(config))
                     {
                         ret = Results.Existed;
                         break;
                     }
 
-                    list.Add(e);
+                    list.Add(config);
                 }
 
                 if (ret == Results.Success)
@@ -1628,7 +1628,7 @@ namespace Mailbox
             }
             else
             {
-                List<WifiAccess> v = new List<WifiAccess>();
+                List<WifiAccess> list = new List<WifiAccess>();
                 foreach (WifiNetwork wifiSettings in settings)
                 {
                     if (null == wifiSettings || string.IsNullOrEmpty(wifiSettings.SSID))
@@ -1640,16 +1640,16 @@ namespace Mailbox
 
                     // Compares the raw SSIDs exactly, so letter case counts and the trimming done
                     // by WifiAccess is not applied here.
-                    if (v.FindIndex(x => x.SSID == wifiSettings.SSID) >= 0)
+                    if (list.FindIndex(x => x.SSID == wifiSettings.SSID) >= 0)
                         return Results.Existed;
 
                     // A security value with no string mapping is stored as an empty string and
                     // reads back as WPA2PSK.
-                    WifiAccess p = new WifiAccess(wifiSettings.SSID, wifiSettings.Password, WifiSecurity2String(wifiSettings.Security), wifiSettings.User, wifiSettings.AutoConnect,
+                    WifiAccess access = new WifiAccess(wifiSettings.SSID, wifiSettings.Password, WifiSecurity2String(wifiSettings.Security), wifiSettings.User, wifiSettings.AutoConnect,
                         wifiSettings.IsHidden, wifiSettings.WifiProxy);
-                    v.Add(p);
+                    list.Add(access);
                 }
-                this.netConfig.WIFIConnection = v;   //Override
+                this.netConfig.WIFIConnection = list;   //Override
                 ret = Results.Success;
             }
 
@@ -1661,18 +1661,18 @@ namespace Mailbox
         /// </summary>
         public List<WifiNetwork>GetWifiNetworks()
         {
-            List<WifiAccess> v = this.netConfig.WIFIConnection;
-            if (null == v || !v.Any())
+            List<WifiAccess> wifiAccesses = this.netConfig.WIFIConnection;
+            if (null == wifiAccesses || !wifiAccesses.Any())
                 return new List<WifiNetwork>();
 
-            List<WifiNetwork> accessList = new List<WifiNetwork>();
-            WifiNetwork w;
-            foreach (WifiAccess p in v)
+            List<WifiNetwork> networkList = new List<WifiNetwork>();
+            WifiNetwork network;
+            foreach (WifiAccess access in wifiAccesses)
             {
-                w = new WifiNetwork(p.SSID, p.Password, String2WifiSecurity(p.Security), p.AutoConnect, p.IsHidden, p.UserName, p.ProxyConfig);
-                accessList.Add(w);
+                network = new WifiNetwork(access.SSID, access.Password, String2WifiSecurity(access.Security), access.AutoConnect, access.IsHidden, access.UserName, access.ProxyConfig);
+                networkList.Add(network);
             }
-            return accessList;
+            return networkList;
         }
         #endregion //
 
