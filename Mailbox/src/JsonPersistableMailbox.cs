@@ -51,8 +51,7 @@ namespace Mailbox
             {
                 data = ExcludeSensitiveInfo(data);
             }
-            byte[] bytes = Utils.AsJSONBytes(data);
-            return bytes;
+            return Utils.AsJSONBytes(data);
         }
 
 
@@ -71,7 +70,7 @@ namespace Mailbox
             }
             data.SetWifiNetworks(networks);
             var users = data.GetWindowsUsers();
-            var u = new List<WindowsUserSettings>();
+            var strippedUsers = new List<WindowsUserSettings>();
             foreach (var user in users)
             {
                 var acct = user.AccountInfo as WinAcctLocal;
@@ -84,14 +83,14 @@ namespace Mailbox
                     var userSetting = new WindowsUserSettings(user.SID, user.DisplayName, user.LocalUserName,
                         user.SOSRole, user.KeyBoard, user.Language,
                         onlyUserPass);
-                    u.Add(userSetting);
+                    strippedUsers.Add(userSetting);
                 }
                 else
                 {
-                    u.Add(user);
+                    strippedUsers.Add(user);
                 }
             }
-            data.SetWindowsUsers(u);
+            data.SetWindowsUsers(strippedUsers);
 
             return data;
         }
