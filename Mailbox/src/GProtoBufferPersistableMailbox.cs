@@ -253,10 +253,10 @@ namespace Mailbox
             var netConfigBld = MailboxProtobuf.NetworkConfig.CreateBuilder();
 
             //construct IPV4Configuration struct
-            var ipv4ConfigsBlds = mailboxData.GetIpv4Configurations();
-            if (ipv4ConfigsBlds != null && ipv4ConfigsBlds.Count > 0)
+            var ipv4Configs = mailboxData.GetIpv4Configurations();
+            if (ipv4Configs != null && ipv4Configs.Count > 0)
             {
-                foreach (var ipv4Config in ipv4ConfigsBlds)
+                foreach (var ipv4Config in ipv4Configs)
                 {
                     var protoIPv4CfgBld = MailboxProtobuf.IPV4Configuration.CreateBuilder();
                     protoIPv4CfgBld.SetShouldUseDHCP(ipv4Config.DHCP);
@@ -373,7 +373,7 @@ namespace Mailbox
             {
                 foreach (WindowsUserSettings winOSUser in winOSUsers)
                 {
-                    var protoOSUser = winOSUser;
+                    var userToSave = winOSUser;
                     //build user info in DEM mode
                     if (ShouldExcludePrivateFieldsFromSave && winOSUser.AccountInfo.GetAcctType() == AccountType.Local)
                     {
@@ -384,11 +384,11 @@ namespace Mailbox
                         if (localAccount != null)
                         {
                             WinAcctLocal acctLocal = new WinAcctLocal(localAccount.UserName, "", "");
-                            protoOSUser = new WindowsUserSettings(winOSUser.SID, winOSUser.DisplayName, winOSUser.LocalUserName, winOSUser.SOSRole,
+                            userToSave = new WindowsUserSettings(winOSUser.SID, winOSUser.DisplayName, winOSUser.LocalUserName, winOSUser.SOSRole,
                                 winOSUser.KeyBoard, winOSUser.Language, acctLocal);
                         }
                     }
-                    var userPB = getPBUser(protoOSUser);
+                    var userPB = getPBUser(userToSave);
                     if (userPB != null)
                         mailboxBld.AddUsers(userPB);
                 }
@@ -826,7 +826,7 @@ namespace Mailbox
         /// <summary>
         /// Unmapped stored account types load as Unkonwn.
         /// </summary>
-        private static AccountType ConvertRoleProto2Win(MailboxProtobuf.AcctType acctTypePB)
+        private static AccountType ConvertAcctTypeProto2Win(MailboxProtobuf.AcctType acctTypePB)
         {
             AccountType accountType;
             switch (acctTypePB)
