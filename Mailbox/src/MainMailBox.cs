@@ -602,12 +602,12 @@ namespace Mailbox
                     if (_shouldFlushPeriod)
                     {
                         bool isPlaying = false;
-                        bool overHalfHourSince = true;
+                        bool shouldFlush = true;
                         // If audio is playing, this period's flush is skipped and retried at the
                         // next wake-up. If the audio state cannot be read, the flush goes ahead.
                         if (NativeWrapper.CommonNativeAPI.IsAudioPlaying(ref isPlaying))
                         {
-                            overHalfHourSince = !isPlaying;
+                            shouldFlush = !isPlaying;
                             LogWrapper.Logger.Info("Detect audio result: " + isPlaying);
                         }
                         else
@@ -616,7 +616,7 @@ namespace Mailbox
                             LogWrapper.Logger.Error("Failed to detect audio playing.");
                         }
 
-                        if (overHalfHourSince && Utils.IsInUserMode())
+                        if (shouldFlush && Utils.IsInUserMode())
                         {
                             flushTargetData();
                         }
@@ -929,11 +929,11 @@ namespace Mailbox
         {
             Results ret = Results.Failure;
             
-            // Despite the name, this only drops null entries and entries with a blank SSID.
+            // This only drops null entries and entries with a blank SSID.
             // Duplicate SSIDs in the input are not merged here.
-            List<WifiNetwork> DedupedNewWifiProfileList = settings == null ? null : settings.Where(s => s != null && !string.IsNullOrWhiteSpace(s.SSID)).ToList();
+            List<WifiNetwork> filteredNewWifiProfileList = settings == null ? null : settings.Where(s => s != null && !string.IsNullOrWhiteSpace(s.SSID)).ToList();
             // An empty or all-invalid input is a success and never clears the stored profiles.
-            if (DedupedNewWifiProfileList == null || DedupedNewWifiProfileList.Count <= 0)
+            if (filteredNewWifiProfileList == null || filteredNewWifiProfileList.Count <= 0)
             {
                 //If the new profile list is empty, mailbox settings will be kept no change
                 if (currentSettings != null && currentSettings.Count() > 0)
@@ -953,11 +953,11 @@ namespace Mailbox
 
             // Twelve or more new profiles replace the list completely. Only the first 12 are kept,
             // and stored profiles are used only to carry over their auto-connect flags.
-            if (DedupedNewWifiProfileList.Count() >= Constants.MaxCountWifiSettings)
+            if (filteredNewWifiProfileList.Count() >= Constants.MaxCountWifiSettings)
             {
                 LogWrapper.Logger.Info(string.Format("[Main Mailbox]The count of new profiles '{0}' is greater than or equal to maximum permitted number '{1}'. As a result all the old wireless network profiles in mailbox will be replaced by new ones.",
-                    DedupedNewWifiProfileList.Count(), Constants.MaxCountWifiSettings));
-                reservedWifiProfiles = DedupedNewWifiProfileList.GetRange(0, Constants.MaxCountWifiSettings);
+                    filteredNewWifiProfileList.Count(), Constants.MaxCountWifiSettings));
+                reservedWifiProfiles = filteredNewWifiProfileList.GetRange(0, Constants.MaxCountWifiSettings);
 
                 if (currentSettings?.Count > 0)
                 {
@@ -983,7 +983,7 @@ namespace Mailbox
                 // SSID is not among them are appended in their stored order until the list reaches
                 // 12. Example: 10 new and 5 stored, all with different SSIDs, keeps 10 new plus
                 // the first 2 stored.
-                reservedWifiProfiles.AddRange(DedupedNewWifiProfileList);
+                reservedWifiProfiles.AddRange(filteredNewWifiProfileList);
                 LogWrapper.Logger.Info(string.Format("[Main Mailbox]The count of new profiles is less than '{0}', all the new profiles will be saved into mailbox.",
                     Constants.MaxCountWifiSettings));
 
