@@ -862,14 +862,14 @@ namespace Mailbox
         /// </returns>
         public string GetMotherboardPPID()
         {
-            string sysId = string.Empty;
+            string motherboardPPID = string.Empty;
 
             try
             {
                 _mut.WaitOne();
 
                 // Null-conditional access yields null when factory or SystemInfo is null.
-                sysId = factory?.SystemInfo?.GetMotherboardPPID();
+                motherboardPPID = factory?.SystemInfo?.GetMotherboardPPID();
             }
             catch(AbandonedMutexException e)
             {
@@ -877,7 +877,7 @@ namespace Mailbox
             }
             catch (Exception exception)
             {
-                sysId = string.Empty;
+                motherboardPPID = string.Empty;
                 LogWrapper.Logger.Error(string.Format("DiagDriveBridge.GetMotherboardPPID(): Exception occurs while get motherboard PPID. Detail:" + exception.ToString()));
             }
             finally
@@ -885,7 +885,7 @@ namespace Mailbox
                 _mut.ReleaseMutex();
             }
 
-            return sysId;
+            return motherboardPPID;
         }
 
         /// <summary>
