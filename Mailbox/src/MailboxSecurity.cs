@@ -16,8 +16,8 @@ namespace Mailbox
 
         public static string GenerateSignature(byte[] payload)
         {            
-            string tmp = Utils.GetMD5(payload) + _salt;
-            return Utils.GetMD5(Encoding.Default.GetBytes(tmp));
+            string saltedHash = Utils.GetMD5(payload) + _salt;
+            return Utils.GetMD5(Encoding.Default.GetBytes(saltedHash));
         }
     }
 }
