@@ -561,20 +561,20 @@ namespace Mailbox
         /// </summary>
         private static Results ResetData(IStorageDestination dest, bool forceReset = false)
         {
-            Results hasSucceeded;
+            Results result;
 
             Storage storage = MailboxProvider.CreateMailboxStorage(dest);
             if (storage == null)
             {
-                hasSucceeded = Results.BadParameter;
+                result = Results.BadParameter;
             }
             else
             {
-                hasSucceeded = storage.Reset(forceReset);
+                result = storage.Reset(forceReset);
             }
 
-            LogWrapper.Logger.Info("Leave MainMailBox ResetData2() hasSucceeded:" + hasSucceeded + ", ret:" + dest + ", reset:" + forceReset);
-            return hasSucceeded;
+            LogWrapper.Logger.Info("Leave MainMailBox ResetData2() hasSucceeded:" + result + ", ret:" + dest + ", reset:" + forceReset);
+            return result;
         }
 
         private void _flushDataTaskProc()
