@@ -137,11 +137,11 @@ namespace Mailbox
                 // Only the leading newMbBytes.Length bytes of the stored data are compared;
                 // trailing stored bytes beyond that length are ignored. With 100 new bytes and 150
                 // stored, the first 100 are compared and the last 50 do not count.
-                byte[] tmp = new byte[newMbBytes.Length];
-                Array.Copy(mbRawBytes, 0, tmp, 0, tmp.Length <= mbRawBytes.Length ? tmp.Length : mbRawBytes.Length);
+                byte[] storedBytes = new byte[newMbBytes.Length];
+                Array.Copy(mbRawBytes, 0, storedBytes, 0, storedBytes.Length <= mbRawBytes.Length ? storedBytes.Length : mbRawBytes.Length);
 
                 // Skipping the write when nothing changed returns Success without calling SaveTo.
-                if (!Utils.IsByteArrayEqual(newMbBytes, tmp))
+                if (!Utils.IsByteArrayEqual(newMbBytes, storedBytes))
                 {
                     result = SaveTo(newMbBytes);
                 }
