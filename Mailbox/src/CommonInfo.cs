@@ -54,11 +54,11 @@ namespace Mailbox
         public override bool Equals(Object obj)
         {
             bool isEqual = false;
-            WinAcctLocal msg = obj as WinAcctLocal;
-            if (msg != null)
+            WinAcctLocal other = obj as WinAcctLocal;
+            if (other != null)
             {
-                isEqual = string.Equals(UserName, msg.UserName);
-                isEqual &= string.Equals(Password, msg.Password);
+                isEqual = string.Equals(UserName, other.UserName);
+                isEqual &= string.Equals(Password, other.Password);
             }
             return isEqual;
         }    
@@ -163,10 +163,10 @@ namespace Mailbox
         public override bool Equals(Object obj)
         {
             bool isEqual = false;
-            WinAcctMSA msg = obj as WinAcctMSA;
-            if (msg != null)
+            WinAcctMSA other = obj as WinAcctMSA;
+            if (other != null)
             {
-                isEqual = string.Equals(Email, msg.Email) && string.Equals(ID, msg.ID);
+                isEqual = string.Equals(Email, other.Email) && string.Equals(ID, other.ID);
             }
             return isEqual;
         }
@@ -494,16 +494,16 @@ namespace Mailbox
         
         #endregion//constructor
         #region public function
-        public void CopyContent(WifiNetwork fromUser)
+        public void CopyContent(WifiNetwork fromNetwork)
         {
-            SSID = fromUser.SSID;
-            Password = fromUser.Password;
-            User = fromUser.User;
-            Security = fromUser.Security;
-            AutoConnect = fromUser.AutoConnect;
-            IsHidden = fromUser.IsHidden;
-            WifiProxy = fromUser.WifiProxy;
-        }//public void CopyContent(WifiNetwork fromUser)
+            SSID = fromNetwork.SSID;
+            Password = fromNetwork.Password;
+            User = fromNetwork.User;
+            Security = fromNetwork.Security;
+            AutoConnect = fromNetwork.AutoConnect;
+            IsHidden = fromNetwork.IsHidden;
+            WifiProxy = fromNetwork.WifiProxy;
+        }//public void CopyContent(WifiNetwork fromNetwork)
         #endregion//public function
 
         #region override default functions
