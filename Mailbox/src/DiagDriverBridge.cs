@@ -25,7 +25,7 @@ namespace Mailbox
         /// </summary>
         private static Mutex _mut = new Mutex(false, MutexGUID);
         private static DiagDriverBridge _instance = null;
-        private static readonly object _mutex = new object();
+        private static readonly object _instanceLock = new object();
         // This variable indicates whether the class instance has been initialized.
         private static bool _initialized = false;
 
@@ -90,7 +90,7 @@ namespace Mailbox
                 {
                     // The second null check inside the lock stops two threads that both passed the
                     // outer check from each creating an instance.
-                    lock (_mutex)
+                    lock (_instanceLock)
                     {
                         if (null == _instance)
                         {
