@@ -141,10 +141,9 @@ namespace Mailbox
         /// </summary>
         static IAccountInfo convertUserData2Win(IDataAccountInfo dataAcctInfo)
         {
-            IDataAccountInfo p = dataAcctInfo;
-            if (p != null)
+            if (dataAcctInfo != null)
             {
-                return p.ToWinAccount();
+                return dataAcctInfo.ToWinAccount();
             }
             else
             {
@@ -384,13 +383,13 @@ namespace Mailbox
                 // still reports Success.
                 set      
                 {
-                    string tmp = null == value ? string.Empty : value.Trim();
-                    if (tmp.Length > 255)
+                    string hostName = null == value ? string.Empty : value.Trim();
+                    if (hostName.Length > Constants.MaxStringLengthHostName)
                     {
-                        log.Logger.Warn("Invalid host name (too long!). Skip the name: " + tmp);
+                        log.Logger.Warn("Invalid host name (too long!). Skip the name: " + hostName);
                         return;
                     }
-                    _hostName = tmp;
+                    _hostName = hostName;
                 }
             }
             string _hostName;
@@ -571,7 +570,7 @@ namespace Mailbox
                 {
                     if (this._keyboard == 0)
                     {
-                        return 1033;
+                        return KeyboardInfo.Default_Keyboard;
                     }
                     return this._keyboard;
                 }
@@ -730,8 +729,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    UInt32 fieldVal = Utils.ConvertIPv4StringToUInt32(value);
-                    _IP = fieldVal;
+                    _IP = Utils.ConvertIPv4StringToUInt32(value);
                 }
             }
             public UInt32 IP
@@ -750,8 +748,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    UInt32 fieldVal = Utils.ConvertIPv4StringToUInt32(value);
-                    _mask = fieldVal;
+                    _mask = Utils.ConvertIPv4StringToUInt32(value);
                 }
             }
             public UInt32 Mask
@@ -770,8 +767,7 @@ namespace Mailbox
                 }
                 set
                 {
-                    UInt32 fieldVal = Utils.ConvertIPv4StringToUInt32(value);
-                    _gateway = fieldVal;                 
+                    _gateway = Utils.ConvertIPv4StringToUInt32(value);                 
                 }
             }
             public UInt32 Gateway
@@ -819,20 +815,18 @@ namespace Mailbox
                     {
                         if (0 < _dnsList.Count)
                         {
-                            List<String> p = new List<String>();
-                            string tmpStr;
-                            foreach (UInt32 v in _dnsList)
+                            List<String> dnsStrings = new List<String>();
+                            foreach (UInt32 dns in _dnsList)
                             {
-                                if (utilities.Utils.IsValidIPv4AddressUInt32(v))
+                                if (utilities.Utils.IsValidIPv4AddressUInt32(dns))
                                 {
-                                    tmpStr = utilities.Utils.ConvertUInt32ToIPv4String(v);
-                                    p.Add(tmpStr);
+                                    dnsStrings.Add(utilities.Utils.ConvertUInt32ToIPv4String(dns));
                                 }
                                 else
-                                    log.Logger.Fatal("DNS int is invalid :" + v);
+                                    log.Logger.Fatal("DNS int is invalid :" + dns);
                             }
 
-                            return p;
+                            return dnsStrings;
                         }
                     }
 
@@ -840,29 +834,29 @@ namespace Mailbox
                 }
                 set
                 {
-                    List<UInt32> p;
+                    List<UInt32> dnsList;
                     if (null != value)
                     {
                         if (0 < value.Count)
                         {
                             // The setter does not enforce the limit of 4 servers.
                             // SetIpv4Configurations rejects more than 4 before anything is stored.
-                            log.Logger.FatalIf((4 >= value.Count), "Constants.MaxCountDns >= value.Count");
-                            p = new List<UInt32>();
-                            UInt32 tmpUInt32;
+                            log.Logger.FatalIf((Constants.MaxCountDns >= value.Count), "Constants.MaxCountDns >= value.Count");
+                            dnsList = new List<UInt32>();
+                            UInt32 dnsValue;
                             foreach (string str in value)
                             {
-                                tmpUInt32 = Utils.ConvertIPv4StringToUInt32(str);
-                                if (!utilities.Utils.IsValidIPv4AddressUInt32(tmpUInt32))
+                                dnsValue = Utils.ConvertIPv4StringToUInt32(str);
+                                if (!utilities.Utils.IsValidIPv4AddressUInt32(dnsValue))
                                 {
                                     log.Logger.Fatal("DNS string is invalid:" + str);
                                     continue;
                                 }
 
-                                p.Add(tmpUInt32);
+                                dnsList.Add(dnsValue);
                             }
 
-                            this._dnsList = p;
+                            this._dnsList = dnsList;
                             return;
                         }
                     }
@@ -941,9 +935,9 @@ namespace Mailbox
                 if (this.DNSList != null && this.DNSList.Count > 0)
                 {
                     dnsStr = ", DNSs:" ;
-                    foreach (uint p in this.DNSList)
+                    foreach (uint dns in this.DNSList)
                     {
-                        dnsStr = dnsStr + utilities.Utils.ConvertUInt32ToIPv4String(p) + " ";
+                        dnsStr = dnsStr + utilities.Utils.ConvertUInt32ToIPv4String(dns) + " ";
                     }
                 }
                 else
@@ -1430,10 +1424,10 @@ namespace Mailbox
                 this.userPreferences.Clear();
                 ret = Results.Success;
             }
-            else if (users.Count() > 12)
+            else if (users.Count() > Constants.MaxCountUsers)
             {
                 ret = Results.Overflow;
-                log.Logger.Error("users.Count(" + users.Count() + ") exceeds limit " + 12);
+                log.Logger.Error("users.Count(" + users.Count() + ") exceeds limit " + Constants.MaxCountUsers);
             }
             else
             {
@@ -1461,8 +1455,7 @@ namespace Mailbox
                     // stored list stays as it was.
                     if (user.IsValid())
                     {
-                        ExcaliburUser p = new ExcaliburUser(user);
-                        list.Add(p);
+                        list.Add(new ExcaliburUser(user));
                     }
                     else
                     {
@@ -1506,8 +1499,7 @@ namespace Mailbox
                     continue;
                 }
 
-                WindowsUserSettings v = user.ToWindowsUserSettings();
-                ret.Add(v);
+                ret.Add(user.ToWindowsUserSettings());
             }
 
             return ret;
@@ -1541,34 +1533,34 @@ namespace Mailbox
                 this.netConfig.wiredIPv4.Clear();
                 ret = Results.Success;
             }
-            else if (ipv4s.Count > 2)
+            else if (ipv4s.Count > Constants.MaxCountIPv4Settings)
             {
                 ret = Results.Overflow;
-                log.Logger.Fatal("ipv4s.Count(" + ipv4s.Count + ") exceeds limit " + 2);
+                log.Logger.Fatal("ipv4s.Count(" + ipv4s.Count + ") exceeds limit " + Constants.MaxCountIPv4Settings);
             }
             else
             {
                 ret = Results.Success;
                 List<IPV4AdderssConfig> list = new List<IPV4AdderssConfig>();
-                foreach (IPV4Configuration p in ipv4s)
+                foreach (IPV4Configuration ipv4 in ipv4s)
                 {
-                    if (p.DNSs != null && p.DNSs.Count > 4)
+                    if (ipv4.DNSs != null && ipv4.DNSs.Count > Constants.MaxCountDns)
                     {
                         ret = Results.Overflow;
-                        log.Logger.Fatal("DNS.Count(" + p.DNSs.Count + ") exceeds limit " + 4);
+                        log.Logger.Fatal("DNS.Count(" + ipv4.DNSs.Count + ") exceeds limit " + Constants.MaxCountDns);
                         break;
                     }
 
-                    IPV4AdderssConfig e = new IPV4AdderssConfig(p.DHCP, p.IP, p.Mask, p.Gateway, p.MacAddress, p.DNSs, p.WiredProxy);
+                    IPV4AdderssConfig config = new IPV4AdderssConfig(ipv4.DHCP, ipv4.IP, ipv4.Mask, ipv4.Gateway, ipv4.MacAddress, ipv4.DNSs, ipv4.WiredProxy);
                     // Uses IPV4AdderssConfig.Equals, so two settings that differ only in DNS order
                     // both count as distinct and are both kept.
-                    if (list.Contains(e))
+                    if (list.Contains(config))
                     {
                         ret = Results.Existed;
                         break;
                     }
 
-                    list.Add(e);
+                    list.Add(config);
                 }
 
                 if (ret == Results.Success)
@@ -1629,35 +1621,35 @@ namespace Mailbox
                 this.netConfig.WIFIConnection.Clear();
                 ret = Results.Success;
             }
-            else if (settings.Count() > 12)
+            else if (settings.Count() > Constants.MaxCountWifiSettings)
             {
                 ret = Results.Overflow;
-                log.Logger.Error("settings.Count(" + settings.Count() + ") exceeds limit " + 12);
+                log.Logger.Error("settings.Count(" + settings.Count() + ") exceeds limit " + Constants.MaxCountWifiSettings);
             }
             else
             {
-                List<WifiAccess> v = new List<WifiAccess>();
+                List<WifiAccess> list = new List<WifiAccess>();
                 foreach (WifiNetwork wifiSettings in settings)
                 {
                     if (null == wifiSettings || string.IsNullOrEmpty(wifiSettings.SSID))
                         return Results.BadParameter;
 
-                    if (wifiSettings.SSID.Length > 32 ||
-                        (null != wifiSettings.Password && wifiSettings.Password.Length > 64))
+                    if (wifiSettings.SSID.Length > Constants.MaxStringLengthWIFISSID ||
+                        (null != wifiSettings.Password && wifiSettings.Password.Length > Constants.MaxStringLengthWIFIPassword))
                         return Results.StringOverflow;
 
                     // Compares the raw SSIDs exactly, so letter case counts and the trimming done
                     // by WifiAccess is not applied here.
-                    if (v.FindIndex(x => x.SSID == wifiSettings.SSID) >= 0)
+                    if (list.FindIndex(x => x.SSID == wifiSettings.SSID) >= 0)
                         return Results.Existed;
 
                     // A security value with no string mapping is stored as an empty string and
                     // reads back as WPA2PSK.
-                    WifiAccess p = new WifiAccess(wifiSettings.SSID, wifiSettings.Password, WifiSecurity2String(wifiSettings.Security), wifiSettings.User, wifiSettings.AutoConnect,
+                    WifiAccess access = new WifiAccess(wifiSettings.SSID, wifiSettings.Password, WifiSecurity2String(wifiSettings.Security), wifiSettings.User, wifiSettings.AutoConnect,
                         wifiSettings.IsHidden, wifiSettings.WifiProxy);
-                    v.Add(p);
+                    list.Add(access);
                 }
-                this.netConfig.WIFIConnection = v;   //Override
+                this.netConfig.WIFIConnection = list;   //Override
                 ret = Results.Success;
             }
 
@@ -1669,18 +1661,18 @@ namespace Mailbox
         /// </summary>
         public List<WifiNetwork>GetWifiNetworks()
         {
-            List<WifiAccess> v = this.netConfig.WIFIConnection;
-            if (null == v || !v.Any())
+            List<WifiAccess> wifiAccesses = this.netConfig.WIFIConnection;
+            if (null == wifiAccesses || !wifiAccesses.Any())
                 return new List<WifiNetwork>();
 
-            List<WifiNetwork> accessList = new List<WifiNetwork>();
-            WifiNetwork w;
-            foreach (WifiAccess p in v)
+            List<WifiNetwork> networkList = new List<WifiNetwork>();
+            WifiNetwork network;
+            foreach (WifiAccess access in wifiAccesses)
             {
-                w = new WifiNetwork(p.SSID, p.Password, String2WifiSecurity(p.Security), p.AutoConnect, p.IsHidden, p.UserName, p.ProxyConfig);
-                accessList.Add(w);
+                network = new WifiNetwork(access.SSID, access.Password, String2WifiSecurity(access.Security), access.AutoConnect, access.IsHidden, access.UserName, access.ProxyConfig);
+                networkList.Add(network);
             }
-            return accessList;
+            return networkList;
         }
         #endregion //
 
@@ -1698,14 +1690,14 @@ namespace Mailbox
             }
 
             //In this situation, only protect length overflow, null is also valid!         
-            if (null != settings.ChatContinuityToken && 64 < settings.ChatContinuityToken.Length)
+            if (null != settings.ChatContinuityToken && Constants.MaxStringLengthChatContinuityToken < settings.ChatContinuityToken.Length)
             {
-                log.Logger.Error("settings.ChatContinuityToken.Length(" + settings.ChatContinuityToken.Length + " exceeds limit " + 64);
+                log.Logger.Error("settings.ChatContinuityToken.Length(" + settings.ChatContinuityToken.Length + " exceeds limit " + Constants.MaxStringLengthChatContinuityToken);
                 return Results.StringOverflow;
             }
-            if (null != settings.ChatSpecURL && 128 < settings.ChatSpecURL.Length)
+            if (null != settings.ChatSpecURL && Constants.MaxStringLengthURLChatSpec < settings.ChatSpecURL.Length)
             {
-                log.Logger.Error("settings.ChatSpecURL.Length(" + settings.ChatSpecURL.Length + " exceeds limit " + 128);
+                log.Logger.Error("settings.ChatSpecURL.Length(" + settings.ChatSpecURL.Length + " exceeds limit " + Constants.MaxStringLengthURLChatSpec);
                 return Results.StringOverflow;
             }
 
@@ -1876,9 +1868,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (myAccountRefreshToken.Length > 256)
+            if (myAccountRefreshToken.Length > Constants.MaxStringLengthMyAccountRefreshToken)
             {
-                log.Logger.Info("myAccountRefreshToken.Length(" + myAccountRefreshToken.Length + ") exceeds limit " + 256);
+                log.Logger.Info("myAccountRefreshToken.Length(" + myAccountRefreshToken.Length + ") exceeds limit " + Constants.MaxStringLengthMyAccountRefreshToken);
                 return Results.StringOverflow;
             }
 
@@ -1907,9 +1899,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (alerts.Count() > 5)
+            if (alerts.Count() > Constants.MaxCountDDVAlertCodes)
             {
-                log.Logger.Info("alerts.Count(" + alerts.Count() + ") exceeds limit " + 5);
+                log.Logger.Info("alerts.Count(" + alerts.Count() + ") exceeds limit " + Constants.MaxCountDDVAlertCodes);
                 return Results.Overflow;
             }
             
@@ -1923,10 +1915,10 @@ namespace Mailbox
                     break;
                 }
 
-                if (alert.Length > 18)
+                if (alert.Length > Constants.MaxStringLengthDDVAlertCode)
                 {
                     ret = Results.StringOverflow;
-                    log.Logger.Error("alert.Length(" + alert.Length + ") exceeds limit " + 18);
+                    log.Logger.Error("alert.Length(" + alert.Length + ") exceeds limit " + Constants.MaxStringLengthDDVAlertCode);
                     break;
                 }
             }
@@ -1964,9 +1956,9 @@ namespace Mailbox
                 return Results.Success;
             }
 
-            if (codes.Count() > 5)
+            if (codes.Count() > Constants.MaxCountSOSReasonCodes)
             {
-                log.Logger.Info("codes.Count(" + codes.Count() + ") exceeds limit " + 5);
+                log.Logger.Info("codes.Count(" + codes.Count() + ") exceeds limit " + Constants.MaxCountSOSReasonCodes);
                 return Results.Overflow;
             }
 
@@ -2045,9 +2037,9 @@ namespace Mailbox
                 this.UserActivityLogPath = string.Empty;
                 return Results.Success;
             }
-            else if (path.Length > 64)
+            else if (path.Length > Constants.MaxStringLengthUserActivityLogPath)
             {
-                log.Logger.Error("path.Length(" + path.Length + ") exceeds limit " + 64);
+                log.Logger.Error("path.Length(" + path.Length + ") exceeds limit " + Constants.MaxStringLengthUserActivityLogPath);
                 return Results.StringOverflow;
             }
 
@@ -2073,9 +2065,9 @@ namespace Mailbox
                 this.WebPortalURL = string.Empty;
                 return Results.Success;
             }
-            else if (url.Length > 128)
+            else if (url.Length > Constants.MaxStringLengthURLWebPortal)
             {
-                log.Logger.Error("url.Length(" + url.Length + ") exceeds limit " + 128);
+                log.Logger.Error("url.Length(" + url.Length + ") exceeds limit " + Constants.MaxStringLengthURLWebPortal);
                 return Results.StringOverflow;
             }
 
@@ -2129,7 +2121,7 @@ namespace Mailbox
         /// </summary>
         public Results SetDiagsLogNumber(string nr)
         {
-            if (null == nr || 10 < nr.Length)
+            if (null == nr || Constants.MaxDiagsLogNumLen < nr.Length)
                 return Results.Failure;
 
             this.DiagsLogNumber = nr;
@@ -2228,9 +2220,9 @@ namespace Mailbox
             if (this.userPreferences != null && this.userPreferences.Count > 0)
             {
                 strBuilder.Append(this.userPreferences.Count).Append(" users.\n");
-                foreach (ExcaliburUser p in this.userPreferences)
+                foreach (ExcaliburUser user in this.userPreferences)
                 {
-                    strBuilder.Append(p.ToString()).Append("\n");
+                    strBuilder.Append(user.ToString()).Append("\n");
                 }
             }
             else

@@ -14,9 +14,6 @@ namespace Mailbox
     /// </summary>
     public class MainMailBox : IMailBox, IDisposable
     {
-        /// <summary>
-        /// This constant is not read anywhere in the shown code.
-        /// </summary>
         private const int instance_spinlock_timeout_ms = 100;
         private volatile IMailBox _mailbox = null;
 
@@ -71,9 +68,6 @@ namespace Mailbox
             return _lastError;
         }
 
-        /// <summary>
-        /// No member of this enum is used in the shown code.
-        /// </summary>
         public enum InstanceCreateOption
         {
             Create,
@@ -567,20 +561,20 @@ namespace Mailbox
         /// </summary>
         private static Results ResetData(IStorageDestination dest, bool forceReset = false)
         {
-            Results hasSucceeded;
+            Results result;
 
             Storage storage = MailboxProvider.CreateMailboxStorage(dest);
             if (storage == null)
             {
-                hasSucceeded = Results.BadParameter;
+                result = Results.BadParameter;
             }
             else
             {
-                hasSucceeded = storage.Reset(forceReset);
+                result = storage.Reset(forceReset);
             }
 
-            LogWrapper.Logger.Info("Leave MainMailBox ResetData2() hasSucceeded:" + hasSucceeded + ", ret:" + dest + ", reset:" + forceReset);
-            return hasSucceeded;
+            LogWrapper.Logger.Info("Leave MainMailBox ResetData2() hasSucceeded:" + result + ", ret:" + dest + ", reset:" + forceReset);
+            return result;
         }
 
         private void _flushDataTaskProc()
@@ -594,7 +588,7 @@ namespace Mailbox
                     // Waits up to 30 minutes (30 * 60 * 1000 = 1,800,000 ms), or until
                     // saveEventWait is set by Dispose. The periodic check therefore runs at most
                     // every half hour, plus immediately on shutdown.
-                    saveEventWait.WaitOne(30 * 60 * 1000);
+                    saveEventWait.WaitOne(Constants.MAILBOX_FLUSH_INTERVAL_MS);
 
                     // Local accounts that match the shown credential check are removed once per
                     // process, on the first wake-up of the flush thread. _validated is static, so
@@ -608,12 +602,12 @@ namespace Mailbox
                     if (_shouldFlushPeriod)
                     {
                         bool isPlaying = false;
-                        bool overHalfHourSince = true;
+                        bool shouldFlush = true;
                         // If audio is playing, this period's flush is skipped and retried at the
                         // next wake-up. If the audio state cannot be read, the flush goes ahead.
                         if (NativeWrapper.CommonNativeAPI.IsAudioPlaying(ref isPlaying))
                         {
-                            overHalfHourSince = !isPlaying;
+                            shouldFlush = !isPlaying;
                             LogWrapper.Logger.Info("Detect audio result: " + isPlaying);
                         }
                         else
@@ -622,7 +616,7 @@ namespace Mailbox
                             LogWrapper.Logger.Error("Failed to detect audio playing.");
                         }
 
-                        if (overHalfHourSince && Utils.IsInUserMode())
+                        if (shouldFlush && Utils.IsInUserMode())
                         {
                             flushTargetData();
                         }
@@ -935,11 +929,11 @@ namespace Mailbox
         {
             Results ret = Results.Failure;
             
-            // Despite the name, this only drops null entries and entries with a blank SSID.
+            // This only drops null entries and entries with a blank SSID.
             // Duplicate SSIDs in the input are not merged here.
-            List<WifiNetwork> DedupedNewWifiProfileList = settings == null ? null : settings.Where(s => s != null && !string.IsNullOrWhiteSpace(s.SSID)).ToList();
+            List<WifiNetwork> filteredNewWifiProfileList = settings == null ? null : settings.Where(s => s != null && !string.IsNullOrWhiteSpace(s.SSID)).ToList();
             // An empty or all-invalid input is a success and never clears the stored profiles.
-            if (DedupedNewWifiProfileList == null || DedupedNewWifiProfileList.Count <= 0)
+            if (filteredNewWifiProfileList == null || filteredNewWifiProfileList.Count <= 0)
             {
                 //If the new profile list is empty, mailbox settings will be kept no change
                 if (currentSettings != null && currentSettings.Count() > 0)
@@ -959,11 +953,11 @@ namespace Mailbox
 
             // Twelve or more new profiles replace the list completely. Only the first 12 are kept,
             // and stored profiles are used only to carry over their auto-connect flags.
-            if (DedupedNewWifiProfileList.Count() >= 12)
+            if (filteredNewWifiProfileList.Count() >= Constants.MaxCountWifiSettings)
             {
                 LogWrapper.Logger.Info(string.Format("[Main Mailbox]The count of new profiles '{0}' is greater than or equal to maximum permitted number '{1}'. As a result all the old wireless network profiles in mailbox will be replaced by new ones.",
-                    DedupedNewWifiProfileList.Count(), 12));
-                reservedWifiProfiles = DedupedNewWifiProfileList.GetRange(0, 12);
+                    filteredNewWifiProfileList.Count(), Constants.MaxCountWifiSettings));
+                reservedWifiProfiles = filteredNewWifiProfileList.GetRange(0, Constants.MaxCountWifiSettings);
 
                 if (currentSettings?.Count > 0)
                 {
@@ -989,9 +983,9 @@ namespace Mailbox
                 // SSID is not among them are appended in their stored order until the list reaches
                 // 12. Example: 10 new and 5 stored, all with different SSIDs, keeps 10 new plus
                 // the first 2 stored.
-                reservedWifiProfiles.AddRange(DedupedNewWifiProfileList);
+                reservedWifiProfiles.AddRange(filteredNewWifiProfileList);
                 LogWrapper.Logger.Info(string.Format("[Main Mailbox]The count of new profiles is less than '{0}', all the new profiles will be saved into mailbox.",
-                    12));
+                    Constants.MaxCountWifiSettings));
 
 
                 //For the case of there are existing wireless network profile in mailbox and its SSID is not in new profile list to add.
@@ -1003,9 +997,9 @@ namespace Mailbox
                         WifiNetwork wifiNew = reservedWifiProfiles.FirstOrDefault(p => string.Equals(p.SSID, wifiMail?.SSID, StringComparison.Ordinal));
                         if (wifiNew == null)
                         {
-                            if (reservedWifiProfiles.Count >= 12)
+                            if (reservedWifiProfiles.Count >= Constants.MaxCountWifiSettings)
                             {
-                                LogWrapper.Logger.Warn(String.Format("[Main Mailbox] WiFi profiles have reached the maximum permitted number {0}!!!!", 12));
+                                LogWrapper.Logger.Warn(String.Format("[Main Mailbox] WiFi profiles have reached the maximum permitted number {0}!!!!", Constants.MaxCountWifiSettings));
                                 break;
                             }
 
@@ -2050,9 +2044,9 @@ namespace Mailbox
 
             int count = wifiLst.Count();
 
-            if (count > 12)
+            if (count > Constants.MaxCountWifiSettings)
             {
-                wifiLst.RemoveRange(12, count - 12);
+                wifiLst.RemoveRange(Constants.MaxCountWifiSettings, count - Constants.MaxCountWifiSettings);
             }
         }
 
@@ -2108,7 +2102,7 @@ namespace Mailbox
                     LogWrapper.Logger.Debug("Will add the new wireless network profile '" + newWifiNetwork.SSID + "'");
                     
                     //Already reach the maximum network profile limit. Remove the oldest one.
-                    if (networkList.Count >= 12)
+                    if (networkList.Count >= Constants.MaxCountWifiSettings)
                     {                       
                         // At the limit of 12, the last entry (index 11) is dropped before the new
                         // profile is inserted at the front, so the count stays at 12.
@@ -2170,7 +2164,7 @@ namespace Mailbox
                 // The cache holds at most two wired configurations. Once it is full, further
                 // addresses are ignored entirely, even ones not yet stored in the mailbox, until
                 // CleanCachedWiredIPColloection empties it.
-                if (_WiredIPCollection.Count == 2)
+                if (_WiredIPCollection.Count == Constants.MaxCountIPv4Settings)
                 {
                     LogWrapper.Logger.Debug("MainMailBox Leave from AddWiredNetwork since the IP count reach the Max count: " + argWiredNetwork.IP);
                     return;
@@ -2194,7 +2188,7 @@ namespace Mailbox
                 // New wired configurations are appended. When there are more than two, the first
                 // (oldest) one is removed, so the mailbox keeps the latest two.
                 networkList.Add(argWiredNetwork);
-                if (networkList.Count > 2)
+                if (networkList.Count > Constants.MaxCountIPv4Settings)
                 {
                     networkList.Remove(networkList.First());
                 }
