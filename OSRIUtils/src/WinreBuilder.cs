@@ -500,18 +500,18 @@ namespace OSRIUtils
                     Int64 iValidWinreWimSize = 0;
                     // The size is rounded down to a whole MiB. For example, 450.7 MiB becomes 450
                     // MiB.
-                    if (fileInfo.Length % (1 * 1024 * 1024) == 0)
+                    if (fileInfo.Length % SizeValueConst.ONE_MB == 0)
                     {
                         iValidWinreWimSize = fileInfo.Length;
                     }
                     else
                     {
-                        iValidWinreWimSize = (fileInfo.Length / (1 * 1024 * 1024)) * (1 * 1024 * 1024);
+                        iValidWinreWimSize = (fileInfo.Length / SizeValueConst.ONE_MB) * SizeValueConst.ONE_MB;
                     }
 
                     // After rounding, 1 MiB or less is rejected. A file of exactly 1 MiB therefore
                     // fails.
-                    if (iValidWinreWimSize > (1 * 1024 * 1024))
+                    if (iValidWinreWimSize > SizeValueConst.ONE_MB)
                     {
                         Logger.Info(string.Format("[WinRE_Builder]: Fix the winre.wim file size to {0} for partition shrink size alignment.", iValidWinreWimSize));
                     }
@@ -576,7 +576,7 @@ namespace OSRIUtils
                         // The shortfall is rounded down to a MiB and then 1 MiB is added. For
                         // example, a need of 990 MiB against 600.5 MiB existing gives 389 + 1 =
                         // 390 MiB.
-                        OS_PARTITION_SHRINK_SIZE = (iWinReSize - partitionCollection["WINRETOOLS"].Size) / (1 * 1024 * 1024) * (1 * 1024 * 1024) + 1 * 1024 * 1024;
+                        OS_PARTITION_SHRINK_SIZE = (iWinReSize - partitionCollection["WINRETOOLS"].Size) / SizeValueConst.ONE_MB * SizeValueConst.ONE_MB + SizeValueConst.ONE_MB;
                         Logger.Info(string.Format("[WinRE_Builder]: need to shrink {0} bytes for existed winre partition as it is not big enough.", OS_PARTITION_SHRINK_SIZE));
                     }
                 }
@@ -604,7 +604,7 @@ namespace OSRIUtils
                         // The new size is the old size plus the freed space, rounded down to a
                         // whole MiB. The partition must be deleted and re-created because it
                         // cannot grow in place.
-                        Int64 iNewWinReSize = (winTools.Size + OS_PARTITION_SHRINK_SIZE) / (1 * 1024 * 1024) * (1 * 1024 * 1024);
+                        Int64 iNewWinReSize = (winTools.Size + OS_PARTITION_SHRINK_SIZE) / SizeValueConst.ONE_MB * SizeValueConst.ONE_MB;
                         Logger.Info(string.Format("[WinRE_Builder]: need delete the existed winretools {0} to recreate it with new size {1}.", winTools.DriveLetter, iNewWinReSize));
 
                         if (!winTools.Delete())
