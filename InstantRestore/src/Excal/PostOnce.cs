@@ -270,18 +270,18 @@ namespace Excal
 
             //log path
             var configPath = InstantRestore.InstantRestoreConfig.CONFIG_PATH;
-            var configLocation = InstantRestore.InstantRestoreConfig.LOG_PATH;
+            var logPath = InstantRestore.InstantRestoreConfig.LOG_PATH;
             // Config and log paths are moved onto the drive that holds the running Windows folder,
             // which may differ from the drive the constants were built for.
             var currentWindowsDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
             configPath = UpdateDriveLetter(currentWindowsDrive, configPath);
-            configLocation = UpdateDriveLetter(currentWindowsDrive, configLocation);
+            logPath = UpdateDriveLetter(currentWindowsDrive, logPath);
 
             if (!Directory.Exists(configPath)) Directory.CreateDirectory(configPath);
-            if (!Directory.Exists(configLocation)) Directory.CreateDirectory(configLocation);
+            if (!Directory.Exists(logPath)) Directory.CreateDirectory(logPath);
 
             var wrapper = SmartRepairToolsWrapper.InstantRestoreWrapper.GetInstance;
-            wrapper.Setup(new InstantRestore.InstantRestoreLogger(configLocation));
+            wrapper.Setup(new InstantRestore.InstantRestoreLogger(logPath));
             var status = wrapper.SetupConfig(configPath);
             if (status != SmartRepairToolsWrapper.SdsResults.Success)
             {
