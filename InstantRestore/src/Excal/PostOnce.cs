@@ -73,24 +73,18 @@ namespace Excal
                     switch (s.ToLower())
                     {
                         case "d":
-                            string dsmp1 = string.Empty;
                             // If an option is the last argument it has no value, so the loop ends
                             // and the field keeps its earlier value, which may be null.
                             if (!enumerator.MoveNext()) break;
-                            dsmp1 = Convert.ToString(enumerator.Current);
-                            _ds_mp = dsmp1;
+                            _ds_mp = Convert.ToString(enumerator.Current);
                             break;
                         case "e":
-                            string espmp1 = string.Empty;
                             if (!enumerator.MoveNext()) break;
-                            espmp1 = Convert.ToString(enumerator.Current);
-                            _esp_mp = espmp1;
+                            _esp_mp = Convert.ToString(enumerator.Current);
                             break;
                         case "v":
-                            string event1 = string.Empty;
                             if (!enumerator.MoveNext()) break;
-                            event1 = Convert.ToString(enumerator.Current);
-                            _event = event1;
+                            _event = Convert.ToString(enumerator.Current);
                             break;
                         // Unknown options are logged and skipped without consuming a value, so an
                         // unexpected token does not end parsing.
