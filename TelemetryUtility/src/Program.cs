@@ -21,7 +21,7 @@ namespace TelemetryUtility
         /// </summary>
         private static readonly string LogFileName = Path.Combine(MainOSContents.MainOSLogDir, "TelemetryUtility.log");
         static TelemetryService telemetryservice = null;
-        private static int sendtimes = 0;
+        private static int maxSendTimes = 0;
         private static String _name = "TelemetryUtilityTest";
         private static String _version = "3.0";
         static void Main(string[] args)
@@ -64,9 +64,9 @@ namespace TelemetryUtility
                     {
                         _name = args[0];
                         _version = args[1];
-                        // If parsing fails, sendtimes is set to 0, which turns the send cap off.
+                        // If parsing fails, maxSendTimes is set to 0, which turns the send cap off.
                         // Name and version are still replaced even then.
-                        int.TryParse(args[2], out sendtimes);
+                        int.TryParse(args[2], out maxSendTimes);
 
                     }
                     else
@@ -176,14 +176,14 @@ namespace TelemetryUtility
             // Runs only when a positive send limit was given. With zero or a negative value, the
             // loop never starts and sending is not capped. Example: with a limit of 5, the service
             // is stopped once its send count reaches 6.
-            while (sendtimes > 0)
+            while (maxSendTimes > 0)
             {
                 // The check is strictly greater than, so the limit itself is still allowed before
                 // the stop.
-                if (TelemetryWrapper.TelemetryService.Instance.GetSendTime() > sendtimes)
+                if (TelemetryWrapper.TelemetryService.Instance.GetSendTime() > maxSendTimes)
                 {
                     TelemetryWrapper.TelemetryService.Instance.Stop();
-                    Logger.Info("DUPlugin Telemetry tries to max time " + sendtimes);
+                    Logger.Info("DUPlugin Telemetry tries to max time " + maxSendTimes);
                     break;
                 }
                 Thread.Sleep(1000);
