@@ -34,10 +34,9 @@ namespace TelemetryUtility
             currentDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHelper.GlobalExceptionHandler);
 
             //Check the running times
-            int the_running_times = getLauchedTimes();
             // A count above 1 means another copy from the same path is already running. This one
             // exits with a distinct code after a short pause.
-            if (the_running_times > 1)
+            if (getLauchedTimes() > 1)
             {               
                 Console.WriteLine("TelemetryUtility second exit");                
                 Thread.Sleep(3000);
