@@ -73,24 +73,18 @@ namespace Excal
                     switch (s.ToLower())
                     {
                         case "d":
-                            string dsmp1 = string.Empty;
                             // If an option is the last argument it has no value, so the loop ends
                             // and the field keeps its earlier value, which may be null.
                             if (!enumerator.MoveNext()) break;
-                            dsmp1 = Convert.ToString(enumerator.Current);
-                            _ds_mp = dsmp1;
+                            _ds_mp = Convert.ToString(enumerator.Current);
                             break;
                         case "e":
-                            string espmp1 = string.Empty;
                             if (!enumerator.MoveNext()) break;
-                            espmp1 = Convert.ToString(enumerator.Current);
-                            _esp_mp = espmp1;
+                            _esp_mp = Convert.ToString(enumerator.Current);
                             break;
                         case "v":
-                            string event1 = string.Empty;
                             if (!enumerator.MoveNext()) break;
-                            event1 = Convert.ToString(enumerator.Current);
-                            _event = event1;
+                            _event = Convert.ToString(enumerator.Current);
                             break;
                         // Unknown options are logged and skipped without consuming a value, so an
                         // unexpected token does not end parsing.
@@ -270,18 +264,18 @@ namespace Excal
 
             //log path
             var configPath = InstantRestore.InstantRestoreConfig.CONFIG_PATH;
-            var configLocation = InstantRestore.InstantRestoreConfig.LOG_PATH;
+            var logPath = InstantRestore.InstantRestoreConfig.LOG_PATH;
             // Config and log paths are moved onto the drive that holds the running Windows folder,
             // which may differ from the drive the constants were built for.
             var currentWindowsDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
             configPath = UpdateDriveLetter(currentWindowsDrive, configPath);
-            configLocation = UpdateDriveLetter(currentWindowsDrive, configLocation);
+            logPath = UpdateDriveLetter(currentWindowsDrive, logPath);
 
             if (!Directory.Exists(configPath)) Directory.CreateDirectory(configPath);
-            if (!Directory.Exists(configLocation)) Directory.CreateDirectory(configLocation);
+            if (!Directory.Exists(logPath)) Directory.CreateDirectory(logPath);
 
             var wrapper = SmartRepairToolsWrapper.InstantRestoreWrapper.GetInstance;
-            wrapper.Setup(new InstantRestore.InstantRestoreLogger(configLocation));
+            wrapper.Setup(new InstantRestore.InstantRestoreLogger(logPath));
             var status = wrapper.SetupConfig(configPath);
             if (status != SmartRepairToolsWrapper.SdsResults.Success)
             {
