@@ -50,7 +50,7 @@ namespace PrisaRix
         {
             LoadConfiguration();
             _timer = new Timer();
-            _timer.Interval = (double)interval;
+            _timer.Interval = interval;
             _timer.Elapsed += _timer_Elapsed;
             // Partition presence is sampled once at construction; partitions added later are not
             // checked until restart.
