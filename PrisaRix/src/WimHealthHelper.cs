@@ -34,7 +34,7 @@ namespace PrisaRix
         /// <summary>
         /// Default interval is 1,800,000 ms, which is 30 minutes, unless the setting overrides it.
         /// </summary>
-        private int interval = 0x1b7740;
+        private int interval = 1800000;
 
         private Timer _timer;
 
