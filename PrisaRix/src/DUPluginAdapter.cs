@@ -308,7 +308,7 @@ namespace PrisaRix
             }
             // downloadInfo is dereferenced here despite the null check above. The only caller has
             // already rejected a null listResources.
-            ComponentRequestMetadata requestMetadata = new ComponentRequestMetadata(relmdId,
+            return new ComponentRequestMetadata(relmdId,
                 dateRelease,
                 releaseVersionPackage,
                 downloadInfo.applicationName,
@@ -318,7 +318,6 @@ namespace PrisaRix
                 Criticality.Recommended,
                 downloadInfo.applicationName,
                 null);
-            return requestMetadata;
         }
         public Task<UpdateInfo> UpdateAsync(ResponseInfo fileInfo, IProgress<UpdateProgressInfo> progress, CancellationToken cancellationToken)
         {

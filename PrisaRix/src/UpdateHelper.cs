@@ -31,9 +31,8 @@ namespace PrisaRix
                 reqItemInfos.Add(itemInfo);
             }
 
-            RequestInfo reqInfo = new RequestInfo(reqItemInfos.AsReadOnly(),
+            return new RequestInfo(reqItemInfos.AsReadOnly(),
                 ConvertToWebCredential(info.credentials));
-            return reqInfo;
         }
 
         /// <summary>
