@@ -1850,20 +1850,20 @@ namespace PrisaRix
                 for (int i = lstInfo.Count - 1; i >= 0; --i)
                 {
                     ResourceInfo info = lstInfo[i];
-                    bool isInvalid = false;
+                    bool isDownloaded = false;
                     if (File.Exists(info.absolutePath))
                     {
                         MD5 = Utils.GenerateMD5FromFile(info.absolutePath);
-                        // isInvalid is true when the file exists and its MD5 matches the
+                        // isDownloaded is true when the file exists and its MD5 matches the
                         // signature. Such files are already downloaded and are left out of the
                         // list.
                         if (!String.IsNullOrWhiteSpace(MD5) && MD5.Equals(info.signature))
                         {
-                            isInvalid = true;
+                            isDownloaded = true;
                         }
-                        Logger.Info("RefreshDownloadList MD5 matched?:" + isInvalid + ", back:" + info.absolutePath + ", local:" + MD5);
+                        Logger.Info("RefreshDownloadList MD5 matched?:" + isDownloaded + ", back:" + info.absolutePath + ", local:" + MD5);
                     }
-                    if (!isInvalid)
+                    if (!isDownloaded)
                     {
                         ResourceInfo copy = new ResourceInfo();
                         copy.absolutePath = info.absolutePath;
