@@ -255,9 +255,9 @@ namespace PrisaRix
                 // converted, the item is requested without a hash check.
                 if (!string.IsNullOrEmpty(info.signature))
                 {
-                    var byteSha1 = utilities.Utils.HexStrToByte(info.signature);
-                    if (byteSha1 != null)
-                        hashAlgo = new Hash(HashAlgorithmName.MD5, byteSha1);
+                    var md5Bytes = utilities.Utils.HexStrToByte(info.signature);
+                    if (md5Bytes != null)
+                        hashAlgo = new Hash(HashAlgorithmName.MD5, md5Bytes);
                 }
                 RequestItemInfo requestItem = new RequestItemInfo(uri, info.absolutePath, defaultCredential, hashAlgo, requestMetadata);
                 requestItems.Add(requestItem);
