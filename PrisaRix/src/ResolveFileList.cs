@@ -150,7 +150,7 @@ namespace PrisaRix
                             isSuccessful = pc.ParseAllSubFiles(rootNode, out aBackendFileInfoArray, out aDeleteNodeInfoArray, out aRegChangessList);
                             if (isSuccessful)
                             {
-                                bool isSecureBootFlag = false;
+                                bool hasRootedPaths = false;
                                 if (aBackendFileInfoArray != null && 0 < aBackendFileInfoArray.Count)
                                 {
                                     foreach (BackendFileInfo bfi in aBackendFileInfoArray)
@@ -184,7 +184,7 @@ namespace PrisaRix
                                     // those entries.
                                     if (aBackendFileInfoArray[0].FileInfo.TargetPath.StartsWith(Path.DirectorySeparatorChar.ToString()))
                                     {
-                                        isSecureBootFlag = true;
+                                        hasRootedPaths = true;
                                     }
                                 }
 
@@ -204,7 +204,7 @@ namespace PrisaRix
                                             if (di.IsMirror)
                                             {
                                                 string target = di.TargetPath;
-                                                if (isSecureBootFlag && target[0] != Path.DirectorySeparatorChar)
+                                                if (hasRootedPaths && target[0] != Path.DirectorySeparatorChar)
                                                 {
                                                     target = Path.DirectorySeparatorChar + target;
                                                 }
@@ -394,7 +394,7 @@ namespace PrisaRix
                 return true;
             }
 
-            bool needMirorToBin = false;
+            bool needRootPrefix = false;
 
             // Local paths may be rooted while delete paths are not. If so, every target gets a
             // separator prefix, judged only from the first element of each list. Example: "EFI\x"
@@ -402,7 +402,7 @@ namespace PrisaRix
             if (localeList[0].TargetPath.StartsWith(Path.DirectorySeparatorChar.ToString())
             && !delNodes[0].TargetPath.StartsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                needMirorToBin = true;
+                needRootPrefix = true;
             }
 
             Logger.Debug("Local manifest count: " + localeList.Count);
@@ -411,7 +411,7 @@ namespace PrisaRix
             for (int index = delNodes.Count - 1; index >= 0; index--)
             {
                 tmpDi = delNodes[index];
-                string target = (!needMirorToBin) ? tmpDi.TargetPath : (Path.DirectorySeparatorChar.ToString() + tmpDi.TargetPath);
+                string target = (!needRootPrefix) ? tmpDi.TargetPath : (Path.DirectorySeparatorChar.ToString() + tmpDi.TargetPath);
 
                 if (tmpDi.IsMirror)
                 {
