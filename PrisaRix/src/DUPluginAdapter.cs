@@ -255,9 +255,9 @@ namespace PrisaRix
                 // converted, the item is requested without a hash check.
                 if (!string.IsNullOrEmpty(info.signature))
                 {
-                    var byteSha1 = utilities.Utils.HexStrToByte(info.signature);
-                    if (byteSha1 != null)
-                        hashAlgo = new Hash(HashAlgorithmName.MD5, byteSha1);
+                    var md5Bytes = utilities.Utils.HexStrToByte(info.signature);
+                    if (md5Bytes != null)
+                        hashAlgo = new Hash(HashAlgorithmName.MD5, md5Bytes);
                 }
                 RequestItemInfo requestItem = new RequestItemInfo(uri, info.absolutePath, defaultCredential, hashAlgo, requestMetadata);
                 requestItems.Add(requestItem);
@@ -308,7 +308,7 @@ namespace PrisaRix
             }
             // downloadInfo is dereferenced here despite the null check above. The only caller has
             // already rejected a null listResources.
-            ComponentRequestMetadata requestMetadata = new ComponentRequestMetadata(relmdId,
+            return new ComponentRequestMetadata(relmdId,
                 dateRelease,
                 releaseVersionPackage,
                 downloadInfo.applicationName,
@@ -318,7 +318,6 @@ namespace PrisaRix
                 Criticality.Recommended,
                 downloadInfo.applicationName,
                 null);
-            return requestMetadata;
         }
         public Task<UpdateInfo> UpdateAsync(ResponseInfo fileInfo, IProgress<UpdateProgressInfo> progress, CancellationToken cancellationToken)
         {

@@ -34,7 +34,7 @@ namespace PrisaRix
         /// <summary>
         /// Default interval is 1,800,000 ms, which is 30 minutes, unless the setting overrides it.
         /// </summary>
-        private int interval = 0x1b7740;
+        private int interval = 1800000;
 
         private Timer _timer;
 
@@ -50,7 +50,7 @@ namespace PrisaRix
         {
             LoadConfiguration();
             _timer = new Timer();
-            _timer.Interval = (double)interval;
+            _timer.Interval = interval;
             _timer.Elapsed += _timer_Elapsed;
             // Partition presence is sampled once at construction; partitions added later are not
             // checked until restart.
