@@ -53,7 +53,7 @@ namespace SystemHelper
             bool isSupport = false;
             IReadOnlyCollection<SMBiosRecord> smbRecs = null;
             // Get the OEM Structure
-            smbRecs = smbReader.GetRecordsOfTypeID(177);
+            smbRecs = smbReader.GetRecordsOfTypeID(SMBIOSRecordType.MiscBiosFlags);
             // The flags are only trusted when exactly one type 177 structure exists; zero or
             // several report no support.
             if (smbRecs != null && smbRecs.Count == 1)
@@ -75,12 +75,12 @@ namespace SystemHelper
             string ID = null;
             IReadOnlyCollection<SMBiosRecord> smbRecs = null;
             // Type 11 is the OEM strings structure; the ID is taken from the string tagged "1".
-            smbRecs = smbReader.GetRecordsOfTypeID(11);
+            smbRecs = smbReader.GetRecordsOfTypeID(SMBIOSRecordType.OEMStrings);
             if (smbRecs != null && smbRecs.Count == 1)
             {
                 var tRec = smbRecs.OfType<SMBiosRecord>().First();
                 Byte[] buffer = tRec.RecordData;
-                ID = smbReader.GetOemStrByTag(buffer, "1");
+                ID = smbReader.GetOemStrByTag(buffer, OEMStringTag.SystemID);
             }
             return ID;
         }
@@ -89,7 +89,7 @@ namespace SystemHelper
         {
             String tag = null;
             IReadOnlyCollection<SMBiosRecord> smbRecs = null;
-            smbRecs = smbReader.GetRecordsOfTypeID(3);
+            smbRecs = smbReader.GetRecordsOfTypeID(SMBIOSRecordType.SystemEnclosure);
             if (smbRecs != null)
             {
                 // When several enclosures qualify the serial from the last one wins.
@@ -100,7 +100,7 @@ namespace SystemHelper
                     
                     // Enclosures whose type is 12 are skipped after masking off the high bit,
                     // which the SMBIOS enclosure type uses as a lock flag.
-                    if ((sysEnc.Type & 0x7F) != 12)
+                    if ((sysEnc.Type & EnclosureType.TypeFieldMask) != EnclosureType.DockingStation)
                     {
                         // The string area starts after the formatted part, so its offset is the
                         // header length minus the header struct size.
@@ -117,7 +117,7 @@ namespace SystemHelper
             String assetTag = null;
 
             IReadOnlyCollection<SMBiosRecord> smbRecs = null;
-            smbRecs = smbReader.GetRecordsOfTypeID(2);
+            smbRecs = smbReader.GetRecordsOfTypeID(SMBIOSRecordType.BaseboardInfo);
             // Only a single baseboard record is read; systems with none or several return null.
             if (smbRecs != null && smbRecs.Count == 1)
             {
@@ -135,7 +135,7 @@ namespace SystemHelper
             String buildVersion = null;
 
             IReadOnlyCollection<SMBiosRecord> smbRecs = null;
-            smbRecs = smbReader.GetRecordsOfTypeID(0);
+            smbRecs = smbReader.GetRecordsOfTypeID(SMBIOSRecordType.BiosInformation);
             // Version comes from the single type 0 BIOS information structure, or null when it is
             // missing or repeated.
             if (smbRecs != null && smbRecs.Count == 1)
