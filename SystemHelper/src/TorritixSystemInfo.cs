@@ -95,8 +95,7 @@ namespace SystemHelper
                 // When several enclosures qualify the serial from the last one wins.
                 foreach (var tRec in smbRecs)
                 {
-                    var tRec1 = tRec as SMBiosRecord;
-                    SMBiosSystemEnclosure sysEnc = (SMBiosSystemEnclosure)Utils.DeserializeObj(tRec1.RecordData, typeof(SMBiosSystemEnclosure));
+                    SMBiosSystemEnclosure sysEnc = (SMBiosSystemEnclosure)Utils.DeserializeObj(tRec.RecordData, typeof(SMBiosSystemEnclosure));
                     
                     // Enclosures whose type is 12 are skipped after masking off the high bit,
                     // which the SMBIOS enclosure type uses as a lock flag.
@@ -104,8 +103,8 @@ namespace SystemHelper
                     {
                         // The string area starts after the formatted part, so its offset is the
                         // header length minus the header struct size.
-                        int sts = tRec1.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
-                        tag = smbReader.getRecStrByIdx(tRec1.RecordData, sts, sysEnc.SerialNumber);
+                        int sts = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
+                        tag = smbReader.getRecStrByIdx(tRec.RecordData, sts, sysEnc.SerialNumber);
                     }
                 }
             }
