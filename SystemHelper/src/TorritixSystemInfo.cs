@@ -103,8 +103,8 @@ namespace SystemHelper
                     {
                         // The string area starts after the formatted part, so its offset is the
                         // header length minus the header struct size.
-                        int sts = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
-                        tag = smbReader.getRecStrByIdx(tRec.RecordData, sts, sysEnc.SerialNumber);
+                        int strOffset = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
+                        tag = smbReader.getRecStrByIdx(tRec.RecordData, strOffset, sysEnc.SerialNumber);
                     }
                 }
             }
@@ -113,7 +113,7 @@ namespace SystemHelper
 
         public String GetMotherboardPPID()
         {
-            String assetTag = null;
+            String ppid = null;
 
             IReadOnlyCollection<SMBiosRecord> smbRecs = null;
             smbRecs = smbReader.GetRecordsOfTypeID(SMBIOSRecordType.BaseboardInfo);
@@ -123,10 +123,10 @@ namespace SystemHelper
                 var tRec = smbRecs.OfType<SMBiosRecord>().First();
                 SMBiosBaseboard bRec = (SMBiosBaseboard)Utils.DeserializeObj(tRec.RecordData, typeof(SMBiosBaseboard));
 
-                int sts = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
-                assetTag = smbReader.getRecStrByIdx(tRec.RecordData, sts, bRec.SerialNumber);
+                int strOffset = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
+                ppid = smbReader.getRecStrByIdx(tRec.RecordData, strOffset, bRec.SerialNumber);
             }
-            return assetTag;
+            return ppid;
         }
    
         public String GetBiosVersion()
@@ -142,8 +142,8 @@ namespace SystemHelper
                 var tRec = smbRecs.OfType<SMBiosRecord>().First();
                 SMBiosBiosInfo bios = (SMBiosBiosInfo)Utils.DeserializeObj(tRec.RecordData, typeof(SMBiosBiosInfo));
 
-                int sts = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
-                buildVersion = smbReader.getRecStrByIdx(tRec.RecordData, sts, bios.BiosVersion);
+                int strOffset = tRec.RecordHdr.Length - Marshal.SizeOf(typeof(SMBiosRecordHdr));
+                buildVersion = smbReader.getRecStrByIdx(tRec.RecordData, strOffset, bios.BiosVersion);
             }
             return buildVersion;
         }
