@@ -55,7 +55,7 @@ namespace SystemHelper
             this.CmdBuffer.cbArg2 = arg2;
             this.CmdBuffer.cbArg3 = arg3;
             this.CmdBuffer.cbArg4 = arg4;
-            this.CmdBuffer.cbRes1 = (int)DACmdStatus.CmdNotSupported;
+            this.CmdBuffer.cbRes1 = DACmdStatus.CmdNotSupported;
             this.CmdBuffer.cbRes2 = this.CmdBuffer.cbRes3 = this.CmdBuffer.cbRes4 = 0;
 
             this.ArgAttributes = (uint)ArgAttribs;
@@ -504,7 +504,7 @@ namespace SystemHelper
         public bool SetBIOSConnectEnabled(bool enabled)
         {
             uint value = (uint)(enabled == true ? 1 : 0);
-            ushort tokenid = (ushort)(enabled == true ? DAToken.BiosConnectEnabled : DAToken.BiosConnectDisbled);
+            ushort tokenid = enabled == true ? DAToken.BiosConnectEnabled : DAToken.BiosConnectDisbled;
 
             SMBiosDAToken? token = smbReader.GetDATokenInstance(tokenid);
             if (!token.HasValue)
@@ -546,7 +546,7 @@ namespace SystemHelper
             var token = smbReader.GetDATokenInstance(DAToken.BiosConnectActivateState);
             if (!token.HasValue)
             {
-                LogWrapper.Logger.Error("DAToken.HasValue did not have value, token: " + (ushort)DAToken.BiosConnectActivateState);
+                LogWrapper.Logger.Error("DAToken.HasValue did not have value, token: " + DAToken.BiosConnectActivateState);
                 return BCActivateState.Deactivate;
             }
 
@@ -556,7 +556,7 @@ namespace SystemHelper
                 var dacmdWmiBuffer = new DACmdWmiBuffer((ushort)0, (ushort)0, null,
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == (int)DACmdStatus.Success)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     bcState = new DACmdBCActivateStateProps(queryBuf);
                     return (BCActivateState)bcState.Value.State;
@@ -584,7 +584,7 @@ namespace SystemHelper
             var token = smbReader.GetDATokenInstance(DAToken.BiosConnectActivateState);
             if (!token.HasValue)
             {
-                LogWrapper.Logger.Error("DAToken.HasValue did not have value, token: " + (ushort)DAToken.BiosConnectActivateState);
+                LogWrapper.Logger.Error("DAToken.HasValue did not have value, token: " + DAToken.BiosConnectActivateState);
                 return false;
             }
 
@@ -701,7 +701,7 @@ namespace SystemHelper
         public bool SetSosEnabled(bool enabled)
         {
             uint value = (uint)(enabled == true ? 1 : 0);
-            ushort tokenid = (ushort)(enabled == true ? DAToken.ServiceOSEnabled : DAToken.ServiceOSDisabled);
+            ushort tokenid = enabled == true ? DAToken.ServiceOSEnabled : DAToken.ServiceOSDisabled;
 
             SMBiosDAToken? token = smbReader.GetDATokenInstance(tokenid);
             if (!token.HasValue)
@@ -745,7 +745,7 @@ namespace SystemHelper
             DACmdPasswordProps? pwdProperties = null;
             try
             {
-                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)DACmds.ClassAdminPassword, (ushort)DACmds.SelectPwdProps, null,
+                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassAdminPassword, DACmds.SelectPwdProps, null,
                     DACmdArgAttribs.NoArgPtr);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
                 if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
@@ -787,7 +787,7 @@ namespace SystemHelper
                 Array.Copy(Encoding.ASCII.GetBytes(Pwd), pwdBuffer, Encoding.ASCII.GetByteCount(Pwd));
                 // Argument 1 is the data offset, which points the firmware at the password inside
                 // the sent block.
-                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)DACmds.ClassAdminPassword, (ushort)DACmds.SelectVerifyPwd, pwdBuffer,
+                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassAdminPassword, DACmds.SelectVerifyPwd, pwdBuffer,
                     DACmdArgAttribs.ArgTypePtr, (uint)DACmdWmiBuffer.BufferOffset);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
                 if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
@@ -820,7 +820,7 @@ namespace SystemHelper
             DACmdNVStorageProps? nvstorage = null;
             try
             {
-                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)DACmds.ClassNVStorage, (ushort)DACmds.SelectProperties, null,
+                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassNVStorage, DACmds.SelectProperties, null,
                     DACmdArgAttribs.NoArgPtr, 1);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
                 if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
@@ -880,7 +880,7 @@ namespace SystemHelper
 
                     // Argument 2 carries the page number and argument 3 the data offset, which
                     // matches Arg3IsPtr.
-                    DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)DACmds.ClassNVStorage, (ushort)DACmds.SelectGetNVStorage, Page,
+                    DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassNVStorage, DACmds.SelectGetNVStorage, Page,
                         DACmdArgAttribs.Arg3IsPtr, 1, MailboxPage, (uint)DACmdWmiBuffer.BufferOffset, 0);
 
                     byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
@@ -930,8 +930,8 @@ namespace SystemHelper
         {
             try
             {
-                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)DACmds.ClassNVStorage, (ushort)DACmds.SelectSetNVStorage, PageBuffer,
-                    DACmdArgAttribs.Arg3IsPtr, 1, (uint)MailboxPage, (uint)DACmdWmiBuffer.BufferOffset, 0);
+                DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassNVStorage, DACmds.SelectSetNVStorage, PageBuffer,
+                    DACmdArgAttribs.Arg3IsPtr, 1, MailboxPage, (uint)DACmdWmiBuffer.BufferOffset, 0);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
                 if (queryBuf != null && queryBuf.Length > 0)
                 {
