@@ -475,7 +475,7 @@ namespace SystemHelper
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
                 LogWrapper.Logger.Info("IsBiosConnectEnabled() get the value" + queryBuf.Length);
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     SosEnabled = new DACmdSosEnabledProps(queryBuf);
                     IsSosEnabled();
@@ -520,7 +520,7 @@ namespace SystemHelper
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation, value);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
 
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     ret = true;
                 }
@@ -596,7 +596,7 @@ namespace SystemHelper
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation, (uint)state);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
 
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     ret = true;
                 }
@@ -631,7 +631,7 @@ namespace SystemHelper
                 DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)0, (ushort)0, null,
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     SosEnabled = new DACmdSosEnabledProps(queryBuf);
                 }
@@ -668,7 +668,7 @@ namespace SystemHelper
                 var dacmdWmiBuffer = new DACmdWmiBuffer((ushort)0, (ushort)0, null,
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     daToken = new BIOSCapsForExcaliburProps(queryBuf);
                 }
@@ -717,7 +717,7 @@ namespace SystemHelper
                     DACmdArgAttribs.NoArgPtr, token.Value.TokenLocation, value);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
 
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     ret = true;
                 }
@@ -748,7 +748,7 @@ namespace SystemHelper
                 DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassAdminPassword, DACmds.SelectPwdProps, null,
                     DACmdArgAttribs.NoArgPtr);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     pwdProperties = new DACmdPasswordProps(queryBuf);
                 }
@@ -790,7 +790,7 @@ namespace SystemHelper
                 DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassAdminPassword, DACmds.SelectVerifyPwd, pwdBuffer,
                     DACmdArgAttribs.ArgTypePtr, (uint)DACmdWmiBuffer.BufferOffset);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     pwdVerify = new DACmdPasswordVerify(queryBuf);
                 }
@@ -823,7 +823,7 @@ namespace SystemHelper
                 DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer(DACmds.ClassNVStorage, DACmds.SelectProperties, null,
                     DACmdArgAttribs.NoArgPtr, 1);
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
-                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == 0)
+                if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
                     nvstorage = new DACmdNVStorageProps(queryBuf);
                 }
@@ -887,7 +887,7 @@ namespace SystemHelper
                     if (queryBuf != null && queryBuf.Length > 0)
                     {
                         int returnCode = DACmdWmiBuffer.GetReturnCode(queryBuf);
-                        if (returnCode == 0)
+                        if (returnCode == DACmdStatus.Success)
                         {
                             PageContent = new byte[PageSize];
                             // The first 4 bytes of the returned data are skipped because they hold
@@ -936,7 +936,7 @@ namespace SystemHelper
                 if (queryBuf != null && queryBuf.Length > 0)
                 {
                     var returnCode = DACmdWmiBuffer.GetReturnCode(queryBuf);
-                    if (returnCode != 0)
+                    if (returnCode != DACmdStatus.Success)
                     {
                         throw new TorritixBiosCommandsException(string.Format("SetSetNVStorage failed with error: {0} ", returnCode));
                     }
