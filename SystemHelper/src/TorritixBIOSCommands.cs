@@ -662,7 +662,7 @@ namespace SystemHelper
             {
                 return;
             }
-            BIOSCapsForExcaliburProps? daToken = null;
+            BIOSCapsForExcaliburProps? biosCaps = null;
             try
             {
                 var dacmdWmiBuffer = new DACmdWmiBuffer((ushort)0, (ushort)0, null,
@@ -670,7 +670,7 @@ namespace SystemHelper
                 byte[] queryBuf = WmiInterop.InvokeTorritixBiosCmd(dacmdWmiBuffer.GetByteArray(WmiInterop.BDatSize));
                 if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
-                    daToken = new BIOSCapsForExcaliburProps(queryBuf);
+                    biosCaps = new BIOSCapsForExcaliburProps(queryBuf);
                 }
             }
             catch (TorritixWmiInteropNotSupportWMIException e)
@@ -685,10 +685,10 @@ namespace SystemHelper
             }
 
 
-            if (daToken.HasValue)
+            if (biosCaps.HasValue)
             {
-                majorVer = daToken.Value.MajorVer;
-                minorVer = daToken.Value.MinorVer;
+                majorVer = biosCaps.Value.MajorVer;
+                minorVer = biosCaps.Value.MinorVer;
             }
         }
 
