@@ -194,10 +194,10 @@ namespace SystemHelper
                     // A missing output object or Data member returns null rather than throwing.
                     if (outParam != null)
                     {
-                        ManagementBaseObject mbo1 = (ManagementBaseObject)outParam["Data"];
-                        if (mbo1 != null)
+                        ManagementBaseObject outData = (ManagementBaseObject)outParam["Data"];
+                        if (outData != null)
                         {
-                            Buffer = (Byte[])mbo1["Bytes"];
+                            Buffer = (Byte[])outData["Bytes"];
                         }
                     }
                 }
