@@ -468,7 +468,7 @@ namespace SystemHelper
                 return false;
             }
 
-            DACmdSosEnabledProps? SosEnabled = null;
+            DACmdSosEnabledProps? BcEnabled = null;
             try
             {
                 DACmdWmiBuffer dacmdWmiBuffer = new DACmdWmiBuffer((ushort)0, (ushort)0, null,
@@ -477,7 +477,7 @@ namespace SystemHelper
                 LogWrapper.Logger.Info("IsBiosConnectEnabled() get the value" + queryBuf.Length);
                 if (queryBuf != null && queryBuf.Length > 0 && DACmdWmiBuffer.GetReturnCode(queryBuf) == DACmdStatus.Success)
                 {
-                    SosEnabled = new DACmdSosEnabledProps(queryBuf);
+                    BcEnabled = new DACmdSosEnabledProps(queryBuf);
                     IsSosEnabled();
                 }
             }
@@ -491,8 +491,8 @@ namespace SystemHelper
                 SystemHelperFactory.Log("TorritixBiosCommands.IsSosEnabled failed! Exception: " + e);
                 return false;
             }
-            LogWrapper.Logger.Info("enter IsBiosConnectEnabled()" + (SosEnabled.HasValue && SosEnabled.Value.Enabled));
-            return SosEnabled == null ? false : SosEnabled.Value.Enabled;
+            LogWrapper.Logger.Info("enter IsBiosConnectEnabled()" + (BcEnabled.HasValue && BcEnabled.Value.Enabled));
+            return BcEnabled == null ? false : BcEnabled.Value.Enabled;
         }
 
         /// <summary>
