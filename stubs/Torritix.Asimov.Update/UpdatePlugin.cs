@@ -1,5 +1,5 @@
 // Stand-in for the updater host's plug-in SDK (Torritix.Asimov.Update), which is not part of this
-// product and is not available here. Only the members the plug-in (007 DUPluginAdapter.cs) and the
+// product and is not available here. Only the members the plug-in (PrisaRix/src/DUPluginAdapter.cs) and the
 // host stand-in (stubs/UpdaterHost) use, written from those callers.
 using System;
 using System.Collections.Generic;
