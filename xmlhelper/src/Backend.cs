@@ -358,7 +358,7 @@ namespace xmlhelper {
                     DateTime releaseDate = DateTime.MinValue;
                     // A failed parse returns null, never DateTime.MinValue.
                     if (ReleaseDateConfig.Parse(rootNode, out releaseDate)) {
-                        return (Nullable<DateTime>)releaseDate;
+                        return releaseDate;
                     }
                 }
                 return null;

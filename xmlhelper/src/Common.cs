@@ -1087,7 +1087,7 @@ namespace xmlhelper
                                                     bool parseVal = false;
                                                     if (bool.TryParse(keyText, out parseVal))
                                                     {
-                                                        iswinInstaller = (bool)parseVal;
+                                                        iswinInstaller = parseVal;
                                                     }
                                                 }
                                                 catch (Exception)

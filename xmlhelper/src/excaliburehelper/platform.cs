@@ -73,7 +73,7 @@ namespace excaliburehelper
                     return null;
                 }
 
-                return root[0] as System.Xml.XmlNode;
+                return root[0];
             }
             catch (Exception e)
             {
