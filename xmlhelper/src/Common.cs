@@ -989,8 +989,8 @@ namespace xmlhelper
                     FullFileInfo installerFile;
                     string arguments = null;
                     List<FullFileInfo> packageList;
-                    int priority = -1;
-                    int estimatedSeconds = 60;
+                    int priority = InstallerInfo.DEFAULT_Priority;
+                    int estimatedSeconds = InstallerInfo.DEFAULT_EstimatedSeconds;
                     bool iswinInstaller = false;
 
                     allUpdatedFiles = null;

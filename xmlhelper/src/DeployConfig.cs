@@ -22,9 +22,9 @@ namespace xmlhelper
             List<SOSCopyItem> sosCopies,
             List<DeleteNodeInfo> delNodes,
             List<RegistryChangeInfo> regChangeNodes,
-            int SOSCopyEstimatedSeconds = 30,
-            int SOSWimCopyEstimatedSeconds = 37,
-            int WinReWimCopyEstimatedSeconds = 32,
+            int SOSCopyEstimatedSeconds = Backend.DEFAULT_SOS_Copy_EstimatedSeconds,
+            int SOSWimCopyEstimatedSeconds = Backend.DEFAULT_SOSWIM_Copy_EstimatedSeconds,
+            int WinReWimCopyEstimatedSeconds = Backend.DEFAULT_WINREWIM_Copy_EstimatedSeconds,
             bool isPrevious = false)
         {
             bool isSuccessful = DeployConfig.Build(
@@ -240,8 +240,8 @@ namespace xmlhelper
             // numeric. Note that the SOS default of 8 differs from the 30 that Deployment.Build
             // writes.
             SOSCopyEstimatedSeconds = 8;
-            SOSwimCopyEstimatedSeconds = 37;
-            WinReCopyEstimatedSeconds = 32;
+            SOSwimCopyEstimatedSeconds = Backend.DEFAULT_SOSWIM_Copy_EstimatedSeconds;
+            WinReCopyEstimatedSeconds = Backend.DEFAULT_WINREWIM_Copy_EstimatedSeconds;
             string deployCfgFile = utilities.Utils.UnifyFileFullName(downloadBasePath +
                 "\\" + FileName);
 

@@ -139,7 +139,7 @@ namespace xmlhelper
 
                         // A missing or non-numeric estimated_seconds is silently replaced by 60.
                         // For example, "abc" gives 60.
-                        int estimatedSeconds = 60;
+                        int estimatedSeconds = Win.InstallerInfo.DEFAULT_EstimatedSeconds;
                         XElement estimatedSecondsNode = installerNode.Element(NodeTag_installer_estimated_seconds);
                         if(null != estimatedSecondsNode)
                         {
