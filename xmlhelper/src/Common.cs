@@ -99,10 +99,10 @@ namespace xmlhelper
 
                 if (fileNode != null)
                 {
-                    XmlAttribute cattibute = fileNode.Attributes[NodeAttr_File_OSVersion];
-                    if (cattibute != null)
+                    XmlAttribute curAttribute = fileNode.Attributes[NodeAttr_File_OSVersion];
+                    if (curAttribute != null)
                     {
-                        buildBranch = cattibute.Value;
+                        buildBranch = curAttribute.Value;
                         if (buildBranch == null)
                         {
                             buildBranch = String.Empty;
@@ -111,10 +111,10 @@ namespace xmlhelper
 
                     // The container is read from an attribute of filenode, not from a child
                     // element like target_path.
-                    cattibute = fileNode.Attributes[NodeTag_File_container];
-                    if (cattibute != null)
+                    curAttribute = fileNode.Attributes[NodeTag_File_container];
+                    if (curAttribute != null)
                     {
-                        container = cattibute.Value;
+                        container = curAttribute.Value;
                         LogWrapper.Logger.Info("container :" + container);
                     }
 
@@ -310,41 +310,41 @@ namespace xmlhelper
                 if (fileNode != null)
                 {
                     PartitionType pt = PartitionType.Unknown;
-                    XmlAttribute cattibute = fileNode.Attributes[NodeTag_Partition];
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    XmlAttribute curAttribute = fileNode.Attributes[NodeTag_Partition];
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        pt = Backend.convertPart(cattibute.InnerText);
+                        pt = Backend.convertPart(curAttribute.InnerText);
                     }
 
                     // A container attribute moves the TorritixSupport partition to SOSWIM. This
                     // relies on partition being read first, so keep the order.
-                    cattibute = fileNode.Attributes[NOdeTag_Container];
+                    curAttribute = fileNode.Attributes[NOdeTag_Container];
                     string container = null;
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        container = cattibute.InnerText;
+                        container = curAttribute.InnerText;
                         if (pt == PartitionType.TorritixSupport)
                         {
                             pt = PartitionType.SOSWIM;
                         }
                     }
 
-                    cattibute = fileNode.Attributes[NodeTag_Type];
+                    curAttribute = fileNode.Attributes[NodeTag_Type];
                     // The type match is exact and case-sensitive. "RegKey" would be treated as a
                     // file path.
-                    if (null != cattibute && cattibute.InnerText.Equals(RegTypeVal))
+                    if (null != curAttribute && curAttribute.InnerText.Equals(RegTypeVal))
                     {
                         isRegKey = true;
                     }
-                    cattibute = fileNode.Attributes[NodeTag_Mirror];
+                    curAttribute = fileNode.Attributes[NodeTag_Mirror];
                     // mirror and ifnewrelease are false when missing or when the text is not
                     // "true" or "false", ignoring case.
-                    if (null != cattibute && !bool.TryParse(cattibute.InnerText, out mirror))
+                    if (null != curAttribute && !bool.TryParse(curAttribute.InnerText, out mirror))
                     {
                         mirror = false;
                     }
-                    cattibute = fileNode.Attributes[NodeTag_IfNewRelease];
-                    if (null != cattibute && !bool.TryParse(cattibute.InnerText, out ifNewRelease))
+                    curAttribute = fileNode.Attributes[NodeTag_IfNewRelease];
+                    if (null != curAttribute && !bool.TryParse(curAttribute.InnerText, out ifNewRelease))
                     {
                         ifNewRelease = false;
                     }
@@ -510,19 +510,19 @@ namespace xmlhelper
                 if (fileNode != null)
                 {
                     PartitionType pt = PartitionType.Unknown;
-                    XmlAttribute cattibute = fileNode.Attributes[NodeTag_Partition];
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    XmlAttribute curAttribute = fileNode.Attributes[NodeTag_Partition];
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        pt = Backend.convertPart(cattibute.InnerText);
+                        pt = Backend.convertPart(curAttribute.InnerText);
                     }
 
                     // As for deletenode, a container attribute turns TorritixSupport into SOSWIM,
                     // which depends on partition being read first.
-                    cattibute = fileNode.Attributes[NodeTag_Container];
+                    curAttribute = fileNode.Attributes[NodeTag_Container];
                     string container = null;
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        container = cattibute.InnerText;
+                        container = curAttribute.InnerText;
                         if (pt == PartitionType.TorritixSupport)
                         {
                             pt = PartitionType.SOSWIM;
@@ -565,18 +565,18 @@ namespace xmlhelper
 
                 if (fileNode != null)
                 {
-                    XmlAttribute cattibute = fileNode.Attributes[NodeTag_TargetHive];
+                    XmlAttribute curAttribute = fileNode.Attributes[NodeTag_TargetHive];
                     string hive = null;
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        hive = cattibute.InnerText;
+                        hive = curAttribute.InnerText;
                     }
 
-                    cattibute = fileNode.Attributes[NodeTag_TargetPath];
+                    curAttribute = fileNode.Attributes[NodeTag_TargetPath];
                     string path = null;
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        path = cattibute.InnerText;
+                        path = curAttribute.InnerText;
                     }
 
                     string xPath = Utils.MakeupAllSubFilesXPathSearchCondition(fileNode, NodeTag_action, null, null);
@@ -616,11 +616,11 @@ namespace xmlhelper
 
                 if (fileNode != null)
                 {
-                    XmlAttribute cattibute = fileNode.Attributes[NodeTag_ActionName];
+                    XmlAttribute curAttribute = fileNode.Attributes[NodeTag_ActionName];
                     string name = null;
-                    if (null != cattibute && !string.IsNullOrEmpty(cattibute.InnerText))
+                    if (null != curAttribute && !string.IsNullOrEmpty(curAttribute.InnerText))
                     {
-                        name = cattibute.InnerText;
+                        name = curAttribute.InnerText;
                     }
 
                     string xPath = Utils.MakeupAllSubFilesXPathSearchCondition(fileNode, NodeTag_object, null, null);
