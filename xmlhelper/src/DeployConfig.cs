@@ -280,18 +280,18 @@ namespace xmlhelper
                     // the missing one are kept, and the rest keep their defaults.
                     try
                     {
-                        int a;
-                        if(Int32.TryParse(sosNode.Element(NodeTag_sos_estimated_seconds).Value, out a))
+                        int seconds;
+                        if(Int32.TryParse(sosNode.Element(NodeTag_sos_estimated_seconds).Value, out seconds))
                         {
-                            SOSCopyEstimatedSeconds = a;
+                            SOSCopyEstimatedSeconds = seconds;
                         }
-                        if (Int32.TryParse(sosNode.Element(NodeTag_soswim_estimated_seconds).Value, out a))
+                        if (Int32.TryParse(sosNode.Element(NodeTag_soswim_estimated_seconds).Value, out seconds))
                         {
-                            SOSwimCopyEstimatedSeconds = a;
+                            SOSwimCopyEstimatedSeconds = seconds;
                         }
-                        if (Int32.TryParse(sosNode.Element(NodeTag_winrewim_estimated_seconds).Value, out a))
+                        if (Int32.TryParse(sosNode.Element(NodeTag_winrewim_estimated_seconds).Value, out seconds))
                         {
-                            WinReCopyEstimatedSeconds = a;
+                            WinReCopyEstimatedSeconds = seconds;
                         }
                     }
                     catch (Exception )

@@ -587,10 +587,10 @@ namespace xmlhelper
         {
             string hashString = string.Empty;
             hashString = CryptoUtilities.CryptoUtils.GenSHA256HashStringFromFile(winFile);
-            string hashString1= CryptoUtilities.CryptoUtils.GenSHA256HashStringFromFile(sosFile);
-            if (!string.IsNullOrEmpty(hashString1))
+            string sosHashString= CryptoUtilities.CryptoUtils.GenSHA256HashStringFromFile(sosFile);
+            if (!string.IsNullOrEmpty(sosHashString))
             {
-                hashString = hashString + ":" + hashString1;
+                hashString = hashString + ":" + sosHashString;
             }
             return hashString;
         }

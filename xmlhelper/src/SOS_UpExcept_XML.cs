@@ -189,10 +189,10 @@ namespace xmlhelper
                 if (nodeList != null && 1 == nodeList.Count)
                 {
                     // supported list part
-                    XmlNode ReqVerNode = utilities.Utils.SelectSingleNode(nodeList[0], SupportRelNodeTag);
-                    if (ReqVerNode != null)
+                    XmlNode supportRelNode = utilities.Utils.SelectSingleNode(nodeList[0], SupportRelNodeTag);
+                    if (supportRelNode != null)
                     {
-                        nodeList = utilities.Utils.SelectNodes(ReqVerNode, VerNodeTag);
+                        nodeList = utilities.Utils.SelectNodes(supportRelNode, VerNodeTag);
                         if (nodeList != null && 0 < nodeList.Count)
                         {
                             XmlDocument xmlNewDoc = new XmlDocument();
@@ -216,11 +216,11 @@ namespace xmlhelper
 
                                 BuildNodeInfo pInfo = new BuildNodeInfo();
                                 pInfo.PlatformList = new List<string>();
-                                foreach (XmlNode strPlatformNode in platformNodes)
+                                foreach (XmlNode platformNode in platformNodes)
                                 {
                                     // Platform texts are trimmed but not case-normalised, unlike
                                     // the driver bundle IDs.
-                                    pInfo.PlatformList.Add(strPlatformNode.InnerText.Trim());
+                                    pInfo.PlatformList.Add(platformNode.InnerText.Trim());
                                 }
 
                                 nodeNew.RemoveChild(platformListNode);
@@ -249,13 +249,13 @@ namespace xmlhelper
             XElement releaseExcept = null;
             if (list != null && 0 != list.Count)
             {
-                XElement element1 = new XElement(SupportRelNodeTag);
+                XElement supportRelElement = new XElement(SupportRelNodeTag);
                 foreach (XElement node in list)
                 {
-                    element1.Add(node);
+                    supportRelElement.Add(node);
                 }
                 releaseExcept = new XElement(RelExceptNodeTag);
-                releaseExcept.Add(element1);
+                releaseExcept.Add(supportRelElement);
             }
             return releaseExcept;
         }
