@@ -82,8 +82,8 @@ namespace xmlhelper
             isSuccessful = true;
             IEnumerable<XElement> installerNodes
                 = installersNode.Elements(NodeTag_installer);
-            // Elements() never returns null, so this log and the null check below never fire. An
-            // empty sequence is handled by the Count check instead.
+            // Elements() never returns null, so the null check below always passes. InfoIf logs
+            // when its condition is false. An empty sequence is handled by the Count check.
             LogWrapper.Logger.InfoIf(null == installerNodes, "windows installerNodes is null");
             if (null != installerNodes)
             {

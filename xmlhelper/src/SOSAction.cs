@@ -291,8 +291,8 @@ namespace xmlhelper
                     // A present but empty "copies" element still counts as success; copies then
                     // stays null rather than an empty list.
                     isSuccessful = true; // 无要拷贝的，也认为成功
-                    // InfoIf logs when its condition is true, so this message comes out when items
-                    // is non-null.
+                    // InfoIf logs when its condition is false, so this message comes out only when
+                    // items is null.
                     LogWrapper.Logger.InfoIf(items != null, "copyNodes is null");
                     if (items != null)
                     {
