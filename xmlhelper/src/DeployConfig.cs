@@ -22,9 +22,9 @@ namespace xmlhelper
             List<SOSCopyItem> sosCopies,
             List<DeleteNodeInfo> delNodes,
             List<RegistryChangeInfo> regChangeNodes,
-            int SOSCopyEstimatedSeconds = 30,
-            int SOSWimCopyEstimatedSeconds = 37,
-            int WinReWimCopyEstimatedSeconds = 32,
+            int SOSCopyEstimatedSeconds = Backend.DEFAULT_SOS_Copy_EstimatedSeconds,
+            int SOSWimCopyEstimatedSeconds = Backend.DEFAULT_SOSWIM_Copy_EstimatedSeconds,
+            int WinReWimCopyEstimatedSeconds = Backend.DEFAULT_WINREWIM_Copy_EstimatedSeconds,
             bool isPrevious = false)
         {
             bool isSuccessful = DeployConfig.Build(
@@ -240,8 +240,8 @@ namespace xmlhelper
             // numeric. Note that the SOS default of 8 differs from the 30 that Deployment.Build
             // writes.
             SOSCopyEstimatedSeconds = 8;
-            SOSwimCopyEstimatedSeconds = 37;
-            WinReCopyEstimatedSeconds = 32;
+            SOSwimCopyEstimatedSeconds = Backend.DEFAULT_SOSWIM_Copy_EstimatedSeconds;
+            WinReCopyEstimatedSeconds = Backend.DEFAULT_WINREWIM_Copy_EstimatedSeconds;
             string deployCfgFile = utilities.Utils.UnifyFileFullName(downloadBasePath +
                 "\\" + FileName);
 
@@ -280,18 +280,18 @@ namespace xmlhelper
                     // the missing one are kept, and the rest keep their defaults.
                     try
                     {
-                        int a;
-                        if(Int32.TryParse(sosNode.Element(NodeTag_sos_estimated_seconds).Value, out a))
+                        int seconds;
+                        if(Int32.TryParse(sosNode.Element(NodeTag_sos_estimated_seconds).Value, out seconds))
                         {
-                            SOSCopyEstimatedSeconds = a;
+                            SOSCopyEstimatedSeconds = seconds;
                         }
-                        if (Int32.TryParse(sosNode.Element(NodeTag_soswim_estimated_seconds).Value, out a))
+                        if (Int32.TryParse(sosNode.Element(NodeTag_soswim_estimated_seconds).Value, out seconds))
                         {
-                            SOSwimCopyEstimatedSeconds = a;
+                            SOSwimCopyEstimatedSeconds = seconds;
                         }
-                        if (Int32.TryParse(sosNode.Element(NodeTag_winrewim_estimated_seconds).Value, out a))
+                        if (Int32.TryParse(sosNode.Element(NodeTag_winrewim_estimated_seconds).Value, out seconds))
                         {
-                            WinReCopyEstimatedSeconds = a;
+                            WinReCopyEstimatedSeconds = seconds;
                         }
                     }
                     catch (Exception )

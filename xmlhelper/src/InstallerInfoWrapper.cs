@@ -82,8 +82,8 @@ namespace xmlhelper
             isSuccessful = true;
             IEnumerable<XElement> installerNodes
                 = installersNode.Elements(NodeTag_installer);
-            // Elements() never returns null, so this log and the null check below never fire. An
-            // empty sequence is handled by the Count check instead.
+            // Elements() never returns null, so the null check below always passes. InfoIf logs
+            // when its condition is false. An empty sequence is handled by the Count check.
             LogWrapper.Logger.InfoIf(null == installerNodes, "windows installerNodes is null");
             if (null != installerNodes)
             {
@@ -139,7 +139,7 @@ namespace xmlhelper
 
                         // A missing or non-numeric estimated_seconds is silently replaced by 60.
                         // For example, "abc" gives 60.
-                        int estimatedSeconds = 60;
+                        int estimatedSeconds = Win.InstallerInfo.DEFAULT_EstimatedSeconds;
                         XElement estimatedSecondsNode = installerNode.Element(NodeTag_installer_estimated_seconds);
                         if(null != estimatedSecondsNode)
                         {
